@@ -94,7 +94,7 @@ public sealed class BadlandsBoard
         _irq = Main.AddInterrupt("irq", CpuLine.Irq);
         _firq = Main.AddInterrupt("firq", CpuLine.Firq);
         // The player strobe is a pulsed NMI.
-        _nmi = Main.AddInterrupt("player-strobe", CpuLine.Nmi, InterruptMode.Pulse);
+        _nmi = Main.AddInterrupt("player-strobe", CpuLine.Nmi, InterruptMode.Edge);
 
         Transport = transport;
         // The player takes its time from the machine clock, so disc delays follow simulated time,

@@ -141,8 +141,8 @@ public sealed class BadlandsPlayerPort
         }
         return _player.State switch
         {
-            LdpState.Moving => StatusPlaying,
-            LdpState.Still  => _stopped ? StatusStopped : StatusStill,
+            LdpState.Playing => StatusPlaying,
+            LdpState.Paused => _stopped ? StatusStopped : StatusStill,
             _               => StatusStopped,
         };
     }

@@ -18,8 +18,12 @@ public sealed class FirefoxBoard
     /// <summary>0x0000-0x2FFF main RAM.</summary>
     public const int RamSize = 12 * 1024;
 
-    private readonly AddressSpace _mem = new(16);
-    private readonly AddressSpace _sndMem = new(16);
+    /// <summary>The program's fuel count in main RAM.</summary>
+    public const int FuelAddress = 0x7F;
+
+    // One-byte pages: the I/O and latch addresses are decoded one by one.
+    private readonly AddressSpace _mem = new(16, 0, 0xFF);
+    private readonly AddressSpace _sndMem = new(16, 0, 0xFF);
     private readonly MachineScheduler _machine;
     private readonly byte[] _ram;
     private readonly byte[] _nvram = new byte[256];
@@ -169,7 +173,7 @@ public sealed class FirefoxBoard
         SoundCpu = new M6502Cpu(_sndMem);
         Sound = _machine.AddCpu("6502-sound", new M6502CpuCore(SoundCpu), Options.SoundClockHz);
         _sndIrq = Sound.AddInterrupt("timer", CpuLine.Irq, InterruptMode.Level);
-        _sndNmi = Sound.AddInterrupt("command", CpuLine.Nmi, InterruptMode.Pulse);
+        _sndNmi = Sound.AddInterrupt("command", CpuLine.Nmi, InterruptMode.Edge);
 
         for (int i = 0; i < 4; i++) _pokey[i] = new Pokey(Options.PokeyClockHz);
 
@@ -495,6 +499,8 @@ public sealed class FirefoxBoard
     {
         // Hold countdowns are measured in fields.
         for (int i = 0; i < _holdLeft.Length; i++) if (_holdLeft[i] > 0) _holdLeft[i]--;
+        // The fuel cheat: a fuel count (BCD) below its start value of 80 is filled up again.
+        if (Options.UnlimitedFuelTimer && _ram[FuelAddress] is > 0 and < 0x80) _ram[FuelAddress] = 0x80;
         if (Player.Tick())
         {
             _firq.Assert();

@@ -86,11 +86,11 @@ public sealed class InterstellarBoard
         Controller = _machine.AddCpu("controller", new Z80CpuCore(ControllerCpu), Options.CpuClockHz);
         Sound = _machine.AddCpu("sound", new Z80CpuCore(SoundCpu), Options.CpuClockHz);
 
-        _gameInt = Game.AddInterrupt("field", CpuLine.Int, InterruptMode.Auto);
-        _gameNmi = Game.AddInterrupt("coin", CpuLine.Nmi, InterruptMode.Auto);
-        _ctlInt = Controller.AddInterrupt("tick", CpuLine.Int, InterruptMode.Auto);
-        _ctlNmi = Controller.AddInterrupt("mail", CpuLine.Nmi, InterruptMode.Auto);
-        _sndNmi = Sound.AddInterrupt("command", CpuLine.Nmi, InterruptMode.Auto);
+        _gameInt = Game.AddInterrupt("field", CpuLine.Irq, InterruptMode.Edge);
+        _gameNmi = Game.AddInterrupt("coin", CpuLine.Nmi, InterruptMode.Edge);
+        _ctlInt = Controller.AddInterrupt("tick", CpuLine.Irq, InterruptMode.Edge);
+        _ctlNmi = Controller.AddInterrupt("mail", CpuLine.Nmi, InterruptMode.Edge);
+        _sndNmi = Sound.AddInterrupt("command", CpuLine.Nmi, InterruptMode.Edge);
 
         Transport = transport;
         Player = new LaserdiscPlayer(Transport, () => _machine.CurrentTimePs, Options.Timing);

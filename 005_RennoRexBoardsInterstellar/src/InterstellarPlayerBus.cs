@@ -84,7 +84,7 @@ public sealed class InterstellarPlayerBus
                 // of it.
                 _digitBytes.Add(v);
                 break;
-            case LdpCommandKind.Search:
+            case LdpCommandKind.Enter:
                 foreach (byte digitByte in _digitBytes)
                 {
                     _player.Command(digitByte);

@@ -132,10 +132,10 @@ public sealed class CobraBoard
         };
 
         // NMOS opcode set for both CPUs.
-        Cpu = new M6502Cpu(_mem, cmosOpcodes: false);
+        Cpu = new M6502Cpu(_mem, undocumentedOpcodes: true);
         Main = _machine.AddCpu("6502-main", new M6502CpuCore(Cpu), Options.MainClockHz);
         _irq = Main.AddInterrupt("acia", CpuLine.Irq);
-        _coinNmi = Main.AddInterrupt("coin", CpuLine.Nmi, InterruptMode.Pulse);
+        _coinNmi = Main.AddInterrupt("coin", CpuLine.Nmi, InterruptMode.Edge);
 
         // The SECOND 6502 memory map (DESIGN.md §10.1), in 8 KiB windows:
         // 2 KiB RAM at $0000-$07FF mirrored through $1FFF; AY #1 data at $2000, AY #1 address at $4000,
@@ -167,10 +167,10 @@ public sealed class CobraBoard
         _sndMem.MapRom(0xE000, 0xFFFF, roms.Sound);
         _sndMem.UnmappedAccess = (_, _) => SoundUnmappedAccesses++;
 
-        SoundCpu = new M6502Cpu(_sndMem, cmosOpcodes: false);
+        SoundCpu = new M6502Cpu(_sndMem, undocumentedOpcodes: true);
         Sound = _machine.AddCpu("6502-sound", new M6502CpuCore(SoundCpu), Options.SoundClockHz);
         _sndIrq = Sound.AddInterrupt("command", CpuLine.Irq);
-        _sndNmi = Sound.AddInterrupt("tick", CpuLine.Nmi, InterruptMode.Pulse);
+        _sndNmi = Sound.AddInterrupt("tick", CpuLine.Nmi, InterruptMode.Edge);
 
         Ay1 = new Ay8910(Options.AyClockHz);
         Ay2 = new Ay8910(Options.AyClockHz);

@@ -85,8 +85,8 @@ public sealed class EshBoard
 
         Cpu = new Z80Cpu(_mem, _ports);
         Main = _machine.AddCpu("z80", new Z80CpuCore(Cpu), Options.CpuClockHz);
-        _int = Main.AddInterrupt("field", CpuLine.Irq, InterruptMode.LineAsserted);
-        _nmi = Main.AddInterrupt("player-strobe", CpuLine.Nmi, InterruptMode.LevelPerRead);
+        _int = Main.AddInterrupt("field", CpuLine.Irq, InterruptMode.Level);
+        _nmi = Main.AddInterrupt("player-strobe", CpuLine.Nmi, InterruptMode.Level);
 
         Transport = transport;
         Player = new LaserdiscPlayer(Transport, () => _machine.CurrentTimePs, Options.Timing);

@@ -149,13 +149,13 @@ public sealed class EshPlayerPort
         var c = LdpCodes.Decode(b);
         switch (c.Kind)
         {
-            case LdpCommandKind.SearchDigit:
+            case LdpCommandKind.Digit:
                 _digitBytes.Add(b);
                 // The digits build a decimal number. For example, 1, 2, 3 gives 123. The modulo
                 // keeps only the last five digits.
                 _digitValue = (_digitValue * JumpUnitFrames + c.Digit) % 100000;
                 break;
-            case LdpCommandKind.SearchFrame:
+            case LdpCommandKind.Enter:
                 // The collected digits reach the player only here, just ahead of the search byte.
                 foreach (byte digit in _digitBytes) _player.Command(digit);
                 _digitBytes.Clear();
@@ -165,7 +165,7 @@ public sealed class EshPlayerPort
                 _stopFrame = -1;
                 _status = StatusBusy;
                 break;
-            case LdpCommandKind.Playback:
+            case LdpCommandKind.Play:
                 _player.Command(b);
                 _stopFrame = -1;
                 _status = StatusPlaying;

@@ -225,13 +225,19 @@ public static class LuaNative
         });
     }
 
+    /// <summary>
+    /// The library's file name on this OS: <c>lua51.dll</c>, <c>liblua51.dylib</c>, or on Linux the
+    /// name Debian's liblua5.1-0 installs, <c>liblua5.1.so.0</c>.
+    /// </summary>
+    public static string FileName => RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "lua51.dll"
+        : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "liblua51.dylib"
+        : "liblua5.1.so.0";
+
     /// <summary>Documented search path: $RENNOREX_LUA51, then next to the assembly / output dir.</summary>
     public static IEnumerable<string> Candidates()
     {
         // The file name changes per OS. The env path is used exactly as given, whatever its name.
-        var file = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "lua51.dll"
-            : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "liblua51.dylib"
-            : "liblua51.so";
+        var file = FileName;
 
         var env = Environment.GetEnvironmentVariable(EnvVar);
         if (!string.IsNullOrWhiteSpace(env))

@@ -69,7 +69,7 @@ public sealed class SingeHost : IDisposable
 		_opt = options ?? new SingeHostOptions();
 		// RegisterAll runs before any script loads, so the sandbox, redirects and host functions
 		// are already in place when the top-level chunk executes.
-		_lua = new LuaState(openLibraries: true);
+		_lua = new LuaState(openLibs: true);
 		RegisterAll();
 
 		var input = _svc.Input;
@@ -118,7 +118,7 @@ public sealed class SingeHost : IDisposable
 			if (!lr.Ok) return Fail("load", lr.Error!);
 			// This runs the script's top-level body. ScriptLoaded is set only after it succeeds,
 			// so until then every callback returns NotPresent.
-			lr = _lua.PCall(0, 0, errorHandler: true);
+			lr = _lua.PCall(0, 0, traceback: true);
 			if (!lr.Ok) return Fail("load", lr.Error!);
 			ScriptLoaded = true;
 			return LuaResult.Success;
@@ -289,12 +289,12 @@ public sealed class SingeHost : IDisposable
 			return CallbackResult.NotPresent;
 		}
 		pushArgs?.Invoke(_lua);
-		var r = _lua.PCall(nargs, wantResult ? 1 : 0, errorHandler: true);
+		var r = _lua.PCall(nargs, wantResult ? 1 : 0, traceback: true);
 		if (!r.Ok)
 		{
 			_lua.SetTop(restoreTop);
 			Fail(name, r.Error!);
-			return new CallbackResult(called: true, ok: false, null, r.Error);
+			return new CallbackResult(Called: true, Ok: false, null, r.Error);
 		}
 		double? value = null;
 		if (wantResult)
@@ -303,7 +303,7 @@ public sealed class SingeHost : IDisposable
 			if (_lua.TypeOf(-1) == LuaType.Number) value = _lua.ToNumber(-1);
 			_lua.SetTop(restoreTop);
 		}
-		return new CallbackResult(called: true, ok: true, value, null);
+		return new CallbackResult(Called: true, Ok: true, value, null);
 	}
 
 	// -----------------------------------------------------------------
@@ -328,7 +328,7 @@ public sealed class SingeHost : IDisposable
 	// random:value), so field-registered entries trace like global ones.
 	private void RegField(int tableIdx, string key, string fullName, Func<LuaState, int> fn)
 	{
-		_lua.RegisterField(tableIdx, key, WrapCall(fullName, fn), returnCount: 1);
+		_lua.RegisterField(tableIdx, key, WrapCall(fullName, fn), results: 1);
 	}
 
 	private Func<LuaState, int> WrapCall(string name, Func<LuaState, int> fn)
@@ -503,7 +503,7 @@ public sealed class SingeHost : IDisposable
 		PrepareEnvironment();
 
 		// The frame number is truncated toward zero and saturated by Int.
-		Reg("discSkipToFrame", l => { disc.SkipToFrame(Int(l, 1, "discSkipToFrame"), startPlayback: _opt.SeekStartsPlayback); return 0; });
+		Reg("discSkipToFrame", l => { disc.SkipToFrame(Int(l, 1, "discSkipToFrame"), play: _opt.SeekStartsPlayback); return 0; });
 		Reg("discPause", l => { disc.Pause(); return 0; });
 		Reg("discPlay", l => { disc.Play(); return 0; });
 		Reg("discGetFrame", l => { l.PushNumber(disc.CurrentFrame); return 1; });
@@ -636,9 +636,9 @@ public sealed class SingeHost : IDisposable
 		// Backslashes are converted so the prelude's "/" join builds a uniform path.
 		if (redir is not null) _lua.PushString(redir.Replace('\\', '/')); else _lua.PushNil();
 		_lua.PushBoolean(_opt.SandboxLibraries);
-		if (_opt.ReportUndefinedGlobalReads) _lua.PushHostFunction(l => { string k = l.TypeOf(1) == LuaType.String ? l.ToStringValue(1) ?? "?" : "(non-string)"; _undefined[k] = _undefined.GetValueOrDefault(k) + 1; return 0; }, upvalues: 1);
+		if (_opt.ReportUndefinedGlobalReads) _lua.PushHostFunction(l => { string k = l.TypeOf(1) == LuaType.String ? l.ToStringValue(1) ?? "?" : "(non-string)"; _undefined[k] = _undefined.GetValueOrDefault(k) + 1; return 0; }, results: 1);
 		else _lua.PushNil();
-		var pr = _lua.PCall(3, 0, errorHandler: true);
+		var pr = _lua.PCall(3, 0, traceback: true);
 		// Construction aborts if the prelude fails, because the sandbox and redirects would
 		// otherwise be missing.
 		if (!pr.Ok) throw new InvalidOperationException(pr.Error!);
@@ -726,7 +726,7 @@ public sealed class SingeHost : IDisposable
 			if (hi < lo) throw new LuaHostError("bad argument #2 to 'value' (interval is empty)");
 			s.PushNumber(lo + Math.Floor(f * (hi - lo + 1)));
 			return 1;
-		}), returnCount: 1);
+		}), results: 1);
 	}
 
 	private void RegisterExtensions()

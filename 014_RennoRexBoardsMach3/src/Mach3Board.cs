@@ -106,7 +106,7 @@ public sealed class Mach3Board : IBus8088
         _machine.SetFrameRate(Options.FieldPeriodDen, Options.FieldPeriodNum);
         Cpu = new I8088Cpu(this);
         Main = _machine.AddCpu("main", new I8088CpuCore(Cpu), Options.CpuClockHz);
-        _nmi = Main.AddInterrupt("field", CpuLine.Nmi, InterruptMode.Pulsed);
+        _nmi = Main.AddInterrupt("field", CpuLine.Nmi, InterruptMode.Edge);
         Sound = new Mach3Sound(_machine, roms.SoundA, roms.SoundB, Options.SoundBoard);
 
         Transport = transport;

@@ -72,9 +72,10 @@ public sealed class Mach3PlayerPort
     public bool BufferMode => _bufferMode;
 
     /// <summary>
-    /// No frame is valid with no disc, while unloading, or during a search.
+    /// No frame is valid while the player is stopped (no frame code, as after a reset) or during a
+    /// search.
     /// </summary>
-    public bool FrameValid => Player.State is not LdpState.EmptyDisc and not LdpState.UnloadDisc && !Player.IsSearching;
+    public bool FrameValid => Player.State is not LdpState.Stopped && !Player.IsSearching;
 
     /// <summary>The player's current frame, or 0 while no frame is valid.</summary>
     public int Frame => FrameValid ? Math.Clamp(Player.CurrentFrame, 0, 79_999) : 0;

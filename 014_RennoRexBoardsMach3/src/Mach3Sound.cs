@@ -59,10 +59,10 @@ public sealed class Mach3Sound : IDevice
         // Even offsets set the volume and odd offsets latch a sample; only sample writes are
         // counted.
         _dMem.MapWrite(0x4000, 0x47FF, (o, v) => { if ((o & 1) == 0) DacVolume(v); else DacSample(v); },
-            mirrorMask: 0);
+            mirror: 0);
         // Reading the command latch acknowledges the DAC CPU's IRQ; the music CPU's read does the
         // same for its own line.
-        _dMem.MapRead(0x8000, 0x87FF, _ => { _dIrq?.Clear(); return _cmd; }, mirrorMask: 0);
+        _dMem.MapRead(0x8000, 0x87FF, _ => { _dIrq?.Clear(); return _cmd; }, mirror: 0);
         _dMem.MapRom(0xF000, 0xFFFF, dacProgram);
         // Accesses outside the mapped ranges are only counted.
         _dMem.UnmappedAccess = (_, _) => DacUnmapped++;
@@ -81,9 +81,9 @@ public sealed class Mach3Sound : IDevice
         MusicCpu = new M6502Cpu(_yMem);
         Dac = machine.AddCpu("6502-dac", new M6502CpuCore(DacCpu), _o.CpuClockHz);
         Music = machine.AddCpu("6502-music", new M6502CpuCore(MusicCpu), _o.CpuClockHz);
-        _dIrq = Dac.AddInterrupt("command", CpuLine.Irq, InterruptMode.ActiveLow);
-        _yIrq = Music.AddInterrupt("command", CpuLine.Irq, InterruptMode.ActiveLow);
-        _yNmi = Music.AddInterrupt("tick", CpuLine.Nmi, InterruptMode.RisingEdge);
+        _dIrq = Dac.AddInterrupt("command", CpuLine.Irq, InterruptMode.Level);
+        _yIrq = Music.AddInterrupt("command", CpuLine.Irq, InterruptMode.Level);
+        _yNmi = Music.AddInterrupt("tick", CpuLine.Nmi, InterruptMode.Edge);
         // Each strobe takes the next of 32 events in turn, so several strobes made at the same
         // moment are each applied, with their values taken from the FIFO in order.
         for (var i = 0; i < _cmdEvents.Length; i++)

@@ -61,20 +61,20 @@ public sealed class SdlAudioOut : IAudioOut, IDisposable
 		_bytesPerFrame = Channels * 2; // 16-bit PCM
 
 		PlatformLibrary.EnsureLoaded(options.NativeLibraryDirectory);
-		if (!Sdl.InitSubSystem(Sdl.InitAudio))
+		if (!Sdl.InitSubSystem(Sdl.INIT_AUDIO))
 			throw Sdl.Fail("SDL audio initialisation failed");
 
 		try
 		{
 			if (options.DeviceBufferFrames > 0)
-				Sdl.SetHint(Sdl.Hint.AudioDeviceSampleFrames,
+				Sdl.SetHint(Sdl.HINT_AUDIO_DEVICE_SAMPLE_FRAMES,
 					options.DeviceBufferFrames.ToString(CultureInfo.InvariantCulture));
 
 			var spec = new Sdl.AudioSpec
 			{
-				Format = Sdl.AudioS16, Channels = Channels, Freq = SampleRate,
+				Format = Sdl.AUDIO_S16LE, Channels = Channels, Freq = SampleRate,
 			};
-			_stream = Sdl.OpenAudioDeviceStream(Sdl.AudioDeviceDefaultPlayback, in spec, 0, 0);
+			_stream = Sdl.OpenAudioDeviceStream(Sdl.AUDIO_DEVICE_DEFAULT_PLAYBACK, in spec, 0, 0);
 			if (_stream == 0)
 				throw Sdl.Fail("Opening the default audio playback device failed");
 
@@ -89,7 +89,7 @@ public sealed class SdlAudioOut : IAudioOut, IDisposable
 			// Undoes the stream and the subsystem reference taken above, so a failed construction
 			// leaves nothing open; the original exception is rethrown.
 			if (_stream != 0) { Sdl.DestroyAudioStream(_stream); _stream = 0; }
-			Sdl.QuitSubSystem(Sdl.InitAudio);
+			Sdl.QuitSubSystem(Sdl.INIT_AUDIO);
 			throw;
 		}
 	}
@@ -195,7 +195,7 @@ public sealed class SdlAudioOut : IAudioOut, IDisposable
 			if (_stream == 0) return;
 			Sdl.DestroyAudioStream(_stream);
 			_stream = 0;
-			Sdl.QuitSubSystem(Sdl.InitAudio);
+			Sdl.QuitSubSystem(Sdl.INIT_AUDIO);
 		}
 	}
 }

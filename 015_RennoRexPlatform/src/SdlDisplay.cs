@@ -164,7 +164,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 
 	public IOverlayCanvas Overlay => _overlay;
 	public bool OverlayVisible { get; set; } = true;
-	public (int W, int H) VideoSize => (_videoW, _videoH);
+	public (int Width, int Height) VideoSize => (_videoW, _videoH);
 	public RectF PictureRect { get; private set; }
 
 	public string Title
@@ -173,7 +173,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		set { ThrowIfBad(); _title = value ?? ""; Sdl.SetWindowTitle(_window, _title); }
 	}
 
-	public (int W, int H) WindowSize
+	public (int Width, int Height) WindowSize
 	{
 		get { ThrowIfBad(); Sdl.GetWindowSize(_window, out int w, out int h); return (w, h); }
 	}
@@ -230,7 +230,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 	/// queried from SDL, not tracked, so it can never drift from what
 	/// the renderer actually did.
 	/// </summary>
-	public (int W, int H) RenderSize
+	public (int Width, int Height) RenderSize
 	{
 		get
 		{
@@ -270,7 +270,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		}
 		if (_hudTex == 0)
 		{
-			_hudTex = Sdl.CreateTexture(_renderer, Sdl.FORMAT_RGBA32,
+			_hudTex = Sdl.CreateTexture(_renderer, Sdl.PIXELFORMAT_ABGR8888,
 				Sdl.TEXTUREACCESS_STREAMING, _hud.Width, _hud.Height);
 			if (_hudTex == 0) throw Sdl.Fail("Creating the HUD texture failed");
 			Sdl.SetTextureBlendMode(_hudTex, Sdl.BLENDMODE_BLEND);
@@ -320,7 +320,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		}
 		if (_topTex == 0)
 		{
-			_topTex = Sdl.CreateTexture(_renderer, Sdl.FORMAT_RGBA32,
+			_topTex = Sdl.CreateTexture(_renderer, Sdl.PIXELFORMAT_ABGR8888,
 				Sdl.TEXTUREACCESS_STREAMING, _top.Width, _top.Height);
 			if (_topTex == 0) throw Sdl.Fail("Creating the top layer texture failed");
 			Sdl.SetTextureBlendMode(_topTex, Sdl.BLENDMODE_BLEND);
@@ -405,9 +405,9 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		if (_videoTex != 0) { Sdl.DestroyTexture(_videoTex); _videoTex = 0; }
 		uint sdlFormat = format switch
 		{
-			VideoPixelFormat.I420 => Sdl.FORMAT_IYUV,
-			VideoPixelFormat.Bgra32 => Sdl.FORMAT_BGRA32,
-			VideoPixelFormat.Rgba32 => Sdl.FORMAT_RGBA32,
+			VideoPixelFormat.I420 => Sdl.PIXELFORMAT_IYUV,
+			VideoPixelFormat.Bgra32 => Sdl.PIXELFORMAT_ARGB8888,
+			VideoPixelFormat.Rgba32 => Sdl.PIXELFORMAT_ABGR8888,
 			_ => throw new ArgumentOutOfRangeException(nameof(format)),
 		};
 		_videoTex = Sdl.CreateTexture(_renderer, sdlFormat, Sdl.TEXTUREACCESS_STREAMING, w, h);
@@ -512,7 +512,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 			}
 			if (_overlayTex == 0)
 			{
-				_overlayTex = Sdl.CreateTexture(_renderer, Sdl.FORMAT_RGBA32,
+				_overlayTex = Sdl.CreateTexture(_renderer, Sdl.PIXELFORMAT_ABGR8888,
 					Sdl.TEXTUREACCESS_STREAMING, _overlay.Width, _overlay.Height);
 				if (_overlayTex == 0) throw Sdl.Fail("Creating the overlay texture failed");
 				Sdl.SetTextureBlendMode(_overlayTex, Sdl.BLENDMODE_BLEND);
@@ -587,6 +587,8 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 					// reported here in X and Y.
 					r.X = *(int*)(e + 20); r.Y = *(int*)(e + 24);
 					return true;
+				case Sdl.EVENT_WINDOW_EXPOSED:
+					r.Kind = PlatformEventKind.Exposed; return true;
 				case Sdl.EVENT_WINDOW_FOCUS_GAINED:
 					r.Kind = PlatformEventKind.FocusGained; return true;
 				case Sdl.EVENT_WINDOW_FOCUS_LOST:
@@ -621,7 +623,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 				case Sdl.EVENT_MOUSE_BUTTON_DOWN:
 				case Sdl.EVENT_MOUSE_BUTTON_UP:
 					r.Kind = type == Sdl.EVENT_MOUSE_BUTTON_DOWN
-						? PlatformEventKind.MouseDown : PlatformEventKind.MouseUp;
+						? PlatformEventKind.MouseButtonDown : PlatformEventKind.MouseButtonUp;
 					r.Button = e[24];
 					r.Clicks = e[26];
 					r.X = *(float*)(e + 28); r.Y = *(float*)(e + 32);
@@ -657,7 +659,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 					r.GamepadId = *(uint*)(e + 16);
 					r.Button = e[20];
 					return true;
-				case Sdl.EVENT_GAMEPAD_AXIS:
+				case Sdl.EVENT_GAMEPAD_AXIS_MOTION:
 					r.Kind = PlatformEventKind.GamepadAxis;
 					r.GamepadId = *(uint*)(e + 16);
 					r.Axis = e[20];

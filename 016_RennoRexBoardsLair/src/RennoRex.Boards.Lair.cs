@@ -170,7 +170,7 @@ public sealed class GameProfile
         // With the defaults both games get Handshake. For Lair, 0xc8 & 0x08 is set and
         // HandshakeWhenSet is true. For Ace, 0x98 & 0x01 is clear and HandshakeWhenSet is false.
         bool set = (dipB & InterfaceMask) != 0;
-        return set == HandshakeWhenSet ? LdpInterfaceVariant.Handshake : LdpInterfaceVariant.Enable;
+        return set == HandshakeWhenSet ? LdpInterfaceVariant.Handshake : LdpInterfaceVariant.TimedStrobe;
     }
 
     public bool IsTestMode(byte dipA, byte dipB)

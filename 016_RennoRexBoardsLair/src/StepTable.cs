@@ -37,14 +37,14 @@ public sealed record MoveEntryInfo(int Code, int[] WindowResponses, int Extra, i
 public static class StepTable
 {
     /// <summary>ROM address of the level pointer table.</summary>
-    public static int FirstLevelAddress(Games.GameProfile game)
+    public static int FirstLevelAddress(GameProfile game)
         => game.Name == "ace" ? 0x2183 : 0x2108;
 
     /// <summary>
     /// Walks every level's step pointers and decodes each plausible step record with its
     /// move entries.
     /// </summary>
-    public static List<StepInfo> Decode(Games.GameProfile game, byte[] rom)
+    public static List<StepInfo> Decode(GameProfile game, byte[] rom)
     {
         bool ace = game.Name == "ace";
         int limit = ace ? 0x9FF0 : 0x7FF0;

@@ -2,7 +2,6 @@ using RennoRex.Core;
 using RennoRex.Laserdisc;
 using RennoRex.Machine.Memory;
 using RennoRex.Machine.Scheduling;
-using RennoRex.Machine.Sound;
 using RennoRex.Vdp;
 using RennoRex.Z80;
 
@@ -100,8 +99,8 @@ public sealed class CliffBoard
 
         Cpu = new Z80Cpu(_mem, _ports);
         Main = _machine.AddCpu("z80", new Z80CpuCore(Cpu), Options.CpuClockHz);
-        _int = Main.AddInterrupt("frame-code", CpuLine.Irq, InterruptMode.HardwareDriven);
-        _nmi = Main.AddInterrupt("vdp", CpuLine.Nmi, InterruptMode.RaiseEdge);
+        _int = Main.AddInterrupt("frame-code", CpuLine.Irq, InterruptMode.Level);
+        _nmi = Main.AddInterrupt("vdp", CpuLine.Nmi, InterruptMode.Edge);
 
         Vdp = new Tms9918();
         // Only a high VDP interrupt output asserts NMI; a low level is ignored.

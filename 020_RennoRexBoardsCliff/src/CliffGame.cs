@@ -26,7 +26,7 @@ public static class CliffGame
             new RomFile("cliff_u4.bin", 0x6000, 0x02000, 0x906B2AF1),
             new RomFile("cliff_u5.bin", 0x8000, 0x02000, 0x5922E710),
         ]),
-    ], description: "Cliff Hanger, program ROMs");
+    ], Description: "Cliff Hanger, program ROMs");
 
     // The whole set as one region, from a zip, or from a folder holding the zip or
     // the loose files.

@@ -168,7 +168,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
                 ? FieldOrder.Progressive
                 : !picture.HasExtension
                     ? FieldOrder.Unknown
-                    : picture.TopFieldFirst ? FieldOrder.TopFirst : FieldOrder.BottomFirst;
+                    : picture.TopFieldFirst ? FieldOrder.TopFieldFirst : FieldOrder.BottomFieldFirst;
             var info = new VideoInfo(seq.Width, seq.Height, seq.FrameRate, index.FrameCount,
                                      Mpeg2Parser.DisplayAspect(seq.AspectCode, seq.Width, seq.Height),
                                      seq.ProgressiveSequence, fieldOrder);
@@ -318,9 +318,9 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         {
             var probe = Probe;
             probe?.BeforeCall();
-            var r = _decoder.Receive(ref tag);
+            var r = _decoder.Receive(out tag);
             probe?.AfterCall();
-            if (r == DecodeResult.Picture)
+            if (r == DecodeResult.Frame)
             {
                 // Tags below _discardBelow were decoded only as references. Tags below _nextOutput
                 // were already delivered or skipped. Tags at or past FrameCount come from temporal
@@ -352,7 +352,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
                 return true;
             }
             // Setting _endReached makes the next GetFrame restart instead of reading on.
-            if (r == DecodeResult.End)
+            if (r == DecodeResult.EndOfStream)
             {
                 _endReached = true;
                 return false;
@@ -493,12 +493,12 @@ public sealed class DiscVideo : IFrameSource, IDisposable
                 for (int k = codes.Count - 1; k >= 0; k--)
                 {
                     var code = codes[k].Code;
-                    if (code == Mpeg2Parser.Group)
+                    if (code == Mpeg2Parser.GroupStartCode)
                     {
                         headerIndex = k;
                         break;
                     }
-                    if (code <= Mpeg2Parser.SliceLast)
+                    if (code <= Mpeg2Parser.LastSliceCode)
                     {
                         cut = true;
                         break;
@@ -518,7 +518,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
             while (kStart > 0)
             {
                 var code = codes[kStart - 1].Code;
-                if (code is not (Mpeg2Parser.SequenceHeader or Mpeg2Parser.Extension or Mpeg2Parser.UserData))
+                if (code is not (Mpeg2Parser.SequenceHeaderCode or Mpeg2Parser.ExtensionStartCode or Mpeg2Parser.UserDataStartCode))
                     break;
                 kStart--;
             }
@@ -535,7 +535,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         Span<byte> head = stackalloc byte[4];
         return RandomAccess.Read(_file, head, position) >= 4
             && head[0] == 0 && head[1] == 0 && head[2] == 1
-            && head[3] == Mpeg2Parser.SequenceHeader;
+            && head[3] == Mpeg2Parser.SequenceHeaderCode;
     }
 
     // Sequence header (with its extensions) as it appears at the start of the
@@ -547,7 +547,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         int end = -1;
         while ((p = Mpeg2Parser.FindStartCode(head, p, out var code)) >= 0)
         {
-            if (code is Mpeg2Parser.Group or Mpeg2Parser.Picture)
+            if (code is Mpeg2Parser.GroupStartCode or Mpeg2Parser.PictureStartCode)
             {
                 end = p;
                 break;
@@ -598,7 +598,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         var buffer = _buf.AsSpan(0, cmdLen);
         if (cmdLen < 8
             || buffer[0] != 0 || buffer[1] != 0 || buffer[2] != 1
-            || buffer[3] != Mpeg2Parser.SequenceHeader)
+            || buffer[3] != Mpeg2Parser.SequenceHeaderCode)
             throw new InvalidDataException(
                 $"GOP {j} does not start with a sequence header; the index does not match the video.");
 

@@ -328,7 +328,7 @@ public static class RomLoader
                 : RomProblemSeverity.Error;
             problems.Add(new RomProblem(
                 level,
-                RomProblemKind.MissingFile,
+                RomProblemKind.Missing,
                 region.Name, f.Name,
                 $"{where}: " +
                 (optional ? "optional file missing" : "missing") +
@@ -355,7 +355,7 @@ public static class RomLoader
             checksumBad = true;
             problems.Add(new RomProblem(
                 checksumLevel,
-                RomProblemKind.SizeMismatch,
+                RomProblemKind.WrongSize,
                 region.Name, f.Name,
                 $"{where}: size mismatch in '{name}', expected {f.ExpectedFileSize} bytes, got {data.Length}",
                 ExpectedSize: f.ExpectedFileSize,
@@ -368,7 +368,7 @@ public static class RomLoader
             checksumBad = true;
             problems.Add(new RomProblem(
                 checksumLevel,
-                RomProblemKind.CrcMismatch,
+                RomProblemKind.BadCrc,
                 region.Name, f.Name,
                 $"{where}: CRC mismatch in '{name}', expected {f.Crc:x8}, got {crc:x8}" +
                     (bad ? " (known bad dump)" : ""),
@@ -387,7 +387,7 @@ public static class RomLoader
                 checksumBad = true;
                 problems.Add(new RomProblem(
                     checksumLevel,
-                    RomProblemKind.Sha1Mismatch,
+                    RomProblemKind.BadSha1,
                     region.Name, f.Name,
                     $"{where}: SHA-1 mismatch in '{name}', " +
                         $"expected {f.Sha1.ToLowerInvariant()}, got {actual.ToLowerInvariant()}",

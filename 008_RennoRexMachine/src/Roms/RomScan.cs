@@ -89,8 +89,8 @@ public static class RomScanner
                     // Only these kinds lower the ok count. Other error problems still appear in
                     // Problems but leave FilesOk unchanged.
                     int errors = problems.Count(p => p.IsError &&
-                        p.Kind is RomProblemKind.WrongSize or RomProblemKind.BadChecksum
-                            or RomProblemKind.LengthMismatch or RomProblemKind.MissingHalf);
+                        p.Kind is RomProblemKind.WrongSize or RomProblemKind.BadCrc
+                            or RomProblemKind.BadSha1 or RomProblemKind.Missing);
                     // Clamped because one file can raise several problems: total 5 with 7 errors
                     // gives 0, not -2.
                     int ok = Math.Max(0, total - errors);

@@ -18,16 +18,6 @@ public enum RomFileFlags
     Merged = 1 << 3,
 }
 
-public enum RomSetStatus
-{
-    /// <summary>No ZIP for this set at all.</summary>
-    NotFound,
-    /// <summary>Some required ROMs are missing or corrupt.</summary>
-    Incomplete,
-    /// <summary>Every required ROM verified.</summary>
-    Complete,
-}
-
 public enum RomProblemKind { ZipUnreadable, InvalidDefinition, Missing, WrongSize, BadCrc, BadSha1, NoDump }
 
 /// <summary>

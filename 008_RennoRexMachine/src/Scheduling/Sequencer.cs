@@ -28,16 +28,6 @@ public sealed class TimedEvent
     public bool IsScheduled => HeapIndex >= 0;
 }
 
-/// <summary>
-/// A device driven by the scheduler's event heap rather than by the frame loop itself.
-/// </summary>
-public interface IDevice
-{
-    string Name { get; }
-    void Attach(MachineScheduler machine);
-    void Reset();
-}
-
 /// <summary>VBlank modelled as a periodic device: it starts at each exact period boundary
 /// (the same numerator/denominator math the scheduler uses for frame timing), optionally
 /// asserts an interrupt, stays in blank for the given blank length, then ends. With no blank

@@ -91,7 +91,7 @@ internal ref struct BitReader
         // data, not the cache.
         if ((_bitPos & 7) != 0) return false;
         long at = _bitPos >> 3;
-        if (at + 3 > _data.Length) return false;
+        if (at + 4 > _data.Length) return false;
         int i = (int)at;
         return _data[i] == 0 && _data[i + 1] == 0 && _data[i + 2] == 1;
     }

@@ -82,7 +82,7 @@ internal static class BlockDecoder
         {
             // index == 0 marks the first coefficient, which non-intra blocks code differently.
             // Non-intra blocks always use table zero.
-            if (!Vlc.DctCoefficient(ref r, tableOne: false, first: index == 0,
+            if (!Vlc.DctCoefficient(ref r, table1: false, first: index == 0,
                                     out int run, out int level, out bool end))
                 return false;
             if (end) break;

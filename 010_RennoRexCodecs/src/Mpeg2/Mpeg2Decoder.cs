@@ -113,6 +113,68 @@ public sealed class Mpeg2Decoder : IDisposable
     public long DroppedPictures { get; private set; }
 
     /// <summary>
+    /// Decodes the coded pictures in <paramref name="data" /> with the headers before them; each picture carries <paramref name="tag" /> to its frame.
+    /// Returns 0, errors queued as results, or -1 when the data holds no picture start code.
+    /// </summary>
+    public int Send(ReadOnlySpan<byte> data, long tag)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+
+        var r = new BitReader(data);
+        var pictures = 0;
+
+        // Each header parser leaves the reader on the next start code it does not consume.
+        while (Headers.NextStartCode(ref r))
+        {
+            var code = r.PeekBits(32);
+
+            switch (code)
+            {
+                case SequenceHeaderCode:
+                    r.SkipBits(32);
+
+                    if (!ReadSequence(ref r))
+                    {
+                        return Reject(Mpeg2Error.SliceError);
+                    }
+
+                    break;
+
+                case ExtensionStartCode when IsScalableExtension(in r):
+                    // Scalable sequences are refused on each of their pictures.
+                    _sequenceError = Mpeg2Error.ScalableUnsupported;
+                    Headers.SkipUserDataAndUnknownExtensions(ref r);
+                    break;
+
+                case GroupStartCode:
+                    r.SkipBits(32);
+
+                    if (Headers.TryReadGroup(ref r, out var group))
+                    {
+                        _gopClosed = group.ClosedGop;
+                        _gopBroken = group.BrokenLink;
+                        _gopReferences = 0;
+                    }
+
+                    break;
+
+                case PictureStartCode:
+                    r.SkipBits(32);
+                    pictures++;
+                    DecodePicture(ref r, tag);
+                    break;
+
+                default:
+                    // User data, other extensions and slices outside a picture are stepped over.
+                    Headers.SkipUserDataAndUnknownExtensions(ref r);
+                    break;
+            }
+        }
+
+        return pictures == 0 ? NoPicture() : 0;
+    }
+
+    /// <summary>
     /// Signals the end of the stream: the last reference picture is queued for output and pictures already decoded are received as usual.
     /// </summary>
     public int SendEof()
@@ -231,7 +293,7 @@ public sealed class Mpeg2Decoder : IDisposable
         _sequenceError = header.HasExtension
             ? header.ChromaFormat != 1
                 ? Mpeg2Error.ChromaFormatUnsupported
-                : header.Width is > 0 and <= MaxWidth && header.Height is > 0 and <= MaxHeight ? Mpeg2Error.None : Mpeg2Error.Unsupported
+                : header.Width is > 0 and <= MaxWidth && header.Height is > 0 and <= MaxHeight ? Mpeg2Error.None : Mpeg2Error.SizeUnsupported
             : Mpeg2Error.Mpeg1Unsupported;
 
         // A new sequence header discards any picture overrides of the matrices.

@@ -34,6 +34,15 @@ internal static class Mpeg2Parser
     public const byte SequenceHeaderCode = 0xB3;
     public const byte ExtensionStartCode = 0xB5;
     public const byte GroupStartCode = 0xB8;
+    public const byte UserDataStartCode = 0xB2;
+    /// <summary>Slice start codes run from 0x01 to this byte.</summary>
+    public const byte LastSliceCode = 0xAF;
+
+    /// <summary>picture_coding_type values.</summary>
+    public static class PictureCoding
+    {
+        public const int I = 1, P = 2, B = 3;
+    }
 
     private static readonly byte[] Prefix = [0x00, 0x00, 0x01];
 

@@ -136,7 +136,7 @@ public partial class MainWindow : SysWindow
 
         _art = new GameArt(
             new ArtResolver(_services.Paths), _services.Info, _services.Settings, _services.Paths,
-            network: true, busy: () => IsPlaying);
+            previews: true, isBusy: () => IsPlaying);
         _vm = new LauncherViewModel(model, _services.Settings, _services.Info, id => _art.For(id));
         Launcher.DataContext = _vm;
         _probe = new DiscProbe(_services.Emulator, _services.Paths, () => _services.Settings, BindingsFile);
@@ -341,7 +341,7 @@ public partial class MainWindow : SysWindow
             // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
             // Esc hands back null, never a key name.
-            capture(key == Key.Escape ? null! : Bindings.KeyName(key));  // Esc: cancel, stay bound to what it was
+            capture(key == Key.Escape ? null! : Bindings.KeyName(key.ToString()));  // Esc: cancel, stay bound to what it was
             e.Handled = true;
             return;
         }

@@ -284,7 +284,7 @@ public sealed partial class Engine
         VideoFrame frame = null;
         try
         {
-            player.TryGetCurrentFrame(ref frame);
+            player.TryGetCurrentFrame(out frame);
             if (frame != null)
             {
                 Compositor.Compose(frame.Y, frame.U, frame.V, frame.Width, frame.Height, canvas.Pixels, canvas.Width, canvas.Height, width, height, buffer);

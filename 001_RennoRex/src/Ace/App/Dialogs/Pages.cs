@@ -254,7 +254,7 @@ public sealed class Pages
                 () => option.LabelOf(RawValue(OptionEdit.Read(game, option, versionKey), option)),
                 () => Cycle(game, option, versionKey, 1),
                 d => Cycle(game, option, versionKey, d)),
-            OptionControl.Spin => new DialogRow(option.Label, help,
+            OptionControl.Number => new DialogRow(option.Label, help,
                 () => Show(OptionEdit.Read(game, option, versionKey), option),
                 null,
                 d => Spin(game, option, versionKey, d),

@@ -107,9 +107,9 @@ public static class CatalogJson
             w.WriteString("id", a.Id);
             w.WriteString("label", a.Label);
             w.WriteString("description", a.Description);
-            // Only ActionHost.Game maps to "game"; every other host value is reported as
+            // Only HostAction.None (a game input) maps to "game"; every other host value is reported as
             // "program".
-            w.WriteString("kind", a.Host == Input.ActionHost.Game ? "game" : "program");
+            w.WriteString("kind", a.Host == Input.HostAction.None ? "game" : "program");
             // defaultKey and defaultPad are always present, as null when there is no default, so a
             // reader can rely on the property existing.
             if (a.DefaultKey != null)

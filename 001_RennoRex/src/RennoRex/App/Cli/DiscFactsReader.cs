@@ -171,6 +171,7 @@ public static class DiscFactsReader
 
         // An unknown picture count is passed as 0.
         return new VideoInfo(header.Width, header.Height, fps, f.Pictures ?? 0,
-            header.DisplayAspectRatio, header.ProgressiveSequence);
+            header.DisplayAspectRatio, header.ProgressiveSequence,
+            header.ProgressiveSequence ? FieldOrder.Progressive : FieldOrder.Unknown);
     }
 }

@@ -43,7 +43,7 @@ public static class DryRun
 
 		// The DIP plan of this game, so a --dip/--setting the game does not have shows up down
 		// below as "ignored" instead of only in the output of a real start.
-		var dip = GameSettings.Plan(o, prefix: null);
+		var dip = GameSettings.Plan(o, game: null);
 		if (dip != null)
 			findings.AddRange(GameSettings.Findings(dip));
 
@@ -189,8 +189,8 @@ public static class DryRun
 		int exit = problems.Count > 0 ? ExitCodes.MissingFiles : ExitCodes.Ok;
 		// --dry-run and --json are left out, the same as in ResolvedCommand, because they only
 		// shape this report.
-		var given = o.Given.Where(g => g.Option != "--dry-run" && g.Option != "--json")
-			.Select(g => g.Option).ToList();
+		var given = o.Given.Where(g => g.Name != "--dry-run" && g.Name != "--json")
+			.Select(g => g.Name).ToList();
 
 		if (o.Json)
 		{

@@ -1,4 +1,5 @@
 using System.Text;
+using RennoRex.Machine.Roms;
 
 namespace RennoRex.App.Cli;
 

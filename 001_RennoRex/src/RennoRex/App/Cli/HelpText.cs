@@ -63,7 +63,7 @@ public static class HelpText
                 // The shared sections show each option's table default. A game's override appears
                 // only in that game's own section.
                 Option(sb, spec.Name, new ResolvedOption(spec, spec.Default, spec.DefaultNote,
-                    spec.Help, spec.Details, overridden: false));
+                    spec.Help, spec.Details, Overridden: false));
             }
         }
 
@@ -86,7 +86,7 @@ public static class HelpText
             foreach (OptionSpec spec in specs)
             {
                 Option(sb, spec.Name, new ResolvedOption(spec, spec.Default, spec.DefaultNote,
-                    spec.Help, spec.Details, overridden: false));
+                    spec.Help, spec.Details, Overridden: false));
             }
         }
 

@@ -114,9 +114,15 @@ public sealed class OptionSpec
     public bool AppliesTo(string game) => Array.IndexOf(Games, game) >= 0;
 
     /// <summary>
-    /// Int becomes "int".
+    /// Int becomes "int". The kinds that have two names are written by one of them: "flag" and
+    /// "float".
     /// </summary>
-    public static string TypeName(OptionType t) => t.ToString().ToLowerInvariant();
+    public static string TypeName(OptionType t) => t switch
+    {
+        OptionType.Flag => "flag",
+        OptionType.Float => "float",
+        _ => t.ToString().ToLowerInvariant(),
+    };
 
     /// <summary>
     /// Reads a number with a point for the decimal whatever the machine's culture, and refuses

@@ -13,7 +13,7 @@ public sealed record DiscFingerprint(string GameId, string VariantId, string Lab
     /// <summary>Frame rate as a double.</summary>
     public double Fps => FrameRate.ToDouble();
     /// <summary>A <see cref="VideoInfo"/> matching the fingerprint's picture size, rate and count.</summary>
-    public VideoInfo Info => new(Width, Height, FrameRate, Pictures, new Rational(Width, Height).Reduced());
+    public VideoInfo Info => new(Width, Height, FrameRate, Pictures, new Rational(Width, Height).Reduced(), false, FieldOrder.Unknown);
 }
 
 /// <summary>A game variant a disc may belong to, with a confidence, a score and the reason.</summary>

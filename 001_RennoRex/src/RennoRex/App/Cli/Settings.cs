@@ -246,7 +246,7 @@ public sealed class DipPlan
     public List<(string Option, string Value)> Applied { get; } = [];
 
     /// <summary>
-    /// The options that were not used, each with the reason.
+    /// The options that were not used, each with the raw option that overrode it.
     /// </summary>
-    public List<(string Option, string Value, string Problem)> Ignored { get; } = [];
+    public List<(string Option, string Value, string RawOption)> Ignored { get; } = [];
 }

@@ -12,17 +12,20 @@ public static class VariantCheck
 {
     public sealed record Result(FrameMap Map, string? Warning);
 
-    public static Result MapFor(string gameId, VideoInfo info, int? offset, double? scale, double? bias, string? videoName)
+    /// <param name="variantId">A recognised variant's id, such as cliff's "24p" or "30i": it picks
+    /// that build's map where no video name does.</param>
+    public static Result MapFor(string gameId, VideoInfo info, int? offset = null, double? scale = null, double? bias = null,
+        string? videoName = null, string? variantId = null)
     {
         // Every arm sets this through its out parameter, so it is assigned before the result is
         // built.
         string? warn;
         // Ids without their own method use their named profile, and an id GameProfile.ByName does
         // not know falls back to the Lair profile instead of failing. Only cobra uses bias and
-        // only cliff uses videoName; the other arms ignore them.
+        // only cliff uses videoName (or the variant id in its place); the other arms ignore them.
         FrameMap map = gameId switch
         {
-            "cliff" => FrameMap.ForCliff(info, offset, scale, out warn, videoName),
+            "cliff" => FrameMap.ForCliff(info, offset, scale, out warn, videoName ?? variantId),
             "cobra" => FrameMap.ForCobra(info, offset, scale, bias, out warn),
             "firefox" => FrameMap.ForFirefox(info, offset, scale, out warn),
             "sdq" => FrameMap.ForSdq(info, offset, scale, out warn),

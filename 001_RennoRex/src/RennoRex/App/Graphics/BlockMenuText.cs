@@ -29,7 +29,7 @@ public sealed class BlockMenuText : IMenuText
         _ => _hint,
     };
 
-    public (int w, int h) Measure(string text, MenuTextKind kind)
+    public (int Width, int Height) Measure(string text, MenuTextKind kind)
     {
         int s = Scale(kind);
         return (BlockFont.Width(text, s), BlockFont.Height(s));

@@ -175,7 +175,7 @@ public sealed class MenuLayer
         var bg = MenuColors.Backdrop;
         // Unlike the menu's 185-alpha darken, this backdrop is opaque, so the game is fully hidden
         // behind a notice.
-        canvas.FillRect(0, 0, w, h, new Rgba(bg.R, bg.G, bg.B, 255), DrawMode.Blend);
+        canvas.FillRect(0, 0, w, h, new Rgba(bg.R, bg.G, bg.B, 255), DrawMode.Over);
 
         var (tw, th) = text.Measure(title, MenuTextKind.Title);
         var (lw, lh) = line is null ? (0, 0) : text.Measure(line, MenuTextKind.Hint);
@@ -276,7 +276,7 @@ public sealed class MenuLayer
 
         // Darken across the whole frame so the game recedes behind the menu.
         var bg = MenuColors.Backdrop;
-        canvas.FillRect(0, 0, w, h, new Rgba(bg.R, bg.G, bg.B, (byte)(185 * ease)), DrawMode.Blend);
+        canvas.FillRect(0, 0, w, h, new Rgba(bg.R, bg.G, bg.B, (byte)(185 * ease)), DrawMode.Over);
 
         // Unit() scales every layout measure with the screen height.
         float g = (float)Unit(h);

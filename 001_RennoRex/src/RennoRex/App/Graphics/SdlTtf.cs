@@ -169,6 +169,39 @@ public static class SdlTtf
         public TtfFont(nint font) => _font = font;
 
         /// <summary>
+        /// Renders through TTF_RenderText_Blended (ARGB8888: B, G, R, A in memory) and copies the
+        /// rows into an RGBA bitmap; a hard render keeps only dots at least half covered, fully
+        /// opaque. Null when SDL3_ttf renders nothing (empty text) or another pixel format.
+        /// </summary>
+        public unsafe RgbaBitmap? Render(string text, byte r, byte g, byte b, bool hard)
+        {
+            if (_font == IntPtr.Zero || text.Length == 0) return null;
+            var utf8 = System.Text.Encoding.UTF8.GetBytes(text);
+            SdlSurface* surface;
+            fixed (byte* p = utf8)
+                surface = TtfRenderBlended(_font, p, (nuint)utf8.Length, new SdlColor { R = r, G = g, B = b, A = 255 });
+            if (surface == null) return null;
+            try
+            {
+                if (surface->Format != PixelFormatArgb8888 || surface->W <= 0 || surface->H <= 0) return null;
+                var bmp = new RgbaBitmap(surface->W, surface->H);
+                for (int y = 0; y < surface->H; y++)
+                {
+                    // Rows may be padded: the source advances by Pitch, the bitmap by its Stride.
+                    var row = bmp.Pixels.AsSpan(y * bmp.Stride, bmp.Stride);
+                    PixelMath.SwapRedBlue(new ReadOnlySpan<byte>(surface->Pixels + (long)y * surface->Pitch, bmp.Stride), row);
+                    if (hard)
+                        for (int i = 3; i < row.Length; i += 4) row[i] = row[i] >= 128 ? (byte)255 : (byte)0;
+                }
+                return bmp;
+            }
+            finally
+            {
+                SdlDestroySurface(surface);
+            }
+        }
+
+        /// <summary>
         /// Closes the native font once, and further calls do nothing.
         /// </summary>
         public void Dispose()

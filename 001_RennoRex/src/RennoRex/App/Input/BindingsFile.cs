@@ -306,7 +306,7 @@ public static class BindingsFile
                                 errors.Add($"{where}: chords ('{p.GetString()}') are only supported for the 'menu' action");
                                 padOk = false;
                             }
-                            else if (def.Host != HostAction.Emulated && binding.Controls.Any(c => c.IsAxis))
+                            else if (def.Host != HostAction.None && binding.Controls.Any(c => c.IsAxis))
                             {
                                 errors.Add($"{where}: the program functions (menu, fullscreen, quit) can only be bound to pad buttons, not to a stick or trigger");
                                 padOk = false;

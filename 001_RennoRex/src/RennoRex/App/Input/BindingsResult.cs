@@ -1,7 +1,6 @@
 namespace RennoRex.App.Input;
 using System.Collections.Generic;
 using RennoRex.App.Cli;
-using RennoRex.App.Display;
 
 /// <summary>Outcome of reading a bindings file: the table when it loaded, plus diagnostics.</summary>
 public sealed class BindingsResult

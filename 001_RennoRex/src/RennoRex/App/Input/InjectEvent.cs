@@ -15,6 +15,6 @@ namespace RennoRex.App.Input
         /// </summary>
         public PlatformEvent ToPlatformEvent() => PadButton < 0
             ? new PlatformEvent { Kind = Down ? PlatformEventKind.KeyDown : PlatformEventKind.KeyUp, Scancode = Scancode }
-            : new PlatformEvent { Kind = Down ? PlatformEventKind.PadButtonDown : PlatformEventKind.PadButtonUp, Button = PadButton };
+            : new PlatformEvent { Kind = Down ? PlatformEventKind.GamepadButtonDown : PlatformEventKind.GamepadButtonUp, Button = PadButton };
     }
 }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using RennoRex.Platform;
 
 namespace RennoRex.App.Input;
 
@@ -128,31 +129,31 @@ public sealed class InjectSchedule
         {
             char ch = s[0];
             // The letter scancodes are consecutive: 'c' gives A + 2.
-            if (ch is >= 'a' and <= 'z') return (int)SDL3.SDLScancode.SDL_SCANCODE_A + (ch - 'a');
-            if (ch is >= '1' and <= '9') return (int)SDL3.SDLScancode.SDL_SCANCODE_1 + (ch - '1');
+            if (ch is >= 'a' and <= 'z') return Scancodes.A + (ch - 'a');
+            if (ch is >= '1' and <= '9') return Scancodes.D1 + (ch - '1');
             // Digit 0 comes after 9 in the scancodes, so it cannot share the 1-9 arithmetic.
-            if (ch == '0') return (int)SDL3.SDLScancode.SDL_SCANCODE_0;
+            if (ch == '0') return Scancodes.D0;
         }
         // Only "f1" to "f12" are accepted. Any other number falls through to the named keys and
         // yields null.
         if (s.StartsWith('f') && int.TryParse(s.AsSpan(1), out int f) && f is >= 1 and <= 12)
-            return (int)SDL3.SDLScancode.SDL_SCANCODE_F1 + (f - 1);
+            return Scancodes.F1 + (f - 1);
         return s switch
         {
-            "up" => (int)SDL3.SDLScancode.SDL_SCANCODE_UP,
-            "down" => (int)SDL3.SDLScancode.SDL_SCANCODE_DOWN,
-            "left" => (int)SDL3.SDLScancode.SDL_SCANCODE_LEFT,
-            "right" => (int)SDL3.SDLScancode.SDL_SCANCODE_RIGHT,
-            "ctrl" or "lctrl" => (int)SDL3.SDLScancode.SDL_SCANCODE_LCTRL,
-            "lalt" or "alt" => (int)SDL3.SDLScancode.SDL_SCANCODE_LALT,
-            "space" => (int)SDL3.SDLScancode.SDL_SCANCODE_SPACE,
-            "enter" or "return" => (int)SDL3.SDLScancode.SDL_SCANCODE_RETURN,
-            "esc" or "escape" => (int)SDL3.SDLScancode.SDL_SCANCODE_ESCAPE,
-            "coin" => (int)SDL3.SDLScancode.SDL_SCANCODE_5,
-            "start" => (int)SDL3.SDLScancode.SDL_SCANCODE_1,
-            "pause" => (int)SDL3.SDLScancode.SDL_SCANCODE_P,
-            "service" => (int)SDL3.SDLScancode.SDL_SCANCODE_F2,
-            "menu" => (int)SDL3.SDLScancode.SDL_SCANCODE_F10,
+            "up" => Scancodes.Up,
+            "down" => Scancodes.Down,
+            "left" => Scancodes.Left,
+            "right" => Scancodes.Right,
+            "ctrl" or "lctrl" => Scancodes.LeftCtrl,
+            "lalt" or "alt" => Scancodes.LeftAlt,
+            "space" => Scancodes.Space,
+            "enter" or "return" => Scancodes.Return,
+            "esc" or "escape" => Scancodes.Escape,
+            "coin" => Scancodes.D5,
+            "start" => Scancodes.D1,
+            "pause" => Scancodes.P,
+            "service" => Scancodes.F2,
+            "menu" => Scancodes.F10,
             _ => null,
         };
     }

@@ -113,7 +113,7 @@ public sealed class InputFront
             {
                 cb.ReleaseDue = -1;
                 cb.Phase = Phase.None;
-                _deliver(new PlatformEvent { Kind = PlatformEventKind.PadButtonUp, Button = cb.Button });
+                _deliver(new PlatformEvent { Kind = PlatformEventKind.GamepadButtonUp, Button = cb.Button });
             }
         }
     }
@@ -131,7 +131,7 @@ public sealed class InputFront
     public FrontAction Process(in PlatformEvent e)
     {
         // Quit is handled before any routing, even while the menu is open.
-        if (e.Kind == PlatformEventKind.Quit) return FrontAction.Quit;
+        if (e.Kind == PlatformEventKind.CloseRequested) return FrontAction.Quit;
 
         if (e.Kind == PlatformEventKind.FocusLost)
         {
@@ -152,8 +152,8 @@ public sealed class InputFront
         }
 
         // Updated before routing, so an in-menu chord check sees this press.
-        if (e.Kind == PlatformEventKind.PadButtonDown) _padHeld.Add(e.Button);
-        else if (e.Kind == PlatformEventKind.PadButtonUp) _padHeld.Remove(e.Button);
+        if (e.Kind == PlatformEventKind.GamepadButtonDown) _padHeld.Add(e.Button);
+        else if (e.Kind == PlatformEventKind.GamepadButtonUp) _padHeld.Remove(e.Button);
 
         return Menu.IsOpen ? ProcessInMenu(e) : ProcessInGame(e);
     }
@@ -186,10 +186,10 @@ public sealed class InputFront
                 return action;
             }
 
-            case PlatformEventKind.PadButtonDown:
+            case PlatformEventKind.GamepadButtonDown:
                 return PadDown(e);
 
-            case PlatformEventKind.PadButtonUp:
+            case PlatformEventKind.GamepadButtonUp:
                 return PadUp(e);
 
             default:
@@ -355,14 +355,14 @@ public sealed class InputFront
                 if (e.Repeat) return FrontAction.None;
                 if (sc is KeyBindings.ScReturn or KeyBindings.ScKpEnter or KeyBindings.ScSpace)
                     return Result(Menu.Apply(MenuInput.Select));
-                if (sc is KeyBindings.ScEscape or (int)SDL3.SDLScancode.SDL_SCANCODE_BACKSPACE)
+                if (sc is KeyBindings.ScEscape or KeyBindings.ScBackspace)
                     return Result(Menu.Apply(MenuInput.Back));
                 // a configured Menu key can close it like the pad chord does
                 foreach (var t in _table.ForKey(sc))
                     if (t.Host == HostAction.Menu) return Result(Menu.Apply(MenuInput.Back));
                 return FrontAction.None;
             }
-            case PlatformEventKind.PadButtonDown:
+            case PlatformEventKind.GamepadButtonDown:
             {
                 int button = e.Button;
                 var g = (GamepadButton)button;
@@ -401,7 +401,7 @@ public sealed class InputFront
                         return FrontAction.None;
                 }
             }
-            case PlatformEventKind.PadButtonUp:
+            case PlatformEventKind.GamepadButtonUp:
                 // only release tracking; a held chord button is swallowed while the menu is open
                 if (_chordButtons.TryGetValue(e.Button, out var cb))
                 {
@@ -411,7 +411,7 @@ public sealed class InputFront
                     cb.Phase = cb.Phase == Phase.Swallowed ? Phase.None : cb.Phase;
                 }
                 return FrontAction.None;
-            case PlatformEventKind.PadAxisMotion:
+            case PlatformEventKind.GamepadAxis:
             {
                 // sticks navigate: a direction fires once when it crosses the press threshold
                 if (e.Axis == 1)

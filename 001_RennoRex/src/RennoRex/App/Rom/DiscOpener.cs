@@ -1,5 +1,4 @@
 using System.Globalization;
-using RennoRex.App.Video;
 using RennoRex.Video;
 
 namespace RennoRex.App.Rom;

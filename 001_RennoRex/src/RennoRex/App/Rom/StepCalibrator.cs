@@ -75,7 +75,7 @@ public static class StepCalibrator
          var f0 = map.ToFile(s.Frame);
          if (f0 < 0 || f0 >= video.Info.FrameCount) continue;
          var e = Calibrate(s, steps, f0, skip, map, scanner);
-         if (e is not null) list.Add(e.Value with {StartSkip = StartSkipOf(scanner, f0)});
+         if (e is not null) list.Add(e with {StartSkip = StartSkipOf(scanner, f0)});
       }
       return new StepCalibration(game.Name, discKey,
          game.Name == "ace" ? list : AgreeOnDeathTails(list, (e, pictures) =>

@@ -11,7 +11,7 @@ public sealed record EmulatorLocation(string AceExe, string Folder, IReadOnlyLis
 public static class EmulatorLocator
 {
     static readonly string[] RequiredFiles = ["ace.exe", "SDL3.dll"];
-    public static EmulatorLocation Find(string appDir, string? devOverride)
+    public static EmulatorLocation Find(string appDir, string? devOverride = null)
     {
         // The override replaces the bundled folder entirely.
         var folder = devOverride ?? Path.Combine(appDir, "emulator");

@@ -39,8 +39,7 @@ public sealed class DiscProbe(
         var snapshot = settings();
         snapshot.Games.TryGetValue(target.SettingsKey, out var mine);
         var args = CommandBuilder.Build(target, mine, snapshot, paths,
-            headless: true, calibrate: true, sessionPort: 0,
-            mameBindings: bindings?.Invoke(target));
+            dryRun: true, json: true, bindings: bindings?.Invoke(target));
         var startInfo = new ProcessStartInfo(ace.AceExe, ArgvQuote.Join(args)) {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true,
@@ -118,6 +117,12 @@ internal static class JsonDictionary
         => d.TryGetValue(key, out var v) ? v as string : null;
 }
 
+/// <summary>One finding of <c>ace ... --dry-run --json</c>, as it writes its <c>warnings</c>.</summary>
+/// <param name="Code">The finding's code, such as "index-missing".</param>
+/// <param name="Severity">"warning" or "info".</param>
+/// <param name="Text">The words shown to the player.</param>
+public sealed record DiscWarning(string Code, string Severity, string Text);
+
 /// <summary>One disc as the probe identified it.</summary>
 public sealed record ProbeMatch(string GameId, string? Label);
 
@@ -172,6 +177,89 @@ public sealed class AceProbe
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A cache that cannot be written is one that is asked again.
+        }
+    }
+
+    /// <summary>
+    /// The game a ROM disc's frame file holds, as <c>ace probe --json</c> recognises it from the video; null when
+    /// ace names no game or could not be asked. Answers are kept until the frame file changes.
+    /// </summary>
+    public ProbeMatch? Identify(string frameFile)
+    {
+        var key = IOPath.GetFullPath(frameFile);
+        if (Cached(key, frameFile) is { } known) return known.Match;
+        if (Ask(["probe", "--framefile", frameFile, "--json", "--scan"]) is not { } answer) return null;
+        ProbeMatch? match;
+        try
+        {
+            // The video alone decides: a match with no game id is no match.
+            match = Json.ParseObject(answer).TryGetValue("match", out var m) && m is Dictionary<string, object?> found
+                    && found.Get("gameId") is { } id
+                ? new ProbeMatch(id, found.Get("label")) : null;
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
+        Remember(key, match);
+        return match;
+    }
+
+    /// <summary>
+    /// Whether ace knows the disc a Singe script plays (<c>ace probe --script --framefile --json</c>); null when it
+    /// could not be asked or its answer could not be read, which is not remembered.
+    /// </summary>
+    public bool? IsKnownSinge(string script, string frameFile)
+    {
+        var key = "singe:" + IOPath.GetFullPath(script) + "|" + IOPath.GetFullPath(frameFile);
+        if (Cached(key, script, frameFile) is { } known) return known.Match is not null;
+        if (Ask(["probe", "--script", script, "--framefile", frameFile, "--json", "--scan"]) is not { } answer
+            || ParseSingeAnswer(answer) is not { } isKnown)
+            return null;
+        Remember(key, isKnown ? new ProbeMatch("singe", null) : null);
+        return isKnown;
+    }
+
+    /// <summary>A remembered answer, while it is newer than every file it was about.</summary>
+    private (DateTime At, ProbeMatch? Match)? Cached(string key, params string[] files)
+    {
+        lock (_known)
+            return _known.TryGetValue(key, out var k) && files.All(f => PFile.GetLastWriteTimeUtc(f) <= k.At) ? k : null;
+    }
+
+    private void Remember(string key, ProbeMatch? match)
+    {
+        lock (_known)
+        {
+            _known[key] = (DateTime.UtcNow, match);
+            SaveCache();
+        }
+    }
+
+    /// <summary>Runs ace and returns what it printed, or null when it failed; an ace that cannot start is not asked again.</summary>
+    private string? Ask(string[] args)
+    {
+        if (_unavailable) return null;
+        var startInfo = new ProcessStartInfo(_ace.AceExe, ArgvQuote.Join(args))
+        {
+            UseShellExecute = false, CreateNoWindow = true,
+            RedirectStandardOutput = true, RedirectStandardError = true,
+            WorkingDirectory = _ace.Folder
+        };
+        try
+        {
+            using var process = Process.Start(startInfo)!;
+            // Read both at once, so a flood on one cannot fill its pipe.
+            var stderr = process.StandardError.ReadToEndAsync();
+            var stdout = process.StandardOutput.ReadToEnd();
+            stderr.Wait();
+            process.WaitForExit();
+            return process.ExitCode == 0 ? stdout : null;
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
+        {
+            _unavailable = true;
+            return null;
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Input;
 using Ace.Core.Catalog;
 using Ace.Core.Settings;
 
@@ -50,27 +49,28 @@ public static class Bindings
     private static bool Known(List<string> names, IReadOnlyCollection<string>? valid) =>
         valid is null || names.All(n => valid.Contains(n, StringComparer.OrdinalIgnoreCase));
 
-    /// <summary>The ypaul2i name for a WPF key; null if it can't be mapped and shouldn't be.</summary>
-    public static string? KeyName(Key key)
+    /// <summary>The ypaul2i name for a WPF key, given by the key's enum name (<c>Key.ToString()</c>), so Core
+    /// needs no WPF; null if it can't be mapped and shouldn't be.</summary>
+    public static string? KeyName(string key)
     {
-        // Letters and function keys keep their enum name, so Key.F5 gives "F5".
-        if (key is >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F12) return key.ToString();
-        // Top-row digits become bare numbers, so Key.D7 gives "7". The numpad gives "Keypad7".
-        if (key is >= Key.D0 and <= Key.D9) return ((int)(key - Key.D0)).ToString();
-        if (key is >= Key.NumPad0 and <= Key.NumPad9) return "Keypad" + (key - Key.NumPad0);
+        // Letters and function keys keep their enum name, so "F5" gives "F5".
+        if (key.Length == 1 && key[0] is >= 'A' and <= 'Z'
+            || key.Length is 2 or 3 && key[0] == 'F' && int.TryParse(key[1..], out var f) && f is >= 1 and <= 12) return key;
+        // Top-row digits become bare numbers, so "D7" gives "7". The numpad gives "Keypad7".
+        if (key.Length == 2 && key[0] == 'D' && char.IsAsciiDigit(key[1])) return key[1..];
+        if (key.Length == 7 && key.StartsWith("NumPad", StringComparison.Ordinal) && char.IsAsciiDigit(key[6])) return "Keypad" + key[6];
+        // A WPF key with two names may give either one, so both are listed.
         return key switch
         {
-            Key.Up => "Up", Key.Down => "Down", Key.Left => "Left", Key.Right => "Right",
-            Key.LeftCtrl => "LeftCtrl", Key.RightCtrl => "RightCtrl",
-            Key.LeftShift => "LeftShift", Key.RightShift => "RightShift",
-            Key.LeftAlt => "LeftAlt", Key.RightAlt => "RightAlt",
-            Key.Space => "Space", Key.Return => "Enter", Key.Escape => "Escape", Key.Tab => "Tab",
-            Key.Back => "Backspace", Key.Insert => "Insert", Key.Delete => "Delete",
-            Key.Home => "Home", Key.End => "End", Key.PageUp => "PageUp", Key.PageDown => "PageDown",
-            Key.OemMinus => "Minus", Key.OemPlus => "Equals",
-            Key.OemOpenBrackets => "LeftBracket", Key.OemCloseBrackets => "RightBracket",
-            Key.OemPipe => "Backslash", Key.OemSemicolon => "Semicolon", Key.OemQuotes => "Apostrophe",
-            Key.OemTilde => "Grave", Key.OemComma => "Comma", Key.OemPeriod => "Period", Key.OemQuestion => "Slash",
+            "Up" or "Down" or "Left" or "Right" => key,
+            "LeftCtrl" or "RightCtrl" or "LeftShift" or "RightShift" or "LeftAlt" or "RightAlt" => key,
+            "Space" => "Space", "Return" or "Enter" => "Enter", "Escape" => "Escape", "Tab" => "Tab",
+            "Back" => "Backspace", "Insert" => "Insert", "Delete" => "Delete",
+            "Home" => "Home", "End" => "End", "PageUp" or "Prior" => "PageUp", "PageDown" or "Next" => "PageDown",
+            "OemMinus" => "Minus", "OemPlus" => "Equals",
+            "OemOpenBrackets" or "Oem4" => "LeftBracket", "OemCloseBrackets" or "Oem6" => "RightBracket",
+            "OemPipe" or "Oem5" => "Backslash", "OemSemicolon" or "Oem1" => "Semicolon", "OemQuotes" or "Oem7" => "Apostrophe",
+            "OemTilde" or "Oem3" => "Grave", "OemComma" => "Comma", "OemPeriod" => "Period", "OemQuestion" or "Oem2" => "Slash",
             _ => null,
         };
     }
