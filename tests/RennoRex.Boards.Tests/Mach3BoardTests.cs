@@ -9,10 +9,10 @@ public class Mach3BoardTests
     private static readonly byte[] ResetJump = [0xEA, 0x00, 0x00, 0x00, 0x06]; // JMP 0600:0000
 
     /// <summary>
-    /// 8088 code at ROM offset 0: a stack in RAM, the NMI vector at an IRET, a byte into RAM, control group 0 into
-    /// RAM, colour 1, object 0 at X 10, Y 20 with code FF, the command words at 6060 to the player
-    /// port (search, 1, 2, search), then, once the status shows a valid frame, its low digits into
-    /// RAM.
+    /// 8088 code at ROM offset 0: a stack in RAM, the NMI vector at an IRET, a byte into RAM,
+    /// control group 0 into RAM, colour 1, object 0 at X 10, Y 20 with code FF, the command words
+    /// at 6070 to the player port, then, once the status shows a valid frame, its low digits and
+    /// the first bytes of its target data block into RAM.
     /// </summary>
     private static readonly byte[] Program =
     [
@@ -27,26 +27,33 @@ public class Mach3BoardTests
         0xC6, 0x06, 0x00, 0x30, 0x14,       // 2A MOV BYTE [3000],14       object 0: Y
         0xC6, 0x06, 0x01, 0x30, 0x0A,       // 2F MOV BYTE [3001],0A       X
         0xC6, 0x06, 0x02, 0x30, 0xFF,       // 34 MOV BYTE [3002],FF       code
-        0xBE, 0x60, 0x60,                   // 39 MOV SI,6060
-        0xAC, 0x84, 0xC0, 0x74, 0x05,       // 3C LODSB ; TEST AL,AL ; JZ 46
+        0xBE, 0x70, 0x60,                   // 39 MOV SI,6070
+        0xAC, 0x3C, 0xFF, 0x74, 0x05,       // 3C LODSB ; CMP AL,FF ; JZ 46
         0xA2, 0x05, 0x58,                   // 41 MOV [5805],AL
         0xEB, 0xF6,                         // 44 JMP 3C
         0xA0, 0x07, 0x58, 0xA8, 0x20,       // 46 MOV AL,[5807] ; TEST AL,20
         0x74, 0xF9,                         // 4B JZ 46                    until the frame is valid
         0xA0, 0x05, 0x58, 0xA2, 0x02, 0x01, // 4D MOV AL,[5805] ; MOV [0102],AL   frame's low digits
-        0xEB, 0xFE,                         // 53 JMP $
+        0xC6, 0x06, 0x06, 0x58, 0x00,       // 53 MOV BYTE [5806],00       latch the frame's data block
+        0xA0, 0x07, 0x58, 0xA2, 0x03, 0x01, // 58 MOV AL,[5807] ; MOV [0103],AL   its bytes 1 and 2
+        0xA0, 0x07, 0x58, 0xA2, 0x04, 0x01, // 5E MOV AL,[5807] ; MOV [0104],AL
+        0xEB, 0xFE,                         // 64 JMP $
     ];
 
-    /// <summary>Remote words 0x20 | the code bit-reversed: search (11), digit 1 (17), digit 2 (18), search.</summary>
-    private static readonly byte[] Words = [0x3A, 0x31, 0x29, 0x3A, 0x00];
+    /// <summary>
+    /// Remote words, 0x20 | the code bit-reversed: search (11), digits 2 4 (18 20), a zero word so
+    /// that the repeated 4 is taken, digits 4 5 (20 21), search; FF ends the list.
+    /// </summary>
+    private static readonly byte[] Words = [0x3A, 0x29, 0x25, 0x00, 0x25, 0x35, 0x3A, 0xFF];
 
     [Fact]
-    public void ProgramSearchesFrame12AndItsObjectIsDrawn()
+    public void ProgramSearchesFrame2445ReadsItsTargetDataAndItsObjectIsDrawn()
     {
         string zip = BoardKit.RomSet(Mach3Game.Definition,
-            ("maincpu", 0x9FF0, ResetJump), ("maincpu", 0, Program), ("maincpu", 0x60, Words),
+            ("maincpu", 0x9FF0, ResetJump), ("maincpu", 0, Program), ("maincpu", 0x70, Words),
             ("maincpu", 0x80, [0xCF]),          // IRET
-            ("fg", 0, [0x80]));                 // graphics entry 0, plane 0: top-left pixel
+            ("fg", 0, [0x80]),                  // graphics entry 0, plane 0: top-left pixel
+            ("target", 2 * 1024 + 1, [0xAB, 0xCD])); // frame 2445 is in block 2
         Mach3Board board = null!;
         var disc = new SimulatedDiscTransport(() => board.NowPs);
         board = new Mach3Board(Mach3Game.LoadRoms(zip), disc);
@@ -56,9 +63,10 @@ public class Mach3BoardTests
 
         Assert.Equal(0x42, board.Ram[0x100]);
         Assert.Equal(0x25, board.Ram[0x101]);
-        Assert.Equal(0x12, board.Ram[0x102]);
-        Assert.Equal(1, board.PlayerPort.SearchesStarted);
-        Assert.Contains("Seek 12", disc.Calls);
+        Assert.Equal(0x45, board.Ram[0x102]);
+        Assert.Equal(0xAB, board.Ram[0x103]);
+        Assert.Equal(0xCD, board.Ram[0x104]);
+        Assert.Contains("Seek 2445", disc.Calls);
         var rgba = new byte[Mach3Video.Width * Mach3Video.Height * 4];
         board.Video.RenderRgba(board.SnapshotTiles, board.SnapshotForeground, board.SnapshotColour, board.SnapshotControl, rgba);
         int at = (20 * Mach3Video.Width + 10) * 4;

@@ -139,10 +139,10 @@ public sealed partial class Engine
         string luaDirectory = _o.LuaDirectory;
         if (luaDirectory != null)
         {
-            string lua = Path.Combine(Path.GetFullPath(luaDirectory), "lua51.dll");
+            string lua = Path.Combine(Path.GetFullPath(luaDirectory), LuaNative.FileName);
             if (!File.Exists(lua))
             {
-                Console.Error.WriteLine("lua51.dll not found in " + luaDirectory);
+                Console.Error.WriteLine(LuaNative.FileName + " not found in " + luaDirectory);
                 return 3;
             }
             // The full path is handed on through the process environment, set before the session

@@ -169,14 +169,14 @@ public static class DryRun
 			if (!o.RomMode)
 			{
 				string? luaCheck = o.LuaDirectory != null
-					? Path.Combine(Full(o.LuaDirectory), "lua51.dll")
+					? Path.Combine(Full(o.LuaDirectory), LuaNative.FileName)
 					: LuaNative.Candidates().FirstOrDefault(File.Exists);
 
 				// A --lua-dir path is combined without any check, so its existence is tested here;
 				// without --lua-dir, FirstOrDefault already returns null when no candidate exists.
 				if (luaCheck == null || !File.Exists(luaCheck))
 				{
-					problems.Add("lua51.dll not found"
+					problems.Add(LuaNative.FileName + " not found"
 						+ (o.LuaDirectory != null ? " in " + Full(o.LuaDirectory) : " (next to ace, or RENNOREX_LUA51)"));
 				}
 			}

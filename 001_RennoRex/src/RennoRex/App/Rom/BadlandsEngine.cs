@@ -357,7 +357,7 @@ public sealed class BadlandsEngine
         var graphics = new RennoRex.App.Graphics.MenuLayer(menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
 
         // The menu: volume, fullscreen and pause, the board's switches, and the SHOOT sign cheat.
-        menu.Configure(volume: audioOut != null, fullscreen: true, pauseToggle: true);
+        menu.Configure(audioOut != null, true, true);
         DipMenuSession? dips = DipMenuSession.Attach("badlands", _o, menu,
             bytes =>
             {
@@ -469,7 +469,7 @@ public sealed class BadlandsEngine
                 break;
             }
 
-            while (display.TryPollEvent(ref platformEvent))
+            while (display.TryPollEvent(out platformEvent))
             {
                 if (Handle(in platformEvent)) quit = true;
             }
@@ -538,7 +538,7 @@ public sealed class BadlandsEngine
                 else lastFrameNumber = -1;
             }
             long machineStop = clock.Ticks;
-            if (!squelched && player.TryGetCurrentFrame(ref frame))
+            if (!squelched && player.TryGetCurrentFrame(out frame))
             {
                 if (frame.Number != lastFrameNumber)
                 {
@@ -644,7 +644,7 @@ public sealed class BadlandsEngine
         // Returns true only for Quit; restart and fullscreen are handled in place.
         bool Handle(in PlatformEvent e)
         {
-            if (e.Kind is PlatformEventKind.Exposed or PlatformEventKind.SizeChanged)
+            if (e.Kind is PlatformEventKind.Exposed or PlatformEventKind.Resized)
                 dirty = true;
             switch (front.Process(in e))
             {
@@ -710,10 +710,10 @@ public sealed class BadlandsEngine
             Log($"input: {ArcadeName(code)} {(down ? "down" : "up")} (disc frame {board.Player.CurrentFrame})");
         switch (code)
         {
-            // Two input codes both map to Fire.
-            case 6 or 22: board.SetInput(BadlandsInput.Fire, down); break;
+            // Two input codes both map to Shoot.
+            case 6 or 22: board.SetInput(BadlandsInput.Shoot, down); break;
             case 4: board.SetInput(BadlandsInput.Start, down); break;
-            case 23: board.SetInput(BadlandsInput.Bomb, down); break;
+            case 23: board.SetInput(BadlandsInput.Pass, down); break;
             case 9: board.SetInput(BadlandsInput.Coin1, down); break;
             case 10: board.SetInput(BadlandsInput.Coin2, down); break;
             case 14: board.SetInput(BadlandsInput.Service, down); break;
@@ -751,7 +751,7 @@ public sealed class BadlandsEngine
         try
         {
             // While squelched, shown stays null and the composite has black under the overlay.
-            if (!squelched) player.TryGetCurrentFrame(ref shown);
+            if (!squelched) player.TryGetCurrentFrame(out shown);
             if (shown != null)
                 Compositor.Compose(shown.Y, shown.U, shown.V, shown.Width, shown.Height,
                     canvas.Pixels, canvas.Width, canvas.Height, width, height, buffer);
@@ -761,7 +761,7 @@ public sealed class BadlandsEngine
 
             string path = Path.Combine(_o.ScreenshotDirectory!,
                 string.Create(System.Globalization.CultureInfo.InvariantCulture, $"shot_{index:000}_{elapsed:000.0}s.png"));
-            File.WriteAllBytes(path, PngEncoder.Encode(width, height, buffer, channels: 3));
+            File.WriteAllBytes(path, PngEncoder.Encode(width, height, buffer, 3));
             Log($"screenshot {Path.GetFileName(path)} (disc frame {board.Player.CurrentFrame}, shown video frame {shown?.Number.ToString() ?? "none"}, {(squelched ? "search blanking" : "video")})");
         }
         finally

@@ -71,14 +71,14 @@ public sealed class BegaEngine
     {
         var boards = new CobraOptions
         {
-            ColourModel = CobraColourModel.ZeroFive,
+            ColourModel = CobraColourModel.Formula,
             LayerCSet = -1,
             PlaneOrder = CobraPlaneOrder.Natural,
             SoundLatchReadClearsIrq = true,
             InvertPalette = true,
             PaletteZeroAs = 1,
-            ColourOrder = CobraColourOrder.BGR,
-            SpriteColourOrder = CobraColourOrder.BGR,
+            ColourOrder = CobraColourOrder.BlueGreenRed,
+            SpriteColourOrder = CobraColourOrder.BlueGreenRed,
         };
         // Both CPUs get the same clock; for example, 1.5 MHz becomes 1500000 Hz.
         if (o.CpuMHz is { } cpu) boards.MainClockHz = boards.SoundClockHz = (long)Math.Round(cpu * 1e6);
@@ -101,40 +101,40 @@ public sealed class BegaEngine
         if (o.LayerC == "off") boards.LayerCSet = -1;
         else if (o.LayerC is not null) { boards.LayerCSet = o.LayerC[0] - '0'; boards.LayerCBank = o.LayerC[2] - '0'; boards.LayerCPalette = o.LayerC[4] - '0'; }
         if (o.SpriteLayout == "spec") boards.TransposedFrame = false;
-        if (o.PaletteRule == "attr") boards.PaletteRule = PaletteRule.AttributesOnly;
-        else if (o.PaletteRule == "zero") boards.PaletteRule = PaletteRule.NonMinusOneIsSprite;
+        if (o.PaletteRule == "attr") boards.PaletteRule = PaletteRule.Attribute;
+        else if (o.PaletteRule == "zero") boards.PaletteRule = PaletteRule.Zero;
 
         // The graphics hypotheses, selectable at run time.
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_COLOURS")?.ToLowerInvariant())
         {
-            case "formula": boards.ColourModel = CobraColourModel.ZeroFive; break;
+            case "formula": boards.ColourModel = CobraColourModel.Formula; break;
             case "first-guess":
                 // The first reading of the board: sprite palette 0, Layer C on palette 5,
                 // natural planes, the Layer C gate always open.
-                boards.SpriteColourOrder = CobraColourOrder.BGR; boards.SpritePalette = 0; boards.LayerCPalette = 5;
-                boards.ColourModel = CobraColourModel.ZeroFive;
-                boards.ColourOrder = CobraColourOrder.BGR;
+                boards.SpriteColourOrder = CobraColourOrder.BlueGreenRed; boards.SpritePalette = 0; boards.LayerCPalette = 5;
+                boards.ColourModel = CobraColourModel.Formula;
+                boards.ColourOrder = CobraColourOrder.BlueGreenRed;
                 boards.PlaneOrder = CobraPlaneOrder.Natural;
-                boards.PaletteRule = PaletteRule.NonMinusOneIsSprite;
+                boards.PaletteRule = PaletteRule.Zero;
                 boards.LayerCGate = CobraLayerCGate.Always;
                 break;
-            case "alt": boards.ColourOrder = CobraColourOrder.RGB; break;
-            case "bgr": boards.ColourOrder = CobraColourOrder.BGR; break;
-            case "gbr": boards.ColourOrder = CobraColourOrder.GBR; break;
-            case "grb": boards.ColourOrder = CobraColourOrder.GRB; break;
-            case "brg": boards.ColourOrder = CobraColourOrder.BRG; break;
-            case "rgb": boards.ColourOrder = CobraColourOrder.RGB; break;
-            case "rbg": boards.ColourOrder = CobraColourOrder.RBG; break;
+            case "alt": boards.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "bgr": boards.ColourOrder = CobraColourOrder.BlueGreenRed; break;
+            case "gbr": boards.ColourOrder = CobraColourOrder.GreenBlueRed; break;
+            case "grb": boards.ColourOrder = CobraColourOrder.GreenRedBlue; break;
+            case "brg": boards.ColourOrder = CobraColourOrder.BlueRedGreen; break;
+            case "rgb": boards.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "rbg": boards.ColourOrder = CobraColourOrder.RedBlueGreen; break;
         }
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_PLANES")?.ToLowerInvariant())
         {
-            case "natural": boards.PlaneOrder = CobraPlaneOrder.Natural; break; case "swapped": boards.PlaneOrder = CobraPlaneOrder.SwappedByTiles; break;
+            case "natural": boards.PlaneOrder = CobraPlaneOrder.Natural; break; case "swapped": boards.PlaneOrder = CobraPlaneOrder.Swapped01; break;
         }
         // Only 0 to 7 is accepted; anything else, or no variable, keeps the current palette.
         if (int.TryParse(Environment.GetEnvironmentVariable("ACE_COBRA_SPRITE_PALETTE"), out int sp) && sp is >= 0 and <= 7) boards.SpritePalette = sp;
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_LAYERC_GATE")?.ToLowerInvariant())
         {
-            case "always": boards.LayerCGate = CobraLayerCGate.Always; break; case "cockpit": boards.LayerCGate = CobraLayerCGate.CockpitBit; break;
+            case "always": boards.LayerCGate = CobraLayerCGate.Always; break; case "cockpit": boards.LayerCGate = CobraLayerCGate.CockpitAttribute; break;
         }
         // Expects "dx,dy" as invariant-culture integers; a malformed value throws here.
         if (o.SpriteOffset is { } so) { var p = so.Split(','); boards.SpriteDx = int.Parse(p[0], CultureInfo.InvariantCulture); boards.SpriteDy = int.Parse(p[1], CultureInfo.InvariantCulture); }
@@ -281,7 +281,7 @@ public sealed class BegaEngine
                     + $"sound NMI {boardOptions.SoundNmiHz:0.#} Hz, palette rule {boardOptions.PaletteRule}");
 
                 {
-                    CobraTiming t = boardOptions.Timing;
+                    Ldp1000Timing t = boardOptions.Timing;
                     Log(t.FixedSeconds is double fixedS
                         ? $"player: every search takes {fixedS * 1000.0:0} ms"
                         : $"player: search = max({t.MinSeekSeconds * 1000.0:0} ms, {t.SearchLatencySeconds * 1000.0:0} ms + distance / {t.SeekFramesPerMs.ToString("0.##", CultureInfo.InvariantCulture)} frames per ms)");
@@ -419,7 +419,7 @@ public sealed class BegaEngine
 
                 bool OnEvent(in PlatformEvent e)
                 {
-                    if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed) dirty = true;
+                    if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed) dirty = true;
                     switch (front.Process(in e))
                     {
                         case FrontAction.Quit:
@@ -631,17 +631,17 @@ public sealed class BegaEngine
     {
         switch (code)
         {
-            case 0: board.SetInput(CobraInput.P1Left, down); break;
-            case 2: board.SetInput(CobraInput.P1Right, down); break;
-            case 1: board.SetInput(CobraInput.P1Up, down); break;
-            case 3: board.SetInput(CobraInput.P1Down, down); break;
-            case 6: board.SetInput(CobraInput.P1Fire, down); break;
-            case 21: board.SetInput(CobraInput.P2Fire, down); break;
-            case 22: board.SetInput(CobraInput.P2Left, down); break;
-            case 4: board.SetInput(CobraInput.P2Right, down); break;
-            case 23: board.SetInput(CobraInput.Coin, down); break;
-            case 9: board.SetInput(CobraInput.Start1, down); break;
-            case 10: board.SetInput(CobraInput.Start2, down); break;
+            case 0: board.SetInput(CobraInput.Up, down); break;
+            case 2: board.SetInput(CobraInput.Down, down); break;
+            case 1: board.SetInput(CobraInput.Left, down); break;
+            case 3: board.SetInput(CobraInput.Right, down); break;
+            case 6: board.SetInput(CobraInput.Fire1, down); break;
+            case 21: board.SetInput(CobraInput.Missile, down); break;
+            case 22: board.SetInput(CobraInput.Fire2, down); break;
+            case 4: board.SetInput(CobraInput.Start1, down); break;
+            case 23: board.SetInput(CobraInput.Start2, down); break;
+            case 9: board.SetInput(CobraInput.Coin1, down); break;
+            case 10: board.SetInput(CobraInput.Coin2, down); break;
             case 14:
                 // The test-mode key toggles the service mode itself (port 0x1002 bit 7 low).
                 // The switch takes effect at the next boot: reset the board so the firmware

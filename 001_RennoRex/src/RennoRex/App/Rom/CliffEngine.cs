@@ -203,7 +203,7 @@ public sealed class CliffEngine
             windowW = (int)Math.Round(windowH * displayAspect);
         }
 
-        var player = new DiscVideoPlayer(frameSource, clock: null, prefetchDepth: 8, clockThrottle: true);
+        var player = new DiscVideoPlayer(frameSource, clock: null, lookAhead: 8, ownsSource: true);
         using IDisplay display = PlatformFactory.CreateDisplay(new DisplayOptions
         {
             Title = "ACE - Cliff Hanger",
@@ -263,7 +263,7 @@ public sealed class CliffEngine
         var mixer = new SoundMixer(48000, channels: 16);
 
         DiscService disc = new DiscService(player, audio: discAudio,
-            audioTrackNumber: 0, discFolder: location.BasePath, sampleRate: 48000,
+            startFrame: 0, audioBasePath: location.BasePath, audioSampleRate: 48000,
             audioOffsetSeconds: _o.AudioOffsetMs / 1000.0, log: Log);
 
         try
@@ -345,7 +345,7 @@ public sealed class CliffEngine
                 bindings, Log);
             InputFront front = new InputFront(bindings, mapper, Log, null);
             var menuLayer = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
-            front.Menu.Configure(audioOut != null, pauseAvailable: true, soundAvailable: true);
+            front.Menu.Configure(audioOut != null, true, true);
             DipMenuSession? dipMenu = DipMenuSession.Attach("cliff", _o,
                 front.Menu, b => ApplyDipBytes(board, b), Log);
             SessionSettings.Begin(front.Menu, _o.Volume, display.Fullscreen,
@@ -627,7 +627,7 @@ public sealed class CliffEngine
             bool OnEvent(in PlatformEvent e)
             {
                 // A window change needs a fresh present.
-                if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed)
+                if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed)
                     dirty = true;
 
                 switch (front.Process(in e))
@@ -694,20 +694,20 @@ public sealed class CliffEngine
     {
         switch (code)
         {
-            // Codes 21 and 4 both give P1Start, and codes 20 and 23 both give CoinA. Codes not
+            // Codes 21 and 4 both give Player1, and codes 20 and 23 both give Player2. Codes not
             // listed are ignored.
-            case 0: board.SetInput(CliffInput.Bet1, down); break;
-            case 2: board.SetInput(CliffInput.Bet2, down); break;
-            case 1: board.SetInput(CliffInput.Bet3, down); break;
-            case 3: board.SetInput(CliffInput.Hold, down); break;
-            case 6: board.SetInput(CliffInput.Deal, down); break;
-            case 20: board.SetInput(CliffInput.CoinA, down); break;
-            case 21: board.SetInput(CliffInput.P1Start, down); break;
-            case 22: board.SetInput(CliffInput.CoinC, down); break;
-            case 4: board.SetInput(CliffInput.P1Start, down); break;
-            case 23: board.SetInput(CliffInput.CoinA, down); break;
-            case 9: board.SetInput(CliffInput.Up, down); break;
-            case 10: board.SetInput(CliffInput.Down, down); break;
+            case 0: board.SetInput(CliffInput.Up, down); break;
+            case 2: board.SetInput(CliffInput.Down, down); break;
+            case 1: board.SetInput(CliffInput.Left, down); break;
+            case 3: board.SetInput(CliffInput.Right, down); break;
+            case 6: board.SetInput(CliffInput.Hand1, down); break;
+            case 20: board.SetInput(CliffInput.Player2, down); break;
+            case 21: board.SetInput(CliffInput.Player1, down); break;
+            case 22: board.SetInput(CliffInput.Hand2, down); break;
+            case 4: board.SetInput(CliffInput.Player1, down); break;
+            case 23: board.SetInput(CliffInput.Player2, down); break;
+            case 9: board.SetInput(CliffInput.Coin1, down); break;
+            case 10: board.SetInput(CliffInput.Coin2, down); break;
             case 14: // Service mode: DIP switch 12 is toggled and the program restarts.
                 // Only the press toggles, so a held key does not flip service mode back.
                 if (down)
@@ -761,7 +761,7 @@ public sealed class CliffEngine
             // InvariantCulture keeps the decimal point in names such as shot_007_042.5s.png.
             string path = Path.Combine(_o.ScreenshotDirectory!, string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"shot_{index:000}_{elapsed:000.0}s.png"));
-            File.WriteAllBytes(path, PngEncoder.Encode(outWidth, outHeight, buffer, channels: 3));
+            File.WriteAllBytes(path, PngEncoder.Encode(outWidth, outHeight, buffer, bytesPerPixel: 3));
             Tms9918 vdp = board.Vdp;
             Log($"screenshot {Path.GetFileName(path)} (disc frame {board.Player.FrameNumber}, shown video frame {frame?.Number.ToString() ?? "none"}, chip {vdp.Mode} display {(vdp.DisplayEnabled ? "on" : "off")} external video {(vdp.ExternalVideo ? "on" : "off")}, {(squelched ? "search blanking" : "video")})");
         }

@@ -91,7 +91,7 @@ public sealed class CobraEngine
         }
         if (o.SpriteLayout == "spec") { b.TransposedFrame = false; }
         if (o.PaletteRule == "attr") { b.PaletteRule = PaletteRule.Attribute; }
-        else if (o.PaletteRule == "zero") { b.PaletteRule = PaletteRule.SpritePaletteZero; }
+        else if (o.PaletteRule == "zero") { b.PaletteRule = PaletteRule.Zero; }
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_COLOURS")?.ToLowerInvariant())
         {
             case "formula": b.ColourModel = CobraColourModel.Formula; break;
@@ -100,24 +100,24 @@ public sealed class CobraEngine
                 // options above. The ACE_COBRA_PLANES, ACE_COBRA_SPRITE_PALETTE and
                 // ACE_COBRA_LAYERC_GATE checks that follow can still override it, because they run
                 // later.
-                b.SpriteColourOrder = CobraColourOrder.BGRX; b.SpritePalette = 0; b.LayerCPalette = 5;
-                b.ColourModel = CobraColourModel.Formula; b.ColourOrder = CobraColourOrder.BGRX;
-                b.PlaneOrder = CobraPlaneOrder.Natural; b.PaletteRule = PaletteRule.SpritePaletteZero;
+                b.SpriteColourOrder = CobraColourOrder.BlueGreenRed; b.SpritePalette = 0; b.LayerCPalette = 5;
+                b.ColourModel = CobraColourModel.Formula; b.ColourOrder = CobraColourOrder.BlueGreenRed;
+                b.PlaneOrder = CobraPlaneOrder.Natural; b.PaletteRule = PaletteRule.Zero;
                 b.LayerCGate = CobraLayerCGate.Always;
                 break;
-            case "alt": b.ColourOrder = CobraColourOrder.RGBX; break;
-            case "bgr": b.ColourOrder = CobraColourOrder.BGRX; break;
-            case "gbr": b.ColourOrder = CobraColourOrder.GBRX; break;
-            case "grb": b.ColourOrder = CobraColourOrder.GRBX; break;
-            case "brg": b.ColourOrder = CobraColourOrder.BRGX; break;
-            case "rgb": b.ColourOrder = CobraColourOrder.RGBX; break;
-            case "rbg": b.ColourOrder = CobraColourOrder.RBGX; break;
+            case "alt": b.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "bgr": b.ColourOrder = CobraColourOrder.BlueGreenRed; break;
+            case "gbr": b.ColourOrder = CobraColourOrder.GreenBlueRed; break;
+            case "grb": b.ColourOrder = CobraColourOrder.GreenRedBlue; break;
+            case "brg": b.ColourOrder = CobraColourOrder.BlueRedGreen; break;
+            case "rgb": b.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "rbg": b.ColourOrder = CobraColourOrder.RedBlueGreen; break;
         }
 
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_PLANES")?.ToLowerInvariant())
         {
             case "natural": b.PlaneOrder = CobraPlaneOrder.Natural; break;
-            case "swapped": b.PlaneOrder = CobraPlaneOrder.Swapped; break;
+            case "swapped": b.PlaneOrder = CobraPlaneOrder.Swapped01; break;
         }
 
         // Values outside 0 to 7, or text that is not a number, leave the sprite palette unchanged.
@@ -125,7 +125,7 @@ public sealed class CobraEngine
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_LAYERC_GATE")?.ToLowerInvariant())
         {
             case "always": b.LayerCGate = CobraLayerCGate.Always; break;
-            case "cockpit": b.LayerCGate = CobraLayerCGate.Cockpit; break;
+            case "cockpit": b.LayerCGate = CobraLayerCGate.CockpitAttribute; break;
         }
         if (o.SpriteOffset != null)
         {
@@ -312,7 +312,7 @@ public sealed class CobraEngine
         var front = new InputFront(ResolvedTable, input, Log, null);
         var menu = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
 
-        front.Menu.Configure(hasAudio: audioOut != null, supportsFullscreen: true, controlsApply: true);
+        front.Menu.Configure(audioOut != null, true, true);
         var dips = DipMenuSession.Attach("cobra", _o, front.Menu,
             bytes => board.SetDip((byte)(board.ServiceMode ? bytes[0] & 0x7f : bytes[0]), bytes[1]), Log);
         SessionSettings.Begin(front.Menu, _o.Volume, display.Fullscreen, v => { if (audioOut != null) { audioOut.Volume = (float)v; } });
@@ -414,7 +414,7 @@ public sealed class CobraEngine
             double elapsed = clock.SecondsBetween(lastWall, loopStart);
             // The limit counts wall time from the start, including time spent paused.
             if (_o.MaxSeconds > 0 && elapsed >= _o.MaxSeconds) { Log("--max-seconds reached"); break; }
-            while (display.TryPollEvent(ref platformEvent))
+            while (display.TryPollEvent(out platformEvent))
             {
                 // Quitting does not stop the event drain; the loop breaks after front.Update.
                 if (HandleEvent(platformEvent)) { quit = true; }
@@ -478,7 +478,7 @@ public sealed class CobraEngine
             }
             long afterMachine = clock.Ticks;
 
-            if (!squelchShown && player.TryGetCurrentFrame(ref frame))
+            if (!squelchShown && player.TryGetCurrentFrame(out frame))
             {
                 if (frame.Number != shown)
                 {
@@ -606,9 +606,9 @@ public sealed class CobraEngine
             case InputMapper.Right: board.SetInput(CobraInput.Right, down); break;
             case InputMapper.Up: board.SetInput(CobraInput.Up, down); break;
             case InputMapper.Down: board.SetInput(CobraInput.Down, down); break;
-            case InputMapper.Fire0: board.SetInput(CobraInput.Fire0, down); break;
-            case InputMapper.Fire1: board.SetInput(CobraInput.Fire1, down); break;
-            case InputMapper.Combined: board.SetInput(CobraInput.Combined, down); break;
+            case InputMapper.Fire0: board.SetInput(CobraInput.Fire1, down); break;
+            case InputMapper.Fire1: board.SetInput(CobraInput.Missile, down); break;
+            case InputMapper.Combined: board.SetInput(CobraInput.Fire2, down); break;
             case InputMapper.Coin1: board.SetInput(CobraInput.Coin1, down); break;
             case InputMapper.Coin2: board.SetInput(CobraInput.Coin2, down); break;
             case InputMapper.Start1: board.SetInput(CobraInput.Start1, down); break;
@@ -640,7 +640,7 @@ public sealed class CobraEngine
         {
             // While the video is blanked no frame is taken, and the empty spans below make a
             // picture of the overlay alone.
-            if (!squelchShown) { player.TryGetCurrentFrame(ref shown); }
+            if (!squelchShown) { player.TryGetCurrentFrame(out shown); }
             if (shown != null)
             {
                 Compositor.Compose(shown.Y, shown.U, shown.V, shown.Width, shown.Height,

@@ -308,8 +308,7 @@ public sealed class EshEngine
             // image.
             var menuLayer = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory,
                                           _o.UiFont);
-            front.Menu.Configure(audioOut != null, settings: true,
-                controls: true);
+            front.Menu.Configure(audioOut != null, true, true);
             // Volume changes from the menu are ignored when there is no audio device.
             SessionSettings.Begin(front.Menu, _o.Volume, display.Fullscreen,
                 v => { if (audioOut != null) audioOut.Volume = (float)v; });
@@ -603,7 +602,7 @@ public sealed class EshEngine
             bool HandleEvent(in PlatformEvent e)
             {
                 // A resize or expose forces a present on the next iteration.
-                if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed)
+                if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed)
                     dirty = true;
                 switch (front.Process(in e))
                 {
@@ -675,8 +674,8 @@ public sealed class EshEngine
             case 3: board.SetInput(EshInput.Right, down); break;
             case 6: case 22: board.SetInput(EshInput.Action, down); break;
             case 21: board.SetInput(EshInput.Action2, down); break;
-            case 4: board.SetInput(EshInput.OneStart, down); break;
-            case 23: board.SetInput(EshInput.TwoStart, down); break;
+            case 4: board.SetInput(EshInput.Start1, down); break;
+            case 23: board.SetInput(EshInput.Start2, down); break;
             case 9: board.SetInput(EshInput.Coin1, down); break;
             case 10: board.SetInput(EshInput.Coin2, down); break;
             case 14:

@@ -27,8 +27,8 @@ namespace RennoRex.App.Rom
             // caller.
             switch (scancode)
             {
-                case 31: _board.SetButton(FirefoxButton.Fire, down); return true;
-                case 32: _board.SetButton(FirefoxButton.P2Sw2, down); return true;
+                case 31: _board.SetButton(FirefoxButton.RightTrigger, down); return true;
+                case 32: _board.SetButton(FirefoxButton.CoinAux, down); return true;
                 case 62: Preset(0, down); return true;                                     // preset 1
                 case 63: Preset(1, down); return true;                                     // preset 2
                 case 64: Preset(2, down); return true;                                     // preset 3
@@ -50,14 +50,14 @@ namespace RennoRex.App.Rom
                 case 3: _right = down; UpdateStick(); break;       // right
                 // Start stays pressed while either code 4 or code 6 is held, so releasing one of
                 // them does not release it.
-                case 4: _start = down; _board.SetButton(FirefoxButton.Start, _start || _ctrl); break;
-                case 6: _ctrl = down; _board.SetButton(FirefoxButton.Start, _start || _ctrl); break;
-                case 20: _board.SetButton(FirefoxButton.Fire, down); break;
-                case 21: _board.SetButton(FirefoxButton.SecondPin, down); break;
-                case 22: _board.SetButton(FirefoxButton.P1Sw2, down); break;
-                case 9: _board.SetButton(FirefoxButton.P1Sw3, down); break;
-                case 10: _board.SetButton(FirefoxButton.BitPin, down); break;
-                case 24: _board.SetButton(FirefoxButton.P2Sw2, down); break;
+                case 4: _start = down; _board.SetButton(FirefoxButton.LeftTrigger, _start || _ctrl); break;
+                case 6: _ctrl = down; _board.SetButton(FirefoxButton.LeftTrigger, _start || _ctrl); break;
+                case 20: _board.SetButton(FirefoxButton.RightTrigger, down); break;
+                case 21: _board.SetButton(FirefoxButton.LeftThumb, down); break;
+                case 22: _board.SetButton(FirefoxButton.RightThumb, down); break;
+                case 9: _board.SetButton(FirefoxButton.CoinLeft, down); break;
+                case 10: _board.SetButton(FirefoxButton.CoinRight, down); break;
+                case 24: _board.SetButton(FirefoxButton.CoinAux, down); break;
                 case 25: Preset(0, down); break;                // preset 1
                 case 26: Preset(1, down); break;
                 case 27: Preset(2, down); break;

@@ -687,7 +687,7 @@ public sealed class FirefoxEngine
             code => { controls.Arcade(code, false); OnArcadeSpecial(board, code, false); }, bindings, Log);
         InputFront front = new(bindings, mapper, Log, null);
         MenuLayer menuCanvas = new(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
-        front.Menu.Configure(audioOut != null, supportsCheats: true, supportsReset: true);
+        front.Menu.Configure(audioOut != null, true, true);
         // Applying new DIP bytes also brings the non-volatile RAM in line with them.
         DipMenuSession dips = DipMenuSession.Attach("firefox", _o, front.Menu,
             bytes => { board.Options.Dip4103 = bytes[0]; board.Options.Dip4104 = bytes[1]; board.SyncNvramWithDips(); }, Log);
@@ -840,7 +840,7 @@ public sealed class FirefoxEngine
                 break;
             }
 
-            while (display.TryPollEvent(ref platformEvent))
+            while (display.TryPollEvent(out platformEvent))
             {
                 if (OnInput(in platformEvent))
                 {
@@ -945,7 +945,7 @@ public sealed class FirefoxEngine
             }
 
             long machineDone = clock.Ticks;
-            if (!blankShown && player.TryGetCurrentFrame(ref frame))
+            if (!blankShown && player.TryGetCurrentFrame(out frame))
             {
                 if (frame.Number != lastPresented)
                 {
@@ -1113,7 +1113,7 @@ public sealed class FirefoxEngine
         {
             if (!squelched)
             {
-                player.TryGetCurrentFrame(ref frame);
+                player.TryGetCurrentFrame(out frame);
             }
 
             if (frame != null)

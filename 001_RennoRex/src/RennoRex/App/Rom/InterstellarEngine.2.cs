@@ -113,7 +113,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
         }
 
         InterstellarRoms roms = InterstellarGame.LoadRoms(Path.GetFullPath(_o.RomsPath));
-        Log($"ROM set '{InterstellarGame.Definition.Name}' ({InterstellarGame.Definition.Title}) loaded (all {InterstellarGame.Definition.Regions.Sum(r => r.Files.Count)} files, checksums match)");
+        Log($"ROM set '{InterstellarGame.Definition.Name}' ({InterstellarGame.Title}) loaded (all {InterstellarGame.Definition.Regions.Sum(r => r.Files.Count)} files, checksums match)");
 
         FrameFile frameFile = FrameFile.Load(framePath);
         DiscLocation location = DiscLocation.Locate(framePath, frameFile);
@@ -172,7 +172,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
         DiscVideoPlayer player = new DiscVideoPlayer(source);
         using IDisplay display = PlatformFactory.CreateDisplay(new DisplayOptions
         {
-            Title = "ACE - " + InterstellarGame.Definition.Title,
+            Title = "ACE - " + InterstellarGame.Title,
             WindowWidth = windowWidth,
             WindowHeight = windowHeight,
             Fullscreen = _o.Fullscreen,
@@ -378,7 +378,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
             bool Handle(in PlatformEvent e)
             {
                 // A resize or expose forces a Present on this pass.
-                if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed)
+                if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed)
                     dirty = true;
                 switch (front.Process(in e))
                 {
@@ -668,21 +668,21 @@ private static void RenderOverlay(InterstellarBoard board, IOverlayCanvas canvas
         {
             case 1: board.SetInput(InterstellarInput.Left, down); break;
             case 3: board.SetInput(InterstellarInput.Right, down); break;
-            case 6: board.SetInput(InterstellarInput.Big, down); break;
+            case 6: board.SetInput(InterstellarInput.Fazer, down); break;
             case 21: board.SetInput(InterstellarInput.Burn, down); break;
             case 20: board.SetInput(InterstellarInput.FlapLeft, down); break;
             case 22: board.SetInput(InterstellarInput.FlapRight, down); break;
-            case 4: board.SetInput(InterstellarInput.Start, down); break;
-            case 23: board.SetInput(InterstellarInput.StartP2, down); break;
-            case 9: board.SetInput(InterstellarInput.CoinA, down); break;
-            case 10: board.SetInput(InterstellarInput.CoinB, down); break;
+            case 4: board.SetInput(InterstellarInput.Start1, down); break;
+            case 23: board.SetInput(InterstellarInput.Start2, down); break;
+            case 9: board.SetInput(InterstellarInput.Coin1, down); break;
+            case 10: board.SetInput(InterstellarInput.Coin2, down); break;
             case 14:
                 if (down)
                 {
                     // The switch toggles on press only, and every toggle restarts the board. The
                     // release is ignored.
-                    bool enabled = !board.GetInput(InterstellarInput.TestSwitch);
-                    board.SetInput(InterstellarInput.TestSwitch, enabled);
+                    bool enabled = !board.GetInput(InterstellarInput.Test);
+                    board.SetInput(InterstellarInput.Test, enabled);
                     board.Reset();
                     Log("test mode " + (enabled ? "ON (the INPUT TEST screen comes up; the test switch moves on to the next test)" : "OFF") + ": the board was restarted");
                 }

@@ -69,7 +69,7 @@ public sealed class LairBot
     {
         if (!_pressed) return;
         _pressed = false;
-        _board.SetInput(LairInput.ButtonA, false);
+        _board.SetInput(LairInput.Sword, false);
         foreach (var i in new[] { LairInput.Up, LairInput.Down,
                                   LairInput.Left, LairInput.Right })
             _board.SetInput(i, false);
@@ -171,7 +171,7 @@ public sealed class LairBot
             _pressedAt = now;
             _pressAt   = -1;
             foreach (var bit in _bits)
-                if (bit < 0) _board.SetInput(LairInput.ButtonA, true);
+                if (bit < 0) _board.SetInput(LairInput.Sword, true);
                 else if (InputOfBit(bit) is { } i) _board.SetInput(i, true);
             Presses++;
             Pressed?.Invoke(cur.Frame, _plannedCode);

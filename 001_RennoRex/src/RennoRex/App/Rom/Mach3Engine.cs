@@ -113,7 +113,7 @@ public sealed class Mach3Engine
         Log($"ROM set 'mach3' (M.A.C.H. 3) loaded (all {Mach3Game.Definition.Regions.Sum(r => r.Files.Count)} files, checksums match)");
 
         FrameFile frameFile = FrameFile.Load(framePath);
-        DiscLocation location = DiscLocation.Locate(framePath, frameFile, builtInTimes: null);
+        DiscLocation location = DiscLocation.Locate(framePath, frameFile, null);
         if (!File.Exists(location.VideoPath)) { Console.Error.WriteLine("Video file not found: " + location.VideoPath); return 3; }
         Log($"disc video: {Path.GetFileName(location.VideoPath)} (frame file says first disc frame {location.StartFrame})"
             + (location.IndexPath is null ? " (no index file: scanning the video)" : "")
@@ -152,7 +152,7 @@ public sealed class Mach3Engine
             winW = (int)Math.Round(winH * aspect);
         }
 
-        var player = new DiscVideoPlayer(source, clock: null, queueCapacity: 8, dropLate: true);
+        var player = new DiscVideoPlayer(source, null, 8, true);
         using var display = PlatformFactory.CreateDisplay(new DisplayOptions
         {
             Title = "ACE - M.A.C.H. 3", WindowWidth = winW, WindowHeight = winH, Fullscreen = _o.Fullscreen,
@@ -277,7 +277,7 @@ public sealed class Mach3Engine
         // The start-up boot: --boot-speed overrides the default (8), bounded at 20 s of wall time.
         var boot = new FastBoot(() => board.NowPs, board.RunUntil,
             () => board.Player.PlayCount > 0 ? "first PLAY" : null, speed: _o.BootSpeed ?? 8d, maxWallSeconds: 20d,
-            firstDiscPicture: () => firstDiscPs);
+            endEventPs: () => firstDiscPs);
         long lastStepTicks = gameStart;
         // The fast boot mutes the sound board and disc channels 1 and 2. EndBoot turns them back
         // on.
@@ -299,7 +299,7 @@ public sealed class Mach3Engine
 
         bool Handle(in PlatformEvent e)
         {
-            if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed) dirty = true;
+            if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed) dirty = true;
             switch (front.Process(in e))
             {
                 case FrontAction.Quit:
@@ -338,7 +338,7 @@ public sealed class Mach3Engine
             if (_o.MaxSeconds > 0 && gameSeconds >= _o.MaxSeconds) { Log("--max-seconds reached"); break; }
 
             // Input: the platform's event queue, then the injected events that are due.
-            while (display.TryPollEvent(ref platformEvent))
+            while (display.TryPollEvent(out platformEvent))
                 if (Handle(in platformEvent)) quit = true;
             while (inject.TryTake(gameSeconds, out InjectEvent injected))
             {
@@ -410,8 +410,8 @@ public sealed class Mach3Engine
 
             // Present the disc picture when it changes.
             long tVideo = clock.Ticks;
-            // frame is reused across passes through ref and disposed on every pass that got one.
-            if (!wasBlanked && player.TryGetCurrentFrame(ref frame))
+            // frame is reused across passes through out and disposed on every pass that got one.
+            if (!wasBlanked && player.TryGetCurrentFrame(out frame))
             {
                 if (frame!.Number != displayedDiscFrame)
                 {
@@ -549,12 +549,12 @@ public sealed class Mach3Engine
             case 0: board.SetInput(Mach3Input.Up, down); break;
             case 2: board.SetInput(Mach3Input.Down, down); break;
             case 6: board.SetInput(Mach3Input.Fire, down); break;
-            case 21: board.SetInput(Mach3Input.FireTwo, down); break;
+            case 21: board.SetInput(Mach3Input.Fire2, down); break;
             case 20: board.SetInput(Mach3Input.Select, down); break;
-            case 4: board.SetInput(Mach3Input.StartOne, down); break;
-            case 23: board.SetInput(Mach3Input.StartTwo, down); break;
-            case 9: board.SetInput(Mach3Input.CoinOne, down); break;
-            case 10: board.SetInput(Mach3Input.CoinTwo, down); break;
+            case 4: board.SetInput(Mach3Input.Start1, down); break;
+            case 23: board.SetInput(Mach3Input.Start2, down); break;
+            case 9: board.SetInput(Mach3Input.Coin1, down); break;
+            case 10: board.SetInput(Mach3Input.Coin2, down); break;
             case 14:
                 // Test mode toggles on each press.
                 if (down)
@@ -598,7 +598,7 @@ public sealed class Mach3Engine
         {
             // While blanked no disc frame is fetched, so the blue sheet or the dark frame is used
             // instead.
-            if (!squelched) player.TryGetCurrentFrame(ref picture);
+            if (!squelched) player.TryGetCurrentFrame(out picture);
 
             if (picture != null)
             {

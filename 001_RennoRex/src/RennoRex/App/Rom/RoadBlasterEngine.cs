@@ -83,8 +83,8 @@ namespace RennoRex.App.Rom
                 InvertPalette = true,
                 PaletteZeroAs = 1,
                 // The hardware shade order; the other orders can be requested with ACE_COBRA_COLOURS.
-                ColourOrder = CobraColourOrder.Hardware,
-                SpriteColourOrder = CobraColourOrder.Hardware,
+                ColourOrder = CobraColourOrder.BlueGreenRed,
+                SpriteColourOrder = CobraColourOrder.BlueGreenRed,
             };
             if (o.CpuMHz.HasValue)
             {
@@ -120,8 +120,8 @@ namespace RennoRex.App.Rom
                 opt.LayerCPalette = o.LayerC[4] - '0';
             }
             if (o.SpriteLayout == "spec") opt.TransposedFrame = false;
-            if (o.PaletteRule == "attr") opt.PaletteRule = PaletteRule.VideoAttributeRam;
-            else if (o.PaletteRule == "zero") opt.PaletteRule = PaletteRule.VideoZeroSuppression;
+            if (o.PaletteRule == "attr") opt.PaletteRule = PaletteRule.Attribute;
+            else if (o.PaletteRule == "zero") opt.PaletteRule = PaletteRule.Zero;
             // The remaining candidate axes, exposed for the A/B comparison.
             switch (Environment.GetEnvironmentVariable("ACE_COBRA_COLOURS")?.ToLowerInvariant())
             {
@@ -130,27 +130,27 @@ namespace RennoRex.App.Rom
                 // palette 5, natural planes, the zero-suppression palette rule and an
                 // always-open layer C gate.
                 case "first-guess":
-                    opt.SpriteColourOrder = CobraColourOrder.Hardware;
+                    opt.SpriteColourOrder = CobraColourOrder.BlueGreenRed;
                     opt.SpritePalette = 0;
                     opt.LayerCPalette = 5;
                     opt.ColourModel = CobraColourModel.Formula;
-                    opt.ColourOrder = CobraColourOrder.Hardware;
+                    opt.ColourOrder = CobraColourOrder.BlueGreenRed;
                     opt.PlaneOrder = CobraPlaneOrder.Natural;
-                    opt.PaletteRule = PaletteRule.VideoZeroSuppression;
+                    opt.PaletteRule = PaletteRule.Zero;
                     opt.LayerCGate = CobraLayerCGate.Always;
                     break;
-                case "alt": opt.ColourOrder = CobraColourOrder.Rgb; break;
-                case "bgr": opt.ColourOrder = CobraColourOrder.Hardware; break;
-                case "gbr": opt.ColourOrder = CobraColourOrder.Gbr; break;
-                case "grb": opt.ColourOrder = CobraColourOrder.Grb; break;
-                case "brg": opt.ColourOrder = CobraColourOrder.Brg; break;
-                case "rgb": opt.ColourOrder = CobraColourOrder.Rgb; break;
-                case "rbg": opt.ColourOrder = CobraColourOrder.Rbg; break;
+                case "alt": opt.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+                case "bgr": opt.ColourOrder = CobraColourOrder.BlueGreenRed; break;
+                case "gbr": opt.ColourOrder = CobraColourOrder.GreenBlueRed; break;
+                case "grb": opt.ColourOrder = CobraColourOrder.GreenRedBlue; break;
+                case "brg": opt.ColourOrder = CobraColourOrder.BlueRedGreen; break;
+                case "rgb": opt.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+                case "rbg": opt.ColourOrder = CobraColourOrder.RedBlueGreen; break;
             }
             switch (Environment.GetEnvironmentVariable("ACE_COBRA_PLANES")?.ToLowerInvariant())
             {
                 case "natural": opt.PlaneOrder = CobraPlaneOrder.Natural; break;
-                case "swapped": opt.PlaneOrder = CobraPlaneOrder.Swapped; break;
+                case "swapped": opt.PlaneOrder = CobraPlaneOrder.Swapped01; break;
             }
             // Only 0 to 7 is taken; anything else, or an unset variable, leaves the sprite palette
             // as it is.
@@ -162,7 +162,7 @@ namespace RennoRex.App.Rom
             {
                 // The 'cockpit' and 'always' choices survive as A/B alternatives.
                 case "always": opt.LayerCGate = CobraLayerCGate.Always; break;
-                case "cockpit": opt.LayerCGate = CobraLayerCGate.CockpitEnabled; break;
+                case "cockpit": opt.LayerCGate = CobraLayerCGate.CockpitAttribute; break;
             }
             if (o.SpriteOffset != null)
             {
@@ -758,22 +758,22 @@ namespace RennoRex.App.Rom
             {
                 case 0: board.SetInput(CobraInput.Up, down); break;                 // up
                 case 2: board.SetInput(CobraInput.Down, down); break;               // down
-                case 1: board.SetInput(CobraInput.SteeringLeft, down); break;       // left
-                case 3: board.SetInput(CobraInput.SteeringRight, down); break;      // right
+                case 1: board.SetInput(CobraInput.Left, down); break;       // left
+                case 3: board.SetInput(CobraInput.Right, down); break;      // right
                 case 6:                                                             // gas
                     _gasKey = down;
                     // Gas is the OR of both stored key states. Releasing one key while the other
                     // is held keeps the gas input on. With --turbo-input "own", the turbo key
                     // never drives gas.
-                    board.SetInput(CobraInput.Shoot, _gasKey || (_turboKey && _o.TurboInput != "own"));
+                    board.SetInput(CobraInput.Fire1, _gasKey || (_turboKey && _o.TurboInput != "own"));
                     break;
-                case 21: board.SetInput(CobraInput.SpecialAction, down); break;     // brake
+                case 21: board.SetInput(CobraInput.Missile, down); break;     // brake
                 case 22:                                                            // turbo
                     _turboKey = down;
-                    board.SetInput(CobraInput.SpecialTurbo, down);
+                    board.SetInput(CobraInput.Fire2, down);
                     // This is recomputed on every turbo change as well, so turbo released with gas
                     // still held leaves gas on.
-                    board.SetInput(CobraInput.Shoot, _gasKey || (_turboKey && _o.TurboInput != "own"));
+                    board.SetInput(CobraInput.Fire1, _gasKey || (_turboKey && _o.TurboInput != "own"));
                     break;
                 case 4: board.SetInput(CobraInput.Start1, down); break;             // start 1
                 case 23: board.SetInput(CobraInput.Start2, down); break;            // start 2

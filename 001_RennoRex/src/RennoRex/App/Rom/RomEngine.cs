@@ -110,7 +110,7 @@ public sealed class RomEngine
         var indexCacheDirectory = _o.WriteDirectory is not null
             ? Path.Combine(Path.GetFullPath(_o.WriteDirectory), "index-cache")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ace", "index-cache");
-        var video = DiscOpener.Open(discLocation.VideoPath, discLocation.IndexPath, indexCacheDirectory, Log);
+        IFrameSource video = DiscOpener.Open(discLocation.VideoPath, discLocation.IndexPath, indexCacheDirectory, Log);
         if (_o.Fps is not null)
         {
             var fps = DiscOpener.ParseRate(_o.Fps);
@@ -203,7 +203,7 @@ public sealed class RomEngine
             windowWidth = (int)Math.Round(windowHeight * aspect);
         }
 
-        var player = new DiscVideoPlayer(video, clock: null, maxDecodedAhead: 8, interlaced: true);
+        var player = new DiscVideoPlayer(video, clock: null, lookAhead: 8, ownsSource: true);
         using var display = PlatformFactory.CreateDisplay(new DisplayOptions
         {
             Title = "ACE - " + profile.Name,
@@ -298,7 +298,7 @@ public sealed class RomEngine
                 Log("player: PLAY");
                 return;
             }
-            if (c.Kind == LdpCommandKind.Search)
+            if (c.Kind == LdpCommandKind.Enter)
             {
                 audit?.Enter(player.CurrentFrame, auditShown);
                 return;
@@ -438,7 +438,7 @@ public sealed class RomEngine
 
         bool HandleEvent(in PlatformEvent e)
         {
-            if (e.Kind is PlatformEventKind.WindowResized or PlatformEventKind.WindowExposed)
+            if (e.Kind is PlatformEventKind.Resized or PlatformEventKind.Exposed)
             {
                 dirty = true;
             }
@@ -480,7 +480,7 @@ public sealed class RomEngine
                 Log("--max-seconds reached");
                 break;
             }
-            while (display.TryPollEvent(ref platformEvent))
+            while (display.TryPollEvent(out platformEvent))
             {
                 if (HandleEvent(in platformEvent))
                 {
@@ -631,7 +631,7 @@ public sealed class RomEngine
                 service.Feeder.SetChannel(1, !frozen);
                 service.Feeder.SetChannel(2, !frozen);
             }
-            if (!squelched && player.TryGetCurrentFrame(ref frame))
+            if (!squelched && player.TryGetCurrentFrame(out frame))
             {
                 if (frame.Number != shownFrame && frame.Number <= hold && frame.Number >= showFrom)
                 {
@@ -803,18 +803,18 @@ public sealed class RomEngine
     {
         switch (code)
         {
-            case 0: board.SetInput(LairInput.Coin1, down); break;
-            case 2: board.SetInput(LairInput.Coin2, down); break;
-            case 1: board.SetInput(LairInput.Service1, down); break;
-            case 3: board.SetInput(LairInput.Coin3, down); break;
-            case 6: board.SetInput(LairInput.Start, down); break;
-            case 4: board.SetInput(LairInput.JoyUp, down); break;
-            case 23: board.SetInput(LairInput.JoyDown, down); break;
-            case 9: board.SetInput(LairInput.JoyLeft, down); break;
-            case 10: board.SetInput(LairInput.JoyRight, down); break;
-            case 20: board.SetInput(LairInput.Button1, down); break;
-            case 21: board.SetInput(LairInput.Button2, down); break;
-            case 22: board.SetInput(LairInput.Button3, down); break;
+            case 0: board.SetInput(LairInput.Up, down); break;
+            case 2: board.SetInput(LairInput.Down, down); break;
+            case 1: board.SetInput(LairInput.Left, down); break;
+            case 3: board.SetInput(LairInput.Right, down); break;
+            case 6: board.SetInput(LairInput.Sword, down); break;
+            case 4: board.SetInput(LairInput.Start1, down); break;
+            case 23: board.SetInput(LairInput.Start2, down); break;
+            case 9: board.SetInput(LairInput.Coin1, down); break;
+            case 10: board.SetInput(LairInput.Coin2, down); break;
+            case 20: board.SetInput(LairInput.Skill0, down); break;
+            case 21: board.SetInput(LairInput.Skill1, down); break;
+            case 22: board.SetInput(LairInput.Skill2, down); break;
             // Test mode toggles on the press only.
             case 14:
                 if (down)
@@ -848,7 +848,7 @@ public sealed class RomEngine
         {
             if (!squelched)
             {
-                player.TryGetCurrentFrame(ref frame);
+                player.TryGetCurrentFrame(out frame);
             }
             if (frame is not null)
             {

@@ -259,7 +259,7 @@ public sealed class SdqEngine
                 bindings, Log);
             var front = new InputFront(bindings, mapper, Log);
             var menu = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
-            front.Menu.Configure(audio: audioOut != null, video: true, keyboard: true);
+            front.Menu.Configure(audioOut != null, true, true);
             // The DIP switch rows: the handler writes the two game bytes.
             var dips = DipMenuSession.Attach("sdq", _o, front.Menu,
                 bytes => { board.Options.DipA = bytes[0]; board.Options.DipB = bytes[1]; }, Log);
@@ -331,7 +331,7 @@ public sealed class SdqEngine
                     break;
                 }
                 // Events first, so a keypress takes effect this pass rather than the next.
-                while (display.TryPollEvent(ref windowEvent))
+                while (display.TryPollEvent(out windowEvent))
                     if (HandleEvent(in windowEvent)) stop = true;
                 // Injected input, timed from the start of the loop so a test replays it reliably.
                 while (inject.TryTake(now, out var ev))
@@ -394,7 +394,7 @@ public sealed class SdqEngine
                 long machineDone = clock.Ticks;
 
                 // The disc's video: the frame due at the machine's time, at most one new frame per pass.
-                if (!discShown && player.TryGetCurrentFrame(ref frame))
+                if (!discShown && player.TryGetCurrentFrame(out frame))
                 {
                     // The frame is disposed on every pass. The variable is reused through ref on
                     // the next TryGetCurrentFrame call.
@@ -562,11 +562,11 @@ public sealed class SdqEngine
     /// ignored rather than mapped onto an arbitrary switch.</summary>
     private static string ArcadeName(int code) => code switch
     {
-        ArcadeInput.Up => "up", ArcadeInput.Down => "down", ArcadeInput.Left => "left",
-        ArcadeInput.Right => "right", ArcadeInput.Button1 or ArcadeInput.Button2 => "button",
-        ArcadeInput.Start1 => "start", ArcadeInput.Start2 => "start 2",
-        ArcadeInput.Coin1 => "coin 1", ArcadeInput.Coin2 => "coin 2",
-        ArcadeInput.Test => "test switch", ArcadeInput.Pause => "pause",
+        InputMapper.Up => "up", InputMapper.Down => "down", InputMapper.Left => "left",
+        InputMapper.Right => "right", InputMapper.Fire0 or InputMapper.Combined => "button",
+        InputMapper.Start1 => "start", InputMapper.Start2 => "start 2",
+        InputMapper.Coin1 => "coin 1", InputMapper.Coin2 => "coin 2",
+        InputMapper.Service => "test switch", InputMapper.Pause => "pause",
         _ => $"code {code}",
     };
 
@@ -576,26 +576,26 @@ public sealed class SdqEngine
         switch (code)
         {
             // The control panel's switches. The fire buttons sit on both plugs as one shared switch.
-            case ArcadeInput.Up: board.SetInput(SdqInput.P1Up, down); return;
-            case ArcadeInput.Down: board.SetInput(SdqInput.P1Down, down); return;
-            case ArcadeInput.Left: board.SetInput(SdqInput.P1Left, down); return;
-            case ArcadeInput.Right: board.SetInput(SdqInput.P1Right, down); return;
+            case InputMapper.Up: board.SetInput(SdqInput.P1Up, down); return;
+            case InputMapper.Down: board.SetInput(SdqInput.P1Down, down); return;
+            case InputMapper.Left: board.SetInput(SdqInput.P1Left, down); return;
+            case InputMapper.Right: board.SetInput(SdqInput.P1Right, down); return;
             // Both player fire inputs follow every fire button, so either button presses the one
             // shared switch.
-            case ArcadeInput.Button1 or ArcadeInput.Button2:
+            case InputMapper.Fire0 or InputMapper.Combined:
                 board.SetInput(SdqInput.P1Fire, down);
                 board.SetInput(SdqInput.P2Fire, down);
                 return;
-            case ArcadeInput.Start1: board.SetInput(SdqInput.Start1, down); return;
-            case ArcadeInput.Start2: board.SetInput(SdqInput.Start2, down); return;
-            case ArcadeInput.Coin1: board.SetInput(SdqInput.Coin1, down); return;
-            case ArcadeInput.Coin2: board.SetInput(SdqInput.Coin2, down); return;
-            case ArcadeInput.Test:
+            case InputMapper.Start1: board.SetInput(SdqInput.Start1, down); return;
+            case InputMapper.Start2: board.SetInput(SdqInput.Start2, down); return;
+            case InputMapper.Coin1: board.SetInput(SdqInput.Coin1, down); return;
+            case InputMapper.Coin2: board.SetInput(SdqInput.Coin2, down); return;
+            case InputMapper.Service:
                 // Only the press acts, and it flips the switch. The release is ignored, so service
                 // mode stays on until the next press.
                 if (down) board.SetInput(SdqInput.ServiceMode, !board.GetInput(SdqInput.ServiceMode));
                 return;
-            case ArcadeInput.Pause:
+            case InputMapper.Pause:
                 // The next pass evaluates the gate.
                 if (down) _pauseToggle = true;
                 return;
@@ -618,7 +618,7 @@ public sealed class SdqEngine
         {
             // While blanked no frame is fetched, so the null branch composes the overlay alone
             // over an empty picture.
-            if (!squelched) player.TryGetCurrentFrame(ref frame);
+            if (!squelched) player.TryGetCurrentFrame(out frame);
             if (frame != null)
                 Compositor.Compose(frame.Y, frame.U, frame.V, frame.Width, frame.Height,
                     overlay.Pixels, overlay.Width, overlay.Height, width, height, buffer);
