@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using RennoRex.App.Cli;
 using RennoRex.Boards.Lair;
 using TestKit;
@@ -45,11 +44,11 @@ public class AceJobsTests
     {
         var catalog = AceRunner.Run(["catalog", "--json"]);
         Assert.Equal(0, catalog.ExitCode);
-        using var doc = JsonDocument.Parse(catalog.Stdout);
-        var ids = doc.RootElement.GetProperty("games").EnumerateArray().Select(g => g.GetProperty("id").GetString()).ToList();
-        Assert.Equal(Games.Append("singe").Order(), ids.Order());
-        // The launcher reads one type name per kind: flag, not switch; float, not double.
-        var types = Regex.Matches(catalog.Stdout, "\"type\": \"(\\w+)\"").Select(m => m.Groups[1].Value).ToHashSet();
+        // The launcher's own reader takes it: every game, and one type name per kind (flag, not
+        // switch; float, not double).
+        var read = Ace.Core.Catalog.CatalogLoader.Parse(catalog.Stdout);
+        Assert.Equal(Games.Append("singe").Order(), read.Games.Select(g => g.Id).Order());
+        var types = read.Games.SelectMany(g => g.Groups).SelectMany(g => g.Options).Select(o => o.Type).ToHashSet();
         Assert.Contains("flag", types);
         Assert.Contains("float", types);
         Assert.DoesNotContain("switch", types);

@@ -64,7 +64,7 @@ public class SingeGameTests
 
         // 176x144 at 11:9, the overlay half of that: one overlay pixel is two screenshot pixels.
         var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
-        var before = PngDecoder.Load(files[1]);   // at 2 s
+        var before = PngDecoder.Load(files[0]);   // at 2 s
         var after = PngDecoder.Load(files[^1]);   // at 4 s
         Assert.True(Red(Pixel(before, 20, 20)));
         Assert.False(Red(Pixel(after, 20, 20)));
@@ -76,6 +76,22 @@ public class SingeGameTests
             var (r, g, b) = Pixel(shot, 170, 140);
             Assert.True(r + g + b > 120);
         }
+    }
+
+    [Fact]
+    public void AVolumeChosenInThePauseMenuIsHandedBackAtExit()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ace-singe-" + Guid.NewGuid().ToString("N"));
+        var disc = DiscMaker.Make(dir, frames: 4);
+        var script = Path.Combine(dir, "game.singe");
+        File.WriteAllText(script, "discPlay()\n");
+
+        // F10 opens the menu; Down selects the volume, Right twice raises it by two steps.
+        var run = AceRunner.Run(["singe", "--script", script, "--framefile", disc.FrameFile, "--max-seconds", "3", "--volume", "0.5",
+            "--inject", "menu@1,down@1.4,right@1.6,right@1.8", "--write-dir", Path.Combine(dir, "saved")], window: true);
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains("pause menu opened", run.Stdout);
+        Assert.EndsWith("ace-settings {\"volume\":0.7}", run.Stdout.TrimEnd());
     }
 
     [Fact]

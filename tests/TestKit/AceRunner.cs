@@ -30,9 +30,11 @@ public static class AceRunner
 
     /// <summary>
     /// Runs ace with <paramref name="args" />; <paramref name="window" /> puts it under a virtual
-    /// display. The process is killed after <paramref name="timeoutSeconds" />.
+    /// display; <paramref name="environment" /> adds variables (ACE_DEBUG_WAV, say). The process is
+    /// killed after <paramref name="timeoutSeconds" />.
     /// </summary>
-    public static Result Run(IEnumerable<string> args, bool window = false, int timeoutSeconds = 60)
+    public static Result Run(IEnumerable<string> args, bool window = false, int timeoutSeconds = 60,
+        IReadOnlyDictionary<string, string>? environment = null)
     {
         var start = new ProcessStartInfo
         {
@@ -50,6 +52,8 @@ public static class AceRunner
         foreach (var a in command.Skip(1)) start.ArgumentList.Add(a);
         start.Environment["SDL_AUDIO_DRIVER"] = "dummy";
         if (Lua51 != null) start.Environment["RENNOREX_LUA51"] = Lua51;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+            start.Environment[name] = value;
 
         using var process = Process.Start(start)!;
         var stdout = process.StandardOutput.ReadToEndAsync();

@@ -71,7 +71,7 @@ public sealed partial class Engine
         // asked size. Every font opened is closed by Cleanup.
         var fonts = new List<ITextFont>();
         bool ttf = SdlTtf.TryInit(ttfDirectory, sdlDirectory);
-        if (!ttf) Log("fonts: SDL3_ttf is not available (" + SdlTtf.InitError + "); scripts' text uses the built-in block font");
+        if (!ttf) Log("fonts: SDL3_ttf is not available (" + SdlTtf.InitError?.Split('\n')[0].TrimEnd(':', ' ') + "); scripts' text uses the built-in block font");
         ITextFont LoadFont(string path, double size)
         {
             if (!File.Exists(path)) return null;
@@ -160,12 +160,13 @@ public sealed partial class Engine
         var pauseGate = new PauseGate();
         bool dirty = true, quit = false, firstPicture = false;
         int shownFrame = -1, shotIndex = 0;
-        double nextShot = _o.ScreenshotDirectory != null ? 0 : double.MaxValue;
+        double nextShot = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
         if (_o.ScreenshotDirectory != null) Directory.CreateDirectory(_o.ScreenshotDirectory);
         byte[] shotBuffer = null;
         long allocatedAtStart = GC.GetTotalAllocatedBytes(false);
         var gcAtStart = (GC.CollectionCount(0), GC.CollectionCount(1), GC.CollectionCount(2));
         long loopEnd = 0;
+        double framePeriod = info.FramePeriodSeconds, nextPacerTick = 0;
 
         bool HandleEvent(in PlatformEvent e)
         {
@@ -219,18 +220,37 @@ public sealed partial class Engine
             }
 
             disc.Update();
-            while (disc.TryTakeFrame(out _)) stats.VideoFrameEvents++;
-            if (!pauseGate.Paused)
+            int frameEvents = 0;
+            while (disc.TryTakeFrame(out _)) frameEvents++;
+            stats.VideoFrameEvents += frameEvents;
+            // The script ticks once a disc frame: with every frame the disc reports (the ones
+            // past the first in one pass are caught up), and at the frame rate while the picture
+            // stands still.
+            int ticks = frameEvents;
+            if (ticks > 0)
+            {
+                stats.CatchUpTicks += ticks - 1;
+                nextPacerTick = elapsed + framePeriod;
+            }
+            else if (elapsed >= nextPacerTick)
+            {
+                ticks = 1;
+                stats.PacerTicks++;
+                nextPacerTick = Math.Max(nextPacerTick + framePeriod, elapsed);
+            }
+            for (int t = 0; t < ticks && !pauseGate.Paused; t++)
             {
                 // Queued inputs and sound completions reach the script, then its overlay update.
+                long tickStart = clock.Ticks;
                 CallbackResult update = host.Tick();
                 stats.Ticks++;
+                if (clock.SecondsBetween(tickStart, clock.Ticks) > framePeriod) stats.SlowTicks++;
                 if (update.Called && update.OverlayChanged) dirty = true;
-                if (host.QuitRequested)
-                {
-                    Log("the script asked to quit");
-                    break;
-                }
+            }
+            if (host.QuitRequested)
+            {
+                Log("the script asked to quit");
+                break;
             }
 
             if (player.TryGetCurrentFrame(out VideoFrame frame))

@@ -727,7 +727,7 @@ private static void RenderOverlay(InterstellarBoard board, IOverlayCanvas canvas
             string directory = _o.ScreenshotDirectory;
             // Invariant culture keeps the '.' in names like shot_007_035.0s.png.
             string shotPath = Path.Combine(directory, string.Create(CultureInfo.InvariantCulture, $"shot_{index:000}_{elapsed:000.0}s.png"));
-            File.WriteAllBytes(shotPath, PngEncoder.Encode(width, height, buffer));
+            File.WriteAllBytes(shotPath, PngEncoder.Encode(width, height, buffer, 3));
             Log($"screenshot {Path.GetFileName(shotPath)} (disc frame {board.Player.CurrentFrame}, shown video frame {frame?.Number.ToString() ?? "none"}, {(squelched ? "search blanking" : "video")})");
         }
         finally

@@ -1,0 +1,156 @@
+using System.Text;
+using RennoRex.App.Audio;
+using RennoRex.App.Cli;
+using RennoRex.App.Graphics;
+using RennoRex.Machine.Roms;
+using TestKit;
+
+namespace RennoRex.App.Tests;
+
+/// <summary>
+/// Issue 9: what the tests of the three games on the Cobra board (cobra, bega, roadblaster) share.
+/// The main 6502 draws a Layer B character, a Layer D character beside it and a Layer B strip sprite
+/// over both, then over the ACIA commands the LDP-1000 to stop at picture 12 and to play, and once
+/// that clip is over to search picture 4. A coin makes it send the sound 6502 a command (which sets a 501 Hz tone on the first
+/// AY-3-8910) and search picture 20; button 1 takes the sprite away. Only the disc frame numbers
+/// differ between the games (each engine maps disc frames to pictures its own way).
+/// </summary>
+internal static class CobraKit
+{
+    /// <summary>The pictures the program asks for: played to, searched, searched after the coin.</summary>
+    public const int Stop = 12, First = 4, AfterCoin = 20;
+
+    /// <summary>Main 6502 at FF00; the command strings follow at FF8B.</summary>
+    static readonly byte[] Main =
+    [
+        0xA2, 0xFF, 0x9A,                   // FF00 LDX #FF ; TXS
+        0xA9, 0x03, 0x8D, 0x06, 0x10,       // FF03 LDA #03 ; STA 1006     ACIA master reset
+        0xA9, 0x15, 0x8D, 0x06, 0x10,       // FF08 LDA #15 ; STA 1006     8 bits, no IRQ
+        0xA9, 0xC0, 0x8D, 0x07, 0x18,       // FF0D LDA #C0 ; STA 1807     pen 7 of palettes 0 and 1
+        0x8D, 0x0F, 0x18,                   // FF12 STA 180F
+        0xA9, 0x38, 0x8D, 0x27, 0x18,       // FF15 LDA #38 ; STA 1827     pen 7 of palette 4
+        0xA9, 0x07, 0x8D, 0x2F, 0x18,       // FF1A LDA #07 ; STA 182F     pen 7 of palette 5 (sprites)
+        0xA9, 0x04, 0x8D, 0x8A, 0x29,       // FF1F LDA #04 ; STA 298A     Layer B row 12, column 10: code 4
+        0x8D, 0x8B, 0x39, 0x8D, 0x8B, 0x3D, // FF24 STA 398B ; STA 3D8B    Layer D column 11: code 4, palette 4
+        0xA9, 0x01, 0x8D, 0x00, 0x28,       // FF2A LDA #01 ; STA 2800     strip sprite 0 on,
+        0x8D, 0x01, 0x28,                   // FF2F STA 2801               code 1,
+        0xA9, 0x5C, 0x8D, 0x02, 0x28,       // FF32 LDA #5C ; STA 2802     line 92 (the frame is transposed),
+        0xA9, 0x54, 0x8D, 0x03, 0x28,       // FF37 LDA #54 ; STA 2803     column 84
+        0xA2, 0x00, 0x20, 0x70, 0xFF,       // FF3C LDX #0 ; JSR sends     stop frame, play
+        0x20, 0x7F, 0xFF,                   // FF41 JSR receive            the clip is over
+        0xA2, 0x09, 0x20, 0x70, 0xFF,       // FF44 LDX #9 ; JSR sends     search
+        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF49 LDA 1001 ; AND #40     coin?
+        0xF0, 0x11,                         // FF4E BEQ FF61
+        0xA9, 0x01, 0x8D, 0x04, 0x10,       // FF50 LDA #1 ; STA 1004      sound command
+        0xA2, 0x12, 0x20, 0x70, 0xFF,       // FF55 LDX #18 ; JSR sends    search
+        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF5A LDA 1001 ; AND #40
+        0xD0, 0xF9,                         // FF5F BNE FF5A               until the coin is let go
+        0xAD, 0x00, 0x10, 0x29, 0x10,       // FF61 LDA 1000 ; AND #10     button 1 (active low)?
+        0xD0, 0xE1,                         // FF66 BNE FF49
+        0xA9, 0x00, 0x8D, 0x00, 0x28,       // FF68 LDA #0 ; STA 2800      sprite off
+        0x4C, 0x49, 0xFF,                   // FF6D JMP FF49
+        0xBD, 0x8B, 0xFF, 0xF0, 0x06,       // FF70 sends: LDA FF8B,X ; BEQ FF7B
+        0x20, 0x7C, 0xFF, 0xE8, 0xD0, 0xF5, // FF75 JSR send ; INX ; BNE FF70
+        0x60,                               // FF7B RTS
+        0x8D, 0x07, 0x10,                   // FF7C send: STA 1007
+        0xAD, 0x06, 0x10, 0x29, 0x01,       // FF7F receive: LDA 1006 ; AND #1
+        0xF0, 0xF9,                         // FF84 BEQ FF7F
+        0xAD, 0x07, 0x10, 0x60,             // FF86 LDA 1007 ; RTS         the reply
+        0x40,                               // FF8A RTI
+    ];
+
+    /// <summary>Sound 6502 at E000: waits for a command, then AY 1 registers 0, 1, 7, 8: period 187
+    /// (1.5 MHz / 16 / 187 = 501 Hz), tone A alone, full volume.</summary>
+    static readonly byte[] Sound =
+    [
+        0xAD, 0x00, 0xA0, 0xF0, 0xFB,       // E000 LDA A000 ; BEQ E000
+        0xA9, 0x00, 0x8D, 0x00, 0x40, 0xA9, 0xBB, 0x8D, 0x00, 0x20, // E005 register 0 = BB
+        0xA9, 0x01, 0x8D, 0x00, 0x40, 0xA9, 0x00, 0x8D, 0x00, 0x20, // E00F register 1 = 00
+        0xA9, 0x07, 0x8D, 0x00, 0x40, 0xA9, 0x3E, 0x8D, 0x00, 0x20, // E019 register 7 = 3E
+        0xA9, 0x08, 0x8D, 0x00, 0x40, 0xA9, 0x0F, 0x8D, 0x00, 0x20, // E023 register 8 = 0F
+        0x4C, 0x2D, 0xE0,                   // E02D JMP E02D
+        0x40,                               // E030 RTI
+    ];
+
+    /// <summary>The set's code: the main program ending at FFFF whatever the ROM's size, its
+    /// command strings with the game's disc frames, the sound program, and the graphics: three
+    /// planes set in bytes 20-3F, so character 4 and sprite 1 are solid pen 7.</summary>
+    static (string Region, int Offset, byte[] Bytes)[] Code(GameDefinition def, int discOffset)
+    {
+        int top = def.Regions[0].Size - 0x10000;
+        byte[] strings = Encoding.ASCII.GetBytes(
+            $"D{Stop + discOffset:00000}@@\0VC{First + discOffset:00000}@\0VC{AfterCoin + discOffset:00000}@\0");
+        byte[] solid = Enumerable.Repeat((byte)0xFF, 32).ToArray();
+        return
+        [
+            ("maincpu", top + 0xFF00, Main), ("maincpu", top + 0xFF8B, strings),
+            ("maincpu", top + 0xFFFA, [0x8A, 0xFF, 0x00, 0xFF, 0x8A, 0xFF]),
+            ("soundcpu", 0, Sound), ("soundcpu", 0x1FFA, [0x30, 0xE0, 0x00, 0xE0, 0x30, 0xE0]),
+            .. from region in new[] { "gfx0", "gfx1" } from plane in new[] { 0, 0x2000, 0x4000 } select (region, plane + 0x20, solid),
+        ];
+    }
+
+    /// <summary>
+    /// Runs <c>ace rom GAME</c> on the made set and disc and checks the screenshots: the character of
+    /// Layer B in <paramref name="b" />, the sprite over it in <paramref name="sprite" />, Layer D over
+    /// the sprite in <paramref name="d" />, the searched disc picture around them; after the coin and
+    /// button 1 the picture searched then without the sprite; the tone after the coin only. (Pictures
+    /// are only checked after searches: a clip's video runs on in wall time while the program runs in
+    /// its own, so where it stops depends on the machine's load.)
+    /// </summary>
+    public static void Plays(string game, GameDefinition def, int discOffset, (int R, int G, int B) b, (int R, int G, int B) sprite, (int R, int G, int B) d)
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 24, toneHz: 1500, seconds: 1);
+        string roms = ShotKit.RomSet(def, Path.Combine(dir, "roms"), Code(def, discOffset));
+        string shots = Path.Combine(dir, "shots");
+        string wav = Path.Combine(dir, "sound.wav");
+
+        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--max-seconds", "7",
+            "--inject", "coin@4,lctrl@4.5", "--screenshot-dir", shots, "--screenshot-every", "0.5"], window: true,
+            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
+        Assert.True(files.Length >= 13, run.Stdout);
+        Assert.Contains($"clip finished at stop frame {Stop + discOffset}", run.Stdout);
+        // At 3.5 s: picture 4, under both characters and the sprite.
+        var before = PngDecoder.Load(files[6]);
+        Assert.Equal(First, ShotKit.Picture(before, disc.Frames));
+        Assert.Equal(b, ShotKit.Overlay(before, 81, 91));
+        Assert.Equal(sprite, ShotKit.Overlay(before, 85, 92));
+        Assert.Equal(d, ShotKit.Overlay(before, 91, 91));
+        Assert.Equal(sprite, ShotKit.Overlay(before, 97, 97));
+        // At 7 s: picture 20, searched after the coin; button 1 took the sprite away.
+        var after = PngDecoder.Load(files[^1]);
+        Assert.Equal(AfterCoin, ShotKit.Picture(after, disc.Frames));
+        Assert.Equal(b, ShotKit.Overlay(after, 85, 92));
+        Assert.Equal(d, ShotKit.Overlay(after, 91, 91));
+        Assert.NotEqual(sprite, ShotKit.Overlay(after, 97, 97));
+        // The sound 6502's tone only after the coin.
+        var sound = WavReader.ReadStereo(wav, 48000);
+        Assert.True(ShotKit.Tone(sound, 501, ^48000..) > 10 * ShotKit.Tone(sound, 501, 24000..144000));
+    }
+
+    /// <summary>A set whose <paramref name="file" /> is the wrong size, then one without it: each stops
+    /// with the loader's message and the missing-files exit code, before any picture.</summary>
+    public static void RomProblemStops(string game, GameDefinition def, string file)
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 4);
+        var files = def.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.Name == file ? f.ExpectedFileSize / 2 : f.ExpectedFileSize, f.Crc));
+        string wrongSet = RomMaker.Build(Path.Combine(dir, "wrong"), def.Name, files);
+        string missingSet = RomMaker.Build(Path.Combine(dir, "missing"), def.Name, files.Where(f => f.Name != file));
+
+        var wrong = AceRunner.Run(["rom", game, "--roms", wrongSet, "--framefile", disc.FrameFile], window: true);
+        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
+        Assert.Contains($"size mismatch in '{file}', expected 8192 bytes, got 4096", wrong.Stderr);
+
+        var gone = AceRunner.Run(["rom", game, "--roms", missingSet, "--framefile", disc.FrameFile], window: true);
+        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
+        Assert.Contains(file, gone.Stderr);
+        Assert.Contains("missing", gone.Stderr);
+        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
+    }
+}

@@ -1,0 +1,174 @@
+using RennoRex.App.Audio;
+using RennoRex.App.Cli;
+using RennoRex.App.Graphics;
+using RennoRex.Boards.Lair;
+using RennoRex.Laserdisc;
+using RennoRex.Machine.Roms;
+using TestKit;
+
+namespace RennoRex.App.Tests;
+
+/// <summary>
+/// Issue 7: <c>ace rom lair</c> and <c>ace rom ace</c> play a ROM set this test writes. The Z80
+/// lights player 2's first LED digit, searches the player to a frame and plays; when the input
+/// the test injects reads low it lights player 1's first digit instead, searches to a later frame,
+/// plays, and sets a 500 Hz tone on the AY-3-8910.
+/// </summary>
+public class LairTests
+{
+    static readonly byte[] Program =
+    [
+        0x31, 0x00, 0xA8,                   // 00 LD SP,A800
+        0x21, 0x00, 0x01, 0x11, 0x30, 0xE0, // 03 LD HL,0100 ; LD DE,E030
+        0x01, 0x10, 0x00, 0xED, 0xB0,       // 09 LD BC,16 ; LDIR               LED table 1
+        0x21, 0x40, 0x00, 0x06, 0x05,       // 0E LD HL,0040 ; LD B,5
+        0xCD, 0x60, 0x00,                   // 13 CALL 60                       first frame, play
+        0x3A, 0x00, 0x00, 0xE6, 0x00,       // 16 LD A,(input) ; AND mask       (set per game)
+        0x20, 0xF9,                         // 1B JR NZ,16                      until the input reads low
+        0x21, 0x10, 0x01, 0x11, 0x30, 0xE0, // 1D LD HL,0110 ; LD DE,E030
+        0x01, 0x10, 0x00, 0xED, 0xB0,       // 23 LD BC,16 ; LDIR               LED table 2
+        0x21, 0x48, 0x00, 0x06, 0x05,       // 28 LD HL,0048 ; LD B,5
+        0xCD, 0x60, 0x00,                   // 2D CALL 60                       second frame, play
+        0x21, 0x50, 0x00, 0x06, 0x04,       // 30 LD HL,0050 ; LD B,4
+        0xCD, 0x80, 0x00,                   // 35 CALL 80                       the tone
+        0x18, 0xFE,                         // 38 JR $
+    ];
+
+    /// <summary>At 60: B bytes from HL to the player, each written to E020 and latched by control bit 5 going low at E008.</summary>
+    static readonly byte[] Send =
+    [
+        0x7E, 0x32, 0x20, 0xE0,             // 60 LD A,(HL) ; LD (E020),A
+        0x3E, 0x10, 0x32, 0x08, 0xE0,       // 64 LD A,10 ; LD (E008),A
+        0x3E, 0x30, 0x32, 0x08, 0xE0,       // 69 LD A,30 ; LD (E008),A
+        0x23, 0x10, 0xEF, 0xC9,             // 6E INC HL ; DJNZ 60 ; RET
+    ];
+
+    /// <summary>At 80: B register/value pairs from HL to the AY-3-8910 (select E010, data E000).</summary>
+    static readonly byte[] Psg =
+    [
+        0x7E, 0x32, 0x10, 0xE0, 0x23,       // 80 LD A,(HL) ; LD (E010),A ; INC HL
+        0x7E, 0x32, 0x00, 0xE0, 0x23,       // 85 LD A,(HL) ; LD (E000),A ; INC HL
+        0x10, 0xF4, 0xC9,                   // 8A DJNZ 80 ; RET
+    ];
+
+    /// <summary>Tone A period 250 (2 MHz / 16 / 250 = 500 Hz), tone A alone, full volume.</summary>
+    static readonly byte[] Tone = [0x00, 0xFA, 0x01, 0x00, 0x07, 0x3E, 0x08, 0x0F];
+
+    /// <summary>Sixteen LED nibbles, blank (15) but for an 8 in <paramref name="digit" />.</summary>
+    static byte[] Led(int digit) => [.. Enumerable.Range(0, 16).Select(i => (byte)(i == digit ? 8 : 15))];
+
+    /// <summary>Three digits, Enter, Play.</summary>
+    static byte[] Search(int frame) => [.. $"{frame:000}".Select(c => LdpCodes.DigitBytes[c - '0']), LdpCodes.Enter, LdpCodes.Play];
+
+    /// <summary>The ROM set of <paramref name="profile" />: the program waiting on the input at <paramref name="input" /> (active-low <paramref name="mask" />).</summary>
+    static string RomSet(GameProfile profile, string dir, ushort input, byte mask)
+    {
+        byte[] program = [.. Program];
+        (program[0x17], program[0x18], program[0x1A]) = ((byte)input, (byte)(input >> 8), mask);
+        // Disc frames are the made disc's pictures plus the game's file offset (151 Lair, 2 Ace).
+        int offset = profile.SdFileOffset;
+        return ShotKit.RomSet(profile.Definition, dir,
+        [
+            ("maincpu", 0, program), ("maincpu", 0x40, Search(offset + 5)), ("maincpu", 0x48, Search(offset + 70)),
+            ("maincpu", 0x50, Tone), ("maincpu", 0x60, Send), ("maincpu", 0x80, Psg),
+            ("maincpu", 0x100, Led(0)), ("maincpu", 0x110, Led(8)),
+        ]);
+    }
+
+    /// <summary>
+    /// Lair waits for coin 1 (C010 bit 2, key 5) with the LEDs in the side pillars; Ace for its
+    /// first skill button (C008 bit 5, key 7, GameActions code 20) with the LEDs over the picture.
+    /// </summary>
+    [Theory]
+    [InlineData("lair", 0xC010, 0x04, "coin", "auto")]
+    [InlineData("ace", 0xC008, 0x20, "7", "over")]
+    public void PlaysTheProgramsFramesWithItsLedsAndAnInputChangesWhatItDoes(string game, int input, int mask, string key, string hud)
+    {
+        var profile = GameProfile.ByName(game)!;
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 120, seconds: 4);
+        string roms = RomSet(profile, Path.Combine(dir, "roms"), (ushort)input, (byte)mask);
+        string shots = Path.Combine(dir, "shots");
+        string wav = Path.Combine(dir, "sound.wav");
+
+        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--no-step-calibration",
+            "--max-seconds", "4", "--inject", $"{key}@1.5", "--screenshot-dir", shots, "--screenshot-every", "0.5",
+            "--hud", hud, "--write-dir", Path.Combine(dir, "saved")], window: true,
+            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
+        Assert.True(files.Length >= 6, run.Stdout);
+        // At 1 s: the disc plays on from picture 5; player 2's digit (right) is lit, player 1's not.
+        var before = PngDecoder.Load(files[1]);
+        Assert.InRange(Picture(before, disc.Frames), 6, 69);
+        Assert.True(LitLed(before, right: true) > 10 && LitLed(before, right: false) == 0, run.Stdout);
+        // At 3 s: after the input the disc went on to picture 70 and plays; the digits swapped.
+        var after = PngDecoder.Load(files[5]);
+        Assert.InRange(Picture(after, disc.Frames), 71, disc.Frames - 1);
+        Assert.True(LitLed(after, right: false) > 10 && LitLed(after, right: true) == 0, run.Stdout);
+        // The pillars make the shot the window's size; over the picture it keeps the video's height.
+        Assert.Equal(hud == "auto" ? 720 : DiscMaker.Height, after.Height);
+        // The AY-3-8910's 500 Hz tone is heard after the input only.
+        var sound = WavReader.ReadStereo(wav, 48000);
+        Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 12000..60000));
+    }
+
+    [Fact]
+    public void AWrongOrMissingChipStopsWithTheLoadersMessage()
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 4);
+        var files = LairGame.Definition.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc)).ToList();
+        // dl_f2_u2.bin with another CRC; then a set without it.
+        string wrongSet = RomMaker.Build(Path.Combine(dir, "wrong"), "lair",
+            files.Select(f => f.Name == "dl_f2_u2.bin" ? (f.Name, f.ExpectedFileSize, f.Crc ^ 1) : f));
+        string missing = RomMaker.Build(Path.Combine(dir, "missing"), "lair", files.Where(f => f.Name != "dl_f2_u2.bin"));
+
+        var wrong = AceRunner.Run(["rom", "lair", "--roms", wrongSet, "--framefile", disc.FrameFile], window: true);
+        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
+        Assert.Contains("lair: FAILED", wrong.Stderr);
+        Assert.Contains($"CRC mismatch in 'dl_f2_u2.bin', expected {LairGame.Definition.Regions[0].Files[1].Crc:x8}", wrong.Stderr);
+
+        var gone = AceRunner.Run(["rom", "lair", "--roms", missing, "--framefile", disc.FrameFile], window: true);
+        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
+        Assert.Contains("'dl_f2_u2.bin': missing", gone.Stderr);
+        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
+    }
+
+    /// <summary>
+    /// Which of the made disc's pictures the shot shows, read at the middle of the picture's
+    /// bottom edge (where neither the square, the LED strip nor a pillar lies); -1 for none.
+    /// </summary>
+    internal static int Picture(PngImage png, int frames)
+    {
+        int i = ((png.Height - 3) * png.Width + png.Width / 2) * 4;
+        var (r, g, b) = (png.Rgba[i], png.Rgba[i + 1], png.Rgba[i + 2]);
+        int best = -1, bestDistance = 30 * 30;
+        for (int n = 0; n < frames; n++)
+        {
+            var (y, u, v) = DiscMaker.Colour(n);
+            int c = y - 16, d = u - 128, e = v - 128;
+            int er = Math.Clamp((298 * c + 409 * e + 128) >> 8, 0, 255);
+            int eg = Math.Clamp((298 * c - 100 * d - 208 * e + 128) >> 8, 0, 255);
+            int eb = Math.Clamp((298 * c + 516 * d + 128) >> 8, 0, 255);
+            int distance = (r - er) * (r - er) + (g - eg) * (g - eg) + (b - eb) * (b - eb);
+            if (distance < bestDistance) (best, bestDistance) = (n, distance);
+        }
+        return best;
+    }
+
+    /// <summary>Lit LED segment pixels (the strip's and pillars' orange-red) in the shot's right or left half.</summary>
+    static int LitLed(PngImage png, bool right)
+    {
+        int count = 0;
+        for (int y = 0; y < png.Height; y++)
+            for (int x = right ? png.Width / 2 : 0; x < (right ? png.Width : png.Width / 2); x++)
+            {
+                int i = (y * png.Width + x) * 4;
+                if (png.Rgba[i] > 200 && png.Rgba[i + 1] < 100 && png.Rgba[i + 2] < 100) count++;
+            }
+        return count;
+    }
+}
