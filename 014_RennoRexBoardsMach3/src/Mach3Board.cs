@@ -189,9 +189,9 @@ public sealed class Mach3Board : IBus8088
     public bool GetInput(Mach3Input input) => _held[(int)input];
     public void ReleaseAllInputs()
     {
-        // Every input except Start1 is released; Start1 keeps the state it had, across Reset as
-        // well.
-        for (int i = 0; i < _held.Length; i++) if (i != (int)Mach3Input.Start1) _held[i] = false;
+        // Every input except the test switch is released; Test keeps the state it had, across Reset
+        // as well, since the program reads it at start-up.
+        for (int i = 0; i < _held.Length; i++) if (i != (int)Mach3Input.Test) _held[i] = false;
     }
 
     private static readonly byte[] IdleBits = { 0x21, 0x00 };

@@ -54,7 +54,7 @@ public class SingeGameTests
         var shots = Path.Combine(dir, "shots");
 
         var run = AceRunner.Run(["singe", "--script", Path.Combine(dir, "game.singe"), "--framefile", disc.FrameFile,
-            "--max-seconds", "5", "--inject", "lctrl@2.5", "--screenshot-dir", shots, "--screenshot-every", "2",
+            "--max-seconds", "5", "--inject", "lctrl@3", "--screenshot-dir", shots, "--screenshot-every", "2",
             "--write-dir", Path.Combine(dir, "saved")], window: true);
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using RennoRex.App.Audio;
 using RennoRex.App.Cli;
 using RennoRex.App.Graphics;
@@ -11,9 +12,10 @@ namespace RennoRex.App.Tests;
 /// Issue 9: what the tests of the three games on the Cobra board (cobra, bega, roadblaster) share.
 /// The main 6502 draws a Layer B character, a Layer D character beside it and a Layer B strip sprite
 /// over both, then over the ACIA commands the LDP-1000 to stop at picture 12 and to play, and once
-/// that clip is over to search picture 4. A coin makes it send the sound 6502 a command (which sets a 501 Hz tone on the first
-/// AY-3-8910) and search picture 20; button 1 takes the sprite away. Only the disc frame numbers
-/// differ between the games (each engine maps disc frames to pictures its own way).
+/// that clip is over to search picture 4. A coin makes it send the sound 6502 a command (which sets
+/// a 501 Hz tone on the first AY-3-8910) and search picture 20; button 1 takes the sprite away. Only
+/// the disc frame numbers differ between the games (each engine maps disc frames to pictures its
+/// own way).
 /// </summary>
 internal static class CobraKit
 {
@@ -106,24 +108,25 @@ internal static class CobraKit
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--max-seconds", "7",
-            "--inject", "coin@4,lctrl@4.5", "--screenshot-dir", shots, "--screenshot-every", "0.5"], window: true,
+        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--max-seconds", "8",
+            "--inject", "coin@5,lctrl@5.5", "--screenshot-dir", shots, "--screenshot-every", "0.5"], window: true,
             environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
-        var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
-        Assert.True(files.Length >= 13, run.Stdout);
         Assert.Contains($"clip finished at stop frame {Stop + discOffset}", run.Stdout);
-        // At 3.5 s: picture 4, under both characters and the sprite.
-        var before = PngDecoder.Load(files[6]);
+        // The log names each shot as it is taken (late, on a loaded machine): the last before the
+        // coin shows picture 4 under both characters and the sprite.
+        var taken = Regex.Matches(run.Stdout, @"screenshot (shot_\S+\.png)");
+        int coin = run.Stdout.IndexOf("inject: key", StringComparison.Ordinal);
+        var before = PngDecoder.Load(Path.Combine(shots, taken.Last(m => m.Index < coin).Groups[1].Value));
         Assert.Equal(First, ShotKit.Picture(before, disc.Frames));
         Assert.Equal(b, ShotKit.Overlay(before, 81, 91));
         Assert.Equal(sprite, ShotKit.Overlay(before, 85, 92));
         Assert.Equal(d, ShotKit.Overlay(before, 91, 91));
         Assert.Equal(sprite, ShotKit.Overlay(before, 97, 97));
-        // At 7 s: picture 20, searched after the coin; button 1 took the sprite away.
-        var after = PngDecoder.Load(files[^1]);
+        // The last: picture 20, searched after the coin; button 1 took the sprite away.
+        var after = PngDecoder.Load(Path.Combine(shots, taken[^1].Groups[1].Value));
         Assert.Equal(AfterCoin, ShotKit.Picture(after, disc.Frames));
         Assert.Equal(b, ShotKit.Overlay(after, 85, 92));
         Assert.Equal(d, ShotKit.Overlay(after, 91, 91));

@@ -10,7 +10,7 @@ namespace RennoRex.App.Tests;
 /// Issue 10: <c>ace rom firefox</c> plays a ROM set this test writes. The 6809 draws a red block
 /// on the alpha layer, lets the sound 6502 run and searches the player to disc frame 6 (picture
 /// 5); the left coin turns the block green, sends the 6502 a command (a 500 Hz tone on POKEY 0)
-/// and searches disc frame 16, then plays.
+/// and searches disc frame 16, then plays. With <c>--wav-out</c> the same program's tone is the file's sound.
 /// </summary>
 public class FirefoxTests
 {
@@ -56,10 +56,14 @@ public class FirefoxTests
         0xA9, 0xAF, 0x8D, 0x01, 0x20, 0x40,       // C015 AUDC1 AF (pure tone, volume 15) ; RTI
     ];
 
-    /// <summary>Character 1: colour 1 but for its last pixel (a box of one colour would be left out).</summary>
+    /// <summary>
+    /// The player commands (search 6, search 16, play forward), the reset and 6502 vectors, and
+    /// character 1: colour 1 but for its last pixel (a box of one colour would be left out).
+    /// </summary>
     static readonly (string Region, int Offset, byte[] Bytes)[] Code =
     [
-        ("maincpu", 0x03FC, [0x10, 0xCE, 0x08, 0x00]), ("maincpu", 0x0400, Main), ("maincpu", 0x0480, Send), ("maincpu", 0x0490, Delay),
+        ("maincpu", 0x03FC, [0x10, 0xCE, 0x08, 0x00]), ("maincpu", 0x0400, Main),
+        ("maincpu", 0x0480, Send), ("maincpu", 0x0490, Delay),
         ("maincpu", 0x0500, [0xF0, 0x00, 0x06, 0xF0, 0x00, 0x16, 0x00, 0xE0, 0x90]), ("maincpu", 0xBFFE, [0x43, 0xFC]),
         ("sound", 0x4000, Sound), ("sound", 0x7FFA, [0x03, 0xC0, 0x00, 0xC0, 0x1A, 0xC0]),
         ("chars", 32, [.. Enumerable.Repeat((byte)0x11, 31), 0x10]),
@@ -80,13 +84,15 @@ public class FirefoxTests
     public void PlaysTheProgramOverTheDiscAndACoinChangesWhatItDoes()
     {
         string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 90, seconds: 3);
+        var disc = DiscMaker.Make(dir, frames: 90);
         string roms = ShotKit.RomSet(FirefoxGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
+        string wav = Path.Combine(dir, "sound.wav");
 
         var run = AceRunner.Run(["rom", "firefox", "--roms", roms, "--framefile", disc.FrameFile,
             "--max-seconds", "6", "--inject", "coin@3", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--write-dir", Path.Combine(dir, "saved")], window: true);
+            "--write-dir", Path.Combine(dir, "saved")], window: true,
+            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
@@ -103,6 +109,9 @@ public class FirefoxTests
         Assert.InRange(a, 15, disc.Frames - 1);
         Assert.True(b > a, $"pictures {a} then {b}");
         Assert.True(Green(Overlay(late, 192, 224)));
+        // The POKEY tone is heard over the disc's sound after the coin only.
+        var sound = WavReader.ReadStereo(wav, 48000);
+        Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 24000..96000));
     }
 
     /// <summary>--wav-out: no window or disc; the sound is the 6502's POKEY tone, on the left (POKEYs 0-1), from the coin on.</summary>

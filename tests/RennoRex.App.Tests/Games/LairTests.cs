@@ -60,18 +60,22 @@ public class LairTests
     /// <summary>Three digits, Enter, Play.</summary>
     static byte[] Search(int frame) => [.. $"{frame:000}".Select(c => LdpCodes.DigitBytes[c - '0']), LdpCodes.Enter, LdpCodes.Play];
 
-    /// <summary>The ROM set of <paramref name="profile" />: the program waiting on the input at <paramref name="input" /> (active-low <paramref name="mask" />).</summary>
-    static string RomSet(GameProfile profile, string dir, ushort input, byte mask)
+    /// <summary>
+    /// The ROM set of <paramref name="profile" />: the program waiting on the input at <paramref name="input" /> (active-low
+    /// <paramref name="mask" />). Disc frames are the made disc's pictures plus <paramref name="offset" />, by default the game's
+    /// file offset (151 Lair, 2 Ace).
+    /// </summary>
+    static string RomSet(GameProfile profile, string dir, ushort input, byte mask, int? offset = null,
+        params (string Region, int Offset, byte[] Bytes)[] more)
     {
         byte[] program = [.. Program];
         (program[0x17], program[0x18], program[0x1A]) = ((byte)input, (byte)(input >> 8), mask);
-        // Disc frames are the made disc's pictures plus the game's file offset (151 Lair, 2 Ace).
-        int offset = profile.SdFileOffset;
+        int first = offset ?? profile.SdFileOffset;
         return ShotKit.RomSet(profile.Definition, dir,
         [
-            ("maincpu", 0, program), ("maincpu", 0x40, Search(offset + 5)), ("maincpu", 0x48, Search(offset + 70)),
+            ("maincpu", 0, program), ("maincpu", 0x40, Search(first + 5)), ("maincpu", 0x48, Search(first + 70)),
             ("maincpu", 0x50, Tone), ("maincpu", 0x60, Send), ("maincpu", 0x80, Psg),
-            ("maincpu", 0x100, Led(0)), ("maincpu", 0x110, Led(8)),
+            ("maincpu", 0x100, Led(0)), ("maincpu", 0x110, Led(8)), .. more,
         ]);
     }
 
@@ -113,6 +117,60 @@ public class LairTests
         // The AY-3-8910's 500 Hz tone is heard after the input only.
         var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 12000..60000));
+    }
+
+    /// <summary>The pause key (P, code 19) and then the pause menu (F10) each hold the disc picture until pressed again.</summary>
+    [Fact]
+    public void ThePauseKeyAndThePauseMenuHoldTheGame()
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 120, seconds: 4);
+        string roms = RomSet(GameProfile.Lair, Path.Combine(dir, "roms"), 0xC010, 0x04);
+        string shots = Path.Combine(dir, "shots");
+
+        var run = AceRunner.Run(["rom", "lair", "--roms", roms, "--framefile", disc.FrameFile, "--no-step-calibration",
+            "--max-seconds", "4.2", "--inject", "p@1.2,p@2.3,menu@2.6,menu@3.7", "--screenshot-dir", shots, "--screenshot-every", "0.5",
+            "--write-dir", Path.Combine(dir, "saved")], window: true);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains("] paused\n", run.Stdout.ReplaceLineEndings("\n"));
+        Assert.Contains("paused (menu)", run.Stdout);
+        var pictures = Directory.GetFiles(shots, "shot_*.png").Order().Select(f => Picture(PngDecoder.Load(f), disc.Frames)).ToArray();
+        Assert.True(pictures.Length >= 8, run.Stdout);
+        // Shots at 1.5 and 2 s (paused), 3 and 3.5 s (menu open); the picture moves on between and after.
+        Assert.Equal(pictures[2], pictures[3]);
+        Assert.Equal(pictures[5], pictures[6]);
+        Assert.True(pictures[1] <= pictures[2] && pictures[3] < pictures[5] && pictures[6] < pictures[7], string.Join(",", pictures));
+        Assert.Equal(2, Directory.GetFiles(shots, "menu_*.png").Length);
+    }
+
+    /// <summary>
+    /// Lair's step table (level pointers at 2108) with one step: no move entries, length 30, at disc
+    /// frame 1000; with --frame-offset 990 it starts at picture 10 of the made disc.
+    /// </summary>
+    [Fact]
+    public void TheStepTimingTableIsMadeOnceBeforeTheGameAndThenLoaded()
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 90, seconds: 3);
+        string roms = RomSet(GameProfile.Lair, Path.Combine(dir, "roms"), 0xC010, 0x04, 990,
+            ("maincpu", 0x2108, [0x0A, 0x21, 0x00, 0x22]), ("maincpu", 0x2200, [0x00, 0x00, 30, 0x00, 0x00, 0xE8, 0x03]));
+        string saved = Path.Combine(dir, "saved");
+        string[] args = ["rom", "lair", "--roms", roms, "--framefile", disc.FrameFile, "--frame-offset", "990",
+            "--max-seconds", "1.5", "--write-dir", saved];
+
+        var first = AceRunner.Run(args, window: true);
+        Assert.True(first.ExitCode == 0, first.Stdout + first.Stderr);
+        Assert.Contains("WARNING: no step timing table for this disc yet", first.Stdout);
+        Assert.Contains("step timing table ready: 1 steps", first.Stdout);
+        Assert.Contains(AppHost.ReadyLine, first.Stdout);
+        string table = Assert.Single(Directory.GetFiles(Path.Combine(saved, "step-calibration")));
+        Assert.StartsWith("1000,30,0,0,0,", File.ReadAllLines(table)[2]);
+
+        var second = AceRunner.Run(args, window: true);
+        Assert.True(second.ExitCode == 0, second.Stdout + second.Stderr);
+        Assert.Contains($"step timing table: 1 steps ({Path.GetFileName(table)})", second.Stdout);
+        Assert.DoesNotContain("no step timing table", second.Stdout);
     }
 
     [Fact]

@@ -75,7 +75,7 @@ public class SdqTests
     public void PlaysTheProgramOverTheDiscAndACoinChangesWhatItDoes()
     {
         string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 90, seconds: 3);
+        var disc = DiscMaker.Make(dir, frames: 90);
         string roms = ShotKit.RomSet(SdqGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");

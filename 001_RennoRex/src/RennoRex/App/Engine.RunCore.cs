@@ -153,6 +153,8 @@ public sealed partial class Engine
             host.Dispose();
             return ExitCodes.RuntimeFailure;
         }
+        // A script that names its game (singeSetGameName) gets that name in the title bar.
+        if (!string.IsNullOrEmpty(host.GameName)) display.Title = "ACE - " + host.GameName;
 
         var clock = MonotonicClock.Instance;
         long runStart = clock.Ticks;

@@ -131,14 +131,18 @@ public sealed class SoundMixer : ISoundService
         }
     }
 
-    /// <summary>Silences the side of an interleaved stereo block that is switched off.</summary>
+    /// <summary>
+    /// Applies the disc's channel switches to an interleaved stereo block: both on leaves it as
+    /// it is, both off silences it, and one alone is sent to both speakers.
+    /// </summary>
     public static void ApplyChannelMask(Span<short> stereo, bool left, bool right)
     {
         if (left && right) return;
         for (int i = 0; i + 1 < stereo.Length; i += 2)
         {
-            if (!left) stereo[i] = 0;
-            if (!right) stereo[i + 1] = 0;
+            short s = left ? stereo[i] : right ? stereo[i + 1] : (short)0;
+            stereo[i] = s;
+            stereo[i + 1] = s;
         }
     }
 }

@@ -221,8 +221,8 @@ public sealed class DiscAudioFeeder : IDisposable
 
         a.Fill(dst);
         var swapped = SwapChannels;
-        // Swapping changes which enable flag governs each output side; the mask then zeroes the
-        // disabled side.
+        // Swapping changes which enable flag governs each output side; the mask then sends a lone
+        // enabled side to both speakers.
         var playLeft = swapped ? _right : _left;
         var playRight = swapped ? _left : _right;
         SoundMixer.ApplyChannelMask(dst, playLeft, playRight);
