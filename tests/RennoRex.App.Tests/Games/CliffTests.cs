@@ -105,15 +105,21 @@ public class CliffTests
         }),
     ];
 
-    /// <summary>The 30i disc is mapped picture = disc frame - 9: disc frames 14 and 79 are pictures 5 and 70.</summary>
+    /// <summary>The program searching disc frames 14 and 79.</summary>
     static string RomSet(string dir) => ShotKit.RomSet(CliffGame.Definition, dir,
     [
         ("maincpu", 0, Program), ("maincpu", 0x80, Routines), ("maincpu", 0x200, Data),
         ("maincpu", 0x300, Search(14)), ("maincpu", 0x400, Search(79)), ("maincpu", 0x500, Scores(0x42)),
     ]);
 
-    [Fact]
-    public void PlaysTheProgramsFramesUnderItsOverlayAndACoinChangesWhatItDoes()
+    /// <summary>
+    /// The made disc as the 30i file (29.97 fps: picture = disc frame - 9, so 14 and 79 are pictures
+    /// 5 and 70) and, through --fps, as the 24p file (picture = 0.8 x (disc frame - 9) + 1: 5 and 57).
+    /// </summary>
+    [Theory]
+    [InlineData(null, 70)]
+    [InlineData("24000/1001", 57)]
+    public void PlaysTheProgramsFramesUnderItsOverlayAndACoinChangesWhatItDoes(string? fps, int second)
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 150, toneHz: 440, seconds: 5);
@@ -128,21 +134,20 @@ public class CliffTests
 
         var run = AceRunner.Run(["rom", "cliff", "--roms", roms, "--framefile", disc.FrameFile,
             "--max-seconds", "4.5", "--inject", "coin@1.5", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--write-dir", saved], window: true,
+            "--write-dir", saved, .. fps is null ? Array.Empty<string>() : ["--fps", fps]], window: true,
             environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
-        var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
-        Assert.True(files.Length >= 7, run.Stdout);
-        // At 1 s: the disc plays on from picture 5 around the blue block (overlay 32-63, 32-63).
-        var before = PngDecoder.Load(files[1]);
-        Assert.InRange(LairTests.Picture(before, disc.Frames), 6, 69);
+        var taken = LairTests.Shots(shots);
+        // At about 1 s: the disc plays on from picture 5 around the blue block (overlay 32-63, 32-63).
+        var before = taken.First(t => t.At > 0.8 && t.At < 1.4).Png;
+        Assert.InRange(LairTests.Picture(before, disc.Frames), 6, second - 1);
         var block = Overlay(before, 48, 48);
         Assert.True(block.B > 200 && block.R < 100 && block.G < 100, $"{block}");
-        // At 3.5 s: after the coin the disc went on to picture 70 and plays; the block is red.
-        var after = PngDecoder.Load(files[6]);
-        Assert.InRange(LairTests.Picture(after, disc.Frames), 71, disc.Frames - 1);
+        // From 3.3 s: after the coin (and a search of a second) the disc went on to the second frame and plays; the block is red.
+        var after = taken.First(t => t.At > 3.3).Png;
+        Assert.InRange(LairTests.Picture(after, disc.Frames), second + 1, disc.Frames - 1);
         block = Overlay(after, 48, 48);
         Assert.True(block.R > 200 && block.G < 100 && block.B < 100, $"{block}");
         // The beep's 1000 Hz is heard after the coin only, over the disc's 440 Hz.

@@ -10,8 +10,8 @@ namespace RennoRex.App.Tests;
 
 /// <summary>
 /// Issue 9: what the tests of the three games on the Cobra board (cobra, bega, roadblaster) share.
-/// The main 6502 draws a Layer B character, a Layer D character beside it and a Layer B strip sprite
-/// over both, then over the ACIA commands the LDP-1000 to stop at picture 12 and to play, and once
+/// The main 6502 draws a Layer B character, a Layer D character beside it (when DIP 1002 bit 0 is
+/// low: <c>--lives 5</c> in each game) and a Layer B strip sprite over both, then over the ACIA commands the LDP-1000 to stop at picture 12 and to play, and once
 /// that clip is over to search picture 4. A coin makes it send the sound 6502 a command (which sets
 /// a 501 Hz tone on the first AY-3-8910) and search picture 20; button 1 takes the sprite away. Only
 /// the disc frame numbers differ between the games (each engine maps disc frames to pictures its
@@ -22,7 +22,7 @@ internal static class CobraKit
     /// <summary>The pictures the program asks for: played to, searched, searched after the coin.</summary>
     public const int Stop = 12, First = 4, AfterCoin = 20;
 
-    /// <summary>Main 6502 at FF00; the command strings follow at FF8B.</summary>
+    /// <summary>Main 6502 at FF00; the command strings follow at FF93.</summary>
     static readonly byte[] Main =
     [
         0xA2, 0xFF, 0x9A,                   // FF00 LDX #FF ; TXS
@@ -33,32 +33,34 @@ internal static class CobraKit
         0xA9, 0x38, 0x8D, 0x27, 0x18,       // FF15 LDA #38 ; STA 1827     pen 7 of palette 4
         0xA9, 0x07, 0x8D, 0x2F, 0x18,       // FF1A LDA #07 ; STA 182F     pen 7 of palette 5 (sprites)
         0xA9, 0x04, 0x8D, 0x8A, 0x29,       // FF1F LDA #04 ; STA 298A     Layer B row 12, column 10: code 4
-        0x8D, 0x8B, 0x39, 0x8D, 0x8B, 0x3D, // FF24 STA 398B ; STA 3D8B    Layer D column 11: code 4, palette 4
-        0xA9, 0x01, 0x8D, 0x00, 0x28,       // FF2A LDA #01 ; STA 2800     strip sprite 0 on,
-        0x8D, 0x01, 0x28,                   // FF2F STA 2801               code 1,
-        0xA9, 0x5C, 0x8D, 0x02, 0x28,       // FF32 LDA #5C ; STA 2802     line 92 (the frame is transposed),
-        0xA9, 0x54, 0x8D, 0x03, 0x28,       // FF37 LDA #54 ; STA 2803     column 84
-        0xA2, 0x00, 0x20, 0x70, 0xFF,       // FF3C LDX #0 ; JSR sends     stop frame, play
-        0x20, 0x7F, 0xFF,                   // FF41 JSR receive            the clip is over
-        0xA2, 0x09, 0x20, 0x70, 0xFF,       // FF44 LDX #9 ; JSR sends     search
-        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF49 LDA 1001 ; AND #40     coin?
-        0xF0, 0x11,                         // FF4E BEQ FF61
-        0xA9, 0x01, 0x8D, 0x04, 0x10,       // FF50 LDA #1 ; STA 1004      sound command
-        0xA2, 0x12, 0x20, 0x70, 0xFF,       // FF55 LDX #18 ; JSR sends    search
-        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF5A LDA 1001 ; AND #40
-        0xD0, 0xF9,                         // FF5F BNE FF5A               until the coin is let go
-        0xAD, 0x00, 0x10, 0x29, 0x10,       // FF61 LDA 1000 ; AND #10     button 1 (active low)?
-        0xD0, 0xE1,                         // FF66 BNE FF49
-        0xA9, 0x00, 0x8D, 0x00, 0x28,       // FF68 LDA #0 ; STA 2800      sprite off
-        0x4C, 0x49, 0xFF,                   // FF6D JMP FF49
-        0xBD, 0x8B, 0xFF, 0xF0, 0x06,       // FF70 sends: LDA FF8B,X ; BEQ FF7B
-        0x20, 0x7C, 0xFF, 0xE8, 0xD0, 0xF5, // FF75 JSR send ; INX ; BNE FF70
-        0x60,                               // FF7B RTS
-        0x8D, 0x07, 0x10,                   // FF7C send: STA 1007
-        0xAD, 0x06, 0x10, 0x29, 0x01,       // FF7F receive: LDA 1006 ; AND #1
-        0xF0, 0xF9,                         // FF84 BEQ FF7F
-        0xAD, 0x07, 0x10, 0x60,             // FF86 LDA 1007 ; RTS         the reply
-        0x40,                               // FF8A RTI
+        0xAD, 0x02, 0x10, 0x4A, 0xB0, 0x08, // FF24 LDA 1002 ; LSR A ; BCS FF32   with DIP 1002 bit 0 low:
+        0xA9, 0x04, 0x8D, 0x8B, 0x39,       // FF2A LDA #04 ; STA 398B     Layer D column 11: code 4,
+        0x8D, 0x8B, 0x3D,                   // FF2F STA 3D8B               palette 4
+        0xA9, 0x01, 0x8D, 0x00, 0x28,       // FF32 LDA #01 ; STA 2800     strip sprite 0 on,
+        0x8D, 0x01, 0x28,                   // FF37 STA 2801               code 1,
+        0xA9, 0x5C, 0x8D, 0x02, 0x28,       // FF3A LDA #5C ; STA 2802     line 92 (the frame is transposed),
+        0xA9, 0x54, 0x8D, 0x03, 0x28,       // FF3F LDA #54 ; STA 2803     column 84
+        0xA2, 0x00, 0x20, 0x78, 0xFF,       // FF44 LDX #0 ; JSR sends     stop frame, play
+        0x20, 0x87, 0xFF,                   // FF49 JSR receive            the clip is over
+        0xA2, 0x09, 0x20, 0x78, 0xFF,       // FF4C LDX #9 ; JSR sends     search
+        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF51 LDA 1001 ; AND #40     coin?
+        0xF0, 0x11,                         // FF56 BEQ FF69
+        0xA9, 0x01, 0x8D, 0x04, 0x10,       // FF58 LDA #1 ; STA 1004      sound command
+        0xA2, 0x12, 0x20, 0x78, 0xFF,       // FF5D LDX #18 ; JSR sends    search
+        0xAD, 0x01, 0x10, 0x29, 0x40,       // FF62 LDA 1001 ; AND #40
+        0xD0, 0xF9,                         // FF67 BNE FF62               until the coin is let go
+        0xAD, 0x00, 0x10, 0x29, 0x10,       // FF69 LDA 1000 ; AND #10     button 1 (active low)?
+        0xD0, 0xE1,                         // FF6E BNE FF51
+        0xA9, 0x00, 0x8D, 0x00, 0x28,       // FF70 LDA #0 ; STA 2800      sprite off
+        0x4C, 0x51, 0xFF,                   // FF75 JMP FF51
+        0xBD, 0x93, 0xFF, 0xF0, 0x06,       // FF78 sends: LDA FF93,X ; BEQ FF83
+        0x20, 0x84, 0xFF, 0xE8, 0xD0, 0xF5, // FF7D JSR send ; INX ; BNE FF78
+        0x60,                               // FF83 RTS
+        0x8D, 0x07, 0x10,                   // FF84 send: STA 1007
+        0xAD, 0x06, 0x10, 0x29, 0x01,       // FF87 receive: LDA 1006 ; AND #1
+        0xF0, 0xF9,                         // FF8C BEQ FF87
+        0xAD, 0x07, 0x10, 0x60,             // FF8E LDA 1007 ; RTS         the reply
+        0x40,                               // FF92 RTI
     ];
 
     /// <summary>Sound 6502 at E000: waits for a command, then AY 1 registers 0, 1, 7, 8: period 187
@@ -85,8 +87,8 @@ internal static class CobraKit
         byte[] solid = Enumerable.Repeat((byte)0xFF, 32).ToArray();
         return
         [
-            ("maincpu", top + 0xFF00, Main), ("maincpu", top + 0xFF8B, strings),
-            ("maincpu", top + 0xFFFA, [0x8A, 0xFF, 0x00, 0xFF, 0x8A, 0xFF]),
+            ("maincpu", top + 0xFF00, Main), ("maincpu", top + 0xFF93, strings),
+            ("maincpu", top + 0xFFFA, [0x92, 0xFF, 0x00, 0xFF, 0x92, 0xFF]),
             ("soundcpu", 0, Sound), ("soundcpu", 0x1FFA, [0x30, 0xE0, 0x00, 0xE0, 0x30, 0xE0]),
             .. from region in new[] { "gfx0", "gfx1" } from plane in new[] { 0, 0x2000, 0x4000 } select (region, plane + 0x20, solid),
         ];
@@ -108,7 +110,7 @@ internal static class CobraKit
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--max-seconds", "8",
+        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--lives", "5", "--max-seconds", "8",
             "--inject", "coin@5,lctrl@5.5", "--screenshot-dir", shots, "--screenshot-every", "0.5"], window: true,
             environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
 

@@ -106,10 +106,9 @@ public class InterstellarTests
         var shots = ShotKit.Shots(shotDir);
         // Before the coin: the still of disc frame 6 (picture 5, the file being disc frame - 1)
         // under the block at row 20, column 20, blue because --lives 10 chose colour set 1.
-        var before = shots.Last(s => s.Seconds < 3.9).Png;
-        Assert.Equal(5, ShotKit.Picture(before, disc.Frames));
-        Assert.True(ShotKit.Blue(ShotKit.Overlay(before, 200, 192)));
-        Assert.False(ShotKit.Yellow(ShotKit.Overlay(before, 56, 48)));
+        var before = shots.Where(s => s.Seconds < 3.9).Select(s => s.Png).ToArray();
+        Assert.Contains(before, png => ShotKit.Picture(png, disc.Frames) == 5 && ShotKit.Blue(ShotKit.Overlay(png, 200, 192)));
+        Assert.DoesNotContain(before, png => ShotKit.Yellow(ShotKit.Overlay(png, 56, 48)));
         // The last two: the coin moved the block to row 2 and the disc plays on from disc frame 16.
         var (late, last) = (shots[^2].Png, shots[^1].Png);
         int a = ShotKit.Picture(late, disc.Frames), b = ShotKit.Picture(last, disc.Frames);

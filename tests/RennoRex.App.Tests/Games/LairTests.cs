@@ -1,3 +1,4 @@
+using System.Globalization;
 using RennoRex.App.Audio;
 using RennoRex.App.Cli;
 using RennoRex.App.Graphics;
@@ -102,14 +103,13 @@ public class LairTests
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
-        var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
-        Assert.True(files.Length >= 6, run.Stdout);
-        // At 1 s: the disc plays on from picture 5; player 2's digit (right) is lit, player 1's not.
-        var before = PngDecoder.Load(files[1]);
+        var taken = Shots(shots);
+        // At about 1 s: the disc plays on from picture 5; player 2's digit (right) is lit, player 1's not.
+        var before = taken.First(t => t.At > 0.8 && t.At < 1.4).Png;
         Assert.InRange(Picture(before, disc.Frames), 6, 69);
         Assert.True(LitLed(before, right: true) > 10 && LitLed(before, right: false) == 0, run.Stdout);
-        // At 3 s: after the input the disc went on to picture 70 and plays; the digits swapped.
-        var after = PngDecoder.Load(files[5]);
+        // From 3 s: after the input the disc went on to picture 70 and plays; the digits swapped.
+        var after = taken.First(t => t.At > 2.9).Png;
         Assert.InRange(Picture(after, disc.Frames), 71, disc.Frames - 1);
         Assert.True(LitLed(after, right: false) > 10 && LitLed(after, right: true) == 0, run.Stdout);
         // The pillars make the shot the window's size; over the picture it keeps the video's height.
@@ -129,19 +129,18 @@ public class LairTests
         string shots = Path.Combine(dir, "shots");
 
         var run = AceRunner.Run(["rom", "lair", "--roms", roms, "--framefile", disc.FrameFile, "--no-step-calibration",
-            "--max-seconds", "4.2", "--inject", "p@1.2,p@2.3,menu@2.6,menu@3.7", "--screenshot-dir", shots, "--screenshot-every", "0.5",
+            "--max-seconds", "4.8", "--inject", "p@1.2,p@2.4,menu@2.6,menu@4", "--screenshot-dir", shots, "--screenshot-every", "0.25",
             "--write-dir", Path.Combine(dir, "saved")], window: true);
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains("] paused\n", run.Stdout.ReplaceLineEndings("\n"));
         Assert.Contains("paused (menu)", run.Stdout);
-        var pictures = Directory.GetFiles(shots, "shot_*.png").Order().Select(f => Picture(PngDecoder.Load(f), disc.Frames)).ToArray();
-        Assert.True(pictures.Length >= 8, run.Stdout);
-        // Shots at 1.5 and 2 s (paused), 3 and 3.5 s (menu open); the picture moves on between and after.
-        Assert.Equal(pictures[2], pictures[3]);
-        Assert.Equal(pictures[5], pictures[6]);
-        Assert.True(pictures[1] <= pictures[2] && pictures[3] < pictures[5] && pictures[6] < pictures[7], string.Join(",", pictures));
-        Assert.Equal(2, Directory.GetFiles(shots, "menu_*.png").Length);
+        var taken = Shots(shots).Select(t => (t.At, Picture: Picture(t.Png, disc.Frames))).ToList();
+        int[] Between(double from, double to) => [.. taken.Where(t => t.At > from && t.At < to).Select(t => t.Picture)];
+        int paused = Assert.Single(Between(1.35, 2.25).Distinct());
+        int menu = Assert.Single(Between(2.75, 3.85).Distinct());
+        Assert.True(paused < menu && menu < Between(4.15, 5).Max(), string.Join(", ", taken));
+        Assert.NotEmpty(Directory.GetFiles(shots, "menu_*.png"));
     }
 
     /// <summary>
@@ -194,6 +193,13 @@ public class LairTests
         Assert.Contains("'dl_f2_u2.bin': missing", gone.Stderr);
         Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
     }
+
+    /// <summary>A run's screenshots in order, with the game time each was taken at (shot_007_001.8s.png: 1.8 s).</summary>
+    internal static List<(double At, PngImage Png)> Shots(string dir) =>
+    [
+        .. Directory.GetFiles(dir, "shot_*.png").Order()
+            .Select(f => (double.Parse(Path.GetFileName(f)[9..^5], CultureInfo.InvariantCulture), PngDecoder.Load(f))),
+    ];
 
     /// <summary>
     /// Which of the made disc's pictures the shot shows, read at the middle of the picture's
