@@ -32,7 +32,8 @@ public static class TestAce
         return EmulatorLocator.Find(dir, folder);
     }
 
-    private static string Lua51 => Directory.GetFiles("/usr/lib", "liblua5.1.so.0", SearchOption.AllDirectories).FirstOrDefault() ?? "";
+    /// <summary>Debian's Lua 5.1 for Singe games, on x86-64 or Arm64.</summary>
+    private static string Lua51 => new[] { "x86_64", "aarch64" }.Select(a => $"/usr/lib/{a}-linux-gnu/liblua5.1.so.0").FirstOrDefault(File.Exists) ?? "";
 }
 
 /// <summary>A test that runs the real ace: skipped, saying so, until it is built.</summary>

@@ -23,7 +23,7 @@ public sealed record StepCalibEntry(int Frame, int Length, int Entries, int Head
 /// Where a step's end picture came from: a cut found in the video, the disc's step table, both
 /// (the table's end moved to the nearby cut), or the prior count when neither was found.
 /// </summary>
-public enum EndSource { Cut, Table, TableAndCut, Prior }
+public enum EndSource { Cut, Prior, Table, TableAndCut }
 
 /// <summary>The set of recorded step-ack handshakes for one game and disc, with the file format.</summary>
 public sealed class StepCalibration
