@@ -92,7 +92,7 @@ public class AceTests
         var target = SingeGame(dir, await CatalogLoader.LoadAsync(ace, Path.Combine(dir.Path, "cache")));
         var shots = Path.Combine(dir.Path, "shots");
         var args = CommandBuilder.Build(target, null, new AceSettings(), new AppPaths(dir.Path, ""), dryRun: false)
-            .Concat(["--max-seconds", "1", "--screenshot-dir", shots]).ToList();
+            .Concat(["--max-seconds", "1", "--screenshot-dir", shots, "--screenshot-every", "0.5"]).ToList();
 
         var busy = true;
         using var queue = new CalibrationQueue(ace, () => busy);

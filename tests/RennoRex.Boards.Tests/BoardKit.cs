@@ -11,15 +11,5 @@ internal static class BoardKit
     /// placed at its offset in its region, the CRC-32s forged to match. Returns the zip's path.
     /// </summary>
     public static string RomSet(GameDefinition def, params (string Region, int Offset, byte[] Bytes)[] code)
-    {
-        string dir = Directory.CreateTempSubdirectory("boards-").FullName;
-        var files = def.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc));
-        return RomMaker.Build(dir, def.Name, files, name =>
-            [.. from r in def.Regions
-                from f in r.Files
-                where f.Name == name
-                from c in code
-                where c.Region == r.Name && c.Offset >= f.Offset && c.Offset < f.Offset + f.Size
-                select (c.Offset - f.Offset, c.Bytes)]);
-    }
+        => RomMaker.ForGame(def, Directory.CreateTempSubdirectory("boards-").FullName, code);
 }

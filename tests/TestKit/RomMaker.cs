@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using RennoRex.Machine.Roms;
 
 namespace TestKit;
 
@@ -35,6 +36,20 @@ public static class RomMaker
                 images.Add((name, Image(size, crc, code?.Invoke(name) ?? [], fill)));
         return Zip(directory, game, images);
     }
+
+    /// <summary>
+    /// Writes the game's zip into <paramref name="directory" />: every file of the definition, each
+    /// piece of code placed at its offset in its region, the CRC-32s forged to match.
+    /// </summary>
+    /// <returns>The path of the zip.</returns>
+    public static string ForGame(GameDefinition def, string directory, params (string Region, int Offset, byte[] Bytes)[] code)
+        => Build(directory, def.Name, def.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc)), name =>
+            [.. from r in def.Regions
+                from f in r.Files
+                where f.Name == name
+                from c in code
+                where c.Region == r.Name && c.Offset >= f.Offset && c.Offset < f.Offset + f.Size
+                select (c.Offset - f.Offset, c.Bytes)]);
 
     /// <summary>Writes <c>game.zip</c> into <paramref name="directory" /> holding the given files as they are.</summary>
     /// <returns>The path of the zip.</returns>

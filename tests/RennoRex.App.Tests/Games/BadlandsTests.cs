@@ -71,7 +71,7 @@ public class BadlandsTests
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90, toneHz: 1500, seconds: 3);
-        string roms = ShotKit.RomSet(BadlandsGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(BadlandsGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 
@@ -176,7 +176,7 @@ public class BadlandsTests
         ];
         // C020 IRQ, C030 FIRQ: INC counter ; CLR latch ; LDA #1 ; STA latch ; RTI. C040 NMI: INC 4012 ; RTI.
         byte[] Handler(byte counter, byte latch) => [0x7C, 0x40, counter, 0x7F, 0x10, latch, 0x86, 0x01, 0xB7, 0x10, latch, 0x3B];
-        string zip = ShotKit.RomSet(BadlandsGame.Definition, Path.Combine(ShotKit.TempDir(), "roms"),
+        string zip = RomMaker.ForGame(BadlandsGame.Definition, Path.Combine(ShotKit.TempDir(), "roms"),
         [
             ("maincpu", 0, main), ("maincpu", 0x20, Handler(0x10, 0x06)), ("maincpu", 0x30, Handler(0x11, 0x07)),
             ("maincpu", 0x40, [0x7C, 0x40, 0x12, 0x3B]),

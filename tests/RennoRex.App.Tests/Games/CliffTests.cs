@@ -106,7 +106,7 @@ public class CliffTests
     ];
 
     /// <summary>The program searching disc frames 14 and 79.</summary>
-    static string RomSet(string dir) => ShotKit.RomSet(CliffGame.Definition, dir,
+    static string RomSet(string dir) => RomMaker.ForGame(CliffGame.Definition, dir,
     [
         ("maincpu", 0, Program), ("maincpu", 0x80, Routines), ("maincpu", 0x200, Data),
         ("maincpu", 0x300, Search(14)), ("maincpu", 0x400, Search(79)), ("maincpu", 0x500, Scores(0x42)),

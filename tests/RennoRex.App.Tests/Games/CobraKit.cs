@@ -106,7 +106,7 @@ internal static class CobraKit
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 24, toneHz: 1500, seconds: 1);
-        string roms = ShotKit.RomSet(def, Path.Combine(dir, "roms"), Code(def, discOffset));
+        string roms = RomMaker.ForGame(def, Path.Combine(dir, "roms"), Code(def, discOffset));
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 

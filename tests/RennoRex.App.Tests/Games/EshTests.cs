@@ -80,7 +80,7 @@ public class EshTests
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90, toneHz: 1500, seconds: 3);
-        string roms = ShotKit.RomSet(EshGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(EshGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 

@@ -85,7 +85,7 @@ public class FirefoxTests
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90);
-        string roms = ShotKit.RomSet(FirefoxGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(FirefoxGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 
@@ -119,7 +119,7 @@ public class FirefoxTests
     public void WavOutWritesTheSoundOfThePokeyWrites()
     {
         string dir = ShotKit.TempDir();
-        string roms = ShotKit.RomSet(FirefoxGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(FirefoxGame.Definition, Path.Combine(dir, "roms"), Code);
         string wav = Path.Combine(dir, "out.wav");
 
         var run = AceRunner.Run(["rom", "firefox", "--roms", roms, "--wav-out", wav, "--max-seconds", "2", "--inject", "coin@1",

@@ -92,7 +92,7 @@ public class InterstellarTests
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90, toneHz: 1500, seconds: 3);
-        string roms = ShotKit.RomSet(InterstellarGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(InterstellarGame.Definition, Path.Combine(dir, "roms"), Code);
         string shotDir = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 

@@ -72,7 +72,7 @@ public class LairTests
         byte[] program = [.. Program];
         (program[0x17], program[0x18], program[0x1A]) = ((byte)input, (byte)(input >> 8), mask);
         int first = offset ?? profile.SdFileOffset;
-        return ShotKit.RomSet(profile.Definition, dir,
+        return RomMaker.ForGame(profile.Definition, dir,
         [
             ("maincpu", 0, program), ("maincpu", 0x40, Search(first + 5)), ("maincpu", 0x48, Search(first + 70)),
             ("maincpu", 0x50, Tone), ("maincpu", 0x60, Send), ("maincpu", 0x80, Psg),

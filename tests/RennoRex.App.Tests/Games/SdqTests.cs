@@ -76,7 +76,7 @@ public class SdqTests
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90);
-        string roms = ShotKit.RomSet(SdqGame.Definition, Path.Combine(dir, "roms"), Code);
+        string roms = RomMaker.ForGame(SdqGame.Definition, Path.Combine(dir, "roms"), Code);
         string shots = Path.Combine(dir, "shots");
         string wav = Path.Combine(dir, "sound.wav");
 

@@ -4,7 +4,7 @@ using TestKit;
 
 namespace RennoRex.App.Tests;
 
-/// <summary>What the ROM game tests share: the ROM set, and reading the screenshots and the sound of a run.</summary>
+/// <summary>What the ROM game tests share: reading the screenshots and the sound of a run.</summary>
 internal static class ShotKit
 {
     public static string TempDir()
@@ -13,16 +13,6 @@ internal static class ShotKit
         Directory.CreateDirectory(dir);
         return dir;
     }
-
-    /// <summary>The game's zip in <paramref name="dir" />: each piece of code at its offset in its region, CRCs forged.</summary>
-    public static string RomSet(GameDefinition def, string dir, (string Region, int Offset, byte[] Bytes)[] code)
-        => RomMaker.Build(dir, def.Name, def.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc)), name =>
-            [.. from r in def.Regions
-                from f in r.Files
-                where f.Name == name
-                from c in code
-                where c.Region == r.Name && c.Offset >= f.Offset && c.Offset < f.Offset + f.Size
-                select (c.Offset - f.Offset, c.Bytes)]);
 
     /// <summary>
     /// A run's screenshots in order, each with the second of the run it was taken at (from its
