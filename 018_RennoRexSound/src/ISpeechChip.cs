@@ -2,7 +2,7 @@ namespace RennoRex.Sound;
 
 /// <summary>
 /// A speech chip as a board drives it: a data-bus write, the READY line, a reset and rendering
-/// at the host rate. <see cref="Tms5220"/> is one.
+/// at the host rate. A board wraps a <see cref="Tms5220"/> in one.
 /// </summary>
 public interface ISpeechChip
 {

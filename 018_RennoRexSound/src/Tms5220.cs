@@ -12,7 +12,7 @@ namespace RennoRex.Sound;
 /// the output is clipped to 12 bits and scaled by 16. The native rate is the ROM clock / 80
 /// (8 kHz at 640 kHz), resampled to the host rate by cubic interpolation.
 /// </summary>
-public sealed class Tms5220 : ISpeechChip
+public sealed class Tms5220
 {
     public const int FifoSize = 16;
     public const int SamplesPerFrame = 200;      // 25 ms at the 8 kHz chip output rate.

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Ace.Core.Catalog;
 using Ace.Core.Library;
 using Ace.Core.Play;
@@ -58,9 +57,7 @@ public class AceTests
         // A disc of the shape a Super Don Quix-ote disc has, in a folder whose names say so: the framefile's own
         // name is no catalog id, the probe names the game.
         var folder = Directory.CreateDirectory(Path.Combine(dir.Path, "games", "superdon")).FullName;
-        using (var ffmpeg = Process.Start("ffmpeg", ["-y", "-v", "error", "-nostdin", "-f", "lavfi", "-i", "testsrc=size=512x480:rate=30000/1001",
-                   "-frames:v", "12", "-c:v", "mpeg2video", "-f", "mpeg2video", Path.Combine(folder, "superdon.m2v")]))
-            await ffmpeg.WaitForExitAsync();
+        DiscMaker.Ffmpeg($"-f lavfi -i testsrc=size=512x480:rate=30000/1001 -frames:v 12 -c:v mpeg2video -f mpeg2video \"{Path.Combine(folder, "superdon.m2v")}\"");
         File.WriteAllText(Path.Combine(folder, "superdon.txt"), ".\n0 superdon.m2v\n");
 
         var probe = new AceProbe(ace, Path.Combine(dir.Path, "cache", "probe.txt"));

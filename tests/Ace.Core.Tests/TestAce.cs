@@ -1,4 +1,5 @@
 using Ace.Core.Emulator;
+using TestKit;
 
 namespace Ace.Core.Tests;
 
@@ -27,13 +28,10 @@ public static class TestAce
         var folder = Directory.CreateDirectory(System.IO.Path.Combine(dir, "emulator")).FullName;
         var xvfb = Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 } ? "" : "xvfb-run -a ";
         var script = System.IO.Path.Combine(folder, "ace.exe");
-        File.WriteAllText(script, $"#!/bin/sh\nSDL_AUDIO_DRIVER=dummy RENNOREX_LUA51=\"${{RENNOREX_LUA51:-{Lua51}}}\" exec {xvfb}\"{Path}\" \"$@\"\n");
+        File.WriteAllText(script, $"#!/bin/sh\nSDL_AUDIO_DRIVER=dummy RENNOREX_LUA51=\"${{RENNOREX_LUA51:-{AceRunner.Lua51}}}\" exec {xvfb}\"{Path}\" \"$@\"\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return EmulatorLocator.Find(dir, folder);
     }
-
-    /// <summary>Debian's Lua 5.1 for Singe games, on x86-64 or Arm64.</summary>
-    private static string Lua51 => new[] { "x86_64", "aarch64" }.Select(a => $"/usr/lib/{a}-linux-gnu/liblua5.1.so.0").FirstOrDefault(File.Exists) ?? "";
 }
 
 /// <summary>A test that runs the real ace: skipped, saying so, until it is built.</summary>

@@ -13,13 +13,6 @@ public class AceJobsTests
 {
     static readonly string[] Games = ["lair", "ace", "cliff", "cobra", "firefox", "sdq", "roadblaster", "badlands", "bega", "esh", "interstellar", "mach3"];
 
-    static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "ace-app-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void HelpListsEveryGameAndOption()
     {
@@ -65,10 +58,10 @@ public class AceJobsTests
     [Fact]
     public void ProbeNamesTheVariantAndMissesAFrameFile()
     {
-        var dir = TempDir();
+        var dir = ShotKit.TempDir();
         // A 512x480 25 fps disc has the shape of the 25 fps Cobra Command file.
         var disc = DiscMaker.Make(dir, frames: 4, name: "cobra");
-        Ffmpeg($"-f lavfi -i testsrc=size=512x480:rate=25 -frames:v 4 -c:v mpeg2video -aspect 4:3 -f mpeg2video \"{disc.VideoPath}\"");
+        DiscMaker.Ffmpeg($"-f lavfi -i testsrc=size=512x480:rate=25 -frames:v 4 -c:v mpeg2video -aspect 4:3 -f mpeg2video \"{disc.VideoPath}\"");
 
         var probe = AceRunner.Run(["probe", "--framefile", disc.FrameFile, "--json", "--scan"]);
         Assert.Equal(0, probe.ExitCode);
@@ -84,7 +77,7 @@ public class AceJobsTests
     [Fact]
     public void DryRunResolvesARomAndASingeGame()
     {
-        var dir = TempDir();
+        var dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 4);
         var files = GameProfile.Lair.Definition.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc));
         var zip = RomMaker.Build(dir, "lair", files);
@@ -113,7 +106,7 @@ public class AceJobsTests
     [Fact]
     public void BindingsAreCheckedBeforeTheRun()
     {
-        var dir = TempDir();
+        var dir = ShotKit.TempDir();
         var bindings = Path.Combine(dir, "bindings.json");
         File.WriteAllText(bindings, """{ "schemaVersion": 1, "games": { "singe": { "button1": { "keys": ["NoSuchKey"] } } } }""");
         string[] run = ["singe", "--script", Path.Combine(dir, "game.singe"), "--framefile", Path.Combine(dir, "disc.txt"), "--bindings"];
@@ -125,12 +118,5 @@ public class AceJobsTests
         var missing = AceRunner.Run([.. run, Path.Combine(dir, "none.json")]);
         Assert.Equal(ExitCodes.MissingFiles, missing.ExitCode);
         Assert.Contains("Bindings file not found", missing.Stderr);
-    }
-
-    internal static void Ffmpeg(string arguments)
-    {
-        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg", "-y -v error -nostdin " + arguments))!;
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
     }
 }

@@ -47,8 +47,8 @@ public class SingeGameTests
         var dir = Path.Combine(Path.GetTempPath(), "ace-singe-" + Guid.NewGuid().ToString("N"));
         var disc = DiscMaker.Make(dir, frames: 60);
         File.WriteAllText(Path.Combine(dir, "game.singe"), Script);
-        AceJobsTests.Ffmpeg($"-f lavfi -i color=red:s=16x16 -frames:v 1 \"{Path.Combine(dir, "sprite.png")}\"");
-        AceJobsTests.Ffmpeg($"-f lavfi -i sine=frequency=880:duration=0.3 \"{Path.Combine(dir, "beep.wav")}\"");
+        DiscMaker.Ffmpeg($"-f lavfi -i color=red:s=16x16 -frames:v 1 \"{Path.Combine(dir, "sprite.png")}\"");
+        DiscMaker.Ffmpeg($"-f lavfi -i sine=frequency=880:duration=0.3 \"{Path.Combine(dir, "beep.wav")}\"");
         // No SDL3_ttf here: the block font draws the text whatever the file holds.
         File.WriteAllText(Path.Combine(dir, "font.ttf"), "");
         var shots = Path.Combine(dir, "shots");

@@ -74,7 +74,8 @@ public static class DiscMaker
         return new Disc(frameFile, video, audio, frames);
     }
 
-    private static void Ffmpeg(string arguments)
+    /// <summary>Runs Debian's ffmpeg with <paramref name="arguments" />; throws with its message when it fails.</summary>
+    public static void Ffmpeg(string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo("ffmpeg", "-y -v error -nostdin " + arguments) { RedirectStandardError = true })!;
         var error = process.StandardError.ReadToEnd();

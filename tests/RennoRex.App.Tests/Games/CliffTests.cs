@@ -139,14 +139,14 @@ public class CliffTests
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
-        var taken = LairTests.Shots(shots);
+        var taken = ShotKit.Shots(shots);
         // At about 1 s: the disc plays on from picture 5 around the blue block (overlay 32-63, 32-63).
-        var before = taken.First(t => t.At > 0.8 && t.At < 1.4).Png;
+        var before = taken.First(t => t.Seconds > 0.8 && t.Seconds < 1.4).Png;
         Assert.InRange(LairTests.Picture(before, disc.Frames), 6, second - 1);
         var block = Overlay(before, 48, 48);
         Assert.True(block.B > 200 && block.R < 100 && block.G < 100, $"{block}");
         // From 3.3 s: after the coin (and a search of a second) the disc went on to the second frame and plays; the block is red.
-        var after = taken.First(t => t.At > 3.3).Png;
+        var after = taken.First(t => t.Seconds > 3.3).Png;
         Assert.InRange(LairTests.Picture(after, disc.Frames), second + 1, disc.Frames - 1);
         block = Overlay(after, 48, 48);
         Assert.True(block.R > 200 && block.G < 100 && block.B < 100, $"{block}");

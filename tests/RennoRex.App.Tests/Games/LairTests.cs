@@ -1,4 +1,3 @@
-using System.Globalization;
 using RennoRex.App.Audio;
 using RennoRex.App.Cli;
 using RennoRex.App.Graphics;
@@ -103,13 +102,13 @@ public class LairTests
 
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains(AppHost.ReadyLine, run.Stdout);
-        var taken = Shots(shots);
+        var taken = ShotKit.Shots(shots);
         // At about 1 s: the disc plays on from picture 5; player 2's digit (right) is lit, player 1's not.
-        var before = taken.First(t => t.At > 0.8 && t.At < 1.4).Png;
+        var before = taken.First(t => t.Seconds > 0.8 && t.Seconds < 1.4).Png;
         Assert.InRange(Picture(before, disc.Frames), 6, 69);
         Assert.True(LitLed(before, right: true) > 10 && LitLed(before, right: false) == 0, run.Stdout);
         // From 3 s: after the input the disc went on to picture 70 and plays; the digits swapped.
-        var after = taken.First(t => t.At > 2.9).Png;
+        var after = taken.First(t => t.Seconds > 2.9).Png;
         Assert.InRange(Picture(after, disc.Frames), 71, disc.Frames - 1);
         Assert.True(LitLed(after, right: false) > 10 && LitLed(after, right: true) == 0, run.Stdout);
         // The pillars make the shot the window's size; over the picture it keeps the video's height.
@@ -135,7 +134,7 @@ public class LairTests
         Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
         Assert.Contains("] paused\n", run.Stdout.ReplaceLineEndings("\n"));
         Assert.Contains("paused (menu)", run.Stdout);
-        var taken = Shots(shots).Select(t => (t.At, Picture: Picture(t.Png, disc.Frames))).ToList();
+        var taken = ShotKit.Shots(shots).Select(t => (At: t.Seconds, Picture: Picture(t.Png, disc.Frames))).ToList();
         int[] Between(double from, double to) => [.. taken.Where(t => t.At > from && t.At < to).Select(t => t.Picture)];
         int paused = Assert.Single(Between(1.35, 2.25).Distinct());
         int menu = Assert.Single(Between(2.75, 3.85).Distinct());
@@ -194,34 +193,11 @@ public class LairTests
         Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
     }
 
-    /// <summary>A run's screenshots in order, with the game time each was taken at (shot_007_001.8s.png: 1.8 s).</summary>
-    internal static List<(double At, PngImage Png)> Shots(string dir) =>
-    [
-        .. Directory.GetFiles(dir, "shot_*.png").Order()
-            .Select(f => (double.Parse(Path.GetFileName(f)[9..^5], CultureInfo.InvariantCulture), PngDecoder.Load(f))),
-    ];
-
     /// <summary>
     /// Which of the made disc's pictures the shot shows, read at the middle of the picture's
     /// bottom edge (where neither the square, the LED strip nor a pillar lies); -1 for none.
     /// </summary>
-    internal static int Picture(PngImage png, int frames)
-    {
-        int i = ((png.Height - 3) * png.Width + png.Width / 2) * 4;
-        var (r, g, b) = (png.Rgba[i], png.Rgba[i + 1], png.Rgba[i + 2]);
-        int best = -1, bestDistance = 30 * 30;
-        for (int n = 0; n < frames; n++)
-        {
-            var (y, u, v) = DiscMaker.Colour(n);
-            int c = y - 16, d = u - 128, e = v - 128;
-            int er = Math.Clamp((298 * c + 409 * e + 128) >> 8, 0, 255);
-            int eg = Math.Clamp((298 * c - 100 * d - 208 * e + 128) >> 8, 0, 255);
-            int eb = Math.Clamp((298 * c + 516 * d + 128) >> 8, 0, 255);
-            int distance = (r - er) * (r - er) + (g - eg) * (g - eg) + (b - eb) * (b - eb);
-            if (distance < bestDistance) (best, bestDistance) = (n, distance);
-        }
-        return best;
-    }
+    internal static int Picture(PngImage png, int frames) => ShotKit.Picture(png, frames, png.Width / 2, png.Height - 3);
 
     /// <summary>Lit LED segment pixels (the strip's and pillars' orange-red) in the shot's right or left half.</summary>
     static int LitLed(PngImage png, bool right)

@@ -38,12 +38,12 @@ internal static class ShotKit
 
     /// <summary>
     /// Which of the made disc's pictures the screenshot shows: the one whose background colour
-    /// (at the top-left corner, where neither the square nor an overlay lies) is nearest, or -1
-    /// for none near (a blank screen).
+    /// (at (px, py), by default the top-left corner, where neither the square nor an overlay lies)
+    /// is nearest, or -1 for none near (a blank screen).
     /// </summary>
-    public static int Picture(PngImage png, int frames)
+    public static int Picture(PngImage png, int frames, int px = 4, int py = 4)
     {
-        var (r, g, b) = Pixel(png, 4, 4);
+        var (r, g, b) = Pixel(png, px, py);
         int best = -1, bestDistance = 30 * 30;
         for (int n = 0; n < frames; n++)
         {

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using RennoRex.Codecs.Dsp;
 
 namespace RennoRex.App.Audio;
 
@@ -10,7 +11,7 @@ public static class WavReader
 {
     /// <summary>
     /// The file's samples as interleaved stereo at <paramref name="sampleRate"/>, resampled
-    /// linearly where the file's own rate differs.
+    /// where the file's own rate differs.
     /// </summary>
     /// <exception cref="InvalidDataException">The file is not a WAVE file this reads.</exception>
     public static short[] ReadStereo(string path, int sampleRate)
@@ -79,23 +80,20 @@ public static class WavReader
         return rate == sampleRate ? source : Resample(source, rate, sampleRate);
     }
 
-    /// <summary>Linear interpolation of an interleaved stereo block from one rate to another.</summary>
+    /// <summary>An interleaved stereo block from one rate to another, through the codecs' <see cref="Resampler"/>.</summary>
     private static short[] Resample(short[] source, int from, int to)
     {
-        int frames = source.Length / 2;
-        if (frames == 0) return source;
-        int outFrames = (int)((long)frames * to / from);
-        var result = new short[outFrames * 2];
-        double step = (double)from / to;
-        for (int i = 0; i < outFrames; i++)
+        if (source.Length < 2) return source;
+        var resampler = new Resampler(from, to, 2);
+        var result = new short[(int)(((long)source.Length / 2 * to + from - 1) / from) * 2];
+        int frames = 0, fed = 0, made, used;
+        do
         {
-            double pos = i * step;
-            int i0 = (int)pos;
-            int i1 = Math.Min(i0 + 1, frames - 1);
-            double t = pos - i0;
-            for (int c = 0; c < 2; c++)
-                result[i * 2 + c] = (short)Math.Round(source[i0 * 2 + c] * (1 - t) + source[i1 * 2 + c] * t);
-        }
+            made = resampler.Process(source.AsSpan(fed), result.AsSpan(frames * 2), out used);
+            frames += made;
+            fed += used * 2;
+        } while (fed < source.Length && (made > 0 || used > 0));
+        while (frames * 2 < result.Length && (made = resampler.Flush(result.AsSpan(frames * 2))) > 0) frames += made;
         return result;
     }
 }

@@ -154,7 +154,7 @@ public static class HelpText
         // value.
         string flag = "    " + string.Join(", ", spec.AllNames) + (spec.TakesValue ? " " + spec.ValueName : "");
         // A number option with both bounds shows its range.
-        string range = spec.Type is OptionType.Int or OptionType.Double && spec.Min is not null
+        string range = spec.Type is OptionType.Int or OptionType.Float && spec.Min is not null
             && spec.Max is not null && spec.Max != int.MaxValue
             ? $" [{spec.Min?.ToString("0.###", CultureInfo.InvariantCulture) ?? ""}..{spec.Max?.ToString("0.###", CultureInfo.InvariantCulture) ?? ""}]"
             : "";
@@ -163,7 +163,7 @@ public static class HelpText
         // text, only a DefaultNote, as does any option without default text.
         string unit = r.DefaultText is not null && spec.Type != OptionType.Flag
             ? " (default " + r.DefaultText + (spec.Unit is not null and not "x"
-                && spec.Type is OptionType.Int or OptionType.Double ? " " + spec.Unit : "") + ")"
+                && spec.Type is OptionType.Int or OptionType.Float ? " " + spec.Unit : "") + ")"
             : r.DefaultNote is not null ? " (default: " + r.DefaultNote + ")" : "";
         string text = r.Help + range + unit + (r.Details is null ? "" : " " + r.Details);
         // A flag column of 36 or more characters puts the help text on its own line, behind a

@@ -106,7 +106,7 @@ public sealed class OptionSpec
     /// </summary>
     public IEnumerable<string> AllNames => [Name, .. Aliases];
 
-    public bool TakesValue => Type != OptionType.Switch;
+    public bool TakesValue => Type != OptionType.Flag;
 
     /// <summary>
     /// The match is exact and case-sensitive.
@@ -114,15 +114,9 @@ public sealed class OptionSpec
     public bool AppliesTo(string game) => Array.IndexOf(Games, game) >= 0;
 
     /// <summary>
-    /// Int becomes "int". The kinds that have two names are written by one of them: "flag" and
-    /// "float".
+    /// Int becomes "int".
     /// </summary>
-    public static string TypeName(OptionType t) => t switch
-    {
-        OptionType.Flag => "flag",
-        OptionType.Float => "float",
-        _ => t.ToString().ToLowerInvariant(),
-    };
+    public static string TypeName(OptionType t) => t.ToString().ToLowerInvariant();
 
     /// <summary>
     /// Reads a number with a point for the decimal whatever the machine's culture, and refuses
@@ -145,7 +139,7 @@ public sealed class OptionSpec
     public string? Validate(string value)
     {
         // A switch takes no value, so whatever arrives is accepted.
-        if (Type == OptionType.Switch)
+        if (Type == OptionType.Flag)
             return null;
 
         // ParseRate reports a bad rate only by throwing FormatException. Any other exception

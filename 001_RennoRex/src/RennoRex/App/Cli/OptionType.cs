@@ -4,17 +4,13 @@ namespace RennoRex.App.Cli;
 /// The kind of value an option takes, which decides how it is checked, shown and written in
 /// the catalogue (<see cref="OptionSpec.TypeName"/>: the member's name in lower case).
 /// </summary>
-/// <remarks>
-/// Switch and Flag are one kind, an option that takes no value; Double and Float are one kind,
-/// a number with a fraction. The catalogue writes "flag" and "float" for them.
-/// </remarks>
 public enum OptionType
 {
+    /// <summary>An option that takes no value.</summary>
     Flag,
-    Switch = Flag,
     Int,
+    /// <summary>A number with a fraction.</summary>
     Float,
-    Double = Float,
     Hex,
     Enum,
     Rational,

@@ -355,7 +355,7 @@ public sealed class InputFront
                 if (e.Repeat) return FrontAction.None;
                 if (sc is KeyBindings.ScReturn or KeyBindings.ScKpEnter or KeyBindings.ScSpace)
                     return Result(Menu.Apply(MenuInput.Select));
-                if (sc is KeyBindings.ScEscape or KeyBindings.ScBackspace)
+                if (sc is KeyBindings.ScEscape or Scancodes.Backspace)
                     return Result(Menu.Apply(MenuInput.Back));
                 // a configured Menu key can close it like the pad chord does
                 foreach (var t in _table.ForKey(sc))

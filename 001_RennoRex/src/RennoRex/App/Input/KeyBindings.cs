@@ -11,5 +11,4 @@ public static class KeyBindings
     public const int ScKpEnter = RennoRex.Platform.Scancodes.KeypadEnter;
     public const int ScSpace = RennoRex.Platform.Scancodes.Space;
     public const int ScEscape = RennoRex.Platform.Scancodes.Escape;
-    public const int ScBackspace = RennoRex.Platform.Scancodes.Backspace;
 }

@@ -396,7 +396,7 @@ public sealed class SdqEngine
                 // The disc's video: the frame due at the machine's time, at most one new frame per pass.
                 if (!discShown && player.TryGetCurrentFrame(out frame))
                 {
-                    // The frame is disposed on every pass. The variable is reused through ref on
+                    // The frame is disposed on every pass. The variable is reused through out on
                     // the next TryGetCurrentFrame call.
                     using (frame)
                         if (frame.Number != shownFrame)
