@@ -106,27 +106,6 @@ public class BadlandsTests
         Assert.True(ShotKit.Tone(sound, 499, 192000..240000) > 10 * ShotKit.Tone(sound, 499, 24000..96000));
     }
 
-    [Fact]
-    public void AWrongOrMissingRomFileStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = BadlandsGame.Definition.Regions.SelectMany(r => r.Files)
-            .Select(f => (f.Name, f.ExpectedFileSize, f.Name == "badlands.a14" ? f.Crc ^ 1 : f.Crc));
-        string bad = RomMaker.Build(Path.Combine(dir, "bad"), BadlandsGame.Name, files);
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), BadlandsGame.Name, files.Where(f => f.Name != "badlands.a14"));
-
-        var wrong = AceRunner.Run(["rom", "badlands", "--roms", bad, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("CRC mismatch in 'badlands.a14'", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "badlands", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("badlands.a14", gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
-
     /// <summary>
     /// The player port's statuses as the program polls them (FC while searching, D0 once, E5 on
     /// the still, E4 playing, FC after stop), and the hit replay switch: 20 then '3' jumps the

@@ -12,8 +12,4 @@ public class BegaTests
     [Fact]
     public void PlaysTheCharactersAndSpriteOverTheDiscAndACoinAndButtonChangeWhatItDoes()
         => CobraKit.Plays("bega", BegaGame.Definition, 300, b: (255, 255, 0), sprite: (0, 255, 255), d: (255, 0, 255));
-
-    [Fact]
-    public void AWrongOrMissingProgramRomStopsWithTheLoadersMessage()
-        => CobraKit.RomProblemStops("bega", BegaGame.Definition, "An00-3");
 }

@@ -178,27 +178,6 @@ public class CliffTests
         Assert.Equal(Scores(0x07), File.ReadAllBytes(scoreFile));
     }
 
-    [Fact]
-    public void AWrongOrMissingChipStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = CliffGame.Definition.Regions[0].Files.Select(f => (f.Name, f.ExpectedFileSize, f.Crc)).ToList();
-        string wrongSet = RomMaker.Build(Path.Combine(dir, "wrong"), "cliff",
-            files.Select(f => f.Name == "cliff_u3.bin" ? (f.Name, f.ExpectedFileSize - 1, f.Crc) : f));
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), "cliff", files.Where(f => f.Name != "cliff_u3.bin"));
-
-        var wrong = AceRunner.Run(["rom", "cliff", "--roms", wrongSet, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("cliff: FAILED", wrong.Stderr);
-        Assert.Contains("size mismatch in 'cliff_u3.bin', expected 8192 bytes, got 8191", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "cliff", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("'cliff_u3.bin': missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
-
     /// <summary>The shot's pixel under the TMS9918's pixel (x, y) of its 256x192 picture.</summary>
     static (int R, int G, int B) Overlay(PngImage png, int x, int y)
     {

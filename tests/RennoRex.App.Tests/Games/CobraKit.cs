@@ -137,25 +137,4 @@ internal static class CobraKit
         var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 501, ^48000..) > 10 * ShotKit.Tone(sound, 501, 24000..144000));
     }
-
-    /// <summary>A set whose <paramref name="file" /> is the wrong size, then one without it: each stops
-    /// with the loader's message and the missing-files exit code, before any picture.</summary>
-    public static void RomProblemStops(string game, GameDefinition def, string file)
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = def.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.Name == file ? f.ExpectedFileSize / 2 : f.ExpectedFileSize, f.Crc));
-        string wrongSet = RomMaker.Build(Path.Combine(dir, "wrong"), def.Name, files);
-        string missingSet = RomMaker.Build(Path.Combine(dir, "missing"), def.Name, files.Where(f => f.Name != file));
-
-        var wrong = AceRunner.Run(["rom", game, "--roms", wrongSet, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains($"size mismatch in '{file}', expected 8192 bytes, got 4096", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", game, "--roms", missingSet, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains(file, gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
 }

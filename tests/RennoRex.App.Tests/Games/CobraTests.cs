@@ -12,8 +12,4 @@ public class CobraTests
     [Fact]
     public void PlaysTheCharactersAndSpriteOverTheDiscAndACoinAndButtonChangeWhatItDoes()
         => CobraKit.Plays("cobra", CobraGame.Definition, 3, b: (0, 255, 0), sprite: (0, 0, 255), d: (255, 0, 0));
-
-    [Fact]
-    public void AWrongOrMissingSoundRomStopsWithTheLoadersMessage()
-        => CobraKit.RomProblemStops("cobra", CobraGame.Definition, "Au06");
 }

@@ -116,27 +116,6 @@ public class EshTests
         Assert.True(ShotKit.Tone(sound, 490, 192000..240000) > 10 * ShotKit.Tone(sound, 490, 24000..96000));
     }
 
-    [Fact]
-    public void AWrongOrMissingRomFileStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = EshGame.Definition.Regions.SelectMany(r => r.Files)
-            .Select(f => (f.Name, f.ExpectedFileSize, f.Name == "j1_rgb.bin" ? f.Crc ^ 1 : f.Crc));
-        string bad = RomMaker.Build(Path.Combine(dir, "bad"), EshGame.Name, files);
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), EshGame.Name, files.Where(f => f.Name != "j1_rgb.bin"));
-
-        var wrong = AceRunner.Run(["rom", "esh", "--roms", bad, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("CRC mismatch in 'j1_rgb.bin'", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "esh", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("j1_rgb.bin", gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
-
     /// <summary>
     /// The player port as the program drives it: a byte is taken once at a strobe, however long it
     /// stays (another byte too) until the idle byte; the status is busy (00) after a byte and

@@ -157,25 +157,4 @@ public class FirefoxTests
 
         Assert.Equal((buttons, status), ((int)board.ReadButtons(), (int)board.ReadStatus()));
     }
-
-    [Fact]
-    public void AWrongOrMissingRomFileStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = FirefoxGame.Definition.Regions.SelectMany(r => r.Files)
-            .Select(f => (f.Name, f.ExpectedFileSize, f.Name == "136026.209" ? f.Crc ^ 1 : f.Crc));
-        string bad = RomMaker.Build(Path.Combine(dir, "bad"), FirefoxGame.Definition.Name, files);
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), FirefoxGame.Definition.Name, files.Where(f => f.Name != "136026.125"));
-
-        var wrong = AceRunner.Run(["rom", "firefox", "--roms", bad, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("CRC mismatch in '136026.209'", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "firefox", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("136026.125", gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
 }

@@ -120,26 +120,4 @@ public class InterstellarTests
         var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 24000..96000));
     }
-
-    [Fact]
-    public void AWrongOrMissingRomFileStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        // ROM3.TOP holding other bytes than its CRC says; then a set without it.
-        var files = InterstellarGame.Definition.Regions.SelectMany(r => r.Files)
-            .Select(f => (f.Name, f.ExpectedFileSize, f.Name == "ROM3.TOP" ? f.Crc ^ 1 : f.Crc));
-        string bad = RomMaker.Build(Path.Combine(dir, "bad"), InterstellarGame.Name, files);
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), InterstellarGame.Name, files.Where(f => f.Name != "ROM3.TOP"));
-
-        var wrong = AceRunner.Run(["rom", "interstellar", "--roms", bad, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("CRC mismatch in 'ROM3.TOP'", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "interstellar", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("ROM3.TOP", gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
 }

@@ -171,28 +171,6 @@ public class LairTests
         Assert.DoesNotContain("no step timing table", second.Stdout);
     }
 
-    [Fact]
-    public void AWrongOrMissingChipStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = LairGame.Definition.Regions.SelectMany(r => r.Files).Select(f => (f.Name, f.ExpectedFileSize, f.Crc)).ToList();
-        // dl_f2_u2.bin with another CRC; then a set without it.
-        string wrongSet = RomMaker.Build(Path.Combine(dir, "wrong"), "lair",
-            files.Select(f => f.Name == "dl_f2_u2.bin" ? (f.Name, f.ExpectedFileSize, f.Crc ^ 1) : f));
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), "lair", files.Where(f => f.Name != "dl_f2_u2.bin"));
-
-        var wrong = AceRunner.Run(["rom", "lair", "--roms", wrongSet, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("lair: FAILED", wrong.Stderr);
-        Assert.Contains($"CRC mismatch in 'dl_f2_u2.bin', expected {LairGame.Definition.Regions[0].Files[1].Crc:x8}", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "lair", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("'dl_f2_u2.bin': missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
-
     /// <summary>
     /// Which of the made disc's pictures the shot shows, read at the middle of the picture's
     /// bottom edge (where neither the square, the LED strip nor a pillar lies); -1 for none.

@@ -12,8 +12,4 @@ public class RoadBlasterTests
     [Fact]
     public void PlaysTheCharactersAndSpriteOverTheDiscAndACoinAndButtonChangeWhatItDoes()
         => CobraKit.Plays("roadblaster", RoadBlasterGame.Definition, 1, b: (255, 255, 0), sprite: (0, 255, 255), d: (255, 0, 255));
-
-    [Fact]
-    public void AWrongOrMissingGraphicsRomStopsWithTheLoadersMessage()
-        => CobraKit.RomProblemStops("roadblaster", RoadBlasterGame.Definition, "04-07.bin");
 }

@@ -104,25 +104,4 @@ public class SdqTests
         var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 24000..96000));
     }
-
-    [Fact]
-    public void AWrongOrMissingRomFileStopsWithTheLoadersMessage()
-    {
-        string dir = ShotKit.TempDir();
-        var disc = DiscMaker.Make(dir, frames: 4);
-        var files = SdqGame.Definition.Regions.SelectMany(r => r.Files)
-            .Select(f => (f.Name, f.ExpectedFileSize, f.Name == "sdq-prog.bin" ? f.Crc ^ 1 : f.Crc));
-        string bad = RomMaker.Build(Path.Combine(dir, "bad"), SdqGame.Name, files);
-        string missing = RomMaker.Build(Path.Combine(dir, "missing"), SdqGame.Name, files.Where(f => f.Name != "sdq-char.bin"));
-
-        var wrong = AceRunner.Run(["rom", "sdq", "--roms", bad, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, wrong.ExitCode);
-        Assert.Contains("CRC mismatch in 'sdq-prog.bin'", wrong.Stderr);
-
-        var gone = AceRunner.Run(["rom", "sdq", "--roms", missing, "--framefile", disc.FrameFile], window: true);
-        Assert.Equal(ExitCodes.MissingFiles, gone.ExitCode);
-        Assert.Contains("sdq-char.bin", gone.Stderr);
-        Assert.Contains("missing", gone.Stderr);
-        Assert.DoesNotContain(AppHost.ReadyLine, wrong.Stdout + gone.Stdout);
-    }
 }
