@@ -124,21 +124,14 @@ public class CliffTests
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 150, toneHz: 440, seconds: 5);
         string roms = RomSet(Path.Combine(dir, "roms"));
-        string shots = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
         // Saved scores from an earlier run: put back at the program's first player command.
         string saved = Path.Combine(dir, "saved");
         string scoreFile = Path.Combine(saved, "highscores", "cliff.bin");
         Directory.CreateDirectory(Path.GetDirectoryName(scoreFile)!);
         File.WriteAllBytes(scoreFile, Scores(0x07));
 
-        var run = AceRunner.Run(["rom", "cliff", "--roms", roms, "--framefile", disc.FrameFile,
-            "--max-seconds", "4.5", "--inject", "coin@1.5", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--write-dir", saved, .. fps is null ? Array.Empty<string>() : ["--fps", fps]], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shots, sound) = ShotKit.Play("cliff", roms, disc.FrameFile, dir,
+            ["--max-seconds", "4.5", "--inject", "coin@1.5", .. fps is null ? Array.Empty<string>() : ["--fps", fps]]);
         var taken = ShotKit.Shots(shots);
         // At about 1 s: the disc plays on from picture 5 around the blue block (overlay 32-63, 32-63).
         var before = taken.First(t => t.Seconds > 0.8 && t.Seconds < 1.4).Png;
@@ -151,7 +144,6 @@ public class CliffTests
         block = Overlay(after, 48, 48);
         Assert.True(block.R > 200 && block.G < 100 && block.B < 100, $"{block}");
         // The beep's 1000 Hz is heard after the coin only, over the disc's 440 Hz.
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 1000, ^48000..) > 10 * ShotKit.Tone(sound, 1000, 12000..60000));
         // The saved table was put back, and the program's new one was kept.
         Assert.Contains("high scores loaded from", run.Stdout);

@@ -107,15 +107,9 @@ internal static class CobraKit
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 24, toneHz: 1500, seconds: 1);
         string roms = RomMaker.ForGame(def, Path.Combine(dir, "roms"), Code(def, discOffset));
-        string shots = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--lives", "5", "--max-seconds", "8",
-            "--inject", "coin@5,lctrl@5.5", "--screenshot-dir", shots, "--screenshot-every", "0.5"], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shots, sound) = ShotKit.Play(game, roms, disc.FrameFile, dir, "--lives", "5", "--max-seconds", "8",
+            "--inject", "coin@5,lctrl@5.5");
         Assert.Contains($"clip finished at stop frame {Stop + discOffset}", run.Stdout);
         // The log names each shot as it is taken (late, on a loaded machine): the last before the
         // coin shows picture 4 under both characters and the sprite.
@@ -134,7 +128,6 @@ internal static class CobraKit
         Assert.Equal(d, ShotKit.Overlay(after, 91, 91));
         Assert.NotEqual(sprite, ShotKit.Overlay(after, 97, 97));
         // The sound 6502's tone only after the coin.
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 501, ^48000..) > 10 * ShotKit.Tone(sound, 501, 24000..144000));
     }
 }

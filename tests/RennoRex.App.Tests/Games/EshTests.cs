@@ -81,16 +81,9 @@ public class EshTests
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90, toneHz: 1500, seconds: 3);
         string roms = RomMaker.ForGame(EshGame.Definition, Path.Combine(dir, "roms"), Code);
-        string shots = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", "esh", "--roms", roms, "--framefile", disc.FrameFile, "--lives", "7",
-            "--max-seconds", "7", "--inject", "coin@2.5,pause@5", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--write-dir", Path.Combine(dir, "saved")], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shots, sound) = ShotKit.Play("esh", roms, disc.FrameFile, dir, "--lives", "7", "--max-seconds", "7",
+            "--inject", "coin@2.5,pause@5");
         var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
         Assert.True(files.Length >= 13, run.Stdout);
         // At 2 s: the still of disc frame 6 under the block at row 20, column 20, blue because
@@ -112,7 +105,6 @@ public class EshTests
         Assert.Equal(held, ShotKit.Picture(PngDecoder.Load(files[12]), disc.Frames));
         // The beeper (a square wave of about 490 Hz) is heard after the coin only (the sound starts
         // some 0.5 s before the loop).
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 490, 192000..240000) > 10 * ShotKit.Tone(sound, 490, 24000..96000));
     }
 

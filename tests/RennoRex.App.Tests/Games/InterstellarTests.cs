@@ -93,16 +93,9 @@ public class InterstellarTests
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90, toneHz: 1500, seconds: 3);
         string roms = RomMaker.ForGame(InterstellarGame.Definition, Path.Combine(dir, "roms"), Code);
-        string shotDir = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", "interstellar", "--roms", roms, "--framefile", disc.FrameFile,
-            "--max-seconds", "7", "--inject", "coin@4", "--screenshot-dir", shotDir, "--screenshot-every", "0.5",
-            "--lives", "10", "--write-dir", Path.Combine(dir, "saved")], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shotDir, sound) = ShotKit.Play("interstellar", roms, disc.FrameFile, dir, "--max-seconds", "7",
+            "--inject", "coin@4", "--lives", "10");
         var shots = ShotKit.Shots(shotDir);
         // Before the coin: the still of disc frame 6 (picture 5, the file being disc frame - 1)
         // under the block at row 20, column 20, blue because --lives 10 chose colour set 1.
@@ -117,7 +110,6 @@ public class InterstellarTests
         Assert.True(ShotKit.Yellow(ShotKit.Overlay(late, 56, 48)));
         Assert.False(ShotKit.Blue(ShotKit.Overlay(late, 200, 192)));
         // The sound Z80's 500 Hz tone is heard after the coin only.
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 24000..96000));
     }
 }

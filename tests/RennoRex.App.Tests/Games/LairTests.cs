@@ -92,16 +92,9 @@ public class LairTests
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 120, seconds: 4);
         string roms = RomSet(profile, Path.Combine(dir, "roms"), (ushort)input, (byte)mask);
-        string shots = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", disc.FrameFile, "--no-step-calibration",
-            "--max-seconds", "4", "--inject", $"{key}@1.5", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--hud", hud, "--write-dir", Path.Combine(dir, "saved")], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shots, sound) = ShotKit.Play(game, roms, disc.FrameFile, dir, "--no-step-calibration",
+            "--max-seconds", "4", "--inject", $"{key}@1.5", "--hud", hud);
         var taken = ShotKit.Shots(shots);
         // At about 1 s: the disc plays on from picture 5; player 2's digit (right) is lit, player 1's not.
         var before = taken.First(t => t.Seconds > 0.8 && t.Seconds < 1.4).Png;
@@ -114,7 +107,6 @@ public class LairTests
         // The pillars make the shot the window's size; over the picture it keeps the video's height.
         Assert.Equal(hud == "auto" ? 720 : DiscMaker.Height, after.Height);
         // The AY-3-8910's 500 Hz tone is heard after the input only.
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 12000..60000));
     }
 

@@ -67,41 +67,29 @@ public class SdqTests
         return (png.Rgba[i], png.Rgba[i + 1], png.Rgba[i + 2]);
     }
 
-    static bool Red((int R, int G, int B) p) => p.R > 200 && p.G < 60 && p.B < 60;
-
-    static bool Green((int R, int G, int B) p) => p.G > 200 && p.R < 60 && p.B < 60;
-
     [Fact]
     public void PlaysTheProgramOverTheDiscAndACoinChangesWhatItDoes()
     {
         string dir = ShotKit.TempDir();
         var disc = DiscMaker.Make(dir, frames: 90);
         string roms = RomMaker.ForGame(SdqGame.Definition, Path.Combine(dir, "roms"), Code);
-        string shots = Path.Combine(dir, "shots");
-        string wav = Path.Combine(dir, "sound.wav");
 
-        var run = AceRunner.Run(["rom", "sdq", "--roms", roms, "--framefile", disc.FrameFile,
-            "--max-seconds", "6", "--inject", "coin@3", "--screenshot-dir", shots, "--screenshot-every", "0.5",
-            "--write-dir", Path.Combine(dir, "saved")], window: true,
-            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
-
-        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        var (run, shots, sound) = ShotKit.Play("sdq", roms, disc.FrameFile, dir, "--max-seconds", "6", "--inject",
+            "coin@3");
         var files = Directory.GetFiles(shots, "shot_*.png").Order().ToArray();
         Assert.True(files.Length >= 11, run.Stdout);
         // At 2 s: the still of disc frame 3605 (picture 5) under the red block.
         var before = PngDecoder.Load(files[3]);
         Assert.Equal(5, ShotKit.Picture(before, disc.Frames));
-        Assert.True(Red(Overlay(before, 128, 128)));
+        Assert.True(ShotKit.Red(Overlay(before, 128, 128)));
         // At 5 and 5.5 s: the block is green and the disc plays on from disc frame 3615.
         var late = PngDecoder.Load(files[9]);
         var last = PngDecoder.Load(files[10]);
         int a = ShotKit.Picture(late, disc.Frames), b = ShotKit.Picture(last, disc.Frames);
         Assert.InRange(a, 15, disc.Frames - 1);
         Assert.True(b > a, $"pictures {a} then {b}");
-        Assert.True(Green(Overlay(late, 128, 128)));
+        Assert.True(ShotKit.Green(Overlay(late, 128, 128)));
         // The 500 Hz tone is heard after the coin only.
-        var sound = WavReader.ReadStereo(wav, 48000);
         Assert.True(ShotKit.Tone(sound, 500, ^48000..) > 10 * ShotKit.Tone(sound, 500, 24000..96000));
     }
 }

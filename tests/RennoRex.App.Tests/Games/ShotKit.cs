@@ -1,5 +1,6 @@
+using RennoRex.App.Audio;
+using RennoRex.App.Cli;
 using RennoRex.App.Graphics;
-using RennoRex.Machine.Roms;
 using TestKit;
 
 namespace RennoRex.App.Tests;
@@ -12,6 +13,24 @@ internal static class ShotKit
         string dir = Path.Combine(Path.GetTempPath(), "ace-rom-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    /// <summary>
+    /// Plays the game once in a window, as a user runs it: <c>ace rom GAME --roms ROMS --framefile
+    /// FRAMES</c> with <paramref name="args" />, a screenshot every half second into DIR/shots,
+    /// DIR/saved as the write folder and the sound taped through ACE_DEBUG_WAV. Checks that ace
+    /// was ready and exited 0; returns the run, the screenshot folder and the taped 48 kHz sound.
+    /// </summary>
+    public static (AceRunner.Result Run, string Shots, short[] Sound) Play(string game, string roms, string frameFile,
+        string dir, params string[] args)
+    {
+        string shots = Path.Combine(dir, "shots"), wav = Path.Combine(dir, "sound.wav");
+        var run = AceRunner.Run(["rom", game, "--roms", roms, "--framefile", frameFile, "--screenshot-dir", shots,
+            "--screenshot-every", "0.5", "--write-dir", Path.Combine(dir, "saved"), .. args], window: true,
+            environment: new Dictionary<string, string> { ["ACE_DEBUG_WAV"] = wav });
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains(AppHost.ReadyLine, run.Stdout);
+        return (run, shots, WavReader.ReadStereo(wav, 48000));
     }
 
     /// <summary>
@@ -35,6 +54,10 @@ internal static class ShotKit
     public static bool Blue((int R, int G, int B) p) => p.B > 200 && p.R < 60 && p.G < 60;
 
     public static bool Yellow((int R, int G, int B) p) => p.R > 200 && p.G > 200 && p.B < 60;
+
+    public static bool Red((int R, int G, int B) p) => p.R > 200 && p.G < 60 && p.B < 60;
+
+    public static bool Green((int R, int G, int B) p) => p.G > 200 && p.R < 60 && p.B < 60;
 
     /// <summary>
     /// Which of the made disc's pictures the screenshot shows: the one whose background colour
