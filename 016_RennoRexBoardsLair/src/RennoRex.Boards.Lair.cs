@@ -381,7 +381,7 @@ public class LairFamilyBoard
         Main = _machine.AddCpu("z80", new Z80CpuCore(Cpu), Options.CpuClockHz);
 
         // The game's periodic tick interrupt, once per interrupt period.
-        var tick = Main.AddInterrupt("tick", CpuLine.Irq);
+        var tick = Main.AddInterrupt("tick", CpuLine.Irq, InterruptMode.Edge);
         // Unlike SetFrameRate above, this takes Num before Den.
         Tick = new("tick", Options.InterruptPeriodNum, Options.InterruptPeriodDen) { Interrupt = tick };
         _machine.AddDevice(Tick);
