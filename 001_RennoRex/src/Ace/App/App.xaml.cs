@@ -114,7 +114,7 @@ public sealed class AppServices
         if (args.Folder is not null && !settings.Folders.Contains(args.Folder, StringComparer.OrdinalIgnoreCase))
             settings.Folders.Add(args.Folder);
         GameInfo info = GameInfo.Load(Path.Combine(appDir, "Data", "games.json"));
-        Core.Emulator.EmulatorLocation emulator = Core.Emulator.EmulatorLocator.Find(appDir);
+        Core.Emulator.EmulatorLocation emulator = Core.Emulator.EmulatorLocator.Find(appDir, settings.DevEmulator);
         return new AppServices(args, appDir, paths, store, settings, info, emulator);
     }
 
