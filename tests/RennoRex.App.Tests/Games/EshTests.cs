@@ -109,6 +109,25 @@ public class EshTests
     }
 
     /// <summary>
+    /// The test switch (F2) at 2 s restarts the board: the restarted program runs at real time, so
+    /// at 4 s the machine has run about 2 s since the restart, with no catch-up burst.
+    /// </summary>
+    [Fact]
+    public void ARestartedBoardRunsAtRealTime()
+    {
+        string dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 90, seconds: 3);
+        string roms = RomMaker.ForGame(EshGame.Definition, Path.Combine(dir, "roms"), Code);
+
+        var run = AceRunner.Run(["rom", "esh", "--roms", roms, "--framefile", disc.FrameFile, "--max-seconds", "4",
+            "--inject", "service@2"], window: true);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Contains("the board was restarted", run.Stdout);
+        Assert.Matches(@"machine time 2\.\d s, .*catch-up limit hit 0x", run.Stdout);
+    }
+
+    /// <summary>
     /// The player port as the program drives it: a byte is taken once at a strobe, however long it
     /// stays (another byte too) until the idle byte; the status is busy (00) after a byte and
     /// through a search, then D0; F3 plays to the frame of the digits before it and holds there

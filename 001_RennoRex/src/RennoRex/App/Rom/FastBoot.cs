@@ -25,6 +25,7 @@ namespace RennoRex.App.Rom
         private readonly double _speed;
         private readonly double _maxWall;
         private double _wall, _wallAtEnd;
+        private long _lastPs;   // the machine time after the last step
 
         public FastBoot(Func<long> nowPs, Action<long> runUntil, Func<string?> endCheck, double speed,
                         double maxWallSeconds = 20, Func<long>? endEventPs = null)
@@ -79,12 +80,16 @@ namespace RennoRex.App.Rom
             // Example: boot ends at machine 5e12 ps with wall at 2e12 ps, so OffsetPs is 3e12, and
             // a later wall of 2.016e12 targets machine 5.016e12.
             if (Fast) { Advance(stepSeconds); if (Fast) return false; OffsetPs = _endAtPs - wallPs; return true; }
+            // A reset set the machine clock back: the offset is taken again, so the restarted
+            // machine runs at real time from here.
+            if (_nowPs() < _lastPs) OffsetPs = _nowPs() - wallPs;
             // Never run more than one second of machine time in a single step.
             long target = wallPs + OffsetPs;
             // The offset is left as it is, so a machine that stays behind is capped again on every
             // step and LagResets keeps rising.
             if (target - _nowPs() > 1_000_000_000_000L) { target = _nowPs() + 1_000_000_000_000L; LagResets++; }
             _runUntil(target);
+            _lastPs = _nowPs();
             return false;
         }
 
