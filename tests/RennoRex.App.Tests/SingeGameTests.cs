@@ -94,6 +94,49 @@ public class SingeGameTests
         Assert.EndsWith("ace-settings {\"volume\":0.7}", run.Stdout.TrimEnd());
     }
 
+    /// <summary>P holds the disc; the pause menu opened and closed over it (F10, Esc) leaves it held; the next P resumes it.</summary>
+    [Fact]
+    public void ThePauseKeyHoldsTheDiscThroughThePauseMenu()
+    {
+        var dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 150, seconds: 5);
+        var script = Path.Combine(dir, "game.singe");
+        File.WriteAllText(script, "discPlay()\n");
+        var shots = Path.Combine(dir, "shots");
+
+        var run = AceRunner.Run(["singe", "--script", script, "--framefile", disc.FrameFile, "--max-seconds", "4.5",
+            "--inject", "p@1,menu@1.5,esc@2,p@3.5", "--screenshot-dir", shots, "--screenshot-every", "0.25",
+            "--write-dir", Path.Combine(dir, "saved")], window: true);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        var taken = ShotKit.Shots(shots).Select(t => (At: t.Seconds, Picture: ShotKit.Picture(t.Png, disc.Frames))).ToList();
+        int held = Assert.Single(taken.Where(t => t.At > 1.2 && t.At < 3.5).Select(t => t.Picture).Distinct());
+        Assert.True(taken.Where(t => t.At > 3.9).All(t => t.Picture > held), string.Join(", ", taken));
+    }
+
+    /// <summary>
+    /// Esc ends the run at once; after keyboardCatchQuit(true) it reaches the script as its quit
+    /// code (18) and the run goes on.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheQuitKeyReachesAScriptThatCatchesIt(bool catchQuit)
+    {
+        var dir = ShotKit.TempDir();
+        var disc = DiscMaker.Make(dir, frames: 4);
+        var script = Path.Combine(dir, "game.singe");
+        File.WriteAllText(script, $"keyboardCatchQuit({(catchQuit ? "true" : "false")})\ndiscPlay()\n"
+            + "function onInputPressed(code) debugPrint(\"pressed \" .. code) end\n");
+
+        var run = AceRunner.Run(["singe", "--script", script, "--framefile", disc.FrameFile, "--max-seconds", "2",
+            "--inject", "esc@1", "--write-dir", Path.Combine(dir, "saved")], window: true);
+
+        Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
+        Assert.Equal(catchQuit, run.Stdout.Contains("script: pressed 18"));
+        Assert.Equal(catchQuit, run.Stdout.Contains("--max-seconds reached"));
+    }
+
     [Fact]
     public void ALuaErrorStopsWithItsLineAndAMissingScriptExits3()
     {

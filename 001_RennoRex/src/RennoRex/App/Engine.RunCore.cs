@@ -123,7 +123,11 @@ public sealed partial class Engine
 
         var input = new InputService();
         BindingTable bindings = _o.ResolvedBindings ?? BindingTable.Default("singe");
-        var mapper = new InputMapper(input.RaisePressed, input.RaiseReleased, bindings, Log);
+        // The pause key turns the player's pause in the gate (the script still gets its code); the
+        // gate alone holds the disc, for the pause key and the menu alike.
+        var pauseGate = new PauseGate();
+        var mapper = new InputMapper(code => { if (code == ArcadeCode.Pause) pauseGate.ToggleUser(); input.RaisePressed(code); },
+            input.RaiseReleased, bindings, Log);
         var front = new InputFront(bindings, mapper, Log);
         var menuLayer = new MenuLayer(front.Menu, ttfDirectory, sdlDirectory, _o.UiFont);
         front.Menu.Configure(audioOut != null, true, false);
@@ -142,6 +146,7 @@ public sealed partial class Engine
             IoWriteRedirectDirectory = writeDirectory,
             DebugPrint = text => Log("script: " + text),
             Log = Log,
+            HostHandlesPauseKey = false,
         });
         host.ScriptError += (where, message) => stats.ScriptErrors++;
         Log("script: loading " + script);
@@ -159,7 +164,6 @@ public sealed partial class Engine
         var clock = MonotonicClock.Instance;
         long runStart = clock.Ticks;
         long lastPresent = 0;
-        var pauseGate = new PauseGate();
         bool dirty = true, quit = false, firstPicture = false;
         int shownFrame = -1, shotIndex = 0;
         double nextShot = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
@@ -179,8 +183,14 @@ public sealed partial class Engine
             {
                 input.RaiseMouseMoved((int)ox, (int)oy, (int)e.DeltaX, (int)e.DeltaY);
             }
+            bool inMenu = front.MenuOpen;
             switch (front.Process(in e))
             {
+                // A script that called keyboardCatchQuit(true) gets the quit key as its quit code;
+                // the menu's Quit and closing the window still quit.
+                case FrontAction.Quit when host.KeyboardCatchQuit && e.Kind == PlatformEventKind.KeyDown && !inMenu:
+                    input.RaisePressed(ArcadeCode.Quit);
+                    break;
                 case FrontAction.Quit:
                     return true;
                 case FrontAction.ToggleFullscreen:
@@ -218,7 +228,7 @@ public sealed partial class Engine
             if (pauseGate.Update(front.MenuOpen, now))
             {
                 disc.SetHostPaused(pauseGate.Paused);
-                Log(pauseGate.Paused ? "paused (menu)" : "resumed");
+                Log(front.MenuOpen ? "paused (menu)" : pauseGate.Paused ? "paused" : "resumed");
             }
 
             disc.Update();
@@ -240,7 +250,8 @@ public sealed partial class Engine
                 stats.PacerTicks++;
                 nextPacerTick = Math.Max(nextPacerTick + framePeriod, elapsed);
             }
-            for (int t = 0; t < ticks && !pauseGate.Paused; t++)
+            // The menu holds the script as well; the pause key holds the disc alone.
+            for (int t = 0; t < ticks && !front.MenuOpen; t++)
             {
                 // Queued inputs and sound completions reach the script, then its overlay update.
                 long tickStart = clock.Ticks;

@@ -32,6 +32,8 @@ public static class ArcadeCode
     public const int Up = 0, Left = 1, Down = 2, Right = 3, Start = 4;
     public const int Button1 = 6, Coin1 = 9, Coin2 = 10, Service = 14, Pause = 19;
     public const int Skill0 = 20, Skill1 = 21, Skill2 = 22;
+    /// <summary>Singe's quit switch: what a script that catches the quit key gets for it.</summary>
+    public const int Quit = 18;
     /// <summary>
     /// Both are negative, so they never collide with a real code.
     /// </summary>
