@@ -324,7 +324,7 @@ public partial class DialogView : UserControl
     private void OnRowClicked(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Headings and notes ignore clicks.
-        if ((sender as FrameworkElement)?.DataContext is not DialogRow row || !row.Selectable)
+        if ((sender as FrameworkElement)?.DataContext is not DialogRow row || !row.Selectable || IsEditing)
         {
             return;
         }
