@@ -215,11 +215,14 @@ public sealed class DiscAudioFeeder : IDisposable
     public void Read(Span<short> dst)
     {
         DiscAudio? a;
-        // Only the reference is taken under the lock; Fill and the channel work run without it.
-        lock (_lock) a = _audio;
-        if (a is null) { dst.Clear(); return; }
+        // The reference is taken and Fill runs under the lock; the channel work runs without it.
+        lock (_lock)
+        {
+            a = _audio;
+            if (a is null) { dst.Clear(); return; }
 
-        a.Fill(dst);
+            a.Fill(dst);
+        }
         var swapped = SwapChannels;
         // Swapping changes which enable flag governs each output side; the mask then sends a lone
         // enabled side to both speakers.
