@@ -49,7 +49,7 @@ public static class PngDecoder
             int length = (int)ReadU32(data, at);
             var type = System.Text.Encoding.ASCII.GetString(data, at + 4, 4);
             // Computed in long so a large length cannot wrap the sum past the check.
-            if ((long)at + 12 + length > data.Length)
+            if (length < 0 || (long)at + 12 + length > data.Length)
                 throw new InvalidDataException($"PNG {type} chunk is truncated.");
             int body = at + 8;
 
