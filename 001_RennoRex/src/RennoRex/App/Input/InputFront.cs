@@ -223,6 +223,12 @@ public sealed class InputFront
             return FrontAction.None;
         }
         long now = _nowMs();
+        if (cb.ReleaseDue >= 0)
+        {
+            cb.ReleaseDue = -1;
+            cb.Phase = Phase.None;
+            _deliver(new PlatformEvent { Kind = PlatformEventKind.GamepadButtonUp, Button = cb.Button });
+        }
         cb.Held = true;
         cb.Down = e;
         cb.PressedAt = now;
