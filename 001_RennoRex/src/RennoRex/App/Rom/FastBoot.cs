@@ -22,6 +22,7 @@ namespace RennoRex.App.Rom
         private readonly Func<string?> _endCheck;
         private readonly Func<long>? _endEventPs;
         private long _endAtPs;
+        private bool _offsetPending;
         private readonly double _speed;
         private readonly double _maxWall;
         private double _wall, _wallAtEnd;
@@ -65,6 +66,7 @@ namespace RennoRex.App.Rom
                 ? ep
                 : _nowPs();
             _endAtPs = estimateAt;
+            _offsetPending = true;
         }
 
         /// <summary>wall_ps + OffsetPs = machine ps, captured at the boot end; until then the frame
@@ -79,7 +81,8 @@ namespace RennoRex.App.Rom
         {
             // Example: boot ends at machine 5e12 ps with wall at 2e12 ps, so OffsetPs is 3e12, and
             // a later wall of 2.016e12 targets machine 5.016e12.
-            if (Fast) { Advance(stepSeconds); if (Fast) return false; OffsetPs = _endAtPs - wallPs; return true; }
+            if (Fast) { Advance(stepSeconds); if (Fast) return false; }
+            if (_offsetPending) { _offsetPending = false; OffsetPs = _endAtPs - wallPs; return true; }
             // A reset set the machine clock back: the offset is taken again, so the restarted
             // machine runs at real time from here.
             if (_nowPs() < _lastPs) OffsetPs = _nowPs() - wallPs;
