@@ -114,7 +114,7 @@ namespace RennoRex.App.Rom
             // other.
             if (y == 0) y = Analog(_padY);
             if (x == 0) x = Analog(_padX);
-            _board.SetStick(ToByte(y), ToByte(x));
+            _board.SetStick(ToByte(x), ToByte(y));
         }
 
         private readonly FirefoxBoard _board;
