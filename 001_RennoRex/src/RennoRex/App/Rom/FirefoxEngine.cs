@@ -1245,7 +1245,7 @@ public sealed class FirefoxEngine
         int peak = 0;
         foreach (short s in audio)
         {
-            peak = Math.Max(peak, Math.Abs(s));
+            peak = Math.Max(peak, Math.Abs((int)s));
         }
 
         FirefoxPlayer player = board.Player;
