@@ -120,7 +120,9 @@ public sealed class GameInfo
     /// Null or missing gives null. Other values convert with invariant culture.
     /// </summary>
     private static double? Num(Dictionary<string, object?>? d, string key)
-        => d != null && d.TryGetValue(key, out var v) && v != null
-            ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture)
-            : null;
+    {
+        if (d == null || !d.TryGetValue(key, out var v) || v == null) return null;
+        try { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
+        catch (Exception ex) when (ex is FormatException or InvalidCastException) { return null; }
+    }
 }
