@@ -80,6 +80,7 @@ internal static class Mpeg2Parser
         // constrained flag.
         bool intraMatrix = Bit(header, bit);
         bit += 1 + (intraMatrix ? 512 : 0);
+        if (bit >> 3 >= header.Length) return false;
         bool nonIntraMatrix = Bit(header, bit);
         bit += 1 + (nonIntraMatrix ? 512 : 0);
         // end is the first byte after any matrices. If the data stops there, no extension is read,
