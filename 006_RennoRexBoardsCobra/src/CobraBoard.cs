@@ -455,8 +455,8 @@ public sealed class CobraBoard
             && _ram[0x70] == 1 && _ram[0xb6] != 0)
         {
             int steer = _ram[0x2b];
-            if (steer >= 0x84) v &= ~0x04;
-            else if (steer <= 0x7C) v &= ~0x08;
+            if (steer >= 0x84) v &= Options.TransposedFrame ? ~0x04 : ~0x01;
+            else if (steer <= 0x7C) v &= Options.TransposedFrame ? ~0x08 : ~0x02;
         }
 
         // Applied last, so a raw-low bit overrides both the panel and the auto-centre.
