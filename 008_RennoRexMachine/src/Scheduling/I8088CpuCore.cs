@@ -15,17 +15,27 @@ public sealed class I8088CpuCore : ICpuCore
         Cpu = cpu ?? throw new ArgumentNullException(nameof(cpu));
         // Runs during the CPU's own acknowledge, so the vector comes from whichever source is
         // asserted at that moment. It is 0xFF when no vector source is wired.
-        cpu.InterruptVector = () => VectorSource?.Invoke() ?? 0xFF;
+        cpu.InterruptVector = () =>
+        {
+            _accepted |= 1;
+            return VectorSource?.Invoke() ?? 0xFF;
+        };
     }
 
     public I8088Cpu Cpu { get; }
 
     public Func<byte>? VectorSource { get; set; }
 
-    /// <summary>Always 0: the vector was already delivered on the CPU's INTA cycle itself.</summary>
-    public int AcceptedInterrupts => 0;
+    private int _accepted;
 
-    public int Step() => Cpu.Step();
+    /// <summary>Interrupts acknowledged during the last step; the vector was already delivered on the CPU's INTA cycle itself.</summary>
+    public int AcceptedInterrupts => _accepted;
+
+    public int Step()
+    {
+        _accepted = 0;
+        return Cpu.Step();
+    }
     public void Reset() => Cpu.Reset();
 
     public void SetLine(CpuLine line, bool asserted)
