@@ -31,10 +31,11 @@ public sealed class M6809CpuCore : ICpuCore
         // FIRQ takes priority over IRQ when both are pending and both unmasked.
         bool firqUnmasked = cpu.Firq && !cpu.F;
         bool irqUnmasked = cpu.Irq && !cpu.I;
+        bool nmiPending = cpu.NmiPending;
         int cycles = cpu.Step();
-        // An unmasked line whose mask flag is set after the step counts as taken. FIRQ is tested
-        // first, so at most one bit is reported.
-        _accepted = firqUnmasked && cpu.F ? 0b100 : irqUnmasked && cpu.I ? 0b001 : 0;
+        // An unmasked line whose mask flag is set after the step counts as taken, unless a pending
+        // NMI set the flags instead. FIRQ is tested first, so at most one bit is reported.
+        _accepted = nmiPending ? 0 : firqUnmasked && cpu.F ? 0b100 : irqUnmasked && cpu.I ? 0b001 : 0;
         return cycles;
     }
 
