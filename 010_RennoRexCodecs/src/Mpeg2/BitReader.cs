@@ -60,7 +60,7 @@ internal ref struct BitReader
         if (n <= 0) return;
         if (n <= _bits)
         {
-            _cache <<= n;
+            _cache = _cache << (n - 1) << 1;
             _bits -= n;
             _bitPos += n;
             return;
