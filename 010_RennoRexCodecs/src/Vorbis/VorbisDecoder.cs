@@ -339,13 +339,13 @@ internal sealed class VorbisDecoder
                 // Example: m=3, a=1 gives mag 3, ang 2. m=3, a=-1 gives mag 2, ang 3. m=-3, a=1
                 // gives ang -2.
                 float m = mag[j], a = ang[j];
-                if (m >= 0f)
+                // Only counted; the bin is decoded like any other.
+                if (m == 0f && a != 0f)
                 {
-                    // Only counted; the bin is decoded like any other.
-                    if (m == 0f && a != 0f)
-                    {
-                        CouplingZeroMagnitudeBins++;
-                    }
+                    CouplingZeroMagnitudeBins++;
+                }
+                if (m > 0f)
+                {
                     if (a > 0f)
                     {
                         ang[j] = m - a;
