@@ -256,7 +256,7 @@ public sealed class VorbisFile : IDisposable
             }
 
             // Seite liegt hinter dem Ziel: vor der kleineren der beiden Granules weitersuchen.
-            search = Math.Min(pageStart, startG) - 1;
+            search = Math.Min(pageGranule, startG) - 1;
             // Once the search goes below 0, no earlier page can exist.
             if (search < 0)
             {
