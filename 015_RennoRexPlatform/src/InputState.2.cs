@@ -61,11 +61,11 @@ public readonly record struct InputState
         y = sbyteY / 127f;
     }
 
-    /// <summary>Which mouse button most recently changed state, or null.</summary>
-    public MouseButton? LastMouseButton => lastMouseButtonIsLeft ? MouseButton.Left : null;
+    /// <summary>Which mouse button most recently changed state.</summary>
+    public MouseButton? LastMouseButton => lastMouseButtonIsLeft ? MouseButton.Left : MouseButton.Right;
 
     /// <summary>Whether the most recent mouse button change was a press (true) or a release (false).</summary>
-    public bool? LastMouseButtonDown => lastMouseButtonIsLeft ? IsHeld((int)MouseButton.Left) : null;
+    public bool? LastMouseButtonDown => lastMouseButtonIsLeft ? IsHeld((int)MouseButton.Left) : IsHeld((int)MouseButton.Right);
 
     /// <summary>
     /// Relies on the GamepadAxis order LeftX, LeftY, RightX, RightY, so the right stick's Y index
