@@ -137,9 +137,9 @@ public static class StepTable
                     entry += 2 + (head >> 5 & 3) + 1 + ((head & 0x10) != 0 ? 1 : 0) + (tail & 3) + 1;
                     // Counting stops at 17 entries, the most a StepInfo reports, even where
                     // Plausible allowed up to maxEntries.
-                    if (++entries > 16)
+                    if (entries < 17)
                     {
-                        break;
+                        entries++;
                     }
                 }
                 var moves = new List<MoveEntryInfo>();
