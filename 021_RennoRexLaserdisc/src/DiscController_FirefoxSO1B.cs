@@ -239,6 +239,11 @@ public sealed class FirefoxPlayer
             _transport.Play();
             _transportPlaying = true;
         }
+        else if (_transportPlaying)
+        {
+            _transport.Pause();
+            _transportPlaying = false;
+        }
     }
 
     private void StopPlaying()
