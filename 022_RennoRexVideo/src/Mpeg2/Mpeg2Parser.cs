@@ -122,6 +122,7 @@ internal static class Mpeg2Parser
         // A set load flag adds a 64-byte matrix: with no matrices the header ends at bit 64, and
         // with the intra matrix alone it ends at bit 576.
         bool loadIntra = Bit(s, bitPos); bitPos += 1 + (loadIntra ? 512 : 0);
+        if ((bitPos >> 3) >= s.Length) return false;
         bool loadNonIntra = Bit(s, bitPos); bitPos += 1 + (loadNonIntra ? 512 : 0);
         // Rounds up to whole bytes: bit 64 gives byte 8, and bit 576 gives byte 72.
         int dataStart = (bitPos + 7) / 8;
