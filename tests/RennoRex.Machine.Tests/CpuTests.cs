@@ -200,6 +200,14 @@ public class CpuTests
         Assert.Equal(0x8000, cpu.S);
         Assert.Equal(0x11, cpu.A);                       // IRQ's RTI gave A back
         Assert.Equal(0x100D, cpu.PC);
+
+        // An NMI taken while FIRQ is asserted and unmasked acknowledges nothing.
+        ram[0xFFFC] = 0x20; ram[0xFFFD] = 0x00;
+        core.SetLine(CpuLine.Firq, true);
+        core.SetLine(CpuLine.Nmi, true);
+        core.Step();
+        Assert.Equal(0x2000, cpu.PC);
+        Assert.Equal(0, core.AcceptedInterrupts);
     }
 
     // ---------------------------------------------------------------- 8088
@@ -238,5 +246,27 @@ public class CpuTests
         Assert.Equal(Hex("AB CD AB CD"), bus.Mem[0x300C..0x3010]);
         Assert.Equal(0, cpu.GetReg(I8088Cpu.CX));
         Assert.True(cpu.ZF);
+    }
+
+    [Fact]
+    public void I8088_AnEdgeIrqIsTakenOnceAndClearedByItsAcknowledge()
+    {
+        var bus = new Bus1M();
+        Hex("EA 0000 0001").CopyTo(bus.Mem, 0xFFFF0); // reset: JMP 0100:0000
+        Hex("FB EB FE").CopyTo(bus.Mem, 0x1000);       // STI; JMP $
+        Hex("0000 0002").CopyTo(bus.Mem, 0x40 * 4);    // vector 40 -> 0200:0000
+        Hex("FE 06 0030 CF").CopyTo(bus.Mem, 0x2000);  // INC BYTE [3000]; IRET
+        var machine = new MachineScheduler("8088");
+        var main = machine.AddCpu("main", new I8088CpuCore(new I8088Cpu(bus)), 5_000_000);
+        var edge = main.AddInterrupt("edge", CpuLine.Irq, InterruptMode.Edge);
+        edge.Vector = () => 0x40;
+        machine.Reset();
+        machine.RunFor(MachineTime.FromSeconds(0.0001));
+
+        edge.Assert();
+        machine.RunFor(MachineTime.FromSeconds(0.0001));
+
+        Assert.Equal(1, bus.Mem[0x3000]);
+        Assert.False(edge.IsAsserted);
     }
 }
