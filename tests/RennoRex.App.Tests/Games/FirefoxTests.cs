@@ -145,4 +145,18 @@ public class FirefoxTests
 
         Assert.Equal((buttons, status), ((int)board.ReadButtons(), (int)board.ReadStatus()));
     }
+
+    /// <summary>A held direction moves the stick on its own axis, as a held mission preset does.</summary>
+    [Fact]
+    public void ADirectionMovesTheStickOnItsOwnAxis()
+    {
+        var board = FirefoxBoard.CreateSimulated(new FirefoxRoms(new byte[FirefoxGame.MainSize], new byte[FirefoxGame.BanksSize],
+            new byte[FirefoxGame.SoundSize], new byte[FirefoxGame.Gfx0Size], new byte[FirefoxGame.Gfx1Size], new byte[FirefoxGame.CharSize]));
+        var controls = new RennoRex.App.Rom.FirefoxControls(board);
+
+        controls.Arcade(3, true);
+        Assert.Equal(((byte)0xFF, (byte)0x80), board.Stick);
+        controls.Arcade(25, true);
+        Assert.Equal(RennoRex.App.Rom.FirefoxControls.MissionStick[0], board.Stick);
+    }
 }
