@@ -72,4 +72,19 @@ public class LairBoardTests
         var e = Assert.Throws<InvalidDataException>(() => LairGame.LoadRom(folder));
         Assert.Equal("dl_f2_u2.bin: checksum mismatch", e.Message);
     }
+
+    /// <summary>An ace step of 18 four-byte move entries reports 17 and reads its trailer after the last one.</summary>
+    [Fact]
+    public void AnAceStepWithMoreThan17EntriesReadsItsTrailer()
+    {
+        var rom = new byte[0xA000];
+        rom[0x2185] = 0x00; rom[0x2186] = 0x22;                // level 1's step list at 2200
+        rom[0x2200] = 0x00; rom[0x2201] = 0x23;                // its one step at 2300
+        for (int n = 0; n < 18; n++) rom[0x2300 + 4 * n] = 0x80;
+        new byte[] { 0x00, 0x00, 30, 0x00, 0x00, 0xE8, 0x03 }.CopyTo(rom, 0x2348);
+
+        var step = Assert.Single(StepTable.Decode(GameProfile.Ace, rom));
+
+        Assert.Equal((17, 1000, 30), (step.Entries, step.Frame, step.Length));
+    }
 }
