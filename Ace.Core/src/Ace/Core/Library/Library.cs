@@ -1,281 +1,197 @@
-using System.Diagnostics;
-using System.Linq;
-using System.Text.RegularExpressions;
-using Ace.Core.Emulator;
+using System.Collections.Concurrent;
+using Ace.Core.Catalog;
 using Ace.Core.Play;
-using Ace.Core.Settings;
-using IOPath = System.IO.Path;
-using PFile = System.IO.File;
-using IODirectory = System.IO.Directory;
+using Ace.Core.Scanning;
 
 namespace Ace.Core.Library;
 
 /// <summary>
-/// What ace said about a disc.
+/// Holds the scanned games as one list, rebuilt whole on each rescan, and tells listeners through
+/// Changed only when what it shows has changed.
 /// </summary>
-public sealed record ProbeResult(
-    int ExitCode,
-    string Stderr,
-    IReadOnlyList<DiscWarning> Warnings,
-    IReadOnlyList<string>? CalibrateArgs = null)
+public sealed class Library : IDisposable
 {
-    public bool Ok => ExitCode == 0;
+    private readonly Ace.Core.Scanning.GameScanner _scanner;
+    private readonly Func<IReadOnlyCollection<string>> _removed;
+    private readonly Func<string, CatalogGame, string?> _title;
+    private readonly Func<ScanFinding, string?> _label;
+
+    // Maps a scanned game id to the id its versions are grouped under; the id itself by default.
+    public Func<string, string> SameGame { get; init; } = id => id;
+
+    private readonly object _gate = new();
+    private readonly object _scanning = new();
+    private readonly ConcurrentDictionary<string, string> _warnings =
+        new(StringComparer.OrdinalIgnoreCase);
+    // The folders as the user gave them.
+    private IReadOnlyList<string> _folders = [];
+    private Ace.Core.Scanning.FolderWatcher? _watcher;
+    private Timer? _debounce;
+    private Timer? _lookAgain;
+    private int _watchedCount;
     /// <summary>
-    /// Only entries whose severity is exactly "warning" are shown; "info" and others never are.
-    /// This is null when there is none.
+    /// Always swapped for a new list, never changed in place, so readers get the old or the new
+    /// list without a lock.
     /// </summary>
-    public string? ShownWarning => Warnings.FirstOrDefault(w => w.Severity == "warning")?.Text;
-}
+    private volatile IReadOnlyList<LibraryEntry> _entries = [];
 
-/// <summary>Asks the calibration tool about a game, by running it the way the player would.</summary>
-public sealed class DiscProbe(
-    EmulatorLocation ace, AppPaths paths, Func<AceSettings> settings,
-    Func<PlayTarget, string?>? bindings = null) : IDiscProbe
-{
-    public async Task<ProbeResult> CheckAsync(PlayTarget target)
+    public Library(
+        AceCatalog catalog,
+        Func<IReadOnlyCollection<string>> removed,
+        Func<string, CatalogGame, string?>? title = null,
+        Func<ScanFinding, string?>? label = null,
+        Func<string, ProbeMatch?>? identify = null,
+        Func<string, string, bool?>? singeKnown = null)
     {
-        // One settings read supplies both the per-game entry and the global settings, so the two
-        // agree.
-        var snapshot = settings();
-        snapshot.Games.TryGetValue(target.SettingsKey, out var mine);
-        var args = CommandBuilder.Build(target, mine, snapshot, paths,
-            dryRun: true, json: true, bindings: bindings?.Invoke(target));
-        var startInfo = new ProcessStartInfo(ace.AceExe, ArgvQuote.Join(args)) {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            WorkingDirectory = ace.Folder
-        };
-        try
+        _scanner = new Ace.Core.Scanning.GameScanner(catalog, identify, singeKnown);
+        _removed = removed;
+        _title = title ?? ((_, _) => null);
+        _label = label ?? (_ => null);
+    }
+
+    public IReadOnlyList<LibraryEntry> Entries => _entries;
+    public event Action? Changed;
+
+    public void SetFolders(IEnumerable<string> folders) => _folders = [.. folders];
+
+    public void SetWarning(string versionKey, string? warning)
+    {
+        if (warning is null) _warnings.TryRemove(versionKey, out _);
+        else _warnings[versionKey] = warning;
+        // Warnings appear only through a rescan. Changed fires because Warning is part of the
+        // version comparison.
+        Rescan();
+    }
+
+    public void Start()
+    {
+        Rescan();
+        lock (_gate)
         {
-            using var process = Process.Start(startInfo)!;
-            // Read both at once, so a flood on one cannot fill its pipe.
-            var stderr = process.StandardError.ReadToEndAsync();
-            var stdout = await process.StandardOutput.ReadToEndAsync();
-            var errText = await stderr;
-            // Both streams are at their end by now; this waits for the exit so ExitCode can be
-            // read.
-            process.WaitForExit();
-            var (warnings, calibrateArgs) = ReadReport(stdout);
-            return new(process.ExitCode, errText.Trim(), warnings, calibrateArgs);
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
-        {
-            // -1 stands for "never ran", so Ok is false. Exceptions other than these two
-            // propagate.
-            return new(-1, "Couldn't start ace: " + ex.Message, Array.Empty<DiscWarning>());
+            // The timers carry their work - and the wait - between them: a second burst of
+            // changes sets the same wait again rather than adding one.
+            _debounce ??= new Timer(_ => SafeRescan(), null, Timeout.Infinite, Timeout.Infinite);
+            _lookAgain ??= new Timer(_ => WatchAgainIfNeeded(), null, LookAgain, LookAgain);
+            RestartWatcher();
         }
     }
 
-    // ace prints one JSON object: the warnings and, when the timing table is missing,
-    // the arguments that would build it.
-    private static (IReadOnlyList<DiscWarning> Warnings, IReadOnlyList<string>? CalibrateArgs)
-        ReadReport(string stdout)
+    // A watcher is bound to the folders that existed when it was made. A folder that did not exist
+    // (a library drive that is unplugged) leaves nothing to watch until the watcher is made again.
+    private void RestartWatcher()
     {
-        var empty = (Array.Empty<DiscWarning>(), (IReadOnlyList<string>?)null);
-        // Output that is not a JSON object, including empty output, yields no warnings and no
-        // calibration arguments.
-        if (!stdout.TrimStart().StartsWith("{", StringComparison.Ordinal)) return empty;
-        try
+        _watcher?.Dispose();
+        _watcher = new Ace.Core.Scanning.FolderWatcher(_folders, () => _debounce?.Change(Debounce, Timeout.InfiniteTimeSpan));
+        // WatchAgainIfNeeded compares only this count of existing folders.
+        _watchedCount = _folders.Count(Directory.Exists);
+    }
+
+    private void WatchAgainIfNeeded()
+    {
+        lock (_gate)
+            if (_folders.Count(Directory.Exists) == _watchedCount) return;
+            else RestartWatcher();
+        SafeRescan(); // rebinding saw what was already there; the changes, if any, came after
+    }
+
+    // The timer, the watcher and the library's own reads and writes can all meet;
+    // one rescan at a time, or two lists get answered at once.
+    private void SafeRescan()
+    {
+        try { Rescan(); }
+        // The files were here, or gone, a moment ago. The next change, or the next rescan,
+        // says again - and a crash here is a crash where nobody can catch it.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { }
+    }
+
+    public void Rescan()
+    {
+        lock (_scanning)
         {
-            var report = Json.ParseObject(stdout);
-            // Non-object entries are skipped. A missing severity becomes "info", so that entry
-            // never becomes ShownWarning.
-            var warnings = report.TryGetValue("warnings", out var raw) && raw is object[] items
-                ? items.OfType<Dictionary<string, object?>>()
-                    .Select(x => new DiscWarning(
-                        JsonDictionary.Get(x, "code") ?? "",
-                        JsonDictionary.Get(x, "severity") ?? "info",
-                        JsonDictionary.Get(x, "text") ?? ""))
-                    .ToList()
-                : new List<DiscWarning>();
-            IReadOnlyList<string>? calibrate = null;
-            // Arguments are returned only when status is exactly "missing" and buildArgs is an
-            // array. Non-string elements are dropped.
-            if (report.TryGetValue("timingTable", out var t) && t is Dictionary<string, object?> table
-                && JsonDictionary.Get(table, "status") == "missing"
-                && table.TryGetValue("buildArgs", out var b) && b is object[] args)
-            {
-                calibrate = args.OfType<string>().ToList();
-            }
-            return (warnings, calibrate);
-        }
-        catch (Exception ex) when (ex is ArgumentException or InvalidCastException or InvalidOperationException)
-        {
-            // A report that fails in these ways reads the same as an empty one.
-            return empty;
+            var found = _folders.SelectMany(_scanner.ScanTree)
+                // Findings that are the same game share one id.
+                .Select(f => f with { GameId = SameGame(f.GameId) })
+                .ToList();
+            var removed = new HashSet<string>(_removed(), StringComparer.OrdinalIgnoreCase);
+            // Duplicates are dropped before the removed filter, so the copy found first, in folder
+            // order, is the one kept. Removed names match a grouped game id or a frame file,
+            // ignoring case.
+            var next = found
+                // A frame file found twice counts once.
+                .GroupBy(f => f.FrameFile, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+                .Where(f => !removed.Contains(f.GameId) && !removed.Contains(f.FrameFile))
+                .GroupBy(f => f.GameId, StringComparer.OrdinalIgnoreCase)
+                .Select(BuildEntry)
+                .OrderBy(e => e.Title, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            var previous = _entries;
+            _entries = next;
+            // Raised on the rescanning thread, often a timer thread, while the scan lock is held.
+            if (!Same(previous, next)) Changed?.Invoke();
         }
     }
-}
 
-/// <summary>Dictionary access for what ReadReport reads out of it.</summary>
-internal static class JsonDictionary
-{
-    /// <summary>
-    /// A value that is not a string reads as null, the same as a missing key.
-    /// </summary>
-    public static string? Get(this Dictionary<string, object?> d, string key)
-        => d.TryGetValue(key, out var v) ? v as string : null;
-}
-
-/// <summary>One finding of <c>ace ... --dry-run --json</c>, as it writes its <c>warnings</c>.</summary>
-/// <param name="Code">The finding's code, such as "index-missing".</param>
-/// <param name="Severity">"warning" or "info".</param>
-/// <param name="Text">The words shown to the player.</param>
-public sealed record DiscWarning(string Code, string Severity, string Text);
-
-/// <summary>One disc as the probe identified it.</summary>
-public sealed record ProbeMatch(string GameId, string? Label);
-
-/// <summary>
-/// Remembers probe answers per game key, optionally kept in a cache file.
-/// </summary>
-public sealed class AceProbe
-{
-    private readonly EmulatorLocation _ace;
-    private bool _unavailable;
-    private readonly string? _cacheFile;
-    public AceProbe(EmulatorLocation ace, string? cacheFile = null)
+    private LibraryEntry BuildEntry(IGrouping<string, ScanFinding> g)
     {
-        _ace = ace;
-        _cacheFile = cacheFile;
-        if (cacheFile == null || !PFile.Exists(cacheFile)) return;
-        try
-        {
-            // Field initializers run before the constructor body, so _known is ready here although
-            // it is declared below.
-            foreach (var line in PFile.ReadAllLines(cacheFile))
-            {
-                var f = line.Split('\t');
-                // Lines without exactly four tab-separated fields or valid ticks are skipped. A
-                // later line with the same key, ignoring case, replaces an earlier one. An empty
-                // third field means asked with no match.
-                if (f.Length == 4 && long.TryParse(f[1], out var t))
-                    _known[f[0]] = (new DateTime(t, DateTimeKind.Utc),
-                        f[2].Length == 0 ? null : new ProbeMatch(f[2], f[3].Length == 0 ? null : f[3]));
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // A cache that cannot be read is one less cache.
-        }
+        var first = g.First();
+        // Playable versions come first. For an unplayable entry, versions[0] is the first failure
+        // by path.
+        var versions = g.OrderBy(f => f.Reason is not null).ThenBy(f => f.FrameFile, StringComparer.OrdinalIgnoreCase)
+            .Select(Version).ToList();
+        // One clash relabels every version, not just the two that clash. Two "Rev A" labels make
+        // all labels folder names.
+        if (versions.Select(v => v.Label).Distinct(StringComparer.OrdinalIgnoreCase).Count() < versions.Count)
+            versions = [.. versions.Select(v => v with { Label = FolderLabel(v.Key) })];
+        var playable = versions.Any(v => v.Playable);
+        // Title order: the title callback, then the catalog title for non-singe games, then the
+        // id.
+        var title = _title(first.GameId, first.Game)
+            ?? (first.Game is not null && !first.Game.IsSinge ? first.Game.Title : FolderTitle(first));
+        return new LibraryEntry(first.GameId, first.Game, title, versions, playable ? null : versions[0].Reason);
     }
-    // Per key: when it was asked and what matched.
-    private readonly Dictionary<string, (DateTime At, ProbeMatch? Match)> _known = new(StringComparer.OrdinalIgnoreCase);
 
-    private void SaveCache()
+    // A singe game's id without its prefix.
+    static string FolderTitle(ScanFinding f)
+        => f.GameId.StartsWith("singe:", StringComparison.Ordinal)
+            ? f.GameId["singe:".Length..] : f.GameId;
+
+    // A version's name when its save folders share one: the folder it sits in - the ROM's name, for
+    // a loose file. The library can show two of those at once (a games folder copied into two
+    // places); the folder's own name is the only thing left that tells them apart.
+    static string FolderLabel(string frameFile) => Path.GetFileName(Path.GetDirectoryName(frameFile)) ?? frameFile;
+
+    private VersionChoice Version(ScanFinding f)
     {
-        if (_cacheFile == null) return;
-        try
-        {
-            IODirectory.CreateDirectory(IOPath.GetDirectoryName(_cacheFile)!);
-            // Tab-separated key, UTC ticks, game id and label. A null match or label writes empty
-            // fields, which the constructor reads back as null. None of these may contain a tab or
-            // line break, or the line won't read back.
-            PFile.WriteAllLines(_cacheFile, _known.Select(k =>
-                $"{k.Key}\t{k.Value.At.Ticks}\t{k.Value.Match?.GameId}\t{k.Value.Match?.Label}"));
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // A cache that cannot be written is one that is asked again.
-        }
+        var target = f.Game is null ? null
+            : new PlayTarget(f.Game, f.RomsPath, f.FrameFile, f.Script, f.FrameFile) { GameKey = f.Script is null ? null : f.GameId };
+        var label = f.ProbedLabel ?? _label(f) ?? FolderLabel(f.FrameFile);
+        // Warnings are keyed by the version key, which is the frame file, ignoring case.
+        _warnings.TryGetValue(f.FrameFile, out var warning);
+        return new VersionChoice(f.FrameFile, label, target, f.Reason is null, f.Reason, warning, f.VideoPath, f.AudioPath);
     }
 
     /// <summary>
-    /// The game a ROM disc's frame file holds, as <c>ace probe --json</c> recognises it from the video; null when
-    /// ace names no game or could not be asked. Answers are kept until the frame file changes.
+    /// Game, video and audio paths are not compared, so changing only those raises no Changed.
     /// </summary>
-    public ProbeMatch? Identify(string frameFile)
+    private static bool Same(IReadOnlyList<LibraryEntry> a, IReadOnlyList<LibraryEntry> b)
+        => a.Count == b.Count && a.Zip(b).All(p => p.First.GameId == p.Second.GameId
+            && p.First.Title == p.Second.Title && p.First.Versions.SequenceEqual(p.Second.Versions, VersionComparer.Instance));
+
+    private sealed class VersionComparer : IEqualityComparer<VersionChoice>
     {
-        var key = IOPath.GetFullPath(frameFile);
-        if (Cached(key, frameFile) is { } known) return known.Match;
-        if (Ask(["probe", "--framefile", frameFile, "--json", "--scan"]) is not { } answer) return null;
-        ProbeMatch? match;
-        try
-        {
-            // The video alone decides: a match with no game id is no match.
-            match = Json.ParseObject(answer).TryGetValue("match", out var m) && m is Dictionary<string, object?> found
-                    && found.Get("gameId") is { } id
-                ? new ProbeMatch(id, found.Get("label")) : null;
-        }
-        catch (ArgumentException)
-        {
-            return null;
-        }
-        Remember(key, match);
-        return match;
+        public static readonly VersionComparer Instance = new();
+        public bool Equals(VersionChoice? x, VersionChoice? y)
+            => x?.Key == y?.Key && x?.Playable == y?.Playable && x?.Reason == y?.Reason
+                && x?.Label == y?.Label && x?.Warning == y?.Warning;
+        /// <summary>
+        /// Key alone is enough: equal versions always have equal Keys.
+        /// </summary>
+        public int GetHashCode(VersionChoice v) => v.Key.GetHashCode();
     }
 
-    /// <summary>
-    /// Whether ace knows the disc a Singe script plays (<c>ace probe --script --framefile --json</c>); null when it
-    /// could not be asked or its answer could not be read, which is not remembered.
-    /// </summary>
-    public bool? IsKnownSinge(string script, string frameFile)
+    static readonly TimeSpan Debounce = TimeSpan.FromSeconds(1), LookAgain = TimeSpan.FromSeconds(30);
+    public void Dispose()
     {
-        var key = "singe:" + IOPath.GetFullPath(script) + "|" + IOPath.GetFullPath(frameFile);
-        if (Cached(key, script, frameFile) is { } known) return known.Match is not null;
-        if (Ask(["probe", "--script", script, "--framefile", frameFile, "--json", "--scan"]) is not { } answer
-            || ParseSingeAnswer(answer) is not { } isKnown)
-            return null;
-        Remember(key, isKnown ? new ProbeMatch("singe", null) : null);
-        return isKnown;
-    }
-
-    /// <summary>A remembered answer, while it is newer than every file it was about.</summary>
-    private (DateTime At, ProbeMatch? Match)? Cached(string key, params string[] files)
-    {
-        lock (_known)
-            return _known.TryGetValue(key, out var k) && files.All(f => PFile.GetLastWriteTimeUtc(f) <= k.At) ? k : null;
-    }
-
-    private void Remember(string key, ProbeMatch? match)
-    {
-        lock (_known)
-        {
-            _known[key] = (DateTime.UtcNow, match);
-            SaveCache();
-        }
-    }
-
-    /// <summary>Runs ace and returns what it printed, or null when it failed; an ace that cannot start is not asked again.</summary>
-    private string? Ask(string[] args)
-    {
-        if (_unavailable) return null;
-        var startInfo = new ProcessStartInfo(_ace.AceExe, ArgvQuote.Join(args))
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            WorkingDirectory = _ace.Folder
-        };
-        try
-        {
-            using var process = Process.Start(startInfo)!;
-            // Read both at once, so a flood on one cannot fill its pipe.
-            var stderr = process.StandardError.ReadToEndAsync();
-            var stdout = process.StandardOutput.ReadToEnd();
-            stderr.Wait();
-            process.WaitForExit();
-            return process.ExitCode == 0 ? stdout : null;
-        }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)
-        {
-            _unavailable = true;
-            return null;
-        }
-    }
-
-    public static bool? ParseSingeAnswer(string json)
-    {
-        try
-        {
-            if (!Json.ParseObject(json).TryGetValue("match", out var m) || m is not Dictionary<string, object?> match)
-                return null;
-            // Null means no readable match object, true means knownDisc is a string, and false
-            // means any other value.
-            return match.Get("knownDisc") != null;
-        }
-        catch (Exception ex) when (ex is ArgumentException or InvalidCastException or InvalidOperationException)
-        {
-            return null;
-        }
+        lock (_gate) { _watcher?.Dispose(); _debounce?.Dispose(); _lookAgain?.Dispose(); }
     }
 }
