@@ -6,7 +6,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// The jobs of issue 5, each run through the built <c>ace</c> as a user runs it: help, version,
+/// The jobs, each run through the built <c>ace</c> as a user runs it: help, version,
 /// catalog, probe, dry run, bindings and the exit codes.
 /// </summary>
 public class AceJobsTests

@@ -5,7 +5,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 6: <c>ace singe</c> plays a Singe game that this test writes: the script seeks the disc,
+/// <c>ace singe</c> plays a Singe game that this test writes: the script seeks the disc,
 /// plays it, draws a PNG sprite and text on the overlay, plays a WAV sound and moves the sprite
 /// when the injected button press reaches it.
 /// </summary>

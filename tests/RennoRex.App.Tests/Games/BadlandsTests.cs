@@ -8,7 +8,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 12: <c>ace rom badlands</c> plays a ROM set this test writes. The 6809 draws a block of
+/// <c>ace rom badlands</c> plays a ROM set this test writes. The 6809 draws a block of
 /// characters (blue when the DIP switches say 7 lives) and searches the player to disc frame 158
 /// (picture 6: the file starts at disc frame 152); the coin makes it blank that block, draw a
 /// yellow one at the top left, start a 499 Hz tone on the first SN76489 and search disc frame 168

@@ -3,7 +3,7 @@ using RennoRex.Boards.Cobra;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 9: <c>ace rom bega</c> plays the set <see cref="CobraKit" /> writes. Bega's Battle shows
+/// <c>ace rom bega</c> plays the set <see cref="CobraKit" /> writes. Bega's Battle shows
 /// disc frame n as picture n - 300; tiles and sprites take the BlueGreenRed gun order from inverted
 /// palette bytes, and attribute palette 0 reads palette 1.
 /// </summary>

@@ -8,7 +8,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 8: <c>ace rom cliff</c> plays a ROM set this test writes. The Z80 puts a dark blue block on
+/// <c>ace rom cliff</c> plays a ROM set this test writes. The Z80 puts a dark blue block on
 /// the TMS9918 over the disc picture (colour 0 lets the video through), sends the player Search,
 /// the frame's digits, Search as pulse frames on the burst gate, waits for the frame code and sends
 /// Play; when coin 1 (switch row 5 bit 0) reads low it turns the block red, switches the 1000 Hz

@@ -9,7 +9,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 9: what the tests of the three games on the Cobra board (cobra, bega, roadblaster) share.
+/// What the tests of the three games on the Cobra board (cobra, bega, roadblaster) share.
 /// The main 6502 draws a Layer B character, a Layer D character beside it (when DIP 1002 bit 0 is
 /// low: <c>--lives 5</c> in each game) and a Layer B strip sprite over both, then over the ACIA commands the LDP-1000 to stop at picture 12 and to play, and once
 /// that clip is over to search picture 4. A coin makes it send the sound 6502 a command (which sets

@@ -3,7 +3,7 @@ using RennoRex.Boards.Cobra;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 9: <c>ace rom cobra</c> plays the set <see cref="CobraKit" /> writes. Cobra Command shows
+/// <c>ace rom cobra</c> plays the set <see cref="CobraKit" /> writes. Cobra Command shows
 /// disc frame n as picture n - 3 at 29.97 fps; its tiles take the GreenRedBlue gun order and its
 /// sprites RedGreenBlue, palette bytes as they are.
 /// </summary>

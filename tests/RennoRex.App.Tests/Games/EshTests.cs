@@ -8,7 +8,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 13: <c>ace rom esh</c> plays a ROM set this test writes. The Z80 draws a block of tiles
+/// <c>ace rom esh</c> plays a ROM set this test writes. The Z80 draws a block of tiles
 /// (blue when the settings hold 7 ships) and has the player search disc frame 6 (each byte held on
 /// port F4 for a strobe, then the idle byte); the coin makes it blank that block, draw a yellow
 /// one at the top left, turn the beeper on (misc port bit 1) and search disc frame 16 and play;

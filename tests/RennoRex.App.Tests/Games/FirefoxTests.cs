@@ -7,7 +7,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 10: <c>ace rom firefox</c> plays a ROM set this test writes. The 6809 draws a red block
+/// <c>ace rom firefox</c> plays a ROM set this test writes. The 6809 draws a red block
 /// on the alpha layer, lets the sound 6502 run and searches the player to disc frame 6 (picture
 /// 5); the left coin turns the block green, sends the 6502 a command (a 500 Hz tone on POKEY 0)
 /// and searches disc frame 16, then plays. With <c>--wav-out</c> the same program's tone is the file's sound.

@@ -7,7 +7,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 14: <c>ace rom interstellar</c> plays a ROM set this test writes. The game Z80 draws a
+/// <c>ace rom interstellar</c> plays a ROM set this test writes. The game Z80 draws a
 /// block of tiles in the colour set its DIP switches choose and has the controller Z80 search the
 /// player to disc frame 6; the coin's NMI makes it move the block, send the sound Z80 a command
 /// (a 500 Hz tone on the first SN76489) and search disc frame 16 and play.

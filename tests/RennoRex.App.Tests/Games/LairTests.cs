@@ -9,7 +9,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 7: <c>ace rom lair</c> and <c>ace rom ace</c> play a ROM set this test writes. The Z80
+/// <c>ace rom lair</c> and <c>ace rom ace</c> play a ROM set this test writes. The Z80
 /// lights player 2's first LED digit, searches the player to a frame and plays; when the input
 /// the test injects reads low it lights player 1's first digit instead, searches to a later frame,
 /// plays, and sets a 500 Hz tone on the AY-3-8910.

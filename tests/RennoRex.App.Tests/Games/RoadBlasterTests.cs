@@ -3,7 +3,7 @@ using RennoRex.Boards.Cobra;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 9: <c>ace rom roadblaster</c> plays the set <see cref="CobraKit" /> writes. Road Blaster
+/// <c>ace rom roadblaster</c> plays the set <see cref="CobraKit" /> writes. Road Blaster
 /// shows disc frame n as picture n - 1; its colours are Bega's (BlueGreenRed, inverted palette
 /// bytes, palette 0 read as 1), and its button 1 is the accelerator.
 /// </summary>

@@ -7,7 +7,7 @@ using TestKit;
 namespace RennoRex.App.Tests;
 
 /// <summary>
-/// Issue 11: <c>ace rom sdq</c> plays a ROM set this test writes. The Z80 draws a red block of
+/// <c>ace rom sdq</c> plays a ROM set this test writes. The Z80 draws a red block of
 /// characters and searches the player to disc frame 3605 (picture 5); the coin turns the block
 /// green, starts a 500 Hz tone on the SN76489 and searches disc frame 3615, then plays.
 /// </summary>
