@@ -8,7 +8,7 @@ namespace RennoRex.Video;
 
 /// <summary>
 /// A GOP index, frame to containing group.
-/// An entry is the first frame in its group and the byte offset of the matching GOP header.
+/// An entry is the first frame in its group and the byte offset of its first picture.
 /// Entry 0 is at frame 0 and required. Other groups are optional.
 /// <para>
 /// An all-ones word means unset. Set values are strictly increasing. Parse-time checks raise.
@@ -35,7 +35,7 @@ public sealed class DiscIndex
     /// <summary>First frame number in each GOP.</summary>
     public int[] FirstFrame { get; }
 
-    /// <summary>Byte offset of each GOP header. Negative is "don't know"</summary>
+    /// <summary>Byte offset of each group's first picture. Negative is "don't know"</summary>
     public long[] Offset { get; }
 
     /// <summary>Number of GOPs in the index.</summary>
