@@ -75,7 +75,7 @@ public partial class MainWindow : SysWindow
         Launcher.SettingsChanged += () => { SaveSettings(); ApplyFullScreen(); };
         Launcher.FullScreenRequested += ToggleFullScreen;
         Launcher.QuitRequested += () => Dialog.Open(_pages!.Quit());
-        Launcher.SettingsRequested += () => Dialog.Open(_pages!.Settings_());
+        Launcher.SettingsRequested += () => Dialog.Open(_pages!.SettingsPage());
         Launcher.GameSettingsRequested += OpenGameSettings;
         Launcher.UnsupportedRequested += () =>
         {

@@ -164,7 +164,7 @@ public sealed class GameArt : IDisposable
             IReadOnlyList<ArtRef> art = Array.Empty<ArtRef>();
             if (LaunchBoxScraper.FindGame(results, title) is { } gamePath)
             {
-                string page = "https://gamesdb.launchbox-app.com" + gamePath;
+                string page = LaunchBoxScraper.Site + gamePath;
                 art = LaunchBoxScraper.ParseArt(_http.GetStringAsync(page).GetAwaiter().GetResult(), page);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -208,13 +208,12 @@ public sealed class GameArt : IDisposable
     private void Load(LibraryEntry entry)
     {
         var version = entry.Versions.FirstOrDefault(v => v.Playable) ?? entry.Versions.FirstOrDefault();
-        var loaded = new GameArtImages(
+        _images[entry.GameId] = new GameArtImages(
             Picture(version is null ? null : _resolver.ThumbPath(entry.GameId, version.Key)),
             Picture(_resolver.Find(entry.GameId, "logo")),
             Picture(_resolver.Find(entry.GameId, "flyer")),
             Picture(_resolver.Find(entry.GameId, "marquee")),
             Picture(_resolver.Find(entry.GameId, "cover")));
-        _images[entry.GameId] = loaded;
         // This fires on the worker thread, so handlers must switch to the UI thread themselves.
         Changed?.Invoke(entry.GameId);
     }

@@ -17,6 +17,7 @@ using Microsoft.Win32;
 using Ace.Core.Art;
 using Ace.Core.Catalog;
 using Ace.Core.Library;
+using Ace.Core.Play;
 using Ace.Core.Settings;
 
 /// <summary>
@@ -77,7 +78,7 @@ public sealed class Pages
         new(label, null, () => Percent(get()),
             null, d => { set(Step(get(), d, max)); _save(); _applySettings(); });
 
-    public DialogPage Settings_() => new("ACE settings", () =>
+    public DialogPage SettingsPage() => new("ACE settings", () =>
     {
         var s = Settings;
         return new List<DialogRow>
@@ -187,7 +188,7 @@ public sealed class Pages
 
         foreach (var (group, options) in OptionEdit.PageFor(game, _advanced))
         {
-            rows.Add(DialogRow.Heading(group.Id == "timing" ? group.Label + " (this version)" : group.Label));
+            rows.Add(DialogRow.Heading(group.Id == CommandBuilder.TimingGroup ? group.Label + " (this version)" : group.Label));
             foreach (var option in options)
                 rows.Add(OptionRow(option, settings, versionKey));
         }
@@ -532,7 +533,7 @@ public sealed class Pages
             foreach (var hit in hits)
                 rows.Add(new DialogRow(hit.Title, null, () => hit.Platform,
                     () => _dialog.Push(PicturesFrom(entry, $"{hit.Title} ({hit.Platform})",
-                        async () => LaunchBoxScraper.Pictures(await _art.GetTextAsync($"https://gamesdb.launchbox-app.com{hit.Page}"), hit.Title))))
+                        async () => LaunchBoxScraper.Pictures(await _art.GetTextAsync($"{LaunchBoxScraper.Site}{hit.Page}"), hit.Title))))
                 { PictureSource = () => images.Web(hit.Picture) });
 
             rows.Add(DialogRow.Heading("Pick from the Arcade Database"));
@@ -544,8 +545,8 @@ public sealed class Pages
                     () => _dialog.Push(PicturesFrom(entry, $"Arcade Database: {mame}", async () =>
                     {
                         // Parse can return null, which is shown as no pictures.
-                        var pictures = ArcadeDatabase.Parse(await _art.GetTextAsync(ArcadeDatabase.QueryUrl(mame)))?.Item2;
-                        return pictures ?? Array.Empty<PagePicture>();
+                        return ArcadeDatabase.Parse(await _art.GetTextAsync(ArcadeDatabase.QueryUrl(mame)))?.Pictures
+                            ?? Array.Empty<PagePicture>();
                     }))));
             return rows;
         }

@@ -66,7 +66,7 @@ public sealed class ClipPlayer
             }
             catch (Exception failure) when (failure is not OutOfMemoryException)
             {
-                // a clip that will not run must never end the screen (ADR-0032);
+                // a clip that will not run must never end the screen;
                 // the still in the preview says what the game is.
             }
         });

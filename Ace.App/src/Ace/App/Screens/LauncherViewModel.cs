@@ -100,7 +100,7 @@ public sealed class LauncherViewModel : ViewModelBase
     public string CouchInfo { get => this._couchInfo; private set => this.Set(ref this._couchInfo, value); }
     public string VersionLabel { get => this._versionLabel; private set => this.Set(ref this._versionLabel, value); }
 
-    // --- the version picker in the couch (◂ ▸ / [ ] cycles it).  ADR-0009: a picker only when there IS a set.
+    // --- the version picker in the couch (◂ ▸ / [ ] cycles it): a picker only when there IS a set.
 
     public bool HasVersionPicker { get => this._hasVersionPicker; private set => this.Set(ref this._hasVersionPicker, value); }
     public bool HasVersionChoice { get => this._hasVersionChoice; private set => this.Set(ref this._hasVersionChoice, value); }
@@ -404,7 +404,7 @@ public sealed class LauncherViewModel : ViewModelBase
         if (selected is null || this.UnsupportedFocused) { this.PreviewNote = ""; }
 
         // The driver's own launch screen picks the one emulator window
-        // (ADR-0035) — no output is chosen here.
+        // — no output is chosen here.
         this.CanPlay = version is not null && !this.UnsupportedFocused;
         // Art and versions are only looked up for a real game under the highlight, never for the
         // Unsupported sleeve.
@@ -413,7 +413,7 @@ public sealed class LauncherViewModel : ViewModelBase
         this.PreviewLogo = askMedia ? this._art(selected.GameId)?.Logo : null;
         this.SyncShelf(visible, selected, unsupported.Count);
 
-        // --- the version picker (◂ ▸ while Enter is king; ADR-0009)
+        // --- the version picker (◂ ▸ while Enter is king)
         //
         // Only when there are genuinely two things to pick from: a single
         // version shows nothing — there is nothing to cycle.
@@ -440,9 +440,9 @@ public sealed class LauncherViewModel : ViewModelBase
 
         // The favourites message is checked first, then any other named category, and "All" gets
         // the generic text.
-        this.EmptyText = visible.Count > 0 ? "" : this.Model.Category == "★ Favourites"
+        this.EmptyText = visible.Count > 0 ? "" : this.Model.Category == LauncherModel.FavouritesCategory
                 ? "No favourites yet. Press F or Ⓧ on a game to add it."
-            : this.Model.Category != "All" ? "No games in this category."
+            : this.Model.Category != LauncherModel.AllCategory ? "No games in this category."
             : "No games found yet.";
     }
 

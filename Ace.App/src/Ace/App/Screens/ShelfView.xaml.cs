@@ -258,7 +258,7 @@ public partial class CouchView : UserControl
 
     void Place()
     {
-        const double vx = -257;   // sleeves wholly left of this are hidden
+        const double hiddenLeftOf = -257;   // sleeves wholly left of this are hidden
         for (int i = 0; i < _sleeves.Count; i++)
         {
             ShelfRect r = ShelfLayout.Sleeve(i - _pos);
@@ -270,7 +270,7 @@ public partial class CouchView : UserControl
             // over neighbours.
             Panel.SetZIndex(el, i == _discOwner ? 3 : 1);
             // Hidden, not Collapsed, keeps off-screen sleeves in layout.
-            el.Visibility = r.X + r.Size < vx || r.X > 1300 ? Visibility.Hidden : Visibility.Visible;
+            el.Visibility = r.X + r.Size < hiddenLeftOf || r.X > 1300 ? Visibility.Hidden : Visibility.Visible;
         }
         // The range check keeps the disc collapsed if _discOwner has no sleeve.
         if (_discOwner >= 0 && _discOwner < _sleeves.Count)

@@ -65,7 +65,7 @@ public sealed class UiSounds : IDisposable
     /// tail-faded so the component can never clip or click.</summary>
     private static short[] Blip(double seconds, double f0, double f1, double amp, double decay)
     {
-        const double rate = 44100.0;
+        const double rate = SampleRate;
         // For example, Move lasts 0.045 s × 44100 = 1984 samples, truncated.
         int n = (int)(seconds * rate);
         var buf = new double[n];
@@ -88,7 +88,7 @@ public sealed class UiSounds : IDisposable
     {
         // For Select, 0.05 s is 2205 samples; b has 3969 samples, so the buffer holds 6174 and the
         // two tones overlap for 441.
-        int off = (int)(gap * 44100);
+        int off = (int)(gap * SampleRate);
         var buf = new double[Math.Max(a.Length, off + b.Length)];
         // Back to a ±1 scale so ToPcm limits the summed pair.
         for (int i = 0; i < a.Length; i++) buf[i] += a[i] / 32768.0;

@@ -113,12 +113,12 @@ public static class LaunchBoxScraper
         {
             // Described always contains " - ", so IndexOf is never -1 here.
             int dash = alt.StartsWith(title + " - ", StringComparison.OrdinalIgnoreCase) ? title.Length + 3 : alt.IndexOf(" - ", StringComparison.Ordinal) + 3;
-            Match ext = Regex.Match(alt.Substring(dash), Described);
+            Match described = Regex.Match(alt.Substring(dash), Described);
             // If the text after the title does not match, the whole alt text becomes the name.
-            string name = ext.Groups[1].Value.Length > 0 ? ext.Groups[1].Value : alt;
-            string region = ext.Groups[2].Value;
+            string name = described.Groups[1].Value.Length > 0 ? described.Groups[1].Value : alt;
+            string region = described.Groups[2].Value;
             // A region of "null" is dropped, e.g. "Europe · 1000x1000" or just "1000x1000".
-            string note = string.Join(" · ", new[] { region == "null" ? "" : region, ext.Groups[3].Value }.Where(s => s.Length > 0));
+            string note = string.Join(" · ", new[] { region == "null" ? "" : region, described.Groups[3].Value }.Where(s => s.Length > 0));
             string url = FullSize(detailsHtml, src);
             // Duplicates are detected by full-size URL, since different previews can lead to one
             // file.

@@ -47,7 +47,7 @@ public sealed class GameInfo
         var art = mine is not null && mine.TryGetValue("art", out var a) && a is object[] arr
             ? arr.OfType<Dictionary<string, object?>>().Select(x => new ArtRef(
                 Str(x, "type") ?? "", Str(x, "url") ?? "", Str(x, "source"))).ToList()
-            : cat?.Art ?? (IReadOnlyList<ArtRef>)Array.Empty<ArtRef>();
+            : cat?.Art ?? Array.Empty<ArtRef>();
         var categories = mine is not null && mine.TryGetValue("categories", out var ck) && ck is object[] arrK && arrK.Length > 0
             ? arrK.OfType<string>().ToList()
             : cat?.Categories ?? Array.Empty<string>();

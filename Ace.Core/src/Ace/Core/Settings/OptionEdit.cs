@@ -42,7 +42,7 @@ public static class OptionEdit
     {
         // Only options in the "timing" group are per-version. For those, a null versionKey throws
         // from the dictionary.
-        if (option.GroupId != "timing") return game.Values;
+        if (option.GroupId != CommandBuilder.TimingGroup) return game.Values;
         // Read and Clear never create a version bag. Only Store does.
         if (!game.VersionValues.TryGetValue(versionKey!, out var bag) && create) game.VersionValues[versionKey!] = bag = [];
         return bag;

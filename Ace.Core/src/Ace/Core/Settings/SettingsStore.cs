@@ -4,7 +4,7 @@ using System.IO;
 namespace Ace.Core.Settings;
 
 /// <summary>
-/// Reads and writes ace.json. A missing file is not an error (first run reads as empty); a corrupt one is quarantined as ace.json.bad rather than
+/// Reads and writes settings.json. A missing file is not an error (first run reads as empty); a corrupt one is quarantined as settings.json.bad rather than
 /// silently discarded, because a config file is the one thing a user sits down and writes on purpose.
 /// </summary>
 public sealed class SettingsStore(string path)
@@ -18,7 +18,7 @@ public sealed class SettingsStore(string path)
             return new AceSettings();
         }
 
-        // The text is read outside the try so the exact contents can be copied to ace.json.bad
+        // The text is read outside the try so the exact contents can be copied to settings.json.bad
         // when parsing fails. A failed read is not caught.
         var text = File.ReadAllText(_path);
         try
@@ -38,7 +38,7 @@ public sealed class SettingsStore(string path)
         Directory.CreateDirectory(folder);
 
         var temp = _path + ".tmp";
-        // The settings go to a .tmp file first, so a crash mid-write leaves the previous ace.json
+        // The settings go to a .tmp file first, so a crash mid-write leaves the previous settings.json
         // intact. File.Replace needs an existing destination, which is why a first save uses Move.
         File.WriteAllText(temp, Json.Serialize(settings));
         if (File.Exists(_path))
