@@ -187,18 +187,18 @@ public sealed class BadlandsEngine
         int overlayHeight = 224 * overlayScale;
         // The window is 720 lines (times --window-scale, at least 120) in the disc video's display
         // aspect, unless --window-width and --window-height set it.
-        int videoWidth, videoHeight;
-        if (_o.WindowWidth > 0) { videoWidth = _o.WindowWidth; videoHeight = _o.WindowHeight; }
-        else { videoHeight = Math.Max(120, (int)Math.Round(720.0 * (_o.WindowScaleGiven ? _o.WindowScale : 1.0))); videoWidth = (int)Math.Round(videoHeight * sourceAspect); }
+        int windowWidth, windowHeight;
+        if (_o.WindowWidth > 0) { windowWidth = _o.WindowWidth; windowHeight = _o.WindowHeight; }
+        else { windowHeight = Math.Max(120, (int)Math.Round(720.0 * (_o.WindowScaleGiven ? _o.WindowScale : 1.0))); windowWidth = (int)Math.Round(windowHeight * sourceAspect); }
 
-        var player = new DiscVideoPlayer(source, (IPlayerClock?)null, 8, true);
+        var player = new DiscVideoPlayer(source, null, 8, true);
 
         // Native platform: window with overlay, game controller, audio output.
         using var display = PlatformFactory.CreateDisplay(new DisplayOptions
         {
             Title = "ACE - Badlands",
-            WindowWidth = videoWidth,
-            WindowHeight = videoHeight,
+            WindowWidth = windowWidth,
+            WindowHeight = windowHeight,
             Fullscreen = _o.Fullscreen,
             ShowCursor = _o.ShowCursor,
             VSync = _o.VSync,
@@ -350,7 +350,7 @@ public sealed class BadlandsEngine
             code => OnArcade(board, code, true),
             code => OnArcade(board, code, false),
             bindings, Log);
-        var front = new InputFront(bindings, mapper, Log, (Func<long>?)null);
+        var front = new InputFront(bindings, mapper, Log, null);
         bool shootSign = _o.ShootSign;
         byte[] mapScratch = new byte[2048];
         var menu = front.Menu;
@@ -373,14 +373,14 @@ public sealed class BadlandsEngine
             Log($"gamepad: {gp.Item2}");
 
         // The black picture shown while the video is squelched, in the disc video's own I420 layout.
-        var discYuv = new byte[info.Width * info.Height];
+        var blackY = new byte[info.Width * info.Height];
         // 16 luma and 128 chroma are black and neutral in the studio-range YUV the I420 frames
         // use.
-        Array.Fill(discYuv, (byte)16);                       // black luma
+        Array.Fill(blackY, (byte)16);                       // black luma
         // Chroma is rounded up for odd sizes. For example, a width of 721 gives 361.
         int chromaWidth = (info.Width + 1) / 2, chromaHeight = (info.Height + 1) / 2;
-        var discChroma = new byte[chromaWidth * chromaHeight];
-        Array.Fill(discChroma, (byte)128);   // neutral colour
+        var blackChroma = new byte[chromaWidth * chromaHeight];
+        Array.Fill(blackChroma, (byte)128);   // neutral colour
 
         var clock = MonotonicClock.Instance;
         long startTicks = clock.Ticks;
@@ -417,7 +417,7 @@ public sealed class BadlandsEngine
         int shotsTaken = 0;
         long schedulerStalls = 0;
         long longIterations = 0;
-        long stalls = 0;
+        long lagResets = 0;
         long firstDiscPs = -1;                                       // first PLAY command: when the disc starts
         board.Player.CommandReceived += c =>
         {
@@ -475,10 +475,10 @@ public sealed class BadlandsEngine
             }
             // Synthetic input: keyboard-equivalent commands at their wall-clock offsets, the
             // same path the window's own keys take.
-            while (injectSchedule.TryTake(elapsed, out var stereoEvent))
+            while (injectSchedule.TryTake(elapsed, out var injected))
             {
-                var plat = stereoEvent.ToPlatformEvent();
-                Log($"inject: {(stereoEvent.PadButton < 0 ? $"key {stereoEvent.Scancode}" : $"pad button {stereoEvent.PadButton}")} {(stereoEvent.Down ? "down" : "up")}");
+                var plat = injected.ToPlatformEvent();
+                Log($"inject: {(injected.PadButton < 0 ? $"key {injected.Scancode}" : $"pad button {injected.PadButton}")} {(injected.Down ? "down" : "up")}");
                 if (Handle(in plat)) quit = true;
             }
 
@@ -515,9 +515,9 @@ public sealed class BadlandsEngine
                 // the board's unit. For example, 10 s running with 2 s paused gives 8e12. Without
                 // the subtraction the machine would race to catch up on paused time after a
                 // resume.
-                long leadTicks = (long)(clock.SecondsBetween(startTicks, iterationStart) * 1e12) - (long)(gate.PausedTicks * 1e12 / clock.TicksPerSecond);
-                if (boot.Step(hostDt, leadTicks)) finishBoot();
-                stalls = boot.LagResets;
+                long wallPs = (long)(clock.SecondsBetween(startTicks, iterationStart) * 1e12) - (long)(gate.PausedTicks * 1e12 / clock.TicksPerSecond);
+                if (boot.Step(hostDt, wallPs)) finishBoot();
+                lagResets = boot.LagResets;
             }
             disc.Update();
             // Queued service frames are discarded; the picture is read from the player below.
@@ -532,7 +532,7 @@ public sealed class BadlandsEngine
                 if (squelched)
                 {
                     // The same neutral chroma plane serves as both U and V.
-                    display.SubmitI420(info.Width, info.Height, discYuv, info.Width, discChroma, chromaWidth, discChroma, chromaWidth);
+                    display.SubmitI420(info.Width, info.Height, blackY, info.Width, blackChroma, chromaWidth, blackChroma, chromaWidth);
                     dirty = true;
                 }
                 else lastFrameNumber = -1;
@@ -628,7 +628,7 @@ public sealed class BadlandsEngine
         // regex these lines and a comma decimal point from the host locale would not parse.
         var ci = System.Globalization.CultureInfo.InvariantCulture;
         var p = board.Player;
-        Log("---- run summary ----"); Log($"ran {totalSeconds.ToString("0.0", ci)} s; machine time {(board.NowPs / 1e12).ToString("0.0", ci)} s, {board.Main.Cycles.ToString(ci)} 6809 cycles, {board.Fields.ToString(ci)} fields, catch-up limit hit {stalls.ToString(ci)}x");
+        Log("---- run summary ----"); Log($"ran {totalSeconds.ToString("0.0", ci)} s; machine time {(board.NowPs / 1e12).ToString("0.0", ci)} s, {board.Main.Cycles.ToString(ci)} 6809 cycles, {board.Fields.ToString(ci)} fields, catch-up limit hit {lagResets.ToString(ci)}x");
         Log($"player: {p.SearchCount.ToString(ci)} searches ({p.FailedSearchCount.ToString(ci)} failed), {p.PlayCount.ToString(ci)} PLAY; watchdog writes {board.Watchdog.ToString(ci)}; unmapped board accesses {board.UnmappedAccesses.ToString(ci)}");
         foreach (string access in board.UnmappedLog)
             Log($"  unmapped {access}");

@@ -69,7 +69,7 @@ public sealed class BegaEngine
     /// environment variables below select the graphics variants at run time.</summary>
     public static CobraOptions BuildBoardOptions(AppOptions o)
     {
-        var boards = new CobraOptions
+        var options = new CobraOptions
         {
             ColourModel = CobraColourModel.Formula,
             LayerCSet = -1,
@@ -81,64 +81,64 @@ public sealed class BegaEngine
             SpriteColourOrder = CobraColourOrder.BlueGreenRed,
         };
         // Both CPUs get the same clock; for example, 1.5 MHz becomes 1500000 Hz.
-        if (o.CpuMHz is { } cpu) boards.MainClockHz = boards.SoundClockHz = (long)Math.Round(cpu * 1e6);
-        if (o.AyClockHz is { } ay) boards.AyClockHz = ay;
-        if (o.SoundNmiHz is { } nmi) boards.SoundNmiHz = nmi;
-        if (o.Baud is { } baud) boards.BaudRate = baud;
+        if (o.CpuMHz is { } cpu) options.MainClockHz = options.SoundClockHz = (long)Math.Round(cpu * 1e6);
+        if (o.AyClockHz is { } ay) options.AyClockHz = ay;
+        if (o.SoundNmiHz is { } nmi) options.SoundNmiHz = nmi;
+        if (o.Baud is { } baud) options.BaudRate = baud;
         var dips = GameSettings.Plan(o, "bega");
         if (dips is not null)
         {
-            if (dips.Changed(0)) boards.DipRaw1002 = dips.Effective[0];
+            if (dips.Changed(0)) options.DipRaw1002 = dips.Effective[0];
             // Only the low four bits of the second DIP byte reach the board.
-            if (dips.Changed(1)) boards.DipRaw1001 = (byte)(dips.Effective[1] & 0x0F);
+            if (dips.Changed(1)) options.DipRaw1001 = (byte)(dips.Effective[1] & 0x0F);
         }
 
         // Search timing overrides.
-        if (o.SearchLatencyMs is { } lat) boards.Timing.SearchLatencySeconds = lat / 1000.0;
-        if (o.MinSeekMs is { } minMs) boards.Timing.MinSeekSeconds = minMs / 1000.0;
-        if (o.SeekFramesPerMs is { } fpm) boards.Timing.SeekFramesPerMs = fpm;
-        if (o.SearchMs is { } searchMs) boards.Timing.FixedSeconds = searchMs / 1000.0;
-        if (o.LayerC == "off") boards.LayerCSet = -1;
-        else if (o.LayerC is not null) { boards.LayerCSet = o.LayerC[0] - '0'; boards.LayerCBank = o.LayerC[2] - '0'; boards.LayerCPalette = o.LayerC[4] - '0'; }
-        if (o.SpriteLayout == "spec") boards.TransposedFrame = false;
-        if (o.PaletteRule == "attr") boards.PaletteRule = PaletteRule.Attribute;
-        else if (o.PaletteRule == "zero") boards.PaletteRule = PaletteRule.Zero;
+        if (o.SearchLatencyMs is { } lat) options.Timing.SearchLatencySeconds = lat / 1000.0;
+        if (o.MinSeekMs is { } minMs) options.Timing.MinSeekSeconds = minMs / 1000.0;
+        if (o.SeekFramesPerMs is { } fpm) options.Timing.SeekFramesPerMs = fpm;
+        if (o.SearchMs is { } searchMs) options.Timing.FixedSeconds = searchMs / 1000.0;
+        if (o.LayerC == "off") options.LayerCSet = -1;
+        else if (o.LayerC is not null) { options.LayerCSet = o.LayerC[0] - '0'; options.LayerCBank = o.LayerC[2] - '0'; options.LayerCPalette = o.LayerC[4] - '0'; }
+        if (o.SpriteLayout == "spec") options.TransposedFrame = false;
+        if (o.PaletteRule == "attr") options.PaletteRule = PaletteRule.Attribute;
+        else if (o.PaletteRule == "zero") options.PaletteRule = PaletteRule.Zero;
 
         // The graphics hypotheses, selectable at run time.
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_COLOURS")?.ToLowerInvariant())
         {
-            case "formula": boards.ColourModel = CobraColourModel.Formula; break;
+            case "formula": options.ColourModel = CobraColourModel.Formula; break;
             case "first-guess":
                 // The first reading of the board: sprite palette 0, Layer C on palette 5,
                 // natural planes, the Layer C gate always open.
-                boards.SpriteColourOrder = CobraColourOrder.BlueGreenRed; boards.SpritePalette = 0; boards.LayerCPalette = 5;
-                boards.ColourModel = CobraColourModel.Formula;
-                boards.ColourOrder = CobraColourOrder.BlueGreenRed;
-                boards.PlaneOrder = CobraPlaneOrder.Natural;
-                boards.PaletteRule = PaletteRule.Zero;
-                boards.LayerCGate = CobraLayerCGate.Always;
+                options.SpriteColourOrder = CobraColourOrder.BlueGreenRed; options.SpritePalette = 0; options.LayerCPalette = 5;
+                options.ColourModel = CobraColourModel.Formula;
+                options.ColourOrder = CobraColourOrder.BlueGreenRed;
+                options.PlaneOrder = CobraPlaneOrder.Natural;
+                options.PaletteRule = PaletteRule.Zero;
+                options.LayerCGate = CobraLayerCGate.Always;
                 break;
-            case "alt": boards.ColourOrder = CobraColourOrder.RedGreenBlue; break;
-            case "bgr": boards.ColourOrder = CobraColourOrder.BlueGreenRed; break;
-            case "gbr": boards.ColourOrder = CobraColourOrder.GreenBlueRed; break;
-            case "grb": boards.ColourOrder = CobraColourOrder.GreenRedBlue; break;
-            case "brg": boards.ColourOrder = CobraColourOrder.BlueRedGreen; break;
-            case "rgb": boards.ColourOrder = CobraColourOrder.RedGreenBlue; break;
-            case "rbg": boards.ColourOrder = CobraColourOrder.RedBlueGreen; break;
+            case "alt": options.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "bgr": options.ColourOrder = CobraColourOrder.BlueGreenRed; break;
+            case "gbr": options.ColourOrder = CobraColourOrder.GreenBlueRed; break;
+            case "grb": options.ColourOrder = CobraColourOrder.GreenRedBlue; break;
+            case "brg": options.ColourOrder = CobraColourOrder.BlueRedGreen; break;
+            case "rgb": options.ColourOrder = CobraColourOrder.RedGreenBlue; break;
+            case "rbg": options.ColourOrder = CobraColourOrder.RedBlueGreen; break;
         }
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_PLANES")?.ToLowerInvariant())
         {
-            case "natural": boards.PlaneOrder = CobraPlaneOrder.Natural; break; case "swapped": boards.PlaneOrder = CobraPlaneOrder.Swapped01; break;
+            case "natural": options.PlaneOrder = CobraPlaneOrder.Natural; break; case "swapped": options.PlaneOrder = CobraPlaneOrder.Swapped01; break;
         }
         // Only 0 to 7 is accepted; anything else, or no variable, keeps the current palette.
-        if (int.TryParse(Environment.GetEnvironmentVariable("ACE_COBRA_SPRITE_PALETTE"), out int sp) && sp is >= 0 and <= 7) boards.SpritePalette = sp;
+        if (int.TryParse(Environment.GetEnvironmentVariable("ACE_COBRA_SPRITE_PALETTE"), out int sp) && sp is >= 0 and <= 7) options.SpritePalette = sp;
         switch (Environment.GetEnvironmentVariable("ACE_COBRA_LAYERC_GATE")?.ToLowerInvariant())
         {
-            case "always": boards.LayerCGate = CobraLayerCGate.Always; break; case "cockpit": boards.LayerCGate = CobraLayerCGate.CockpitAttribute; break;
+            case "always": options.LayerCGate = CobraLayerCGate.Always; break; case "cockpit": options.LayerCGate = CobraLayerCGate.CockpitAttribute; break;
         }
         // Expects "dx,dy" as invariant-culture integers; a malformed value throws here.
-        if (o.SpriteOffset is { } so) { var p = so.Split(','); boards.SpriteDx = int.Parse(p[0], CultureInfo.InvariantCulture); boards.SpriteDy = int.Parse(p[1], CultureInfo.InvariantCulture); }
-        return boards;
+        if (o.SpriteOffset is { } so) { var p = so.Split(','); options.SpriteDx = int.Parse(p[0], CultureInfo.InvariantCulture); options.SpriteDy = int.Parse(p[1], CultureInfo.InvariantCulture); }
+        return options;
     }
 
     private int RunCore()
@@ -373,7 +373,7 @@ public sealed class BegaEngine
                 double nextHeartbeat = 10.0; int shotIndex = 0;
                 long schedStalls = 0;
                 long longIterations = 0;
-                long loopWatchdog = 0;
+                long lagResets = 0;
                 long firstDiscPs = -1;
                 void NoticeSearch()
                 {
@@ -503,11 +503,11 @@ public sealed class BegaEngine
                         // Wall time since the loop started, minus the time spent paused, scaled by
                         // 1e12 per second (the scale NowPs is logged with). For example, 2.5 s run
                         // with 0.5 s paused gives 2.0e12.
-                        long wallNanos = (long)(clock.SecondsBetween(startTicks, iterStart) * 1e12)
+                        long wallPs = (long)(clock.SecondsBetween(startTicks, iterStart) * 1e12)
                                  - (long)(gate.PausedTicks * 1e12 / clock.TicksPerSecond);
-                        if (boot.Step(dtMachine, wallNanos)) OnBootFinished();
+                        if (boot.Step(dtMachine, wallPs)) OnBootFinished();
                         // Keeps the latest count of catch-up limit hits for the summary.
-                        loopWatchdog = boot.LagResets;
+                        lagResets = boot.LagResets;
                     }
                     service.Update();
                     // Drain every frame the service has ready; the dropped count is not used here.
@@ -598,7 +598,7 @@ public sealed class BegaEngine
                 CultureInfo inv = CultureInfo.InvariantCulture;
                 RennoRex.Laserdisc.Ldp1000Player playerChip = cobra.Player;
                 Log($"---- run summary ----");
-                Log(string.Create(inv, $"ran {runSeconds:0.0} s; machine time {cobra.NowPs / 1e12:0.0} s, {cobra.Main.Cycles} main + {cobra.Sound.Cycles} sound 6502 cycles, {cobra.Fields} fields, catch-up limit hit {loopWatchdog}x"));
+                Log(string.Create(inv, $"ran {runSeconds:0.0} s; machine time {cobra.NowPs / 1e12:0.0} s, {cobra.Main.Cycles} main + {cobra.Sound.Cycles} sound 6502 cycles, {cobra.Fields} fields, catch-up limit hit {lagResets}x"));
                 Log(string.Create(inv, $"player: {playerChip.SearchCount} searches ({playerChip.FailedSearchCount} failed), {playerChip.PlayCount} play, {playerChip.ClipsFinished} clips finished, {playerChip.FrameRequests} frame requests, {playerChip.SetupBytes} set-up bytes, {playerChip.ErrorReplies} error replies; "
                     + $"serial: {cobra.Acia.BytesTransmitted} sent, {cobra.Acia.BytesReceived} received, {cobra.Acia.Overruns} overruns; unmapped board accesses {cobra.UnmappedAccesses} (sound CPU {cobra.SoundUnmappedAccesses}); "
                     + $"jammed {cobra.Cpu.Jammed}/{cobra.SoundCpu.Jammed}"));

@@ -277,9 +277,9 @@ public sealed class CliffEngine
                 board.Scores, Log);
 
             // Each DIP row is shown as two hex digits, for example "row1 FF".
-            string GetAuditDetail(int r) => $"row{r} {board.RowValue(r):X2}";
+            string DipRowText(int r) => $"row{r} {board.RowValue(r):X2}";
 
-            string dips = string.Join(" ", Enumerable.Range(1, 4).Select(GetAuditDetail));
+            string dips = string.Join(" ", Enumerable.Range(1, 4).Select(DipRowText));
             Log($"board: Z80 {opts.CpuClockHz / 1e6:0.###} MHz, field every {opts.FieldPeriodNum / (double)opts.FieldPeriodDen * 1000.0:0.###} ms, DIP rows (raw, closed = 0) {dips}");
 
             CliffPlayerTiming timing = opts.Timing;
@@ -404,7 +404,7 @@ public sealed class CliffEngine
                 Log($"start-up of the program runs {_o.BootSpeed ?? 24.0:0.##} times faster than real time (black and silent) until its first PLAY; --no-fast-boot for real time");
             }
 
-            long lastAllocatedBytes = GC.GetTotalAllocatedBytes();
+            long allocatedAtStart = GC.GetTotalAllocatedBytes();
             bool firstPictureLogged = false;
             Log($"running ({StartupClock.ProcessAgeMs():0} ms after the process start)");
             while (!quit)
@@ -474,8 +474,8 @@ public sealed class CliffEngine
                     // Machine-relative wall time in picoseconds: seconds since the loop started,
                     // minus the time spent paused. For example, 10 s since the start with 2 s
                     // paused gives 8e12.
-                    long pausedPsNow = (long)(clock.SecondsBetween(startTicks, nowTicks) * 1e12) - (long)(pauseGate.PausedTicks * 1e12 / clock.TicksPerSecond);
-                    if (boot.Step(wall, pausedPsNow))
+                    long wallPs = (long)(clock.SecondsBetween(startTicks, nowTicks) * 1e12) - (long)(pauseGate.PausedTicks * 1e12 / clock.TicksPerSecond);
+                    if (boot.Step(wall, wallPs))
                         EndFastBoot();
 
                     lagResets = boot.LagResets;
@@ -594,13 +594,12 @@ public sealed class CliffEngine
                 // A 1 ms sleep (the timer resolution was set to 1 ms in Run).
                 Thread.Sleep(1);
             }
-            double appSeconds = clock.SecondsBetween(startTicks, clock.Ticks);
+            double runSeconds = clock.SecondsBetween(startTicks, clock.Ticks);
             scores?.Flush();
             Log("shutting down");
 
-            double runSeconds = appSeconds;
             // Measured from the allocation count taken just before the loop.
-            double mbPerSec = runSeconds > 0 ? (GC.GetTotalAllocatedBytes() - lastAllocatedBytes) / (1024.0 * 1024.0) / runSeconds : 0;
+            double mbPerSec = runSeconds > 0 ? (GC.GetTotalAllocatedBytes() - allocatedAtStart) / (1024.0 * 1024.0) / runSeconds : 0;
             // This is total process CPU time, start-up included, over the loop's running time. It
             // can pass 100 % when several threads are busy.
             double cpu = runSeconds > 0 ? System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.TotalSeconds / runSeconds * 100.0 : 0;

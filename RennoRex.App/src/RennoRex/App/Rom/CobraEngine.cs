@@ -188,7 +188,7 @@ public sealed class CobraEngine
         int scale = _o.OverlayWidth > 0 ? Math.Max(1, _o.OverlayWidth / 256) : 3;
         // With the default scale of 3 the overlay is 768 x 720. An overlay width of 800 also gives
         // scale 3, because the division rounds down.
-        int overlaySideA = 256 * scale, overlaySideB = 240 * scale;
+        int overlayWidth = 256 * scale, overlayHeight = 240 * scale;
         int windowHeight, windowWidth;
         if (_o.WindowWidth > 0) { windowWidth = _o.WindowWidth; windowHeight = _o.WindowHeight; }
         else
@@ -209,8 +209,8 @@ public sealed class CobraEngine
             ShowCursor = _o.ShowCursor,
             VSync = _o.VSync,
             DisplayAspect = aspect,
-            OverlayWidth = overlaySideA,
-            OverlayHeight = overlaySideB,
+            OverlayWidth = overlayWidth,
+            OverlayHeight = overlayHeight,
             NativeLibraryDirectory = sdlDir,
         });
         try
@@ -269,7 +269,7 @@ public sealed class CobraEngine
             : string.Create(CultureInfo.InvariantCulture, $"search = max({timing.MinSeekSeconds * 1000.0:0} ms, {timing.SearchLatencySeconds * 1000.0:0} ms + distance / {timing.SeekFramesPerMs:0.##} frames per ms)");
         Log("player: " + timingDesc);
 
-        short[] music_mono_buffer = new short[4096];
+        short[] boardMono = new short[4096];
 
         // the board's own sound, rendered at the output rate, is added to both channels of the disc audio
         mixer.ExtraSource = stereo =>
@@ -278,8 +278,8 @@ public sealed class CobraEngine
             if (frames == 0) { return; }
             // The buffer only ever grows and is reused on every callback, so the audio path does
             // not allocate once it has reached its largest size.
-            if (music_mono_buffer.Length < frames) { music_mono_buffer = new short[frames]; }
-            Span<short> mono = music_mono_buffer.AsSpan(0, frames);
+            if (boardMono.Length < frames) { boardMono = new short[frames]; }
+            Span<short> mono = boardMono.AsSpan(0, frames);
             board.RenderAudio(mono, 48000);
             for (int i = 0; i < frames; i++)
             {
@@ -329,8 +329,8 @@ public sealed class CobraEngine
         Array.Fill(neutralChroma, (byte)0x80);
 
         var clock = MonotonicClock.Instance;
-        long lastWall = clock.Ticks;
-        long lastStep = lastWall;
+        long runStart = clock.Ticks;
+        long lastStep = runStart;
         long lastDraw = 0;
         var pause = new PauseGate();
         bool paused = false, menuShown = false;
@@ -411,7 +411,7 @@ public sealed class CobraEngine
                     Log($"loop was not scheduled for {clock.SecondsBetween(lastSeenTick, loopStart) * 1000.0:0} ms");
                 }
             }
-            double elapsed = clock.SecondsBetween(lastWall, loopStart);
+            double elapsed = clock.SecondsBetween(runStart, loopStart);
             // The limit counts wall time from the start, including time spent paused.
             if (_o.MaxSeconds > 0 && elapsed >= _o.MaxSeconds) { Log("--max-seconds reached"); break; }
             while (display.TryPollEvent(out platformEvent))
@@ -454,7 +454,7 @@ public sealed class CobraEngine
             if (!paused)
             {
                 // the machine runs up to the wall time since the start, less the time spent paused
-                long hostPs = (long)(clock.SecondsBetween(lastWall, loopStart) * 1e12) - (long)(pause.PausedTicks * 1e12 / clock.TicksPerSecond);
+                long hostPs = (long)(clock.SecondsBetween(runStart, loopStart) * 1e12) - (long)(pause.PausedTicks * 1e12 / clock.TicksPerSecond);
                 if (boot.Step(stepSeconds, hostPs)) { EndBoot(); }
             }
 
@@ -546,7 +546,7 @@ public sealed class CobraEngine
 
             Thread.Sleep(1);
         }
-        double total = clock.SecondsBetween(lastWall, clock.Ticks);
+        double total = clock.SecondsBetween(runStart, clock.Ticks);
         scoreKeeper?.Flush();
         Log("shutting down");
         // This is managed allocation in MB per second of the run; for example, 600 MB allocated

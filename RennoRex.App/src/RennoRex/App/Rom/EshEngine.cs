@@ -158,14 +158,14 @@ public sealed class EshEngine
 
         VideoInfo info = source.Info;
         var boardOpts = BuildBoardOptions(_o);
-        var map = FrameMap.ForEsh(info, _o.FrameOffset, _o.FrameScale, out string? overrunNote);
+        var map = FrameMap.ForEsh(info, _o.FrameOffset, _o.FrameScale, out string? mapWarning);
         Log($"frame mapping: file = round((disc - {map.Offset}) x {map.Scale}) [{map.Profile}]; "
             + $"disc frames below {map.Offset} show picture 0");
-        if (overrunNote != null) Log("WARNING: " + overrunNote);
+        if (mapWarning != null) Log("WARNING: " + mapWarning);
         // Rational rate to Hz. For example, 30000/1001 gives about 29.97.
-        double lineRateHz = (double)info.FrameRate.Num / info.FrameRate.Den;
+        double fps = (double)info.FrameRate.Num / info.FrameRate.Den;
         double aspect = (double)info.DisplayAspectRatio.Num / info.DisplayAspectRatio.Den;
-        Log($"video {info.Width}x{info.Height} {lineRateHz:0.###} fps, {info.FrameCount} frames, "
+        Log($"video {info.Width}x{info.Height} {fps:0.###} fps, {info.FrameCount} frames, "
             + $"aspect {aspect:0.###}");
 
         // OSD scale and window size.
@@ -263,13 +263,13 @@ public sealed class EshEngine
                 // Phase step per output sample. At 48,000 samples a second that is
                 // 0.010204166666666667 × 48000 ≈ 489.8 cycles, so the tone is a square wave of
                 // about 489.8 Hz.
-                double gain = 0.010204166666666667;
+                double phaseStep = 0.010204166666666667;
                 for (int i = 0; i < frames; i++)
                 {
                     // The first half of each cycle is +2600 and the second half -2600, about 8 %
                     // of full scale.
                     short tone = (short)(beepPhase < 0.5 ? 2600 : -2600);
-                    beepPhase += gain;
+                    beepPhase += phaseStep;
                     if (beepPhase >= 1) beepPhase -= 1;
                     // Added equally to both channels of the disc audio.
                     stereo[i * 2] = (short)Math.Clamp(stereo[i * 2] + tone, short.MinValue, short.MaxValue);
@@ -332,8 +332,8 @@ public sealed class EshEngine
             var clock = MonotonicClock.Instance;
             long startTicks = clock.Ticks;
             var pause = new PauseGate();
-            bool radarBlanking = false;
-            int lastOverlayFrame = -1;
+            bool paused = false;
+            int shownFrame = -1;
             bool squelchPicture = false;
             long lastPresent = 0, lastLoopAt = 0, lastOverlay = 0;
             long overlayVersion = -1;
@@ -361,7 +361,7 @@ public sealed class EshEngine
                 _o.BootSpeed ?? 1.0,
                 20,
                 () => firstDiscPs);
-            long lastThink = startTicks;
+            long lastStep = startTicks;
             // During the fast start-up the tone and both disc audio channels are muted. FinishBoot
             // restores them.
             if (boot.Fast)
@@ -371,7 +371,7 @@ public sealed class EshEngine
                 disc.Feeder.SetChannel(2, false);
             }
             // Managed allocation over the run, for the summary.
-            long gen0Start = GC.GetTotalAllocatedBytes();
+            long allocatedAtStart = GC.GetTotalAllocatedBytes();
 
             Log($"running ({StartupClock.ProcessAgeMs():0} ms after the process start)");
             bool firstDiscPicture = false;
@@ -417,21 +417,21 @@ public sealed class EshEngine
                 // This returns true only when the paused state changes. An open menu also pauses.
                 if (pause.Update(front.MenuOpen, now))
                 {
-                    radarBlanking = pause.Paused;
-                    disc.SetHostPaused(radarBlanking);
-                    Log(front.MenuOpen ? "paused (menu)" : radarBlanking ? "paused" : "resumed");
+                    paused = pause.Paused;
+                    disc.SetHostPaused(paused);
+                    Log(front.MenuOpen ? "paused (menu)" : paused ? "paused" : "resumed");
                 }
                 menuMute = front.MenuOpen;
 
-                long istart = clock.Ticks;
+                long machineStart = clock.Ticks;
                 // The wall time since the last step, and the program time
                 // the machine may run up to (paused time excluded).
-                double wall = clock.SecondsBetween(lastThink, now);
+                double wall = clock.SecondsBetween(lastStep, now);
                 // This is updated even while paused, so the first step after a resume does not see
                 // the whole pause as wall time.
-                lastThink = now;
+                lastStep = now;
                 // While paused the machine is not stepped at all.
-                if (!radarBlanking)
+                if (!paused)
                 {
                     // Program time in picoseconds is wall time since start minus paused time. For
                     // example, 10 s run with 2 s paused gives 8e12 ps. A long holds about 9.2e18
@@ -455,7 +455,7 @@ public sealed class EshEngine
                 bool squelched = boot.Fast || (!_o.NoSquelch && board.Player.VideoSquelched)
                     || EshVideo.HidesDisc(board.Misc);
                 // The blank picture is submitted once, when blanking starts. When it ends,
-                // lastOverlayFrame is reset so the next disc frame is submitted even if its number
+                // shownFrame is reset so the next disc frame is submitted even if its number
                 // equals the one shown before.
                 if (squelched != squelchPicture)
                 {
@@ -466,7 +466,7 @@ public sealed class EshEngine
                             chromaNeutral, cw, chromaNeutral, cw);
                         dirty = true;
                     }
-                    else lastOverlayFrame = -1;
+                    else shownFrame = -1;
                 }
 
                 long discStart = clock.Ticks;
@@ -474,10 +474,10 @@ public sealed class EshEngine
                 {
                     // A frame is submitted only when its number changes, so repeated polls of the
                     // same frame cost no upload.
-                    if (vf.Number != lastOverlayFrame)
+                    if (vf.Number != shownFrame)
                     {
                         display.SubmitI420(vf.Width, vf.Height, vf.Y, vf.YStride, vf.U, vf.UStride, vf.V, vf.VStride);
-                        lastOverlayFrame = vf.Number;
+                        shownFrame = vf.Number;
                         if (!firstDiscPicture)
                         {
                             firstDiscPicture = true;
@@ -538,17 +538,17 @@ public sealed class EshEngine
                 }
 
                 // Why an iteration stalled: the time of each stage.
-                long tthink = clock.Ticks;
+                long iterationEnd = clock.Ticks;
                 // An iteration over 1/15 s is logged with the time each stage took.
-                if (tthink - now > clock.TicksPerSecond / 15)
+                if (iterationEnd - now > clock.TicksPerSecond / 15)
                 {
                     longIterations++;
-                    Log($"long loop iteration {clock.SecondsBetween(now, tthink) * 1000:0}"
-                        + $" ms: events {clock.SecondsBetween(now, istart) * 1000:0},"
-                        + $" machine {clock.SecondsBetween(istart, discStart) * 1000:0},"
+                    Log($"long loop iteration {clock.SecondsBetween(now, iterationEnd) * 1000:0}"
+                        + $" ms: events {clock.SecondsBetween(now, machineStart) * 1000:0},"
+                        + $" machine {clock.SecondsBetween(machineStart, discStart) * 1000:0},"
                         + $" picture {clock.SecondsBetween(discStart, screenshotStart) * 1000:0},"
                         + $" screenshot {clock.SecondsBetween(screenshotStart, presentStart) * 1000:0},"
-                        + $" present {clock.SecondsBetween(presentStart, tthink) * 1000:0}");
+                        + $" present {clock.SecondsBetween(presentStart, iterationEnd) * 1000:0}");
                 }
 
                 // This is taken after the iteration's work and before the sleep, so the stall
@@ -562,7 +562,7 @@ public sealed class EshEngine
             Log("shutting down");
             // Both averages are guarded against a zero run time.
             double mbPerSecond = ranSeconds > 0
-                ? (GC.GetTotalAllocatedBytes() - gen0Start) / 1048576.0 / ranSeconds : 0;
+                ? (GC.GetTotalAllocatedBytes() - allocatedAtStart) / 1048576.0 / ranSeconds : 0;
             // TotalProcessorTime counts all threads, so busy threads can push this above 100 %.
             double cpuPercent = ranSeconds > 0
                 ? Process.GetCurrentProcess().TotalProcessorTime.TotalSeconds / ranSeconds * 100

@@ -62,10 +62,9 @@ namespace RennoRex.App.Rom
             EndedAtMachineSeconds = _nowPs() / 1e12;
             // When the end was detected by the check, use the machine time of the event itself if
             // one is reported and it is not in the future; otherwise the current machine time.
-            long estimateAt = byEvent && _endEventPs != null && _endEventPs() is var ep && ep >= 0 && ep <= _nowPs()
+            _endAtPs = byEvent && _endEventPs != null && _endEventPs() is var ep && ep >= 0 && ep <= _nowPs()
                 ? ep
                 : _nowPs();
-            _endAtPs = estimateAt;
             _offsetPending = true;
         }
 

@@ -143,7 +143,7 @@ public sealed class FirefoxAudioGate
         Active = active;
         // While open, the frame runs ahead of the last pin frame by at most 3; 0.07 s after a
         // change gives lastFrame + 2.
-        int phase = _lastFrame + (active ? Math.Clamp((int)((nowSeconds - _lastChange) / _frameSeconds), 0, 3) : 0);
-        return (active, phase);
+        int renderFrame = _lastFrame + (active ? Math.Clamp((int)((nowSeconds - _lastChange) / _frameSeconds), 0, 3) : 0);
+        return (active, renderFrame);
     }
 }

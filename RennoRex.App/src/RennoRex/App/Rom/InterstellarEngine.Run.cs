@@ -145,8 +145,8 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
         if (mappingNote != null)
             Log("WARNING: " + mappingNote);
         double fps = (double)info.FrameRate.Num / info.FrameRate.Den;
-        double storageAspect = (double)info.DisplayAspectRatio.Num / info.DisplayAspectRatio.Den;
-        Log($"video {info.Width}x{info.Height} {fps:0.###} fps, {info.FrameCount} frames, aspect {storageAspect:0.###}");
+        double displayAspect = (double)info.DisplayAspectRatio.Num / info.DisplayAspectRatio.Den;
+        Log($"video {info.Width}x{info.Height} {fps:0.###} fps, {info.FrameCount} frames, aspect {displayAspect:0.###}");
 
         // The overlay scales by a whole number. A width of 800 gives 3 (768x720), anything under
         // 512 gives 1, and no width gives 3.
@@ -166,7 +166,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
             // The window is 720 lines times the scale, at least 120, and as wide as the disc
             // aspect asks. 4:3 at scale 1 gives 960x720.
             windowHeight = Math.Max(120, (int)Math.Round(720 * windowScale));
-            windowWidth = (int)Math.Round(windowHeight * storageAspect);
+            windowWidth = (int)Math.Round(windowHeight * displayAspect);
         }
 
         DiscVideoPlayer player = new DiscVideoPlayer(source);
@@ -178,7 +178,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
             Fullscreen = _o.Fullscreen,
             ShowCursor = _o.ShowCursor,
             VSync = _o.VSync,
-            DisplayAspect = storageAspect,
+            DisplayAspect = displayAspect,
             OverlayWidth = canvasWidth,
             OverlayHeight = canvasHeight,
             NativeLibraryDirectory = sdlDirectory
@@ -247,10 +247,9 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
             mixer.ExtraSource = stereo =>
             {
                 // Hand the board's PSG writes to the chips before rendering this chunk.
-                var reads = board.TakeSoundWrites();
                 // The writes are taken before the mute check, so the chips keep the board's latest
                 // register state while muted and play it as soon as the mute lifts.
-                foreach ((long _, int device, byte value) in reads)
+                foreach ((long _, int device, byte value) in board.TakeSoundWrites())
                     (device == 0 ? psg : psg2).Write(value);
                 int frames = stereo.Length / 2;
                 if (frames == 0 || bootMute || menuMute)
@@ -413,7 +412,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
             }
 
             long machineAllocBefore = GC.GetTotalAllocatedBytes();
-            bool loggedSteady = false;
+            bool firstPictureLogged = false;
             Log($"running ({StartupClock.ProcessAgeMs():0} ms after the process start)");
             while (!quit)
             {
@@ -472,7 +471,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
 
                 menuMute = front.MenuOpen;
                 long machineStart = clock.Ticks;
-                double cpuSeconds = clock.SecondsBetween(prevTicks, tick);
+                double stepSeconds = clock.SecondsBetween(prevTicks, tick);
                 // prevTicks moves on even while paused, so the first step after a resume covers
                 // one loop gap, not the whole pause.
                 prevTicks = tick;
@@ -481,25 +480,24 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
                     // The catch-up bound leaves out the time spent paused.
                     long hostElapsedPs = (long)(clock.SecondsBetween(start, tick) * 1e12)
                         - (long)(pause.PausedTicks * 1e12 / clock.TicksPerSecond);
-                    if (boot.Step(cpuSeconds, hostElapsedPs))
+                    if (boot.Step(stepSeconds, hostElapsedPs))
                         CompleteBootPhase();
                     resets = boot.LagResets;
                 }
 
                 disc.Update();
-                int now;
                 // This drains the frames the disc service has ready. The picture shown comes from
                 // the player's current frame below.
-                while (disc.TryTakeFrame(out now))
+                while (disc.TryTakeFrame(out _))
                 {
                 }
 
-                bool squelch2 = boot.Fast || (!_o.NoSquelch && board.Player.VideoSquelched) || board.HidesDisc;
+                bool squelchNow = boot.Fast || (!_o.NoSquelch && board.Player.VideoSquelched) || board.HidesDisc;
                 // Entering squelch submits one black frame. Leaving it clears the shown number, so
                 // the next disc picture is submitted even if its number did not change.
-                if (squelch2 != squelch)
+                if (squelchNow != squelch)
                 {
-                    squelch = squelch2;
+                    squelch = squelchNow;
                     if (squelch)
                     {
                         display.SubmitI420(info.Width, info.Height, blackY, info.Width, neutralC, chromaWidth, neutralC, chromaWidth);
@@ -518,9 +516,9 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
                     {
                         display.SubmitI420(frame.Width, frame.Height, frame.Y, frame.YStride, frame.U, frame.UStride, frame.V, frame.VStride);
                         shownDiscFrame = frame.Number;
-                        if (!loggedSteady)
+                        if (!firstPictureLogged)
                         {
-                            loggedSteady = true;
+                            firstPictureLogged = true;
                             Log($"startup: first disc picture {StartupClock.ProcessAgeMs():0} ms after the process start (disc picture {frame.Number})");
                         }
 
@@ -550,7 +548,7 @@ public static InterstellarOptions BuildBoardOptions(AppOptions o)
                     // last 60 Hz redraw. During fast start-up it is left as it is.
                     if (!boot.Fast)
                         RenderOverlay(board, display.Overlay, overlayScale);
-                    SaveScreenshot(player, display, info, storageAspect, squelch, ref shotBuffer, nowS, ++shotIndex, board);
+                    SaveScreenshot(player, display, info, displayAspect, squelch, ref shotBuffer, nowS, ++shotIndex, board);
                     if (front.MenuOpen)
                         menuLayer.SaveShot(_o.ScreenshotDirectory, shotIndex, nowS);
                 }
@@ -724,9 +722,8 @@ private static void RenderOverlay(InterstellarBoard board, IOverlayCanvas canvas
                 Compositor.Compose(
                     ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty, ReadOnlySpan<byte>.Empty, 0, 0,
                     overlay.Pixels, overlay.Width, overlay.Height, width, height, buffer);
-            string directory = _o.ScreenshotDirectory;
             // Invariant culture keeps the '.' in names like shot_007_035.0s.png.
-            string shotPath = Path.Combine(directory, string.Create(CultureInfo.InvariantCulture, $"shot_{index:000}_{elapsed:000.0}s.png"));
+            string shotPath = Path.Combine(_o.ScreenshotDirectory, string.Create(CultureInfo.InvariantCulture, $"shot_{index:000}_{elapsed:000.0}s.png"));
             File.WriteAllBytes(shotPath, PngEncoder.Encode(width, height, buffer, 3));
             Log($"screenshot {Path.GetFileName(shotPath)} (disc frame {board.Player.CurrentFrame}, shown video frame {frame?.Number.ToString() ?? "none"}, {(squelched ? "search blanking" : "video")})");
         }

@@ -46,8 +46,8 @@ public sealed class Mach3Engine
     private void Log(string message)
     {
         // Seconds since this engine was constructed, printed to the millisecond.
-        double ms = (Stopwatch.GetTimestamp() - _startTicks) / (double)Stopwatch.Frequency;
-        Console.WriteLine($"[{ms,7:0.000}] {message}");
+        double seconds = (Stopwatch.GetTimestamp() - _startTicks) / (double)Stopwatch.Frequency;
+        Console.WriteLine($"[{seconds,7:0.000}] {message}");
     }
 
     public int Run()
@@ -83,22 +83,21 @@ public sealed class Mach3Engine
     /// default) and the game's DIP settings.</summary>
     public static Mach3Options BuildBoardOptions(AppOptions o)
     {
-        var reset = new Mach3Options();
+        var options = new Mach3Options();
         // Megahertz to hertz, rounded: 4.77 gives 4,770,000.
-        if (o.CpuMHz is { } mhz) reset.CpuClockHz = (long)Math.Round(mhz * 1_000_000d);
+        if (o.CpuMHz is { } mhz) options.CpuClockHz = (long)Math.Round(mhz * 1_000_000d);
         // --search-ms is in milliseconds, so 1200 gives a fixed 1.2 s search.
-        reset.Timing = PlayerTiming.Fixed(o.SearchMs is { } ms ? ms / 1000d : 0.9);
+        options.Timing = PlayerTiming.Fixed(o.SearchMs is { } ms ? ms / 1000d : 0.9);
         var plan = GameSettings.Plan(o, "mach3");
         // Only the first entry of the effective DIP settings is used, matching the DIP menu's
         // callback below.
-        if (plan != null) reset.Dip = plan.Effective[0];
-        return reset;
+        if (plan != null) options.Dip = plan.Effective[0];
+        return options;
     }
 
     private int RunCore()
     {
-        double startupAgeMs = StartupClock.ProcessAgeMs();
-        Log($"startup: the engine starts {startupAgeMs:0} ms after the process start");
+        Log($"startup: the engine starts {StartupClock.ProcessAgeMs():0} ms after the process start");
 
         string framePath = Path.GetFullPath(_o.FrameFilePath);
         if (!File.Exists(framePath)) { Console.Error.WriteLine("Frame file not found: " + framePath); return 3; }
@@ -375,8 +374,8 @@ public sealed class Mach3Engine
             {
                 // The game's unpaused wall time in picoseconds: elapsed wall time less the time
                 // spent paused. For example, 10 s since the start with 2 s paused gives 8e12.
-                long pausedTicks = (long)(clock.SecondsBetween(gameStart, now) * 1e12) - (long)(pause.PausedTicks * 1e12 / clock.TicksPerSecond);
-                if (boot.Step(elapsedSeconds, pausedTicks)) EndBoot();
+                long wallPs = (long)(clock.SecondsBetween(gameStart, now) * 1e12) - (long)(pause.PausedTicks * 1e12 / clock.TicksPerSecond);
+                if (boot.Step(elapsedSeconds, wallPs)) EndBoot();
                 lagResets = boot.LagResets;
             }
             service.Update();

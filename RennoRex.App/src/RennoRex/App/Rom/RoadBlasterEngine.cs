@@ -339,8 +339,8 @@ namespace RennoRex.App.Rom
                         + $"2 x AY at {boardOption.AyClockHz / 1e6:0.###} MHz, sound NMI {boardOption.SoundNmiHz:0.#} Hz, "
                         + $"palette rule {boardOption.PaletteRule}");
                     Ldp1000Timing tm = boardOption.Timing;
-                    Log(tm.FixedSeconds is double ctl
-                        ? string.Create(CultureInfo.InvariantCulture, $"player: every search takes {ctl * 1000:0} ms")
+                    Log(tm.FixedSeconds is double fixedSeconds
+                        ? string.Create(CultureInfo.InvariantCulture, $"player: every search takes {fixedSeconds * 1000:0} ms")
                         : string.Create(CultureInfo.InvariantCulture,
                             $"player: search = max({tm.MinSeekSeconds * 1000:0} ms, {tm.SearchLatencySeconds * 1000:0} ms + distance / {tm.SeekFramesPerMs:0.##} frames per ms)"));
 
@@ -383,8 +383,8 @@ namespace RennoRex.App.Rom
                     }
 
                     // The player's searches, clips and commands go to the log.
-                    board.Player.SearchStarted += task =>
-                        Log($"player: search {task} started");
+                    board.Player.SearchStarted += frame =>
+                        Log($"player: search {frame} started");
                     // Start and end are in picoseconds, so dividing by 1e9 gives milliseconds.
                     board.Player.SearchFinished += r =>
                         Log($"player: search {r.Frame} {(r.Success ? "done" : "FAILED")}, {(board.Player.SearchEndPs - board.Player.SearchStartPs) / 1e9:0} ms modelled");
@@ -441,19 +441,18 @@ namespace RennoRex.App.Rom
                     bool paused = false, wasMenu = false;
                     long lastShown = -1;
                     bool squelchPresented = false;
-                    long flushed = 0;     // catch-up limit hits so far
+                    long lagResets = 0;     // catch-up limit hits so far
                     long lastOverlayVer = -1, overlayUpdates = 0;
                     bool dirty = true;
                     long lastPresent = 0;
                     bool quit = false;
-                    double shotEvery = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
-                    double nextShot = shotEvery;
+                    double nextShot = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
                     byte[] shotBuffer = null;
                     if (_o.ScreenshotDirectory != null) Directory.CreateDirectory(_o.ScreenshotDirectory);
                     double nextStatus = 10.0;
                     int shotCount = 0;
                     long hostStalls = 0;        // the loop was not scheduled for over a fifteenth second
-                    long debugOverruns = 0;     // long loop iterations
+                    long longIterations = 0;    // long loop iterations
                     long firstDiscPs = -1;      // start of the disc's run
                     // Set once, at the first search or first play (see the CommandReceived handler
                     // below). FastBoot reads it through the last delegate.
@@ -484,8 +483,8 @@ namespace RennoRex.App.Rom
                         Log($"start-up of the program runs {(_o.BootSpeed ?? 24.0):0.##} times faster than real time (black and silent) until its first search; --no-fast-boot for real time");
                     }
                     long allocStart = GC.GetTotalAllocatedBytes(false);
-                    bool appNoticed = false;
-                    long lastStep = 0;
+                    bool firstPictureLogged = false;
+                    long lastLoopEnd = 0;
 
                     // Ends the start-up fast-forward: sound and board picture come back.
                     void ResumeRealTime()
@@ -531,12 +530,12 @@ namespace RennoRex.App.Rom
                     {
                         long now = clock.Ticks;
                         // The gap runs from the end of the last iteration to now. A gap over 1/15
-                        // s (about 67 ms) counts as a stall. On the first iteration lastStep is 0,
+                        // s (about 67 ms) counts as a stall. On the first iteration lastLoopEnd is 0,
                         // so there is no check.
-                        if (lastStep != 0 && now - lastStep > clock.TicksPerSecond / 15)
+                        if (lastLoopEnd != 0 && now - lastLoopEnd > clock.TicksPerSecond / 15)
                         {
                             hostStalls++;
-                            Log($"loop was not scheduled for {clock.SecondsBetween(lastStep, now) * 1000:0} ms");
+                            Log($"loop was not scheduled for {clock.SecondsBetween(lastLoopEnd, now) * 1000:0} ms");
                         }
                         double t = clock.SecondsBetween(start, now);
                         if (_o.MaxSeconds > 0 && t >= _o.MaxSeconds) { Log("--max-seconds reached"); break; }
@@ -577,7 +576,7 @@ namespace RennoRex.App.Rom
                         }
 
                         // Advance the machine by the elapsed host time.
-                        long e0 = clock.Ticks;
+                        long eventsDone = clock.Ticks;
                         double dt = clock.SecondsBetween(lastTick, now);
                         lastTick = now;
                         if (!paused)
@@ -591,7 +590,7 @@ namespace RennoRex.App.Rom
                             long hostPs = (long)(clock.SecondsBetween(start, now) * 1e12) - (long)(gate.PausedTicks * 1e12 / clock.TicksPerSecond);
                             if (boot.Step(dt, hostPs)) ResumeRealTime();
                             // Copies the catch-up limit count for the run summary.
-                            flushed = boot.LagResets;
+                            lagResets = boot.LagResets;
                             // The trace reads the board before disc.Update and the picture steps
                             // below change it.
                             trace?.Update(board);   // before the picture changes under us
@@ -630,9 +629,9 @@ namespace RennoRex.App.Rom
                                 display.SubmitI420(cur.Width, cur.Height,
                                     cur.Y, cur.YStride, cur.U, cur.UStride, cur.V, cur.VStride);
                                 lastShown = cur.Number;
-                                if (!appNoticed)
+                                if (!firstPictureLogged)
                                 {
-                                    appNoticed = true;
+                                    firstPictureLogged = true;
                                     Log($"startup: first disc picture {StartupClock.ProcessAgeMs():0} ms after the process start (disc picture {cur.Number})");
                                 }
                                 dirty = true;
@@ -689,13 +688,13 @@ namespace RennoRex.App.Rom
                         // using the timestamps taken along the way.
                         if (tEnd - now > clock.TicksPerSecond / 15)
                         {
-                            debugOverruns++;
+                            longIterations++;
                             Log($"long loop iteration {clock.SecondsBetween(now, tEnd) * 1000:0} ms: "
-                                + $"events {clock.SecondsBetween(now, e0) * 1000:0}, machine {clock.SecondsBetween(e0, tModel) * 1000:0}, "
+                                + $"events {clock.SecondsBetween(now, eventsDone) * 1000:0}, machine {clock.SecondsBetween(eventsDone, tModel) * 1000:0}, "
                                 + $"picture {clock.SecondsBetween(tModel, tPicture) * 1000:0}, "
                                 + $"screenshot {clock.SecondsBetween(tPicture, tShot) * 1000:0}, present {clock.SecondsBetween(tShot, tEnd) * 1000:0}");
                         }
-                        lastStep = clock.Ticks;
+                        lastLoopEnd = clock.Ticks;
                         // With the 1 ms timer period set in Run, this sleep stays close to 1 ms on
                         // Windows.
                         Thread.Sleep(1);            // back off between host polls
@@ -716,14 +715,14 @@ namespace RennoRex.App.Rom
                     if (pump?.Error != null) Log("audio thread error: " + pump.Error.Message);
                     var cult = CultureInfo.InvariantCulture;
                     Log("---- run summary ----");
-                    Log(string.Create(cult, $"ran {runSeconds:0.0} s; machine time {board.NowPs / 1e12:0.0} s, {board.Main.Cycles} main + {board.Sound.Cycles} sound 6502 cycles, {board.Fields} fields, catch-up limit hit {flushed}x"));
+                    Log(string.Create(cult, $"ran {runSeconds:0.0} s; machine time {board.NowPs / 1e12:0.0} s, {board.Main.Cycles} main + {board.Sound.Cycles} sound 6502 cycles, {board.Fields} fields, catch-up limit hit {lagResets}x"));
                     Log(string.Create(cult, $"player: {board.Player.SearchCount} searches ({board.Player.FailedSearchCount} failed), {board.Player.PlayCount} play, {board.Player.ClipsFinished} clips finished, {board.Player.FrameRequests} frame requests, {board.Player.SetupBytes} set-up bytes, {board.Player.ErrorReplies} error replies; "
                              + $"serial: {board.Acia.BytesTransmitted} sent, {board.Acia.BytesReceived} received, {board.Acia.Overruns} overruns; unmapped board accesses {board.UnmappedAccesses} (sound CPU {board.SoundUnmappedAccesses}); "
                              + $"jammed {board.Cpu.Jammed}/{board.SoundCpu.Jammed}"));
                     Log(string.Create(cult, $"sound: {board.SoundCommands} commands, {board.AyWrites} chip register writes; picture: late {player.LateFrames}, skipped {player.SkippedFrames}; overlay renders {overlayUpdates}"));
                     if (pump != null)
                         Log(string.Create(cult, $"audio: underruns {pump.Underruns}, chunks {pump.Chunks}, smallest queue {pump.MinQueuedSeconds * 1000:0} ms, re-syncs {disc.Feeder.Resyncs}, largest drift {disc.Feeder.MaxDriftSeconds * 1000:0} ms, peak {pump.Peak * 100.0 / 0x8000:0} %"));
-                    Log(string.Create(cult, $"cpu: {cpuPct:0.0} % of one core; managed allocation {allocMBps:0.00} MB/s; long loop iterations {debugOverruns}, scheduler stalls {hostStalls}"));
+                    Log(string.Create(cult, $"cpu: {cpuPct:0.0} % of one core; managed allocation {allocMBps:0.00} MB/s; long loop iterations {longIterations}, scheduler stalls {hostStalls}"));
 
                     // The pump is stopped before the output it writes to is disposed.
                     pump?.Dispose();

@@ -312,7 +312,7 @@ public sealed class RomEngine
         var hud = new LedHud(Enum.Parse<HudMode>(_o.HudMode, true));
         var bindings = _o.ResolvedBindings ?? BindingTable.Default(_o.RomGame, 80);
         var mapper = new InputMapper(code => OnArcade(board, code, true), code => OnArcade(board, code, false), bindings, Log);
-        var front = new InputFront(bindings, mapper, Log, (Func<long>?)null);
+        var front = new InputFront(bindings, mapper, Log, null);
         var menuLayer = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
         front.Menu.Configure(audioOut is not null, true, true);
         var dips = DipMenuSession.Attach(_o.RomGame, _o, front.Menu, bytes =>
@@ -355,7 +355,7 @@ public sealed class RomEngine
         var menuShown = false;
         // During fast start-up, board sound and disc channels 1 and 2 are muted. They are switched
         // back on when the pacer leaves fast mode.
-        var bootPacer = new BootPacer(board, _o.BootSpeed ?? profile.BootSpeed, 20);
+        var bootPacer = new BootPacer(board, _o.BootSpeed ?? profile.BootSpeed, BootPacer.DefaultMaxWallSeconds);
         if (bootPacer.Fast)
         {
             boardAudio.Gain = 0f;
@@ -366,8 +366,8 @@ public sealed class RomEngine
 
         var interruptHz = (double)boardOptions.InterruptPeriodDen / boardOptions.InterruptPeriodNum;
         var stepScale = profile.Name == "ace"
-            ? boardOptions.CpuClockHz >= 3_950_000 ? 1.006578947368421 : 1.0416666666666667
-            : 1.032258064516129;
+            ? boardOptions.CpuClockHz >= 3_950_000 ? StepCalibration.AceTickSkip : 1.0416666666666667
+            : StepCalibration.LairTickSkip;
         var pacer = new StepPacer(board, map, pictureRate, interruptHz, stepScale) { Calibration = calibration, Apply = applyCalibration };
         stepPacer = pacer;
         pacer.StepStarted += (e, end) => audit?.StepStart(e.Frame, e.Length, e.Pictures, map.ToFile(e.Frame));

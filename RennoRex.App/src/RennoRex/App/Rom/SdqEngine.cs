@@ -134,8 +134,8 @@ public sealed class SdqEngine
         Log($"video {info.Width}x{info.Height} {frameRate:0.###} fps, {info.FrameCount} frames, aspect {aspect:0.###}");
 
         // The overlay is 256x224 times an integer factor: 3, unless --overlay-width sets it.
-        int overlayDenom = _o.OverlayWidth > 0 ? Math.Max(1, _o.OverlayWidth / 256) : 3;
-        int overlayWidth = 256 * overlayDenom, overlayHeight = 224 * overlayDenom;
+        int overlayScale = _o.OverlayWidth > 0 ? Math.Max(1, _o.OverlayWidth / 256) : 3;
+        int overlayWidth = 256 * overlayScale, overlayHeight = 224 * overlayScale;
         int windowWidth, windowHeight;
         if (_o.WindowWidth > 0) { windowWidth = _o.WindowWidth; windowHeight = _o.WindowHeight; }
         else
@@ -269,32 +269,32 @@ public sealed class SdqEngine
             foreach (var pad in display.Input.Gamepads) Log($"gamepad: {pad.Item2}");
 
             // A black I420 picture for the blanked disc: luma 16, neutral chroma.
-            var detectCanvas = new byte[info.Width * info.Height];
-            Array.Fill(detectCanvas, (byte)16);
+            var blackY = new byte[info.Width * info.Height];
+            Array.Fill(blackY, (byte)16);
             // In I420 both chroma planes are half size, rounded up: a 720x480 picture has 360x240
-            // chroma. yStride holds that chroma row width, and one neutral buffer serves as both U
+            // chroma. chromaWidth holds that chroma row width, and one neutral buffer serves as both U
             // and V.
-            int yStride = (info.Width + 1) / 2;
+            int chromaWidth = (info.Width + 1) / 2;
             int cRows = (info.Height + 1) / 2;
-            var uvCanvas = new byte[yStride * cRows];
+            var uvCanvas = new byte[chromaWidth * cRows];
             Array.Fill(uvCanvas, (byte)128);
 
             MonotonicClock clock = MonotonicClock.Instance;
             long loopStart = clock.Ticks;
             var pauseGate = new PauseGate();                    // menu pause + the user_pause toggle
             bool paused = false; int shownFrame = -1;
-            bool discShown = false;                             // the picture is blanked (squelch or boot fast-forward)
+            bool blanked = false;                               // the picture is blanked (squelch or boot fast-forward)
             bool firstPresented = false;                        // the first present is logged once
             double statusAt = 10.0;
-            long lastOverlayTicks = 0, lastOverlayShow = 0, overlayRenders = 0, lastLoopTicks = 0, longIterations = 0;
-            long overlayVersion = -1, schedulerLongs = 0;
+            long lastOverlayTicks = 0, lastPresentTicks = 0, overlayRenders = 0, lastLoopTicks = 0, longIterations = 0;
+            long overlayVersion = -1, schedulerStalls = 0;
             bool dirty = true;
             bool stop = false;
-            double rotateAt = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
+            double nextShot = _o.ScreenshotDirectory != null ? _o.ScreenshotEverySeconds : double.MaxValue;
             byte[]? compositeBuffer = null;
             if (_o.ScreenshotDirectory != null) Directory.CreateDirectory(_o.ScreenshotDirectory);
             int shotIndex = 0;
-            long stalls = 0;
+            long lagResets = 0;
 
             // The program's first PLAY anchors the boot fast-forward's end.
             long firstDiscPs = -1;
@@ -322,7 +322,7 @@ public sealed class SdqEngine
                 long loopTicks = clock.Ticks;
                 // A gap of more than 66 ms between loop passes means the loop was not scheduled.
                 if (lastLoopTicks != 0 && loopTicks - lastLoopTicks > clock.TicksPerSecond / 15)
-                { schedulerLongs++; Log($"loop was not scheduled for {clock.SecondsBetween(lastLoopTicks, loopTicks) * 1000.0:0} ms"); }
+                { schedulerStalls++; Log($"loop was not scheduled for {clock.SecondsBetween(lastLoopTicks, loopTicks) * 1000.0:0} ms"); }
                 double now = clock.SecondsBetween(loopStart, loopTicks);
                 // A limit of zero or below means no limit.
                 if (_o.MaxSeconds > 0 && now >= _o.MaxSeconds)
@@ -369,7 +369,7 @@ public sealed class SdqEngine
                     if (boot.Step(machineDelta, accumulatorPs)) LeaveFastForward();
                     // The count is copied on every unpaused pass so the summary reports the latest
                     // value.
-                    stalls = boot.LagResets;
+                    lagResets = boot.LagResets;
                 }
                 service.Update();
                 // Frames are taken and dropped so they do not pile up in the service.
@@ -378,15 +378,15 @@ public sealed class SdqEngine
 
                 // The picture is blanked while the player squelches video and during the boot fast-forward.
                 bool squelch = boot.Fast || (!_o.NoSquelch && board.Player.VideoSquelched);
-                // discShown is true while the picture is blanked. Only a change of state acts
-                // here, so the black picture is submitted once and not on every pass.
-                if (squelch != discShown)
+                // Only a change of state acts here, so the black picture is submitted once and not
+                // on every pass.
+                if (squelch != blanked)
                 {
-                    discShown = squelch;
+                    blanked = squelch;
                     if (squelch)
                     {
                         // Switching to blank: paint the display once now.
-                        display.SubmitI420(info.Width, info.Height, detectCanvas, info.Width, uvCanvas, yStride, uvCanvas, yStride);
+                        display.SubmitI420(info.Width, info.Height, blackY, info.Width, uvCanvas, chromaWidth, uvCanvas, chromaWidth);
                         dirty = true;
                     }
                     else shownFrame = -1;                               // re-show the disc's picture when allowed again
@@ -394,7 +394,7 @@ public sealed class SdqEngine
                 long machineDone = clock.Ticks;
 
                 // The disc's video: the frame due at the machine's time, at most one new frame per pass.
-                if (!discShown && player.TryGetCurrentFrame(out frame))
+                if (!blanked && player.TryGetCurrentFrame(out frame))
                 {
                     // The frame is disposed on every pass. The variable is reused through out on
                     // the next TryGetCurrentFrame call.
@@ -418,21 +418,21 @@ public sealed class SdqEngine
                 {
                     overlayVersion = board.VideoVersion;
                     lastOverlayTicks = loopTicks;
-                    RenderOverlay(board, display.Overlay, overlayDenom);
+                    RenderOverlay(board, display.Overlay, overlayScale);
                     overlayRenders++;
                     dirty = true;
                 }
                 long pictureDone = clock.Ticks;
 
-                if (now >= rotateAt)
+                if (now >= nextShot)
                 {
                     // Adding the interval to the old deadline, and not to now, keeps shots on a
                     // fixed grid. After a long stall, the missed shots are taken one per pass.
-                    rotateAt += _o.ScreenshotEverySeconds;
+                    nextShot += _o.ScreenshotEverySeconds;
                     // The overlay is redrawn here whatever its version, so the shot holds the
                     // board's current graphics and not a throttled older render.
-                    if (!boot.Fast) RenderOverlay(board, display.Overlay, overlayDenom);
-                    SaveScreenshot(player, display, info, aspect, discShown, ref compositeBuffer, now, ++shotIndex, board);
+                    if (!boot.Fast) RenderOverlay(board, display.Overlay, overlayScale);
+                    SaveScreenshot(player, display, info, aspect, blanked, ref compositeBuffer, now, ++shotIndex, board);
                     if (front.MenuOpen) menu.SaveShot(_o.ScreenshotDirectory!, shotIndex, now);
                 }
 
@@ -441,10 +441,10 @@ public sealed class SdqEngine
                 if (menu.Sync(display)) dirty = true;
 
                 // Present on activity, and at least four times a second regardless.
-                if (dirty || loopTicks - lastOverlayShow > clock.TicksPerSecond / 4)
+                if (dirty || loopTicks - lastPresentTicks > clock.TicksPerSecond / 4)
                 {
                     display.Present();
-                    lastOverlayShow = loopTicks;
+                    lastPresentTicks = loopTicks;
                     dirty = false;
                 }
                 if (_o.Verbose && now >= statusAt)
@@ -489,7 +489,7 @@ public sealed class SdqEngine
             var ldp = board.Player;
             Log($"---- run summary ----");
             Log(string.Create(inv, $"ran {activeSeconds:0.0} s; machine time {board.NowPs / 1e12:0.0} s, {board.Main.Cycles} Z80 cycles, " +
-                $"{board.Fields} fields, catch-up limit hit {stalls}x"));
+                $"{board.Fields} fields, catch-up limit hit {lagResets}x"));
             Log(string.Create(inv, $"player: {ldp.SearchCount} searches ({ldp.FailedSearchCount} failed), {ldp.PlayCount} PLAY, {ldp.UnknownCommandCount} unknown commands, " +
                 $"{board.FrameRequests} frame-number requests ({board.ClampedFrameRequests} held back to follow a picture that ran ahead), {board.HeldEnters} enters held to the end of the clip; " +
                 $"unmapped board accesses {board.UnmappedAccesses}"));
@@ -500,7 +500,7 @@ public sealed class SdqEngine
                     $"re-syncs {service.Feeder.Resyncs}, largest drift {service.Feeder.MaxDriftSeconds * 1000:0} ms, " +
                     $"peak {pump.Peak * 100.0 / 32768:0} %"));
             Log(string.Create(inv, $"cpu: {cpuPercent:0.0} % of one core; managed allocation {megabytesPerSecond:0.00} MB/s; " +
-                $"long loop iterations {longIterations}, scheduler stalls {schedulerLongs}"));
+                $"long loop iterations {longIterations}, scheduler stalls {schedulerStalls}"));
             // The pump is disposed before the output it writes to.
             pump?.Dispose();
             audioOut?.Dispose();

@@ -26,21 +26,21 @@ public static class StepCalibrator
       FrameMap map, string discKey, Action<Progress>? progress = null, Func<bool>? cancel = null)
    {
       var steps = StepTable.Decode(game, rom);
-      var skip = game.Name == "ace" ? 153.0 / 152 : 16.0 / 15.5; // the decode's fill skip
+      var skip = game.Name == "ace" ? StepCalibration.AceTickSkip : StepCalibration.LairTickSkip; // the decode's fill skip
       var scanner = new PictureScanner(video);
 
       // Steps from the first scene frame on, without duplicates and at least 3 frames long
       var seen = new HashSet<(int, int, int, int, int)>();
-      var steps00 = new List<StepInfo>();
+      var candidates = new List<StepInfo>();
       foreach (var s in steps)
          if (s.Frame >= FirstSceneFrame
              && seen.Add((s.Frame, s.Length, s.Entries, (int)s.Head0, (int)s.Timeout))
              && s.Length >= 3)
-            steps00.Add(s);
-      steps00.Sort((a, b) => a.Frame.CompareTo(b.Frame));
+            candidates.Add(s);
+      candidates.Sort((a, b) => a.Frame.CompareTo(b.Frame));
 
       var windows = new List<(int f0, int f1)>();
-      foreach (var s in steps00)
+      foreach (var s in candidates)
       {
          var f0 = map.ToFile(s.Frame);
          if (f0 < 0 || f0 >= video.Info.FrameCount) continue;
@@ -70,7 +70,7 @@ public static class StepCalibrator
       }
 
       var list = new List<StepCalibEntry>();
-      foreach (var s in steps00)
+      foreach (var s in candidates)
       {
          var f0 = map.ToFile(s.Frame);
          if (f0 < 0 || f0 >= video.Info.FrameCount) continue;
@@ -244,8 +244,7 @@ public static class StepCalibrator
       if (far.Count > 0)
          return new(s.Frame, s.Length, s.Entries, (int)s.Head0, (int)s.Timeout,
             far.OrderByDescending(x => x.diff).First().pictures, EndSource.Cut, 0, 0);
-      int prior2 = Math.Max(1, (int)Math.Round(played / prior));
-      return new(s.Frame, s.Length, s.Entries, (int)s.Head0, (int)s.Timeout, prior2, EndSource.Prior, 0, 0);
+      return new(s.Frame, s.Length, s.Entries, (int)s.Head0, (int)s.Timeout, Math.Max(1, (int)Math.Round(played / prior)), EndSource.Prior, 0, 0);
    }
 }
 

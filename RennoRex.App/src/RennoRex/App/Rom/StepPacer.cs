@@ -290,8 +290,7 @@ public sealed class StepPacer
         if (_cur == null) return;
         // The earlier pending end is logged first, so no step end is lost.
         if (_pending != null) Finish(_pending.Value);           // the previous step-end is still pending
-        var e = _cur;
-        _pending = new StepEnd(e, _endFile, _lastShown, false, _lastCounter, _lastScale);
+        _pending = new StepEnd(_cur, _endFile, _lastShown, false, _lastCounter, _lastScale);
         _pendingAt = now;
         _cur = null;
     }
