@@ -110,12 +110,12 @@ public sealed partial class Engine
         if (!File.Exists(script))
         {
             Console.Error.WriteLine("Script not found: " + script);
-            return 3;
+            return ExitCodes.MissingFiles;
         }
         if (!File.Exists(frameFile))
         {
             Console.Error.WriteLine("Frame file not found: " + frameFile);
-            return 3;
+            return ExitCodes.MissingFiles;
         }
 
         string root = _o.RootDirectory != null ? Path.GetFullPath(_o.RootDirectory) : DeriveRoot(script);
@@ -133,7 +133,7 @@ public sealed partial class Engine
         catch (FormatException ex)
         {
             Console.Error.WriteLine("--inject: " + ex.Message);
-            return 2;
+            return ExitCodes.BadArguments;
         }
 
         string luaDirectory = _o.LuaDirectory;
@@ -143,7 +143,7 @@ public sealed partial class Engine
             if (!File.Exists(lua))
             {
                 Console.Error.WriteLine(LuaNative.FileName + " not found in " + luaDirectory);
-                return 3;
+                return ExitCodes.MissingFiles;
             }
             // The full path is handed on through the process environment, set before the session
             // starts.
@@ -173,7 +173,7 @@ public sealed partial class Engine
         }
 
         var stats = new RunStats();
-        int code = 0;
+        int code = ExitCodes.Ok;
         try
         {
             code = RunCore(script, frameFile, root, sdlDirectory, ttfDirectory, writeDirectory, schedule, stats);
@@ -208,7 +208,7 @@ public sealed partial class Engine
         pump?.Dispose();
         if (audioOut != null)
         {
-            ((IDisposable)audioOut).Dispose();
+            audioOut.Dispose();
         }
         foreach (ITextFont font in fonts)
         {

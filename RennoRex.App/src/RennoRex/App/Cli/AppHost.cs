@@ -28,13 +28,13 @@ public static class AppHost
     {
         // Help, version, catalog and probe are checked before Ok because each one makes Ok false.
         var parsed = CommandLine.Parse(args);
-        if (parsed.ShowHelp) { stdout.WriteLine(CommandLine.Usage); return 0; }
-        if (parsed.ShowVersion) { stdout.WriteLine(AppInfo.Name + " " + AppInfo.Version); return 0; }
+        if (parsed.ShowHelp) { stdout.WriteLine(CommandLine.Usage); return ExitCodes.Ok; }
+        if (parsed.ShowVersion) { stdout.WriteLine(AppInfo.Name + " " + AppInfo.Version); return ExitCodes.Ok; }
         if (parsed.Catalog)
         {
             stdout.Write(CatalogJson.Build(parsed.CatalogGame));
             stdout.WriteLine();
-            return 0;
+            return ExitCodes.Ok;
         }
         if (parsed.Probe is { } probe)
             return ProbeCommand.Run(probe, stdout, stderr);
@@ -42,7 +42,7 @@ public static class AppHost
         {
             stderr.WriteLine(parsed.Error);
             stderr.WriteLine("Try: " + AppInfo.Name + " --help");
-            return 2;
+            return ExitCodes.BadArguments;
         }
 
         var o = parsed.Options!;
@@ -57,14 +57,14 @@ public static class AppHost
                 stderr.WriteLine("Bindings file not found: " + path);
                 // A missing file returns 3, like other files that do not resolve. An unreadable
                 // table returns 2, as a usage error.
-                return 3;
+                return ExitCodes.MissingFiles;
             }
             if (!read.Ok)
             {
                 foreach (var e in read.Errors)
                     stderr.WriteLine($"--bindings {path}: {e}");
                 stderr.WriteLine("Try: " + AppInfo.Name + " --help");
-                return 2;
+                return ExitCodes.BadArguments;
             }
             foreach (var warning in read.Warnings)
                 stderr.WriteLine("Warning: bindings: " + warning.Text);

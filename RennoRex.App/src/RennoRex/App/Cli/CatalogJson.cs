@@ -88,8 +88,8 @@ public static class CatalogJson
     {
         w.WriteStartObject("bindings");
         w.WriteString("option", "--bindings");
-        w.WriteNumber("fileSchemaVersion", 1);
-        w.WriteNumber("defaultChordWindowMs", 80);
+        w.WriteNumber("fileSchemaVersion", Input.BindingsFile.SchemaVersion);
+        w.WriteNumber("defaultChordWindowMs", Input.BindingTable.DefaultChordWindowMs);
         WriteStrings(w, "keyNames", Input.ControlNames.KeyNames);
         WriteStrings(w, "padControls", Input.ControlNames.PadNames);
         w.WriteEndObject();

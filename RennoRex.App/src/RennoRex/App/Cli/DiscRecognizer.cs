@@ -177,10 +177,10 @@ public static class DiscRecognizer
                 }
 
                 // Whether the variant's own mapping can play the file it was recognized with.
-                var fix = VariantCheck.MapFor(f.GameId, f.Info with { FrameCount = pictures ?? f.Pictures });
+                var check = VariantCheck.MapFor(f.GameId, f.Info with { FrameCount = pictures ?? f.Pictures });
                 // With no picture count, the mapping is checked against the fingerprint's own
                 // count. A variant is marked as playable only when MapFor gives no warning.
-                var played = fix.Warning is null;
+                var supported = check.Warning is null;
 
                 candidates.Add(new DiscCandidate(
                     f.GameId,
@@ -188,7 +188,7 @@ public static class DiscRecognizer
                     f.Label,
                     Confidence(score),
                     Math.Round(score, 2),
-                    played,
+                    supported,
                     string.Join("; ", evidence)));
             }
 

@@ -181,9 +181,8 @@ public static class HelpText
     private static string Wrap(string text, string indent)
     {
         var sb = new StringBuilder();
-        foreach (string raw in text.Split('\n'))
+        foreach (string line in text.Split('\n'))
         {
-            string line = raw;
             int lead = line.Length - line.TrimStart().Length;
             var words = line.TrimStart().Split(' ');
             var current = new StringBuilder(new string(' ', lead));

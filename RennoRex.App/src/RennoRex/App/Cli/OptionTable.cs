@@ -33,10 +33,9 @@ public static class OptionTable
     /// </summary>
     private static readonly string[] CliffCobra = { "cliff", "cobra", "roadblaster", "bega" };
     /// <summary>
-    /// This array lists eleven game ids. The array decides which games the option applies to, not
-    /// the name.
+    /// This array lists eleven game ids.
     /// </summary>
-    private static readonly string[] LairAceCliffCobra =
+    private static readonly string[] RomGamesButFirefox =
         { "lair", "ace", "cliff", "cobra", "sdq", "roadblaster", "badlands", "bega", "esh", "interstellar", "mach3" };
     /// <summary>
     /// This array includes roadblaster and bega, the other members of Cobra, besides the four games
@@ -459,7 +458,7 @@ public static class OptionTable
         Text("--fps", "video", RomGames, "Frame rate override", "Frame rate of the disc video as a fraction or number " +
             "(default: the stream's own rate).", (o, v) => o.Fps = v, example: "24000/1001", valueName: "<rate>",
             errorText: "--fps needs a frame rate such as 24000/1001 or 23.976."),
-        Flag("--no-squelch", "video", LairAceCliffCobra, "Keep picture during searches",
+        Flag("--no-squelch", "video", RomGamesButFirefox, "Keep picture during searches",
             "Keep showing the old picture during a disc search instead of black.", o => o.NoSquelch = true),
         Flag("--squelch", "video", Firefox, "Blank picture during searches",
             "Blank the picture during a search (default: keep the old picture, the game searches many times a second).",
@@ -620,7 +619,7 @@ public static class OptionTable
                 "first time a game is played."),
         Flag("--no-fast-boot", "timing", RomGames, "Real-time start-up", "Same as --boot-speed 1: run the start-up " +
             "in real time.", o => o.BootSpeed = 1),
-        Num("--search-ms", "timing", LairAceCliffCobra, "Fixed search time", "Every disc search takes exactly this " +
+        Num("--search-ms", "timing", RomGamesButFirefox, "Fixed search time", "Every disc search takes exactly this " +
             "long.", 0, null, (o, v) => o.SearchMs = v, unit: "ms", errorText: "--search-ms needs a non-negative number."),
         Num("--search-latency-ms", "timing", CliffCobra, "Search latency", "Fixed part of every disc search.",
             0, null, (o, v) => o.SearchLatencyMs = v, unit: "ms",

@@ -123,7 +123,7 @@ public static class ProbeCommand
       if (!File.Exists(resolvedScript))
       {
         stderr.WriteLine("Script not found: " + resolvedScript);
-        return 3;
+        return ExitCodes.MissingFiles;
       }
     }
 
@@ -139,7 +139,7 @@ public static class ProbeCommand
         {
           stderr.WriteLine("Error: " + m);
         }
-        return 3;
+        return ExitCodes.MissingFiles;
       }
       var loc = facts.Location;
       if (facts.Header is null)
@@ -209,7 +209,7 @@ public static class ProbeCommand
     {
       stdout.WriteLine();
     }
-    return 0;
+    return ExitCodes.Ok;
   }
 
   private static string UnsupportedText(DiscCandidate best, DiscFacts facts)

@@ -229,11 +229,11 @@ public sealed class DiscService : IDiscService, IDisposable
 
     private (bool Advancing, int Frame) AudioState()
     {
-        if (AudioStateOverride is { } os)
+        if (AudioStateOverride is { } stateOverride)
         {
-            var (ov, ovFrame) = os();
+            var (advancing, frame) = stateOverride();
             // A host pause silences the track even when the override says it is advancing.
-            return (ov && !_hostPaused, ovFrame);
+            return (advancing && !_hostPaused, frame);
         }
         // Paused, off-speed or host-paused playback produces no disc audio.
         return (_player.State == PlayerState.Playing && !_hostPaused && _unitSpeed, _player.CurrentFrame);

@@ -118,13 +118,11 @@ public sealed class DiscLocation
         var idx = baseName + ".dat";
         var ogg = baseName + ".ogg";
 
-        var audio = exists(ogg) ? ogg : null;
-
         return new DiscLocation
         {
             VideoPath = video,
             IndexPath = exists(idx) ? idx : null,
-            AudioPath = audio,
+            AudioPath = exists(ogg) ? ogg : null,
             StartFrame = first.StartFrame,
             BasePath = baseName,
         };

@@ -9,7 +9,7 @@ public static class MenuFonts
 {
     /// <summary>The bold face and, when present, the regular (Medium-weight) face,
     /// or null when nothing usable is found.</summary>
-    public static (string Regular, string? Medium)? Find(string? explicitFont)
+    public static (string Bold, string? Medium)? Find(string? explicitFont)
     {
         // An explicit path skips every search. It is returned alone if the file exists, otherwise
         // the result is null with no fallback.

@@ -236,18 +236,18 @@ public sealed class MenuLayer
         double u = Unit(height);
         // Point sizes at 720 px are 46/30/17, and 69/45/25.5 at 1080 px. The floors of 10/9/8 keep
         // tiny screens legible.
-        var title = SdlTtf.Open(picked.Value.Regular, Math.Max(10, 46 * u), out string e1);
-        var item  = SdlTtf.Open(picked.Value.Regular, Math.Max(9, 30 * u),  out string e2);
-        var hint  = SdlTtf.Open(picked.Value.Medium ?? picked.Value.Regular, Math.Max(8, 17 * u),  out string e3);
+        var title = SdlTtf.Open(picked.Value.Bold, Math.Max(10, 46 * u), out string e1);
+        var item  = SdlTtf.Open(picked.Value.Bold, Math.Max(9, 30 * u),  out string e2);
+        var hint  = SdlTtf.Open(picked.Value.Medium ?? picked.Value.Bold, Math.Max(8, 17 * u),  out string e3);
         if (title is null || item is null || hint is null)
         {
             // A partial open disposes the faces that did open before giving up.
             title?.Dispose(); item?.Dispose(); hint?.Dispose();
-            note = "could not open " + picked.Value.Regular + ": " + e1 + e2 + e3;
+            note = "could not open " + picked.Value.Bold + ": " + e1 + e2 + e3;
             return null;
         }
 
-        note = Path.GetFileName(picked.Value.Regular);
+        note = Path.GetFileName(picked.Value.Bold);
         return new TtfMenuText(title, item, hint);
     }
 
@@ -287,7 +287,7 @@ public sealed class MenuLayer
         int labelMax = items.Max(i => text.Measure(i, MenuTextKind.Item).Width);
         int rowH = text.Measure(items[0], MenuTextKind.Item).Height;
         // A row is at least 52 units tall, even when the font is short.
-        float pad = 34 * g, rowH2 = MathF.Max(rowH + 16 * g, 52 * g);   // row height incl. highlight
+        float pad = 34 * g, rowHeight = MathF.Max(rowH + 16 * g, 52 * g);   // row height incl. highlight
         float gapRow = 10 * g, barMax = 26 * g;
 
         // The hint falls back to a short form when the full one does not fit the panel.
@@ -312,15 +312,15 @@ public sealed class MenuLayer
         // selection. At least three rows are shown.
         int selected = menu.Selected;
         float avail = h * 0.88f - basePad;
-        // n rows need n·rowH2 + (n−1)·gapRow ≤ avail. With avail 400, rowH2 52 and gapRow 10,
+        // n rows need n·rowHeight + (n−1)·gapRow ≤ avail. With avail 400, rowHeight 52 and gapRow 10,
         // (410)/62 gives 6. Three rows are kept even if the panel then overflows.
-        int fit = Math.Max(3, (int)((avail + gapRow) / (rowH2 + gapRow)));
+        int fit = Math.Max(3, (int)((avail + gapRow) / (rowHeight + gapRow)));
         int vis = Math.Min(items.Count, fit);
         // Centres the selection, then clamps the window inside the list. With 10 items, vis 5 and
         // selected 9, first is 5.
         int first = vis >= items.Count ? 0 : Math.Clamp(selected - vis / 2, 0, items.Count - vis);
 
-        float panelH = basePad + vis * rowH2 + (vis - 1) * gapRow;
+        float panelH = basePad + vis * rowHeight + (vis - 1) * gapRow;
         float px = (w - panelW) / 2f;
         float slide = (1 - ease) * 22 * g;     // rises into place as it fades in
         // The panel sits h/14 above centre but never closer than 10 units to the top. The slide
@@ -350,25 +350,25 @@ public sealed class MenuLayer
         {
             bool on = row == selected;
             // The radius is capped at half the row height so the row ends stay round.
-            float rx = px + 26 * g, rw = panelW - 2 * 26 * g, rad = Math.Min(14 * g, rowH2 / 2);
+            float rx = px + 26 * g, rw = panelW - 2 * 26 * g, rad = Math.Min(14 * g, rowHeight / 2);
             var (labelW, labelH) = text.Measure(items[row], MenuTextKind.Item);
-            int labelX = (int)(px + (panelW - labelW) / 2), labelY = (int)(curY + (rowH2 - labelH) / 2);
+            int labelX = (int)(px + (panelW - labelW) / 2), labelY = (int)(curY + (rowHeight - labelH) / 2);
 
             if (on)
             {
-                MenuPaint.Halo(canvas, rx, curY, rw, rowH2, rad, 22 * g, MenuColors.Magenta, 0.6f * ease);
-                MenuPaint.FillRoundRect(canvas, rx, curY, rw, rowH2, rad, MenuColors.Magenta, neonCyan, ease);
+                MenuPaint.Halo(canvas, rx, curY, rw, rowHeight, rad, 22 * g, MenuColors.Magenta, 0.6f * ease);
+                MenuPaint.FillRoundRect(canvas, rx, curY, rw, rowHeight, rad, MenuColors.Magenta, neonCyan, ease);
                 text.Draw(canvas, items[row], MenuTextKind.Item, labelX, labelY, MenuColors.BarText, ease);
             }
             else
             {
-                MenuPaint.StrokeRoundRect(canvas, rx, curY, rw, rowH2, rad, MathF.Max(1, 1.2f * g), MenuColors.Dim, 0.35f * ease);
+                MenuPaint.StrokeRoundRect(canvas, rx, curY, rw, rowHeight, rad, MathF.Max(1, 1.2f * g), MenuColors.Dim, 0.35f * ease);
                 text.Draw(canvas, items[row], MenuTextKind.Item, labelX, labelY, MenuColors.Text, ease);
             }
-            curY += rowH2 + gapRow;
+            curY += rowHeight + gapRow;
         }
 
-        float contentBottom = fy + vis * rowH2 + (vis - 1) * gapRow;
+        float contentBottom = fy + vis * rowHeight + (vis - 1) * gapRow;
         if (note.Length > 0)
             text.Draw(canvas, note, MenuTextKind.Hint, (int)(px + (panelW - noteW) / 2),
                 (int)(contentBottom + 12 * g), neonCyan, ease);

@@ -166,12 +166,12 @@ public static class PngDecoder
             offset += stride;
             Unfilter(filter, cur, prev, bpp);
 
-            int dy2 = y0 + row * dy;
+            int destRow = y0 + row * dy;
             for (int col = 0; col < w; col++)
             {
-                // Pixel col of this pass lands at column x0 + col * dx of row dy2 in the full
+                // Pixel col of this pass lands at column x0 + col * dx of row destRow in the full
                 // image.
-                int o = (dy2 * fullWidth + x0 + col * dx) * 4;
+                int o = (destRow * fullWidth + x0 + col * dx) * 4;
                 WritePixel(c, cur, col, rgba, o);
             }
             (cur, prev) = (prev, cur);

@@ -90,7 +90,7 @@ public static class BindingsFile
             }
 
             // The value used when chordWindowMs is absent.
-            int chordWindow = 80;
+            int chordWindow = BindingTable.DefaultChordWindowMs;
             JsonElement gamesElement = default;
             bool sawSchema = false;
             foreach (JsonProperty p in root.EnumerateObject())
@@ -114,7 +114,7 @@ public static class BindingsFile
                         if (p.Value.ValueKind != JsonValueKind.Number || !p.Value.TryGetInt32(out chordWindow) || chordWindow is < 0 or > 500)
                         {
                             errors.Add("chordWindowMs must be a whole number from 0 to 500 (milliseconds)");
-                            chordWindow = 80;
+                            chordWindow = BindingTable.DefaultChordWindowMs;
                         }
                         break;
 
@@ -271,10 +271,10 @@ public static class BindingsFile
                         bool padOk = true;
                         // Bad is static and gets the flag by ref and the list explicitly. It
                         // returns an empty sequence so the switch still yields a value.
-                        static IEnumerable<JsonElement> Bad(ref bool okref, List<string> errorsref, string whereref)
+                        static IEnumerable<JsonElement> Bad(ref bool ok, List<string> errorList, string path)
                         {
-                            errorsref.Add($"{whereref} must be a pad control name, a list of names, or null");
-                            okref = false;
+                            errorList.Add($"{path} must be a pad control name, a list of names, or null");
+                            ok = false;
                             return [];
                         }
                         // A single string is treated as a one-element list. Null gives no parts,

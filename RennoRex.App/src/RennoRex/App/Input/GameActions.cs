@@ -72,22 +72,19 @@ namespace RennoRex.App.Input
         /// </summary>
         static IEnumerable<ActionDef> Directions(string what, bool stickAsButtons)
         {
-            // Code 0.
             yield return A("up", "Up", what + " up.", S("Up"),
                 stickAsButtons ? S("DPadUp", "LeftStickUp") : S("DPadUp"),
-                0);
+                ArcadeCode.Up);
             // Code 2, not 1: down follows up in the list but not in code order.
             yield return A("down", "Down", what + " down.", S("Down"),
                 stickAsButtons ? S("DPadDown", "LeftStickDown") : S("DPadDown"),
-                2);
-            // Code 1.
+                ArcadeCode.Down);
             yield return A("left", "Left", what + " left.", S("Left"),
                 stickAsButtons ? S("DPadLeft", "LeftStickLeft") : S("DPadLeft"),
-                1);
-            // Code 3.
+                ArcadeCode.Left);
             yield return A("right", "Right", what + " right.", S("Right"),
                 stickAsButtons ? S("DPadRight", "LeftStickRight") : S("DPadRight"),
-                3);
+                ArcadeCode.Right);
         }
 
         /// <summary>The host's own controls, common to every game.</summary>
@@ -99,11 +96,11 @@ namespace RennoRex.App.Input
                 serviceRestarts ? "Test mode" : "Service",
                 serviceRestarts ? "Test / self-test mode on and off; the board is restarted."
                                 : "Service or test mode key.",
-                S("F2"), null, 14);
+                S("F2"), null, ArcadeCode.Service);
             // Unlike the pause menu, this is a machine code (19), so the game or script sees it.
             // Its default pad control is Y.
             yield return A("pause", "Pause", "Pause and resume (a Singe script receives this as its pause key and decides what to do).",
-                S("P"), S("Y"), 19);
+                S("P"), S("Y"), ArcadeCode.Pause);
             // The chord's two buttons are also the lone defaults of coin1 (View) and start1
             // (Menu).
             yield return H("menu", "Pause menu",
@@ -122,19 +119,19 @@ namespace RennoRex.App.Input
         {
             // View alone is coin 1 on the pad and is also half of the menu chord.
             yield return A("coin1", "Coin 1", "Insert a coin (credit).",
-                S("5"), S("View"), 9);
+                S("5"), S("View"), ArcadeCode.Coin1);
             // The second slot has no default pad control.
             yield return A("coin2", "Coin 2", "Insert a coin in the second slot.",
-                S("6"), null, 10);
+                S("6"), null, ArcadeCode.Coin2);
         }
 
         /// <summary>Player 1 start.</summary>
         static ActionDef Start1(string description) => A("start1", "Start 1",
-            description, S("1"), S("Menu"), 4);
+            description, S("1"), S("Menu"), ArcadeCode.Start);
 
         /// <summary>Player 2 start.</summary>
         static ActionDef Start2(string description) => A("start2", "Start 2",
-            description, S("2"), null, 23);
+            description, S("2"), null, ArcadeCode.Start2);
 
         /// <summary>
         /// Every known game's list begins with the coin slots and ends with Tail. Ids within one
@@ -146,7 +143,7 @@ namespace RennoRex.App.Input
         {
             "singe" => Coins().Append(Start1("Start button (arcade code 4).")).Concat(Directions("Move", true))
                 .Append(A("button1", "Button 1", "Button 1 (arcade code 6).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("button2", "Button 2", "Not sent to scripts: the arcade code of button 2 is not documented (a note is logged once).",
                     S("LeftAlt"), S("B"), -1))
                 .Append(A("button3", "Button 3", "Not sent to scripts: the arcade code of button 3 is not documented (a note is logged once).",
@@ -156,7 +153,7 @@ namespace RennoRex.App.Input
             "lair" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2)."))
                 .Concat(Directions("Move", true))
                 .Append(A("sword", "Sword / action", "Sword.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("button2", "Button 2", "No function in this game.",
                     S("LeftAlt"), S("B"), -1))
                 .Append(A("button3", "Button 3", "No function in this game.",
@@ -165,7 +162,7 @@ namespace RennoRex.App.Input
 
             "ace" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Move (diagonals by two directions)", true))
                 .Append(A("sword", "Action button", "The action button.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("skill1", "Skill button 1", "Skill button 1.",
                     S("7"), S("X"), 20))
                 .Append(A("skill2", "Skill button 2", "Skill button 2.",
@@ -176,7 +173,7 @@ namespace RennoRex.App.Input
 
             "cliff" => Coins().Append(Start1("Start (player 1 button, which is also a FEET button of the board).")).Append(Start2("Player 2 button.")).Concat(Directions("Stick", true))
                 .Append(A("hand1", "HAND 1", "HAND button.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("hand2", "HAND 2", "The second HAND button.",
                     S("9", "Space"), S("RightTrigger"), 22))
                 .Append(A("feet1", "FEET 1", "FEET button (the same board input as Start 1).",
@@ -187,7 +184,7 @@ namespace RennoRex.App.Input
 
             "cobra" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Move the reticle", true))
                 .Append(A("gun", "Gun", "The gun.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("missile", "Missile", "The missile.",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("fire2", "Second gun button", "The second gun button.",
@@ -198,14 +195,14 @@ namespace RennoRex.App.Input
                 .Append(Start1("START: the game with the opening dialogue."))
                 .Append(Start2("PASS: the game without the opening dialogue (the second start key)."))
                 .Append(A("shoot", "Shoot", "The one SHOOT button.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("shoot2", "Shoot (second key)", "The same button.",
                     S("9", "Space"), S("RightTrigger"), 22))
                 .Concat(Tail()).ToList(),
 
             "bega" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Move (the stick's four directions)", true))
                 .Append(A("button1", "Button 1", "Button 1 (port 0x1000 bit 4).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("button2", "Button 2", "Button 2 (bit 5).",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("button3", "Button 3", "Button 3 (bit 6).",
@@ -214,7 +211,7 @@ namespace RennoRex.App.Input
 
             "roadblaster" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Steer (left, right); up and down are the stick's other two directions (the program moves the reticle with them)", true))
                 .Append(A("accelerator", "Gas", "The accelerator, gas (port 0x1000 bit 4).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("brake", "Brake", "The brake (port 0x1000 bit 5).",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("button3", "Turbo", "The turbo button. The program reads only the gas (bit 4) and brake (bit 5) bits of port 0x1000 and its turbo prompt asks for bit 4, so this button presses bit 4 too (and bit 6, which nothing reads).",
@@ -223,12 +220,12 @@ namespace RennoRex.App.Input
 
             "firefox" => Coins()
                 .Append(A("coin3", "Aux coin", "Insert a coin in the auxiliary slot.",
-                    S("3"), null, 24))
+                    S("3"), null, ArcadeCode.CoinAux))
                 .Append(Start1("Start: the same board input as the left trigger."))
                 .Concat(Directions("Flight stick (the keys give full deflection; the left stick of the pad is always the analogue stick)",
                     false))
                 .Append(A("trigger_left", "Left trigger", "Left trigger (also starts a game).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("trigger_right", "Right trigger", "Right trigger.",
                     S("2", "7"), S("X"), 20))
                 .Append(A("thumb_left", "Left thumb button", "Left thumb button.",
@@ -237,28 +234,28 @@ namespace RennoRex.App.Input
                     S("9", "Space"), S("RightTrigger"), 22))
                 .Append(A("mission1", "Mission 1 (3000 miles)",
                     "Holds the stick at the 3000 mile box of the mission select.",
-                    S("F5"), null, 25))
+                    S("F5"), null, ArcadeCode.Preset0))
                 .Append(A("mission2", "Mission 2 (6000 miles)",
                     "Holds the stick at the 6000 mile box of the mission select.",
-                    S("F6"), null, 26))
+                    S("F6"), null, ArcadeCode.Preset1))
                 .Append(A("mission3", "Mission 3 (9000 miles)",
                     "Holds the stick at the 9000 mile box of the mission select.",
-                    S("F7"), null, 27))
+                    S("F7"), null, ArcadeCode.Preset2))
                 .Append(A("mission4", "Mission PRO", "Holds the stick at the PRO box of the mission select.",
-                    S("F8"), null, 28))
+                    S("F8"), null, ArcadeCode.Preset3))
                 .Concat(Tail(serviceRestarts: true)).ToList(),
 
             "sdq" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2)."))
                 .Concat(Directions("Move", true))
                 .Append(A("sword", "Sword button", "The sword (the board has two fire inputs, both wired to this button).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("sword2", "Sword button (second key)", "The same button.",
                     S("9", "Space"), S("RightTrigger"), 22))
                 .Concat(Tail()).ToList(),
 
             "esh" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Move (the stick's four directions)", true))
                 .Append(A("action", "Action", "The action button (the board's ACTION input).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("action2", "Action 2", "The second action input of the board (the program may not use it).",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("action3", "Action (second key)", "The same as Action.",
@@ -267,11 +264,11 @@ namespace RennoRex.App.Input
 
             "interstellar" => Coins().Append(Start1("Start (player 1)."))
                 .Append(Start2("Start (player 2).")).Append(A("left", "Left", "Move Frald Rancer to the left (the stick's FR LEFT).",
-                    S("Left"), S("DPadLeft", "LeftStickLeft"), 1))
+                    S("Left"), S("DPadLeft", "LeftStickLeft"), ArcadeCode.Left))
                 .Append(A("right", "Right", "Move Frald Rancer to the right (the stick's FR RIGHT).",
-                    S("Right"), S("DPadRight", "LeftStickRight"), 3))
+                    S("Right"), S("DPadRight", "LeftStickRight"), ArcadeCode.Right))
                 .Append(A("fazer", "Fazer", "The FAZER button (attack in the air).",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("burn", "Burn", "The BURN button (attack the ground target).",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("flapleft", "Flap left", "Turn Frald Rancer to the left (FLAP LEFT).",
@@ -282,7 +279,7 @@ namespace RennoRex.App.Input
 
             "mach3" => Coins().Append(Start1("Start (player 1).")).Append(Start2("Start (player 2).")).Concat(Directions("Move the sights / the aircraft (the stick's four directions)", true))
                 .Append(A("fire", "Fire", "The fire button.",
-                    S("LeftCtrl"), S("A"), 6))
+                    S("LeftCtrl"), S("A"), ArcadeCode.Button1))
                 .Append(A("fire2", "Fire 2", "The second button of the cabinet (the program may not use it).",
                     S("8", "LeftAlt"), S("B"), 21))
                 .Append(A("select", "Select (test mode)",

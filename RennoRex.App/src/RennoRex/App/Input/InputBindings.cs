@@ -23,7 +23,7 @@ public sealed class BindingTable
     /// Indexed by scancode. Codes outside 0..511 are dropped here and return no actions from
     /// ForKey.
     /// </summary>
-    private readonly Target[][] _byKey = new Target[512][];
+    private readonly Target[][] _byKey = new Target[Scancodes.Count][];
     private readonly Dictionary<PadControl, List<Target>> _byPad = new();
     private readonly Dictionary<string, ActionBinding> _bindings;
 
@@ -52,7 +52,7 @@ public sealed class BindingTable
             ActionBinding b = bindings[a.Id];
             foreach (int key in b.Keys)
             {
-                if (key is >= 0 and < 512)
+                if (key is >= 0 and < Scancodes.Count)
                 {
                     // A new array is built on each append, so an array already returned by ForKey
                     // never changes. A key shared by several actions lists them in binding order.
@@ -118,7 +118,7 @@ public sealed class BindingTable
     public ActionBinding BindingOf(string actionId) => _bindings[actionId];
 
     /// <summary>The actions waiting for a scancode (empty when it names no action).</summary>
-    public IReadOnlyList<Target> ForKey(int scancode) => scancode is >= 0 and < 512 ? _byKey[scancode] ?? Array.Empty<Target>() : Array.Empty<Target>();
+    public IReadOnlyList<Target> ForKey(int scancode) => scancode is >= 0 and < Scancodes.Count ? _byKey[scancode] ?? Array.Empty<Target>() : Array.Empty<Target>();
 
     /// <summary>The actions waiting for a pad control – single controls only, chords are not found here.</summary>
     public IReadOnlyList<Target> ForPad(PadControl control) => _byPad.TryGetValue(control, out List<Target>? on) ? on : Array.Empty<Target>();
@@ -146,35 +146,35 @@ public static class ControlNames
         for (char c = 'A'; c <= 'Z'; c++)
         {
             // A..Z map to 4..29.
-            k[c.ToString()] = 4 + (c - 'A');
+            k[c.ToString()] = Scancodes.A + (c - 'A');
         }
         for (char c = '1'; c <= '9'; c++)
         {
             // 1..9 map to 30..38, and "0" follows 9 at 39.
-            k[c.ToString()] = 30 + (c - '1');
+            k[c.ToString()] = Scancodes.D1 + (c - '1');
         }
-        k["0"] = 39;
+        k["0"] = Scancodes.D0;
         for (int f = 1; f <= 12; f++)
         {
             // F1 is 58 and F12 is 69.
-            k["F" + f] = 58 + f - 1;
+            k["F" + f] = Scancodes.F1 + f - 1;
         }
-        k["Up"] = 82;
-        k["Down"] = 81;
-        k["Left"] = 80;
-        k["Right"] = 79;
-        k["LeftCtrl"] = 224;
-        k["RightCtrl"] = 228;
-        k["LeftShift"] = 225;
-        k["RightShift"] = 229;
-        k["LeftAlt"] = 226;
-        k["RightAlt"] = 230;
-        k["Space"] = 44;
-        k["Enter"] = 40;
-        k["Escape"] = 41;
-        k["Tab"] = 43;
-        k["Backspace"] = 42;
-        k["KeypadEnter"] = 88;
+        k["Up"] = Scancodes.Up;
+        k["Down"] = Scancodes.Down;
+        k["Left"] = Scancodes.Left;
+        k["Right"] = Scancodes.Right;
+        k["LeftCtrl"] = Scancodes.LeftCtrl;
+        k["RightCtrl"] = Scancodes.RightCtrl;
+        k["LeftShift"] = Scancodes.LeftShift;
+        k["RightShift"] = Scancodes.RightShift;
+        k["LeftAlt"] = Scancodes.LeftAlt;
+        k["RightAlt"] = Scancodes.RightAlt;
+        k["Space"] = Scancodes.Space;
+        k["Enter"] = Scancodes.Return;
+        k["Escape"] = Scancodes.Escape;
+        k["Tab"] = Scancodes.Tab;
+        k["Backspace"] = Scancodes.Backspace;
+        k["KeypadEnter"] = Scancodes.KeypadEnter;
         for (int n = 1; n <= 9; n++)
         {
             // Keypad1..Keypad9 map to 89..97, and Keypad0 follows them at 98.

@@ -425,8 +425,8 @@ public sealed class InputFront
                     int v = e.AxisValue;
                     // Hysteresis: a direction latches past 16000 and unlatches at 10000 or less.
                     // -17000 fires Up, -12000 stays held, and -9000 releases.
-                    bool up = _menuStickUp ? -v > 10000 : -v > 16000;
-                    bool down = _menuStickDown ? v > 10000 : v > 16000;
+                    bool up = _menuStickUp ? -v > InputMapper.AxisRelease : -v > InputMapper.AxisPress;
+                    bool down = _menuStickDown ? v > InputMapper.AxisRelease : v > InputMapper.AxisPress;
                     var a = FrontAction.None;
                     if (up && !_menuStickUp) a = Result(Menu.Apply(MenuInput.Up));
                     if (down && !_menuStickDown) a = Result(Menu.Apply(MenuInput.Down));
@@ -437,8 +437,8 @@ public sealed class InputFront
                 if (e.Axis == 0)
                 {
                     int v = e.AxisValue;
-                    bool left = _menuStickLeft ? -v > 10000 : -v > 16000;
-                    bool right = _menuStickRight ? v > 10000 : v > 16000;
+                    bool left = _menuStickLeft ? -v > InputMapper.AxisRelease : -v > InputMapper.AxisPress;
+                    bool right = _menuStickRight ? v > InputMapper.AxisRelease : v > InputMapper.AxisPress;
                     var a = FrontAction.None;
                     if (left && !_menuStickLeft) a = Result(Menu.Apply(MenuInput.Left));
                     if (right && !_menuStickRight) a = Result(Menu.Apply(MenuInput.Right));
