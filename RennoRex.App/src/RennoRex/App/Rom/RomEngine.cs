@@ -310,7 +310,7 @@ public sealed class RomEngine
         };
 
         var hud = new LedHud(Enum.Parse<HudMode>(_o.HudMode, true));
-        var bindings = _o.ResolvedBindings ?? BindingTable.Default(_o.RomGame, 80);
+        var bindings = _o.ResolvedBindings ?? BindingTable.Default(_o.RomGame, BindingTable.DefaultChordWindowMs);
         var mapper = new InputMapper(code => OnArcade(board, code, true), code => OnArcade(board, code, false), bindings, Log);
         var front = new InputFront(bindings, mapper, Log, null);
         var menuLayer = new MenuLayer(front.Menu, _o.TtfDirectory, _o.SdlDirectory, _o.UiFont);
