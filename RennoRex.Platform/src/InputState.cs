@@ -20,7 +20,7 @@ public sealed class InputState
 	/// <summary>
 	/// Indexed by scancode; events with scancodes outside 0 to 511 are ignored.
 	/// </summary>
-	private readonly bool[] _keys = new bool[512];
+	private readonly bool[] _keys = new bool[Scancodes.Count];
 
 	// Gamepads by id, guarded by _padLock.
 	private sealed class PadState

@@ -7,7 +7,7 @@ using RennoRex.Platform.Native;
 namespace RennoRex.Platform;
 
 /// <summary>
-/// The v2 window + compositor: one SDL_Renderer doing a full-window
+/// The window + compositor: one SDL_Renderer doing a full-window
 /// clear (the letterbox), an aspect-fit picture texture, and a scaled
 /// overlay canvas on top. Visual semantics live in the tested
 /// managed core (AspectFit/AspectMargins); this class only translates
@@ -73,19 +73,19 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 
 		try
 		{
-			// Used on §3.12's controller-support branch: deliver joystick
+			// Used on the controller-support branch: deliver joystick
 			// events while the window does not hold focus (hint read when
 			// the subsystem starts).
-			Sdl.SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
+			Sdl.SetHint(Sdl.HINT_JOYSTICK_ALLOW_BACKGROUND_EVENTS, "1");
 
 			if (!Sdl.InitSubSystem(Sdl.INIT_VIDEO | Sdl.INIT_EVENTS))
 				throw Sdl.Fail("SDL video initialisation failed");
 			_videoInit = true;
 
-			// PROMPT §4.23 output destination: the preference selects the
+			// Output destination: the preference selects the
 			// display the window is placed on — created hidden, centred
-			// there, then shown — and § 4.26 full screen targets that display;
-			// PROMPT §8.9's command line may override it on this launch
+			// there, then shown — and full screen targets that display;
+			// the command line may override it on this launch
 			// only, without rewriting the stored setting. A stale stored
 			// index falls back to primary with a diagnostic.
 			DisplayBounds? target = null;
@@ -120,7 +120,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 					d, options.WindowWidth, options.WindowHeight);
 				Sdl.SetWindowPosition(_window, x, y);
 				Sdl.ShowWindow(_window);
-				// PROMPT §8.9: a command-line full-screen request is
+				// A command-line full-screen request is
 				// honoured once, at launch, on the designated display.
 				if (options.Fullscreen && !Sdl.SetWindowFullscreen(_window, true))
 					throw Sdl.Fail("Switching to full screen failed");
@@ -143,7 +143,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 			_vsync = options.VSync;
 			Sdl.SetRenderVSync(_renderer, _vsync ? 1 : 0);
 
-			// Controllers (§3.12): OPEN + RECEIVE + REMAP. The subsystem's
+			// Controllers: OPEN + RECEIVE + REMAP. The subsystem's
 			// init failure is non-fatal — the emulator runs unplugged.
 			if (Sdl.InitSubSystem(Sdl.INIT_GAMEPAD))
 			{
@@ -225,7 +225,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 	}
 
 	/// <summary>
-	/// The "presentation surface dimensions" PROMPT §4.23 asks for the
+	/// The "presentation surface dimensions" for the
 	/// diagnostics to distinguish from the window's client area —
 	/// queried from SDL, not tracked, so it can never drift from what
 	/// the renderer actually did.
@@ -246,7 +246,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		: (double)_overlay.Width / _overlay.Height;
 
 	/// <summary>
-	/// PROMPT §4.23's "computed letterbox/pillarbox margins", reported
+	/// The "computed letterbox/pillarbox margins", reported
 	/// from the same aspect the renderer fits the picture to.
 	/// </summary>
 	public Margins CurrentMargins
@@ -305,7 +305,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 	}
 
 	/// <summary>
-	/// The PROMPT §4.25 top layer: composited after the HUD, over the
+	/// The top layer: composited after the HUD, over the
 	/// whole window, so a top-layer notification stays visible above
 	/// everything else drawn.
 	/// </summary>
@@ -452,17 +452,17 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 			}
 		}
 
-		// PROMPT §3.5: the HUD is composited over the finished picture,
+		// The HUD is composited over the finished picture,
 		// after the picture and the overlay.
 		DrawHud(outW, outH);
 
-		// PROMPT §4.25 top layer: last of all, over the HUD.
+		// Top layer: last of all, over the HUD.
 		DrawTop(outW, outH);
 
 		if (!Sdl.RenderPresent(_renderer))
 			throw Sdl.Fail("Presenting the frame failed");
 
-		// PROMPT §4.24: after the first frame is actually put on screen.
+		// After the first frame is actually put on screen.
 		if (!_presentedOnce)
 		{
 			// The flag is set before the callback runs, so a failing callback is never retried.
@@ -474,7 +474,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 	}
 
 	// ---------------------------------------------------------------
-	// displays (PROMPT §4.23/§4.26)
+	// displays
 	// ---------------------------------------------------------------
 
 	/// <summary>
@@ -549,7 +549,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 			ThrowIfBad();
 			// SDL3's SDL_Event union is 128 bytes, so this one stack buffer can hold any event
 			// PollEvent writes.
-			byte* buf = stackalloc byte[128];
+			byte* buf = stackalloc byte[Sdl.EventSize];
 			// Events that Translate does not recognise are dropped and polling continues. A single
 			// call can drain several events, but it returns at the first translated one and leaves
 			// the rest queued.
@@ -672,7 +672,7 @@ public sealed class SdlDisplay : IDisplay, IDisposable
 		}
 
 	// ---------------------------------------------------------------
-	// controllers (§3.12)
+	// controllers
 	// ---------------------------------------------------------------
 
 	/// <summary>

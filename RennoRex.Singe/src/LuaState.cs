@@ -82,7 +82,7 @@ public sealed partial class LuaState : IDisposable
         // Field initializers run before this body, so _errToken is already set. Light userdata
         // compares by pointer value, so only a value carrying this exact pointer matches ERR.
         LuaNative.lua_pushlightuserdata(_l, _errToken);
-        if (LuaNative.lua_pcall(_l, 1, 1, 0) != 0)
+        if (LuaNative.lua_pcall(_l, 1, 1, 0) != LuaNative.LUA_OK)
         {
             throw new InvalidOperationException("wrapper factory failed to run");
         }
@@ -290,8 +290,7 @@ public sealed partial class LuaState : IDisposable
 
     public LuaResult LoadString(string code, string chunkName)
     {
-        var buf = Encoding.UTF8.GetBytes(code);
-        return LoadBuffer(buf, chunkName);
+        return LoadBuffer(Encoding.UTF8.GetBytes(code), chunkName);
     }
 
     /// <summary>
@@ -395,7 +394,7 @@ public sealed partial class LuaState : IDisposable
         // results are never passed through.
         PushNumber(results);
         // On failure the delegate stays in _keepAlive until Dispose.
-        if (LuaNative.lua_pcall(_l, 2, 1, 0) != 0)
+        if (LuaNative.lua_pcall(_l, 2, 1, 0) != LuaNative.LUA_OK)
         {
             throw new InvalidOperationException("wrap failed: " + PopError());
         }

@@ -13,7 +13,7 @@ namespace RennoRex.Singe;
 public enum DiscState { Stopped, Playing, Seeking, Stepping, Paused }
 
 /// <summary>
-/// Loads a Singe Lua script (P6) and drives it (P7). All script calls and
+/// Loads a Singe Lua script and drives it. All script calls and
 /// input/audio completions are serialized on one host gate.
 /// </summary>
 public sealed class SingeHost : IDisposable
@@ -42,7 +42,7 @@ public sealed class SingeHost : IDisposable
 	private int _nextPlaceholder = 1000000;
 	private readonly HashSet<string> _coerceWarned = new();
 
-	// --- P8 callback accounting ---
+	// --- Callback accounting ---
 	private int _consecutiveUpdateErrors;
 	private bool _shutdownDone;
 	private bool _disposed;
@@ -85,7 +85,7 @@ public sealed class SingeHost : IDisposable
 	}
 
 	// -----------------------------------------------------------------
-	// Script loading (P7 host integration). The Lua contract is untouched.
+	// Script loading. The Lua contract is untouched.
 	// -----------------------------------------------------------------
 	/// <summary>Load a .singe.lua file from disk (path should be readable to the host).</summary>
 	public LuaResult LoadScriptFile(string path)
@@ -162,7 +162,7 @@ public sealed class SingeHost : IDisposable
 	}
 
 	/// <summary>
-	/// One call per app render frame: drains queued callbacks (SF-3) and runs
+	/// One call per app render frame: drains queued callbacks and runs
 	/// the overlay update.
 	/// </summary>
 	public CallbackResult Tick()
@@ -174,7 +174,7 @@ public sealed class SingeHost : IDisposable
 	}
 
 	// -----------------------------------------------------------------
-	// P7 driving
+	// Driving
 	// -----------------------------------------------------------------
 	public void DrainPending()
 	{
@@ -320,11 +320,11 @@ public sealed class SingeHost : IDisposable
 
 	private void Reg(string name, Func<LuaState, int> fn)
 	{
-		// SF-11: every host function gets the trace wrapper.
+		// Every host function gets the trace wrapper.
 		_lua.Register(name, WrapCall(name, fn), VoidFunctions.Contains(name) ? 0 : 1);
 	}
 
-	// SF-11: full-name registration for "ns.fn" table functions (os.clock,
+	// Full-name registration for "ns.fn" table functions (os.clock,
 	// random:value), so field-registered entries trace like global ones.
 	private void RegField(int tableIdx, string key, string fullName, Func<LuaState, int> fn)
 	{
@@ -391,7 +391,7 @@ public sealed class SingeHost : IDisposable
 		return 0;
 	}
 
-	// C(double) semantics (P7): NaN → 0, overflow saturates.
+	// C(double) semantics: NaN → 0, overflow saturates.
 	private int Int(LuaState l, int i, string fn)
 	{
 		// Examples: 3.9 gives 3, -3.9 gives -3, and 1e10 gives int.MaxValue.
@@ -676,7 +676,7 @@ public sealed class SingeHost : IDisposable
 		l.PushValue(meta);
 		// The metatable is kept in the registry so that new can attach it without capturing a
 		// stack index.
-		l.SetField(-10000, "rennorex.randmeta"); // registry; [ns, meta]
+		l.SetField(LuaNative.LUA_REGISTRYINDEX, "rennorex.randmeta"); // registry; [ns, meta]
 		l.Pop(1);                          // [ns]
 
 		RegField(ns, "new", "random.new", l =>
@@ -690,7 +690,7 @@ public sealed class SingeHost : IDisposable
 			l.NewTable(0, 1);
 			l.PushNumber(state);
 			l.SetField(-2, "s");
-			l.GetField(-10000, "rennorex.randmeta");
+			l.GetField(LuaNative.LUA_REGISTRYINDEX, "rennorex.randmeta");
 			l.SetMetatable(-2);
 			return 1;
 		});

@@ -37,7 +37,7 @@ public sealed class SingeHostOptions
     public string? IoWriteRedirectDirectory { get; set; }
     public bool ReportUndefinedGlobalReads { get; set; }
     public bool EnableAppendixExtensions { get; set; } = true;
-    /// <summary>SF-11 instrumentation: called with (name, formatted args) for
+    /// <summary>Called with (name, formatted args) for
     /// every host Lua function invocation. When null, arguments are not
     /// formatted.</summary>
     public Action<string, string>? Trace { get; set; }

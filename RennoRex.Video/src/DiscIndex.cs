@@ -163,14 +163,14 @@ public sealed class DiscIndex
                 if (sc < 0 || sc + 3 >= live) { i = Math.Max(i, live - 3); break; }
 
                 // 0xB8 is the MPEG-2 group_of_pictures start code.
-                if (code == 0xB8)
+                if (code == Mpeg2.Mpeg2Parser.GroupStartCode)
                 {
                     // The group begins at the next picture; its offset is -1 until that picture is
                     // seen.
                     fEntries.Add(pictures); fOffsets.Add(-1L);
                     pending = true;
                 }
-                else if (code == 0x00) // picture
+                else if (code == Mpeg2.Mpeg2Parser.PictureStartCode) // picture
                 {
                     // The offset recorded is that of the first picture start code after the GOP
                     // header.

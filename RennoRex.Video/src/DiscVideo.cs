@@ -418,8 +418,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
                         pixels.Slice(vf.YSize, vf.CSize), vf.UStride,
                         pixels.Slice(vf.YSize + vf.CSize, vf.CSize), vf.VStride);
 
-        var interlaced = _decoder.FrameInterlaced;
-        vf.Interlaced = interlaced;
+        vf.Interlaced = _decoder.FrameInterlaced;
         vf.TopFieldFirst = _decoder.FrameTopFieldFirst;
     }
 
@@ -436,7 +435,7 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         // top two bits of byte 5, so bytes 0x00, 0x80 give 2. A short read or a missing start code
         // yields 0, which is cached like any other count.
         n = RandomAccess.Read(_file, head, _index.Offset[j]) >= 6
-            && head[0] == 0 && head[1] == 0 && head[2] == 1 && head[3] == 0
+            && head[0] == 0 && head[1] == 0 && head[2] == 1 && head[3] == Mpeg2Parser.PictureStartCode
                 ? (head[4] << 2) | (head[5] >> 6)
                 : 0;
         _leading[j] = n;
@@ -472,9 +471,9 @@ public sealed class DiscVideo : IFrameSource, IDisposable
             // Windows of 512, 4096, 32768 and 262144 bytes are tried, because the next step would
             // pass 1 MiB. The search also ends when a window reaches the file start or meets a
             // picture or slice code first.
-            for (int feed = 512; feed <= 1 << 20 && headerIndex < 0; feed *= 8)
+            for (int windowSize = 512; windowSize <= 1 << 20 && headerIndex < 0; windowSize *= 8)
             {
-                windowStart = Math.Max(0, anchor - feed);
+                windowStart = Math.Max(0, anchor - windowSize);
                 // Each window is read afresh from its own start, and its start codes are collected
                 // again.
                 block = new byte[(int)(anchor - windowStart)];
@@ -572,12 +571,12 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         // of it, so the buffer always begins with a sequence header, as checked below.
         bool standalone = HasSequenceHeaderAt(start);
         int prefixLen = standalone ? 0 : _seqBlock.Length;
-        int cmdLen = prefixLen + gopLen;
+        int dataLen = prefixLen + gopLen;
 
         // The buffer at least doubles, so growth stays rare. Old contents need not be kept, since
-        // everything up to cmdLen + Padding is rewritten.
-        if (_buf.Length < cmdLen + Padding)
-            _buf = new byte[Math.Max(cmdLen + Padding, _buf.Length * 2)];
+        // everything up to dataLen + Padding is rewritten.
+        if (_buf.Length < dataLen + Padding)
+            _buf = new byte[Math.Max(dataLen + Padding, _buf.Length * 2)];
 
         _seqBlock.AsSpan(0, prefixLen).CopyTo(_buf);
         int read = 0;
@@ -592,11 +591,11 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         }
 
         // Zero padding after the GOP's data.
-        Array.Clear(_buf, cmdLen, Padding);
+        Array.Clear(_buf, dataLen, Padding);
 
-        _bufLen = cmdLen;
-        var buffer = _buf.AsSpan(0, cmdLen);
-        if (cmdLen < 8
+        _bufLen = dataLen;
+        var buffer = _buf.AsSpan(0, dataLen);
+        if (dataLen < 8
             || buffer[0] != 0 || buffer[1] != 0 || buffer[2] != 1
             || buffer[3] != Mpeg2Parser.SequenceHeaderCode)
             throw new InvalidDataException(
@@ -608,23 +607,23 @@ public sealed class DiscVideo : IFrameSource, IDisposable
         {
             // Searching from p + 4 skips the current picture's own start code.
             int next = Mpeg2Parser.FindPicture(buffer, p + 4);
-            int start2 = _picCount == 0 ? 0 : p; // first unit takes the sequence block
+            int unitStart = _picCount == 0 ? 0 : p; // first unit takes the sequence block
             // Each unit runs to the next picture start code, so headers between pictures travel
-            // with the picture before them. The last unit ends at cmdLen, not in the padding.
-            int end2 = next >= 0 ? next : cmdLen;
+            // with the picture before them. The last unit ends at dataLen, not in the padding.
+            int unitEnd = next >= 0 ? next : dataLen;
             if (_picCount == _pics.Length)
                 Array.Resize(ref _pics, _pics.Length * 2);
             // A header cut short by the end of the buffer keeps temporal_reference 0 and type I,
             // so that picture is never skipped as a B picture.
             int tr = 0, type = Mpeg2Parser.PictureCoding.I;
-            if (p + 6 <= cmdLen)
+            if (p + 6 <= dataLen)
             {
                 tr = (buffer[p + 4] << 2) | (buffer[p + 5] >> 6);
                 // picture_coding_type is the three bits after temporal_reference. Byte 5 = 0x88
                 // gives low temporal_reference bits 2 and type 1.
                 type = (buffer[p + 5] >> 3) & 7;
             }
-            _pics[_picCount++] = new PicEntry { Start = start2, Length = end2 - start2, Type = type, Tr = tr };
+            _pics[_picCount++] = new PicEntry { Start = unitStart, Length = unitEnd - unitStart, Type = type, Tr = tr };
             p = next;
         }
         _picPos = 0;

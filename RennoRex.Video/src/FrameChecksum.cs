@@ -75,7 +75,7 @@ public static class FrameChecksum
         var scaleBytes = Vector256.Create(
             (sbyte)32, 31, 30, 29, 28, 27, 26, 25, 24, 23, 22, 21, 20, 19, 18, 17,
             16, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1);
-        var shorts = Vector256.Create((short)1);
+        var ones = Vector256.Create((short)1);
         var zero = Vector256<byte>.Zero;
 
         var vs1 = Vector256<ulong>.Zero;
@@ -99,7 +99,7 @@ public static class FrameChecksum
                 var mad = Avx2.MultiplyAddAdjacent(data, scaleBytes); // u8 * i8 -> i16
                 // The largest pair value is 255 * (32 + 31) = 16065, so the 16-bit multiply-add
                 // never saturates.
-                vs3 = Avx2.Add(vs3, Avx2.MultiplyAddAdjacent(mad, shorts)); // i16*1 -> i32
+                vs3 = Avx2.Add(vs3, Avx2.MultiplyAddAdjacent(mad, ones)); // i16*1 -> i32
             }
         }
 

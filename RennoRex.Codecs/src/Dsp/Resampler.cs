@@ -335,9 +335,9 @@ public sealed class Resampler
             {
                 // Skip the input frames before this output frame's window without buffering them.
                 long skip = start - (_bufStart + _bufCount);
-                int copy = (int)Math.Min(skip, padZeros ? skip : inFrames - inPos);
-                inPos += padZeros ? 0 : copy;
-                _bufStart += _bufCount + copy;
+                int skipped = (int)Math.Min(skip, padZeros ? skip : inFrames - inPos);
+                inPos += padZeros ? 0 : skipped;
+                _bufStart += _bufCount + skipped;
                 _bufCount = 0;
                 // The input ran out mid-skip. _bufStart records the partial skip, and the next
                 // call continues it.
@@ -374,10 +374,10 @@ public sealed class Resampler
             int drop = (int)(start - _bufStart);
             if (drop > 0)
             {
-                int dst = _bufCount - drop;
-                Array.Copy(_buf, drop * ch, _buf, 0, dst * ch);
+                int kept = _bufCount - drop;
+                Array.Copy(_buf, drop * ch, _buf, 0, kept * ch);
                 _bufStart = start;
-                _bufCount = dst;
+                _bufCount = kept;
             }
 
             // Reading stops at the last input frame the remaining outputs can use, so
@@ -510,8 +510,8 @@ public sealed class Resampler
             return 1;
         }
 
-        double pi = Math.PI * x;
-        return Math.Sin(pi) / pi;
+        double px = Math.PI * x;
+        return Math.Sin(px) / px;
     }
 
     /// <summary>The Kaiser shape parameter for a stop band attenuation, from Kaiser's empirical formula.</summary>

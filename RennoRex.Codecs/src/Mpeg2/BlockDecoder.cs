@@ -36,8 +36,8 @@ internal static class BlockDecoder
             return false;
         dcPredictor[component] = quantizedDc;
         // The mismatch sum starts from the dequantised DC, not the quantised one.
-        int previous = Dequant.IntraDc(quantizedDc, dcBits);
-        block[0] = (short)previous;
+        int sum = Dequant.IntraDc(quantizedDc, dcBits);
+        block[0] = (short)sum;
 
         // The arrays hold zigzag scan order: zigzag[k] is the raster index of the k-th coefficient.
         var scan = p.AlternateScan ? Tables.AlternateScan : Tables.ZigzagScan;
@@ -60,11 +60,11 @@ internal static class BlockDecoder
             int coeff = Dequant.Coefficient(level, intraMatrix[zz], quantiserScale, intra: true);
             // Dequant saturates to -2048..2047, so the short cast never truncates.
             block[zz] = (short)coeff;
-            previous += coeff;
+            sum += coeff;
             index++;
         }
 
-        Dequant.MismatchControl(block, previous);
+        Dequant.MismatchControl(block, sum);
         Inverse(block, exactIdct, simd);
         return true;
     }

@@ -55,15 +55,15 @@ internal static class Idct
                 continue;
             }
 
-            long odd1 = H4 * (c0 + c4);
-            long odd2 = H4 * (c0 - c4);
-            long odd3 = H2 * c2 + H6 * c6;
-            long odd4 = H6 * c2 - H2 * c6;
+            long a1 = H4 * (c0 + c4);
+            long a2 = H4 * (c0 - c4);
+            long a3 = H2 * c2 + H6 * c6;
+            long a4 = H6 * c2 - H2 * c6;
 
-            long evenPart1 = odd1 + odd3;
-            long evenPart2 = odd1 - odd3;
-            long evenPart3 = odd2 + odd4;
-            long evenPart4 = odd2 - odd4;
+            long evenPart1 = a1 + a3;
+            long evenPart2 = a1 - a3;
+            long evenPart3 = a2 + a4;
+            long evenPart4 = a2 - a4;
 
             long oddPart1 = H1 * c1 + H3 * c3 + H5 * c5 + H7 * c7;
             long oddPart2 = H3 * c1 - H7 * c3 - H1 * c5 - H5 * c7;
@@ -93,15 +93,15 @@ internal static class Idct
             long d6 = workspace[48 + i];
             long d7 = workspace[56 + i];
 
-            long odd1 = H4 * (d0 + d4);
-            long odd2 = H4 * (d0 - d4);
-            long odd3 = H2 * d2 + H6 * d6;
-            long odd4 = H6 * d2 - H2 * d6;
+            long a1 = H4 * (d0 + d4);
+            long a2 = H4 * (d0 - d4);
+            long a3 = H2 * d2 + H6 * d6;
+            long a4 = H6 * d2 - H2 * d6;
 
-            long evenPart1 = odd1 + odd3;
-            long evenPart2 = odd1 - odd3;
-            long evenPart3 = odd2 + odd4;
-            long evenPart4 = odd2 - odd4;
+            long evenPart1 = a1 + a3;
+            long evenPart2 = a1 - a3;
+            long evenPart3 = a2 + a4;
+            long evenPart4 = a2 - a4;
 
             long oddPart1 = H1 * d1 + H3 * d3 + H5 * d5 + H7 * d7;
             long oddPart2 = H3 * d1 - H7 * d3 - H1 * d5 - H5 * d7;

@@ -22,7 +22,7 @@ internal static class MotionCompensation
         var x = mbX * 16;
         var y = mbY * 16;
 
-        Block(reference.Y, reference.Stride, reference.YOffset, reference.Width, reference.Height, 16, x, y, mvx, mvy, 16, 16, -1,
+        Block(reference.Y, reference.Stride, reference.YOffset, reference.Width, reference.Height, Picture.Border, x, y, mvx, mvy, 16, 16, -1,
             dst.Y, dst.YOffset + (y * dst.Stride) + x, dst.Stride, average, simd);
 
         // Chroma vectors stay in half-pel units of the half-size plane. Truncation toward zero
@@ -35,9 +35,9 @@ internal static class MotionCompensation
         var ch = reference.Height / 2;
         var cd = dst.COffset + (cy * dst.ChromaStride) + cx;
 
-        Block(reference.U, reference.ChromaStride, reference.COffset, cw, ch, 8, cx, cy, cmvx, cmvy, 8, 8, -1,
+        Block(reference.U, reference.ChromaStride, reference.COffset, cw, ch, Picture.Border / 2, cx, cy, cmvx, cmvy, 8, 8, -1,
             dst.U, cd, dst.ChromaStride, average, simd);
-        Block(reference.V, reference.ChromaStride, reference.COffset, cw, ch, 8, cx, cy, cmvx, cmvy, 8, 8, -1,
+        Block(reference.V, reference.ChromaStride, reference.COffset, cw, ch, Picture.Border / 2, cx, cy, cmvx, cmvy, 8, 8, -1,
             dst.V, cd, dst.ChromaStride, average, simd);
     }
 
@@ -46,7 +46,7 @@ internal static class MotionCompensation
         var x = mbX * 16;
         var y = mbY * 8;
 
-        Block(reference.Y, reference.Stride, reference.YOffset, reference.Width, reference.Height, 16, x, y, mvx, mvy, 16, 8, fieldSelect,
+        Block(reference.Y, reference.Stride, reference.YOffset, reference.Width, reference.Height, Picture.Border, x, y, mvx, mvy, 16, 8, fieldSelect,
             dst.Y, dst.YOffset + (((mbY * 16) + parity) * dst.Stride) + x, 2 * dst.Stride, average, simd);
 
         var cmvx = MotionVectors.ChromaVector(mvx);
@@ -57,9 +57,9 @@ internal static class MotionCompensation
         var ch = reference.Height / 2;
         var cd = dst.COffset + (((mbY * 8) + parity) * dst.ChromaStride) + cx;
 
-        Block(reference.U, reference.ChromaStride, reference.COffset, cw, ch, 8, cx, cy, cmvx, cmvy, 8, 4, fieldSelect,
+        Block(reference.U, reference.ChromaStride, reference.COffset, cw, ch, Picture.Border / 2, cx, cy, cmvx, cmvy, 8, 4, fieldSelect,
             dst.U, cd, 2 * dst.ChromaStride, average, simd);
-        Block(reference.V, reference.ChromaStride, reference.COffset, cw, ch, 8, cx, cy, cmvx, cmvy, 8, 4, fieldSelect,
+        Block(reference.V, reference.ChromaStride, reference.COffset, cw, ch, Picture.Border / 2, cx, cy, cmvx, cmvy, 8, 4, fieldSelect,
             dst.V, cd, 2 * dst.ChromaStride, average, simd);
     }
 
@@ -152,8 +152,8 @@ internal static class MotionCompensation
     internal static int Row(int line, int lines, int field, int stride, int origin)
     {
         line = Math.Clamp(line, 0, lines - 1);
-        var faux = field < 0 ? line : (2 * line) + field;
-        return origin + (faux * stride);
+        var frameLine = field < 0 ? line : (2 * line) + field;
+        return origin + (frameLine * stride);
     }
 }
 

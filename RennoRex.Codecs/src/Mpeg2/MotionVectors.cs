@@ -127,7 +127,7 @@ internal static class MotionVectors
         var motionCode = Vlc.MotionCode(ref r);
 
         // int.MinValue marks a code that did not decode.
-        if (motionCode == int.MinValue)
+        if (motionCode == Vlc.InvalidMotionCode)
         {
             return false;
         }

@@ -24,8 +24,8 @@ internal sealed class VorbisDecoder
     private readonly bool[] _noResidue;
     private readonly float[] _block;
     private readonly float[] _curve;
-    private readonly int[] _finalY = new int[65];
-    private readonly bool[] _step2 = new bool[65];
+    private readonly int[] _finalY = new int[Setup.MaxFloor1Values];
+    private readonly bool[] _step2 = new bool[Setup.MaxFloor1Values];
     private readonly int[] _lineY;
     private readonly float[] _vectorTemp;
     private readonly float[][] _bundle;
@@ -85,7 +85,7 @@ internal sealed class VorbisDecoder
             _overlap[c] = new float[n1 / 2];
             _pcm[c] = new float[n1 / 2];
             // 65 posts, the same bound as _finalY and _step2.
-            _floorY[c] = new int[65];
+            _floorY[c] = new int[Setup.MaxFloor1Values];
             _floor0Coefficients[c] = new float[256];
         }
         _floor0Amplitude = new int[channels];

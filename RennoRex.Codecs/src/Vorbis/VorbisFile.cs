@@ -68,11 +68,11 @@ public sealed class VorbisFile : IDisposable
         _firstAudioPage = -1;
         long audioFramesPrev = 0, startGranule = 0;
         while (_packets.ReadPacket(
-                   out ArraySegment<byte> packet, out long granule, out bool isLast, out long pageGranule))
+                   out ArraySegment<byte> packet, out long granule, out bool isLast, out long pagePosition))
         {
             if (_firstAudioPage < 0)
             {
-                _firstAudioPage = pageGranule;
+                _firstAudioPage = pagePosition;
             }
 
             audioFramesPrev += _decoder.DecodePacket(packet, _pcm);
@@ -273,7 +273,7 @@ public sealed class VorbisFile : IDisposable
     public int Read(Span<short> interleavedStereo)
     {
         // Frames are pairs of shorts; a trailing odd short is left untouched.
-        int frames = interleavedStereo.Length / Math.Max(2, 2);
+        int frames = interleavedStereo.Length / 2;
         int produced = 0;
         int source = 0, sourceRight;
         int chs = _decoder.Channels;
@@ -403,8 +403,8 @@ public sealed class VorbisFile : IDisposable
 
             // Frames left before _endGranule. At zero or below, output ends even if decoded data
             // remains.
-            long granuleAfterBlock = _endGranule - (Position + _origin);
-            if (granuleAfterBlock <= 0)
+            long framesLeft = _endGranule - (Position + _origin);
+            if (framesLeft <= 0)
             {
                 // Ende erreicht: Rest verwerfen.
                 CutFrames += _silence + (_pcmLength - _pcmPosition);
@@ -415,7 +415,7 @@ public sealed class VorbisFile : IDisposable
             }
 
             // Capped so the last read stops exactly at the end granule.
-            int capacity = (int)Math.Min(granuleAfterBlock, max);
+            int capacity = (int)Math.Min(framesLeft, max);
             if (_silence > 0)
             {
                 int w = (int)Math.Min(_silence, capacity);
@@ -425,7 +425,7 @@ public sealed class VorbisFile : IDisposable
 
             if (_pcmPosition < _pcmLength)
             {
-                return (int)Math.Min(_pcmLength - _pcmPosition, capacity);
+                return Math.Min(_pcmLength - _pcmPosition, capacity);
             }
 
             if (_eof || !DecodeNext())
@@ -442,7 +442,7 @@ public sealed class VorbisFile : IDisposable
     private bool DecodeNext()
     {
         while (_packets.ReadPacket(
-                   out ArraySegment<byte> packet, out long granule, out bool isLast, out long pageGranule))
+                   out ArraySegment<byte> packet, out long granule, out bool isLast, out _))
         {
             // Blockgroessen-Statistik.
             int block = _decoder.PeekBlockSize(packet);
