@@ -1036,8 +1036,7 @@ namespace RennoRex.I8088
                     Modrm();
                     _cyc += 8;
                     MemCost(true);
-                    ushort value = Pop();
-                    WrEv(value);
+                    WrEv(Pop());
                     return;
                 }
 
@@ -1567,8 +1566,7 @@ namespace RennoRex.I8088
                 {
                     // NEG runs as 0 - value, so CF is set for any non-zero operand. 0x80 stays
                     // 0x80 and sets OF.
-                    int result = Alu(5, 0, value, word);
-                    WrE(word, result);
+                    WrE(word, Alu(5, 0, value, word));
                     return;
                 }
 
@@ -1770,8 +1768,7 @@ namespace RennoRex.I8088
 
                 case 6:
                 {
-                    int value = RdEv();
-                    Push(value);
+                    Push(RdEv());
                     _cyc += 16;
                     return;
                 }

@@ -400,7 +400,7 @@ public sealed class M6502Cpu
                 }
         }
 
-        bool holdTrim = false;
+        bool delayIChange = false;
         bool iBefore = (_p & FlagI) != 0;
 
         switch (op)
@@ -452,7 +452,7 @@ public sealed class M6502Cpu
                 {
                     byte m = Rd(ea);
                     Wr(ea, m);                 // 6502: RMW zapisuje najpierw oryginalna wartosc
-                    m = (Op)op == Op.INC ? (byte)(m + 1) : (byte)(m - 1);
+                    m = op == Op.INC ? (byte)(m + 1) : (byte)(m - 1);
                     Wr(ea, m);
                     SetNz(m);
                     break;
@@ -465,13 +465,13 @@ public sealed class M6502Cpu
                 {
                     if (mode == Mode.Acc)
                     {
-                        _a = (Op)op == Op.ASL ? Asl(_a) : (Op)op == Op.LSR ? Lsr(_a) : (Op)op == Op.ROL ? Rol(_a) : Ror(_a);
+                        _a = op == Op.ASL ? Asl(_a) : op == Op.LSR ? Lsr(_a) : op == Op.ROL ? Rol(_a) : Ror(_a);
                     }
                     else
                     {
                         byte m = Rd(ea);
                         Wr(ea, m);              // oryginalna wartosc najpierw
-                        m = (Op)op == Op.ASL ? Asl(m) : (Op)op == Op.LSR ? Lsr(m) : (Op)op == Op.ROL ? Rol(m) : Ror(m);
+                        m = op == Op.ASL ? Asl(m) : op == Op.LSR ? Lsr(m) : op == Op.ROL ? Rol(m) : Ror(m);
                         Wr(ea, m);
                     }
                     break;
@@ -482,13 +482,13 @@ public sealed class M6502Cpu
             case Op.CLD: _p &= unchecked((byte)~FlagD); break;
             case Op.SED: _p |= FlagD; break;
             case Op.CLV: _p &= unchecked((byte)~FlagV); break;
-            case Op.CLI: holdTrim = true; _p &= unchecked((byte)~FlagI); break;
-            case Op.SEI: holdTrim = true; _p |= FlagI; break;
+            case Op.CLI: delayIChange = true; _p &= unchecked((byte)~FlagI); break;
+            case Op.SEI: delayIChange = true; _p |= FlagI; break;
 
             case Op.PHA: Push(_a); break;
             case Op.PHP: Push((byte)(_p | FlagU | FlagB)); break; // PHP zawsze B=1 na stosie
             case Op.PLA: _a = Pull(); SetNz(_a); break;
-            case Op.PLP: holdTrim = true; _p = (byte)(Pull() & ~FlagB | FlagU); break;
+            case Op.PLP: delayIChange = true; _p = (byte)(Pull() & ~FlagB | FlagU); break;
 
             case Op.JMP: _pc = ea; break;
             case Op.JSR:
@@ -561,7 +561,7 @@ public sealed class M6502Cpu
             case Op.LAS: _a = _x = _s = (byte)(Rd(ea) & _s); SetNz(_a); break;
         }
 
-        _pollI = holdTrim ? iBefore : (_p & FlagI) != 0; // CLI/SEI/PLP: zmiana I dziala dopiero po nastepnym rozkazie
+        _pollI = delayIChange ? iBefore : (_p & FlagI) != 0; // CLI/SEI/PLP: zmiana I dziala dopiero po nastepnym rozkazie
         return cycles;
     }
 

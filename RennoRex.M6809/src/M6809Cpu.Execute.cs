@@ -11,7 +11,7 @@ public sealed partial class M6809Cpu
     private static readonly int[] Base16 = { 4, 6, 6, 7 };      // 16-bit arithmetic/compare
     private static readonly int[] BaseLd16 = { 3, 5, 5, 6 };    // D/X/Y/S/U loads
     /// <summary>
-    /// JSR only; BSR (target 0) is timed separately.
+    /// JSR only; BSR (mode 0) is timed separately.
     /// </summary>
     private static readonly int[] BaseJsr = { 7, 7, 7, 8 };
 
@@ -342,15 +342,13 @@ public sealed partial class M6809Cpu
                 }
             case 0x32:
                 {
-                    var v = IndexedEa();
                     // Written through the property, so LEAS arms NMI.
-                    S = v;
+                    S = IndexedEa();
                     return 4 + _extra;
                 }
             case 0x33:
                 {
-                    var v = IndexedEa();
-                    _u = v;
+                    _u = IndexedEa();
                     return 4 + _extra;
                 }
             case 0x34:
@@ -404,8 +402,8 @@ public sealed partial class M6809Cpu
     // operand are illegal.
     private int ExecAlu(byte op)
     {
-        // Example: $AB is ADDA indexed (target 2, column B, A selected), and $E6 is LDB indexed.
-        var target = (op >> 4) & 3;
+        // Example: $AB is ADDA indexed (mode 2, column B, A selected), and $E6 is LDB indexed.
+        var mode = (op >> 4) & 3;
         var col = op & 0x0F;
         var accB = op >= 0xC0;
         switch (col)
@@ -414,40 +412,40 @@ public sealed partial class M6809Cpu
             case 0x8: case 0x9: case 0xA: case 0xB:
                 {
                     // immSize 1: the immediate operand here is one byte.
-                    var m = Rd(Ea(target, 1));
+                    var m = Rd(Ea(mode, 1));
                     if (accB)
                         _b = Alu8(col, _b, m);
                     else
                         _a = Alu8(col, _a, m);
-                    return Base8[target] + _extra;
+                    return Base8[mode] + _extra;
                 }
             case 0x6: // LDA/LDB
                 {
-                    var m = Rd(Ea(target, 1));
+                    var m = Rd(Ea(mode, 1));
                     if (accB) _b = m; else _a = m;
                     Logic8(m);
-                    return Base8[target] + _extra;
+                    return Base8[mode] + _extra;
                 }
             case 0x7: // STA/STB (immediate form is illegal)
                 {
-                    if (target == 0)
+                    if (mode == 0)
                         return Illegal();
-                    var ea = Ea(target, 1);
+                    var ea = Ea(mode, 1);
                     var r = accB ? _b : _a;
                     Logic8(r);
                     Wr(ea, r);
-                    return Base8[target] + _extra;
+                    return Base8[mode] + _extra;
                 }
             case 0x3: // SUBD/ADDD
                 {
-                    var m = Rd16(Ea(target, 2));
+                    var m = Rd16(Ea(mode, 2));
                     // $83 is SUBD and $C3 is ADDD.
                     D = accB ? Add16(D, m) : Sub16(D, m);
-                    return Base16[target] + _extra;
+                    return Base16[mode] + _extra;
                 }
             case 0xC: // CMPX/LDD
                 {
-                    var m = Rd16(Ea(target, 2));
+                    var m = Rd16(Ea(mode, 2));
                     if (accB)
                     {
                         D = m;
@@ -459,21 +457,21 @@ public sealed partial class M6809Cpu
                         Sub16(_x, m);
                     }
                     // LDD uses load timing and CMPX uses compare timing.
-                    return (accB ? BaseLd16[target] : Base16[target]) + _extra;
+                    return (accB ? BaseLd16[mode] : Base16[mode]) + _extra;
                 }
             case 0xD: // BSR/JSR and STD
                 {
                     if (accB)
                     { // STD (immediate form is illegal)
-                        if (target == 0)
+                        if (mode == 0)
                             return Illegal();
-                        var ea = Ea(target, 2);
+                        var ea = Ea(mode, 2);
                         var r = D;
                         Logic16(r);
                         Wr16(ea, r);
-                        return BaseLd16[target] + _extra;
+                        return BaseLd16[mode] + _extra;
                     }
-                    if (target == 0)
+                    if (mode == 0)
                     {
                         // $8D is BSR, with a one-byte relative displacement.
                         var d = (sbyte)Fetch8();
@@ -481,28 +479,28 @@ public sealed partial class M6809Cpu
                         _pc = (ushort)(_pc + d);
                         return 7;
                     }
-                    // immSize 0 is passed, but target is never 0 on this path.
-                    var dest = Ea(target, 0);
+                    // immSize 0 is passed, but mode is never 0 on this path.
+                    var dest = Ea(mode, 0);
                     Push16S(_pc);
                     _pc = dest;
-                    return BaseJsr[target] + _extra;
+                    return BaseJsr[mode] + _extra;
                 }
             case 0xE: // LDU/LDX
                 {
-                    var m = Rd16(Ea(target, 2));
+                    var m = Rd16(Ea(mode, 2));
                     if (accB) _u = m; else _x = m;
                     Logic16(m);
-                    return BaseLd16[target] + _extra;
+                    return BaseLd16[mode] + _extra;
                 }
             default: // STU/STX (immediate form is illegal)
                 {
-                    if (target == 0)
+                    if (mode == 0)
                         return Illegal();
-                    var ea = Ea(target, 2);
+                    var ea = Ea(mode, 2);
                     var r = accB ? _u : _x;
                     Logic16(r);
                     Wr16(ea, r);
-                    return BaseLd16[target] + _extra;
+                    return BaseLd16[mode] + _extra;
                 }
         }
     }
@@ -536,48 +534,48 @@ public sealed partial class M6809Cpu
         }
         if (op < 0x80)
             return Illegal();
-        var target = (op >> 4) & 3;
+        var mode = (op >> 4) & 3;
         if (op < 0xC0)
         { // $80-$BF
             if (col == 0x3 || col == 0xC)
             { // CMPD / CMPY on page 2, CMPU / CMPS on page 3
-                var m = Rd16(Ea(target, 2));
+                var m = Rd16(Ea(mode, 2));
                 var r = page == 2 ? (col == 0x3 ? D : _y) : (col == 0x3 ? _u : _s);
                 Sub16(r, m);
                 // Prefixed forms cost one cycle more than the matching unprefixed timing.
-                return Base16[target] + 1 + _extra;
+                return Base16[mode] + 1 + _extra;
             }
             if (page == 2 && col == 0xE) // LDY
             {
-                var m = Rd16(Ea(target, 2));
+                var m = Rd16(Ea(mode, 2));
                 _y = m;
                 Logic16(m);
-                return BaseLd16[target] + 1 + _extra;
+                return BaseLd16[mode] + 1 + _extra;
             }
-            if (page == 2 && col == 0xF && target != 0) // STY (no immediate form)
+            if (page == 2 && col == 0xF && mode != 0) // STY (no immediate form)
             {
-                var ea = Ea(target, 2);
+                var ea = Ea(mode, 2);
                 Logic16(_y);
                 Wr16(ea, _y);
-                return BaseLd16[target] + 1 + _extra;
+                return BaseLd16[mode] + 1 + _extra;
             }
             return Illegal();
         }
         // $C0-$FF
         if (page == 2 && col == 0xE)
         { // LDS
-            var m = Rd16(Ea(target, 2));
+            var m = Rd16(Ea(mode, 2));
             // LDS arms NMI through the S property.
             S = m;
             Logic16(m);
-            return BaseLd16[target] + 1 + _extra;
+            return BaseLd16[mode] + 1 + _extra;
         }
-        if (page == 2 && col == 0xF && target != 0)
+        if (page == 2 && col == 0xF && mode != 0)
         { // STS
-            var ea = Ea(target, 2);
+            var ea = Ea(mode, 2);
             Logic16(_s);
             Wr16(ea, _s);
-            return BaseLd16[target] + 1 + _extra;
+            return BaseLd16[mode] + 1 + _extra;
         }
         return Illegal();
     }

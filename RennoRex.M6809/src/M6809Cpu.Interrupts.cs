@@ -183,7 +183,7 @@ public sealed partial class M6809Cpu
             _nmiPending = false;
             _cc |= FlagF | FlagI;
             _pc = Rd16(VectorNmi);
-            return 3;
+            return VectorOnlyCycles;
         }
         // The CWAI frame has E set, so even a FIRQ taken here returns through the full RTI
         // restore.
@@ -192,14 +192,14 @@ public sealed partial class M6809Cpu
             _wait = 0;
             _cc |= FlagF | FlagI;
             _pc = Rd16(VectorFirq);
-            return 3;
+            return VectorOnlyCycles;
         }
         if (irqGo)
         {
             _wait = 0;
             _cc |= FlagI;
             _pc = Rd16(VectorIrq);
-            return 3;
+            return VectorOnlyCycles;
         }
         return WaitTickCycles;
     }

@@ -308,13 +308,13 @@ public sealed partial class M6809Cpu
     /// ignored for Z.
     /// </summary>
     private static int Nz8(int r)
-        => ((r >> 4) & 0x08) | ((r & 0xFF) == 0 ? 0x04 : 0);
+        => ((r >> 4) & FlagN) | ((r & 0xFF) == 0 ? FlagZ : 0);
 
     /// <summary>
     /// Same for 16 bits: bit 15 shifted down 12 lands on FlagN.
     /// </summary>
     private static int Nz16(int r)
-        => ((r >> 12) & 0x08) | ((r & 0xFFFF) == 0 ? 0x04 : 0);
+        => ((r >> 12) & FlagN) | ((r & 0xFFFF) == 0 ? FlagZ : 0);
 
     /// <summary>
     /// Loads, stores and logic ops clear V and leave C alone.

@@ -661,27 +661,27 @@ public sealed class Z80Cpu
     private int ExecCB()
     {
         byte op=FetchOp();
-        int hl=op>>6, ab=op>>3&7, r=op&7;
+        int x=op>>6, y=op>>3&7, r=op&7;
         if (r==6)
         {
             ushort a=Pair(4); byte v=Rd(a);
-            switch(hl)
+            switch(x)
             {
-                case 0: Wr(a,Rot(ab,v)); return 15;
+                case 0: Wr(a,Rot(y,v)); return 15;
                 // BIT n,(HL) takes X/Y from the high byte of WZ.
-                case 1: Bit(ab,v,(_wz)>>8); return 12;
-                case 2: Wr(a,(byte)(v & ~(1<<ab))); return 15;
-                default: Wr(a,(byte)(v|(1<<ab))); return 15;
+                case 1: Bit(y,v,(_wz)>>8); return 12;
+                case 2: Wr(a,(byte)(v & ~(1<<y))); return 15;
+                default: Wr(a,(byte)(v|(1<<y))); return 15;
             }
         }
         byte o=_r[r];
-        switch(hl)
+        switch(x)
         {
-            case 0: _r[r]=Rot(ab,o); break;
+            case 0: _r[r]=Rot(y,o); break;
             // BIT n,r takes X/Y from the tested register.
-            case 1: Bit(ab,o,o); break;
-            case 2: _r[r]=(byte)(o & ~(1<<ab)); break;
-            default: _r[r]=(byte)(o | (1<<ab)); break;
+            case 1: Bit(y,o,o); break;
+            case 2: _r[r]=(byte)(o & ~(1<<y)); break;
+            default: _r[r]=(byte)(o | (1<<y)); break;
         }
         return 8;
     }
@@ -694,16 +694,16 @@ public sealed class Z80Cpu
         ushort a=OperandAddr();
         // The operation byte is read with Rd, so R does not advance for it.
         byte op=Rd(_pc++);
-        int hl=op>>6, ab=op>>3&7, r=op&7;
+        int x=op>>6, y=op>>3&7, r=op&7;
         byte v=Rd(a);
         // BIT does not write back, and it takes X/Y from the high byte of the effective address.
-        if (hl==1) { Bit(ab,v,a>>8); return 16; } // BIT n,(IX+d)
+        if (x==1) { Bit(y,v,a>>8); return 16; } // BIT n,(IX+d)
         byte o;
-        switch(hl)
+        switch(x)
         {
-            case 0: o=Rot(ab,v); break;
-            case 2: o=(byte)(v & ~(1<<ab)); break;
-            default: o=(byte)(v|(1<<ab)); break;
+            case 0: o=Rot(y,v); break;
+            case 2: o=(byte)(v & ~(1<<y)); break;
+            default: o=(byte)(v|(1<<y)); break;
         }
         Wr(a,o);
         // The copy goes to _r directly, so codes 4 and 5 mean H and L, not the index halves.

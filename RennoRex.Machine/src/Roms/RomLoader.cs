@@ -295,26 +295,25 @@ public static class RomLoader
 
         RomArchive? set = null;
         var entry = -1;
-        var fromPreferred = false;
+        var keptExact = false;
         foreach (var candidate in new[] { preferred, other })
         {
             if (candidate is null)
                 continue;
-            var e = candidate.Find(f, out var byCrcOnly);
+            var e = candidate.Find(f, out var exact);
             if (e < 0)
                 continue;
-            // The first hit is kept unless a later candidate reports byCrcOnly and the kept one
-            // did not. fromPreferred holds the byCrcOnly flag of the kept hit, not which set it
-            // came from.
-            if (set is null || (byCrcOnly && !fromPreferred))
+            // The first hit is kept unless a later candidate reports an exact match and the kept
+            // one did not. keptExact holds the exact flag of the kept hit.
+            if (set is null || (exact && !keptExact))
             {
                 set = candidate;
                 entry = e;
-                fromPreferred = byCrcOnly;
+                keptExact = exact;
             }
-            // A byCrcOnly hit ends the search, so after one in the preferred set the other set is
+            // An exact hit ends the search, so after one in the preferred set the other set is
             // never searched.
-            if (byCrcOnly)
+            if (exact)
                 break;
         }
 
@@ -465,7 +464,7 @@ public static class RomLoader
                     ? $"{where}: invalid definition, offsets must not be negative"
                     : f.ExpectedFileSize < f.SourceOffset + f.Size
                         ? $"{where}: invalid definition, file size is smaller than source offset + size"
-                        : (long)(f.Offset + (f.Size - 1) * (long)f.Stride) >= region.Size
+                        : f.Offset + (f.Size - 1) * (long)f.Stride >= region.Size
                             ? $"{where}: invalid definition, does not fit region " +
                                 $"(offset {f.Offset}, size {f.Size}, stride {f.Stride}, region size {region.Size})"
                             : null;
