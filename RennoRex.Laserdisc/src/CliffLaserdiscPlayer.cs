@@ -27,10 +27,10 @@ public sealed class CliffPlayerTiming
     {
         if (FixedSeconds is { } fixedSeconds)
             return fixedSeconds;
-        var decay = SeekFramesPerMs > 0
+        var travelSeconds = SeekFramesPerMs > 0
             ? Math.Abs(distanceFrames) / SeekFramesPerMs / 1000.0
             : 0.0;
-        return Math.Min(MaxSearchSeconds, Math.Max(MinSeekSeconds, SearchLatencySeconds + decay));
+        return Math.Min(MaxSearchSeconds, Math.Max(MinSeekSeconds, SearchLatencySeconds + travelSeconds));
     }
 
     public static CliffPlayerTiming Fixed(double seconds) => new() { FixedSeconds = seconds };
@@ -60,7 +60,8 @@ public sealed class CliffLaserdiscPlayer
     /// more than 20000 starts a new frame.
     /// </summary>
     private readonly PulseCommandDecoder _decoder = new(
-        shortMax: 4900, longMax: 9000, frameGap: 20000);
+        shortMax: PulseCommandDecoder.DefaultShortMax, longMax: PulseCommandDecoder.DefaultLongMax,
+        frameGap: PulseCommandDecoder.DefaultFrameGap);
 
     private bool _searchMode;
     private readonly List<int> _digits = [];
@@ -190,7 +191,7 @@ public sealed class CliffLaserdiscPlayer
                 _searchMode = false;
                 var target = 0;
                 foreach (var d in _digits)
-                    target = target * CodeUnknownA + d;
+                    target = target * 10 + d;
                 StartSearch(target);
                 break;
             case CodePlay:
@@ -298,7 +299,7 @@ public sealed class CliffLaserdiscPlayer
         var result = new SearchResult(
             _target,
             _targetValid,
-            _targetValid ? (byte)0xD0 : (byte)0x90);
+            _targetValid ? LaserdiscPlayer.StatusSearchComplete : LaserdiscPlayer.StatusSearchFailed);
         if (_targetValid)
             _frame = _target;
         else

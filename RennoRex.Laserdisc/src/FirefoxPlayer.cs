@@ -300,7 +300,7 @@ public sealed class FirefoxPlayer
         _readInMessage = 0;
         _message++;
         // Odd-numbered messages start with 0xA_, even ones with 0xF_.
-        bool result = (_message & 1) == 1;
+        bool oddMessage = (_message & 1) == 1;
         _queueHead = 0;
         _queueCount = ReplyLength;
         if (Seeking)
@@ -312,7 +312,7 @@ public sealed class FirefoxPlayer
         {
             // Frame 12345 in an odd message gives A1 23 45 00 00 00.
             var f = Frame;
-            _queue[0] = (byte)((result ? 0xA0 : 0xF0) | f / 10000 % 10);
+            _queue[0] = (byte)((oddMessage ? 0xA0 : 0xF0) | f / 10000 % 10);
             _queue[1] = (byte)((f / 1000 % 10 << 4) | (f / 100 % 10));
             _queue[2] = (byte)((f / 10 % 10 << 4) | (f % 10));
             _queue[3] = _queue[4] = _queue[5] = 0;

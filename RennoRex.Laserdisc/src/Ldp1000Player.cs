@@ -112,10 +112,10 @@ public sealed class Ldp1000Player
             CommandReceived?.Invoke("frame request");
             // While idle or searching this reports 00000. Frames of 100000 or more keep only their
             // last five digits.
-            string it = (FrameNumber < 0 ? 0 : FrameNumber).ToString("00000");
-            if (it.Length > 5)
-                it = it[^5..];
-            foreach (char ch in it)
+            string digits = (FrameNumber < 0 ? 0 : FrameNumber).ToString("00000");
+            if (digits.Length > 5)
+                digits = digits[^5..];
+            foreach (char ch in digits)
                 Reply((byte)ch, Timing.AckLatencySeconds);
             return;
         }
@@ -235,7 +235,7 @@ public sealed class Ldp1000Player
                 else
                     FailedSearchCount++;
                 SearchFinished?.Invoke(new SearchResult(
-                    _target, _targetValid, _targetValid ? (byte)0xD0 : (byte)0x90));
+                    _target, _targetValid, _targetValid ? LaserdiscPlayer.StatusSearchComplete : LaserdiscPlayer.StatusSearchFailed));
                 Reply(_targetValid ? ReplyDone : ReplyFailed, 0);
             }
         }

@@ -21,10 +21,10 @@ public sealed class Ldp1000Timing
     {
         if (FixedSeconds is { } fixedSeconds)
             return fixedSeconds;
-        var decay = SeekFramesPerMs > 0
+        var travelSeconds = SeekFramesPerMs > 0
             ? Math.Abs(distanceFrames) / SeekFramesPerMs / 1000.0
             : 0.0;
-        return Math.Min(MaxSearchSeconds, Math.Max(MinSeekSeconds, SearchLatencySeconds + decay));
+        return Math.Min(MaxSearchSeconds, Math.Max(MinSeekSeconds, SearchLatencySeconds + travelSeconds));
     }
 
     public static Ldp1000Timing Fixed(double seconds) => new() { FixedSeconds = seconds };

@@ -19,8 +19,7 @@ namespace RennoRex.Sound;
 public sealed class Ay8910
 {
     /// <summary>
-    /// Render rescales with sampleRate * 4L rather than this constant, and RenderOne writes exactly
-    /// four sub-samples, so all three must change together.
+    /// RenderOne writes exactly four sub-samples, so it must change together with this constant.
     /// </summary>
     private const int Oversample = 4;
     // 64 taps of Kaiser-windowed sinc at beta=6 for the 4x->1x decimation.
@@ -404,7 +403,7 @@ public sealed class Ay8910
         // the change.
         if (sampleRate != _lastSampleRate)
         {
-            Rescale(sampleRate * 4L);
+            Rescale((long)sampleRate * Oversample);
             _dcR = Math.Exp(-2 * Math.PI * 10 / sampleRate);  // ~10 Hz, block-rate independent
             _lastSampleRate = sampleRate;
         }

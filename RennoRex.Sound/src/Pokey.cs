@@ -389,12 +389,12 @@ public sealed class Pokey
     private void RecalcPeriods()
     {
         int basePer = (_audctl & 0x01) != 0 ? 114 : 28;
-        bool join40 = (_audctl & 0x10) != 0, join32 = (_audctl & 0x08) != 0;
-        bool n9_4 = (_audctl & 0x40) != 0, n3a_4 = (_audctl & 0x20) != 0;
-        if (join40)
+        bool join12 = (_audctl & 0x10) != 0, join34 = (_audctl & 0x08) != 0;
+        bool ch1ChipClock = (_audctl & 0x40) != 0, ch3ChipClock = (_audctl & 0x20) != 0;
+        if (join12)
         {
             int j = (_audf[1] << 8) | _audf[0];
-            _ch[1].PeriodC = n9_4 ? j + 7 : (long)basePer * (j + 1);
+            _ch[1].PeriodC = ch1ChipClock ? j + 7 : (long)basePer * (j + 1);
             _ch[0].PeriodC = 1;
         }
         else
@@ -402,18 +402,18 @@ public sealed class Pokey
             // Base-clock periods are basePer x (AUDF + 1), e.g. AUDF 0x10 at 64 kHz gives 28 x 17
             // = 476 chip clocks. At the chip clock the period is AUDF + 4 unjoined and the 16-bit
             // value + 7 joined.
-            _ch[0].PeriodC = n9_4 ? _audf[0] + 4 : (long)basePer * (_audf[0] + 1);
+            _ch[0].PeriodC = ch1ChipClock ? _audf[0] + 4 : (long)basePer * (_audf[0] + 1);
             _ch[1].PeriodC = (long)basePer * (_audf[1] + 1);
         }
-        if (join32)
+        if (join34)
         {
             int j = (_audf[3] << 8) | _audf[2];
-            _ch[3].PeriodC = n3a_4 ? j + 7 : (long)basePer * (j + 1);
+            _ch[3].PeriodC = ch3ChipClock ? j + 7 : (long)basePer * (j + 1);
             _ch[2].PeriodC = 1;
         }
         else
         {
-            _ch[2].PeriodC = n3a_4 ? _audf[2] + 4 : (long)basePer * (_audf[2] + 1);
+            _ch[2].PeriodC = ch3ChipClock ? _audf[2] + 4 : (long)basePer * (_audf[2] + 1);
             _ch[3].PeriodC = (long)basePer * (_audf[3] + 1);
         }
     }
@@ -585,7 +585,7 @@ public sealed class Pokey
         hb[H + 3] = SubSample();
         _hpos = H + Oversample;
         // The window is the Taps subsamples ending at the one just written, H + 3.
-        int start = H + 4 - Taps;
+        int start = H + Oversample - Taps;
         // Vectorized dot product with a scalar tail.
         float[] ht = FirTaps;
         int k = 0;
@@ -672,12 +672,12 @@ public sealed class Pokey
             int v = c.Dist; bool o = c.Out;
             // With bit 2 clear the output changes only on ticks where the 5-bit poly reads 1;
             // otherwise it holds.
-            if ((v & 0x04) != 0 || PokeyPoly.S5[cnt % 31] != 0)            // bit 2 clear: gated by the 5-bit poly
+            if ((v & 0x04) != 0 || PokeyPoly.S5[cnt % PokeyPoly.Period5] != 0)            // bit 2 clear: gated by the 5-bit poly
             {
                 if ((v & 0x01) != 0) o = !o;                               // bit 0: pure tone
-                else if ((v & 0x02) != 0) o = PokeyPoly.S4[cnt % 15] != 0; // bit 1: 4-bit poly
-                else if ((_audctl & 0x80) != 0) o = PokeyPoly.S9[cnt % 511] != 0;
-                else o = PokeyPoly.S17[cnt % 131071] != 0;
+                else if ((v & 0x02) != 0) o = PokeyPoly.S4[cnt % PokeyPoly.Period4] != 0; // bit 1: 4-bit poly
+                else if ((_audctl & 0x80) != 0) o = PokeyPoly.S9[cnt % PokeyPoly.Period9] != 0;
+                else o = PokeyPoly.S17[cnt % PokeyPoly.Period17] != 0;
             }
             c.Out = o;
             PulseTrace?.Invoke(i, _ccBase + clockValue, o);

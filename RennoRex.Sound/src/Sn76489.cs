@@ -286,9 +286,9 @@ public sealed class Sn76489
         if (sampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(sampleRate));
         if (sampleRate != _lastSampleRate)
         {
-            // The literal 4 is Oversample, so the argument is the new internal rate. Rescaling
-            // must happen before any subsample of this call is rendered.
-            Rescale(sampleRate * 4L);
+            // The argument is the new internal rate. Rescaling must happen before any subsample
+            // of this call is rendered.
+            Rescale((long)sampleRate * Oversample);
             // At 48 kHz the pole is exp(-2*pi*10/48000), about 0.99869.
             _dcR = Math.Exp(-2 * Math.PI * 10.0 / sampleRate);
             _lastSampleRate = sampleRate;

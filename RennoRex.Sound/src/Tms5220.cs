@@ -22,7 +22,8 @@ public sealed class Tms5220
 
     private const int ExcitationShift = 7; // Excitation * energy scaling shift.
     private const int NoiseAmplitude = 64; // Unvoiced excitation magnitude.
-    private const int StateLimit = 16383; // Lattice state clamp (also the VSM address mask).
+    private const int StateLimit = 16383; // Lattice state clamp.
+    private const int VsmAddressMask = 0x3FFF; // VSM addresses wrap at 14 bits.
 
     private readonly int _nativeRate;     // ROM clock / 80 Hz.
     private int _head;           // Byte index of the next FIFO read.
@@ -232,9 +233,9 @@ public sealed class Tms5220
         var v = Vsm;
         if (v is null || v.Length == 0) return 0xFF;
         byte b = v[_vsmAddr % v.Length];
-        // The address wraps at 14 bits through StateLimit. Indexing modulo the image length also
+        // The address wraps at 14 bits through VsmAddressMask. Indexing modulo the image length also
         // wraps images shorter than 16 KB.
-        _vsmAddr = (_vsmAddr + 1) & StateLimit;
+        _vsmAddr = (_vsmAddr + 1) & VsmAddressMask;
         return b;
     }
 
@@ -309,7 +310,7 @@ public sealed class Tms5220
             if (rom is null || rom.Length == 0) { _underflow = true; return 0; }
             byte b = rom[_vsmAddr % rom.Length];
             int bit = LsbFirst ? ((b >> _vsmBit) & 1) : ((b >> (7 - _vsmBit)) & 1);
-            if (++_vsmBit == 8) { _vsmBit = 0; _vsmAddr = (_vsmAddr + 1) & StateLimit; }
+            if (++_vsmBit == 8) { _vsmBit = 0; _vsmAddr = (_vsmAddr + 1) & VsmAddressMask; }
             return bit;
         }
 
@@ -376,8 +377,7 @@ public sealed class Tms5220
                 int count = pCode == 0 ? 4 : 10;
                 for (int i = 0; i < count; i++)
                 {
-                    int kc = Bits(Tms5220Tables.KBits[i]);
-                    _kCode[i] = kc;
+                    _kCode[i] = Bits(Tms5220Tables.KBits[i]);
                 }
                 // The K targets are written only after this check, so a truncated frame leaves the
                 // previous targets intact.
@@ -482,9 +482,8 @@ public sealed class Tms5220
         // Advance the native timers: 25 samples / interpolation period, 8 interpolation periods / frame.
         if (++_t == SamplesPerInterpolation) { _t = 0; if (++_ip == InterpolationSteps) _ip = 0; }
 
-        // FifoSize here is just the factor 16, which lifts the 12-bit range to 16 bits: 2047 * 16
-        // = 32752.
-        return (short)(y * FifoSize);
+        // The factor 16 lifts the 12-bit range to 16 bits: 2047 * 16 = 32752.
+        return (short)(y * 16);
     }
 
     /// <summary>Advance the chip by a number of native samples without producing output.</summary>
