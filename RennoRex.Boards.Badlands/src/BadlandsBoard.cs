@@ -50,9 +50,9 @@ public sealed class BadlandsBoard
     public BadlandsBoard(BadlandsRoms roms, IDiscTransport transport, BadlandsOptions? options = null)
     {
         Options = options ?? new BadlandsOptions();
-        if (roms.Program == null || roms.Program.Length != RamStart)
+        if (roms.Program == null || roms.Program.Length != BadlandsGame.ProgramSize)
         {
-            throw new ArgumentException($"the program ROM must be {RamStart} bytes", nameof(roms));
+            throw new ArgumentException($"the program ROM must be {BadlandsGame.ProgramSize} bytes", nameof(roms));
         }
 
         Video = new BadlandsVideo(roms.Chars, roms.Palette);

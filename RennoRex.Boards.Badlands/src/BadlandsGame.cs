@@ -24,9 +24,9 @@ public static class BadlandsGame
             if (File.Exists(zip)) path = zip;
             else return LoadLoose(path);
         }
-        RomLoadResult app = RomLoader.Load(Definition, path);
-        app.ThrowIfFailed();
-        return new BadlandsRoms(app.GetRegion("maincpu"), app.GetRegion("chars"), app.GetRegion("palette"));
+        RomLoadResult result = RomLoader.Load(Definition, path);
+        result.ThrowIfFailed();
+        return new BadlandsRoms(result.GetRegion("maincpu"), result.GetRegion("chars"), result.GetRegion("palette"));
     }
 
     private static BadlandsRoms LoadLoose(string folder)

@@ -66,7 +66,7 @@ public sealed class BadlandsPlayerPort
         if (!HitReplay)
         {
             // With replay off, these bytes are dropped and a pending rewind code is cancelled.
-            if (v == 0xF6 || v == 0x20 || v == 0xA0)
+            if (v == CommandJump || v == 0x20 || v == 0xA0)
             {
                 _awaitRewindCode = false;
                 return;
@@ -95,15 +95,15 @@ public sealed class BadlandsPlayerPort
         // included, is passed on.
         switch (v)
         {
-            case 0xF9:
+            case CommandStop:
                 _player.Pause();
                 _stopped = true;
                 return;
-            case 0xFB:
+            case CommandStill:
                 _player.Pause();
                 _stopped = false;
                 return;
-            case 0xF6:
+            case CommandJump:
                 if (!_player.JumpToPendingDigits(JumpSeconds))
                 {
                     // With no pending digits, a jump advances one step instead.

@@ -148,7 +148,7 @@ public sealed class CliffBoard
     /// </summary>
     private static bool ScoreTableValid(byte[] t)
     {
-        if (t.Length != 10 * 8) return false;
+        if (t.Length != ScoreTableLength) return false;
 
         const int Count = 10, Rec = 8, NameLen = 3, PairLen = 4;
         bool anyData = false;
@@ -220,7 +220,7 @@ public sealed class CliffBoard
     public void RunFields(int fields)
     {
         long target = Field.Count + fields;
-        while (Field.Count < target) RunFor(1_000_000_000L);
+        while (Field.Count < target) RunFor(MachineTime.PsPerMillisecond);
     }
 
     private void OnField()
@@ -300,9 +300,9 @@ public sealed class CliffBoard
         p.MapPort(PortVdpDataRead, _ => Vdp.ReadData(), null);
         p.MapPort(PortLatchA, null, (_, v) => WriteLatchA(v));
         // The frame-code ports are answered by the player.
-        p.MapPortRead(0x50, _ => Player.ReadFrameCodePort(0x50));
-        p.MapPortRead(0x51, _ => Player.ReadFrameCodePort(0x51));
-        p.MapPortRead(0x52, _ => Player.ReadFrameCodePort(0x52));
+        p.MapPortRead(PortFrameDigits45, _ => Player.ReadFrameCodePort(PortFrameDigits45));
+        p.MapPortRead(PortFrameDigits23, _ => Player.ReadFrameCodePort(PortFrameDigits23));
+        p.MapPortRead(PortFrameDigit1, _ => Player.ReadFrameCodePort(PortFrameDigit1));
         p.MapPortRead(PortIntEndStrobe, _ => 0xFF);
         p.MapPort(PortVdpControl, null, (_, v) => Vdp.WriteControl(v));
         p.MapPort(PortVdpStatus, _ => Vdp.ReadStatus(), null);

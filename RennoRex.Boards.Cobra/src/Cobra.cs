@@ -53,17 +53,17 @@ return new CobraRoms(regions["maincpu"], regions["soundcpu"], regions["gfx0"], r
 }
 public static GameDefinition Definition { get; } = new("roadblaster",
 [
-new RomRegion("maincpu", 0x4000, [
+new RomRegion("maincpu", MainSize, [
 new RomFile("01.bin", 0x0000, 0x2000, 0xE4733C49),
 new RomFile("00.bin", 0x2000, 0x2000, 0x084D6AE2)
 ], 0x00),
-new RomRegion("soundcpu", 0x2000, [ new RomFile("02.bin", 0x0000, 0x2000, 0x6C20335D) ], 0x00),
-new RomRegion("gfx0", 0x6000, [
+new RomRegion("soundcpu", SoundSize, [ new RomFile("02.bin", 0x0000, 0x2000, 0x6C20335D) ], 0x00),
+new RomRegion("gfx0", GfxSize, [
 new RomFile("03-06.bin", 0x0000, 0x2000, 0xD1FF5FFB),
 new RomFile("04-07.bin", 0x2000, 0x2000, 0xDA2C84D9),
 new RomFile("05-08.bin", 0x4000, 0x2000, 0x4608B516)
 ], 0x00),
-new RomRegion("gfx1", 0x6000, [
+new RomRegion("gfx1", GfxSize, [
 new RomFile("03-06.bin", 0x0000, 0x2000, 0xD1FF5FFB),
 new RomFile("04-07.bin", 0x2000, 0x2000, 0xDA2C84D9),
 new RomFile("05-08.bin", 0x4000, 0x2000, 0x4608B516)

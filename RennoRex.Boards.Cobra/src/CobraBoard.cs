@@ -60,21 +60,22 @@ public sealed class CobraBoard
 
     /// <summary>
     /// Private so the transport factory can capture the board itself. CreateSimulated's transport
-    /// reads this board's scheduler time, and it is built at 165, after _machine exists.
+    /// reads this board's scheduler time, and it is built by the transportFactory(this) call, after
+    /// _machine exists.
     /// </summary>
     private CobraBoard(CobraRoms roms, Func<CobraBoard, IDiscTransport> transportFactory, CobraOptions? options)
     {
         Options = options ?? new CobraOptions();
-        // Only these three sizes are accepted, so the ROM start at 86 is always 0x4000, 0x8000 or
-        // 0xC000.
-        if (roms.Main.Length is not (0x8000 or 0x4000 or 0xC000))
+        // Only these three sizes are accepted, so the ROM start passed to _mem.MapRom is always
+        // 0x4000, 0x8000 or 0xC000.
+        if (roms.Main.Length is not (CobraGame.MainSize or CobraGame.MainSizeShort or CobraGame.MainSizeLong))
         {
             throw new ArgumentException(
-                $"the main program ROM must be {0x8000} bytes (Cobra Command), {0x4000} bytes (Road Blaster, same board) or {0xC000} bytes (Bega's Battle, same board)", nameof(roms));
+                $"the main program ROM must be {CobraGame.MainSize} bytes (Cobra Command), {CobraGame.MainSizeShort} bytes (Road Blaster, same board) or {CobraGame.MainSizeLong} bytes (Bega's Battle, same board)", nameof(roms));
         }
-        if (roms.Sound.Length != 0x2000)
+        if (roms.Sound.Length != CobraGame.SoundSize)
         {
-            throw new ArgumentException($"the sound program ROM must be {0x2000} bytes", nameof(roms));
+            throw new ArgumentException($"the sound program ROM must be {CobraGame.SoundSize} bytes", nameof(roms));
         }
         _dip1002 = Options.DipRaw1002;
         // Only the low nibble is kept, because the upper bits of 0x1001 are the Start and coin
@@ -91,8 +92,8 @@ public sealed class CobraBoard
         Scores = new ScoreTable(_ram, ScoreTableOffset, ScoreTableLength, ScoreTableValid);
         _paletteRam = new byte[64];
         _tileRam = new byte[8192];
-        _mem.MapRam(0x1800, 0x183F, _paletteRam);            // BG0_COL: 64 bytes (DECODE.md §12)
-        _mem.MapRam(0x2000, 0x3FFF, _tileRam);               // BG0/SP_TILE: 8 KiB bank (DECODE.md §11.2)
+        _mem.MapRam(0x1800, 0x183F, _paletteRam);            // BG0_COL: 64 bytes
+        _mem.MapRam(0x2000, 0x3FFF, _tileRam);               // BG0/SP_TILE: 8 KiB bank
         // The ROM always ends at 0xFFFF. A 0x4000-byte image sits at 0xC000-0xFFFF and a
         // 0xC000-byte image at 0x4000-0xFFFF, both above the tile RAM's 0x3FFF.
         _mem.MapRom(0x10000 - roms.Main.Length, 0xFFFF, roms.Main);
@@ -109,7 +110,7 @@ public sealed class CobraBoard
         _mem.MapWrite(0x1000, 0x1000, (_, v) => _out1000 = v);
         _mem.MapRead(0x1001, 0x1001, _ => ReadCoinsAndStart());
         // A MAIN write to the coin port is accepted and has no effect.
-        _mem.MapWrite(0x1001, 0x1001, (_, _) => ClearCoinLatch());
+        _mem.MapWrite(0x1001, 0x1001, (_, _) => IgnoreCoinPortWrite());
         _mem.MapRead(0x1002, 0x1002, _ => _dip1002);
         // Only bit 7 carries VBLANK, and the other bits always read 0.
         _mem.MapRead(0x1003, 0x1003, _ => Field.InVBlank ? (byte)0x80 : (byte)0x00);
@@ -137,7 +138,7 @@ public sealed class CobraBoard
         _irq = Main.AddInterrupt("acia", CpuLine.Irq);
         _coinNmi = Main.AddInterrupt("coin", CpuLine.Nmi, InterruptMode.Edge);
 
-        // The SECOND 6502 memory map (DESIGN.md §10.1), in 8 KiB windows:
+        // The SECOND 6502 memory map, in 8 KiB windows:
         // 2 KiB RAM at $0000-$07FF mirrored through $1FFF; AY #1 data at $2000, AY #1 address at $4000,
         // AY #2 data at $6000, AY #2 address at $8000; the sound latch at $A000 (read; any write
         // acknowledges the IRQ); the sound-control latch at $C000; the 8 KiB program ROM at $E000-$FFFF.
@@ -154,7 +155,8 @@ public sealed class CobraBoard
             {
                 return (byte)(_soundLatch & 0x0F);
             }
-            // _sndIrq is assigned at 153, after this handler is registered, hence the null check.
+            // _sndIrq is assigned by Sound.AddInterrupt("command", ...), after this handler is
+            // registered, hence the null check.
             _sndIrq?.Clear();
             return _soundLatch;
         });
@@ -213,10 +215,10 @@ public sealed class CobraBoard
             PaletteZeroAs = Options.PaletteZeroAs,
         };
 
-        // The video field and its vertical blanking, as a fraction of the field period (DECODE.md §4).
-        var fieldNsF = MachineTime.NthPeriodPs(1, Options.FieldPeriodNum, Options.FieldPeriodDen);
+        // The video field and its vertical blanking, as a fraction of the field period.
+        var fieldPs = MachineTime.NthPeriodPs(1, Options.FieldPeriodNum, Options.FieldPeriodDen);
         Field = new VBlankDevice("field", Options.FieldPeriodNum, Options.FieldPeriodDen,
-                                 (long)(fieldNsF * Options.VBlankFraction))
+                                 (long)(fieldPs * Options.VBlankFraction))
         {
             VBlankStarted = OnFieldStart,
             // Snapshot the display RAM once per field, when vertical blanking ends.
@@ -224,13 +226,13 @@ public sealed class CobraBoard
         };
         _machine.AddDevice(Field);
 
-        // The sound CPU's NMI clock, at Options.SoundNmiHz (DESIGN.md §10.1).
-        var nmiMhz = (long)Math.Round(Options.SoundNmiHz * 1000.0);
-        // The period is 1000/nmiMhz seconds, which is 1/SoundNmiHz. For example, 60 Hz gives 60000
+        // The sound CPU's NMI clock, at Options.SoundNmiHz.
+        var nmiMilliHz = (long)Math.Round(Options.SoundNmiHz * 1000.0);
+        // The period is 1000/nmiMilliHz seconds, which is 1/SoundNmiHz. For example, 60 Hz gives 60000
         // and a period of 1000/60000 s. Math.Max keeps the denominator at 1 or more when the rate
         // rounds to zero or below. The zero blanking length means only VBlankStarted is used, to
         // pulse the NMI.
-        SoundTick = new VBlankDevice("sound-nmi", 1000, Math.Max(1, nmiMhz), 0)
+        SoundTick = new VBlankDevice("sound-nmi", 1000, Math.Max(1, nmiMilliHz), 0)
         {
             VBlankStarted = () => _sndNmi.Assert(),
         };
@@ -358,7 +360,7 @@ public sealed class CobraBoard
     // --------------------------------------------------------------- clock
 
     /// <summary>
-    /// Runs until the hardware time has reached <paramref name="ps"/> (global scheduler time, §9.7 — a value
+    /// Runs until the hardware time has reached <paramref name="ps"/> (global scheduler time — a value
     /// in the past is a no-op).
     /// </summary>
     public void RunUntil(long ps) => _machine.RunUntil(ps);
@@ -371,7 +373,7 @@ public sealed class CobraBoard
         long target = Field.Count + fields;
         while (Field.Count < target)
         {
-            RunFor(1_000_000_000); // 1 ms per step
+            RunFor(MachineTime.PsPerMillisecond); // 1 ms per step
         }
     }
 
@@ -449,7 +451,7 @@ public sealed class CobraBoard
         if (Down(CobraInput.Fire2)) v &= ~0x40;
         if (Down(CobraInput.Tilt)) v &= ~0x80;
 
-        // DESIGN.md §10.1: with neither Left nor Right held and the game running (RAM 0x70 == 1,
+        // With neither Left nor Right held and the game running (RAM 0x70 == 1,
         // 0xB6 non-zero), the steering value at 0x2B is pushed back towards the centre.
         if (Options.SteeringAutoCenter && !Down(CobraInput.Left) && !Down(CobraInput.Right)
             && _ram[0x70] == 1 && _ram[0xb6] != 0)
@@ -481,7 +483,7 @@ public sealed class CobraBoard
     /// <summary>
     /// A MAIN write to 0x1001 — accepted and ignored; the coin holds count down per field.
     /// </summary>
-    private void ClearCoinLatch()
+    private void IgnoreCoinPortWrite()
     {
     }
 

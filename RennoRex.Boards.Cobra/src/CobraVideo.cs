@@ -272,24 +272,24 @@ public sealed class CobraVideo
                 byte attr = _snapRam[attrs + at];
                 // Attribute bits 0-1 pick one of four 256-tile banks, reaching all 1024 tiles.
                 // Bits 0-2 also feed PaletteOf unless the rule is Zero.
-                int bank = code + 256 * (attr & 3);
-                int pixel = PaletteOf(attr) * 8;
-                int palette = pixel >> 3;
+                int tile = code + 256 * (attr & 3);
+                int paletteBase = PaletteOf(attr) * 8;
+                int palette = paletteBase >> 3;
                 // Only Layer D goes through TileColour, where the reference model may substitute
                 // extra colour entries.
                 bool features = codes == LayerDCodes;
-                int tileBase = bank * 64;
+                int tileBase = tile * 64;
                 // This is the cell's first index. For example, row 2, col 3 begins at 2*8*256 +
                 // 3*8 = 4120.
-                int pen = row * 8 * Width + col * 8;
+                int dst = row * 8 * Width + col * 8;
                 for (int y = 0; y < 8; y++)
                 {
                     for (int x = 0; x < 8; x++)
                     {
                         int p = tiles[tileBase + y * 8 + x];
-                        if (p != 0) _index[pen + x] = (byte)(features ? TileColour(palette, code, p) : pixel + p);
+                        if (p != 0) _index[dst + x] = (byte)(features ? TileColour(palette, code, p) : paletteBase + p);
                     }
-                    pen += Width;
+                    dst += Width;
                 }
             }
     }
@@ -300,7 +300,7 @@ public sealed class CobraVideo
     void DrawLayerC()
     {
         byte[] tiles = LayerCSet == 0 ? _tiles0 : _tiles1;
-        int pixel = (LayerCPalette & 7) * 8;
+        int paletteBase = (LayerCPalette & 7) * 8;
         for (int row = 0; row < 32; row++)
             for (int col = 0; col < 32; col++)
             {
@@ -317,7 +317,7 @@ public sealed class CobraVideo
                     {
                         int pen = tiles[tileBase + y * 8 + x];
                         if (pen == 0) continue;
-                        _index[(row * 8 + y) * Width + col * 8 + x] = (byte)(pixel + pen);
+                        _index[(row * 8 + y) * Width + col * 8 + x] = (byte)(paletteBase + pen);
                     }
             }
     }
@@ -338,7 +338,7 @@ public sealed class CobraVideo
             if (SpritesTransposed)
                 (sx, sy, flipX, flipY) = (sy, sx, flipY, flipX);
             // Sprites use entries 0x40..0x7F, which RenderRgba colours with SpriteColourOrder.
-            int pen = 0x40 + (SpritePalette & 7) * 8;
+            int paletteBase = 0x40 + (SpritePalette & 7) * 8;
             for (int y = 0; y < 16; y++)
             {
                 int dy = sy + SpriteDy + y;
@@ -352,7 +352,7 @@ public sealed class CobraVideo
                     if ((uint)dx >= Width) continue;
                     int rx = flipX ? 15 - x : x;
                     int p = _sprites[s1 * 256 + ry * 16 + rx];
-                    if (p != 0) _index[dy * Width + dx] = (byte)(pen + p);
+                    if (p != 0) _index[dy * Width + dx] = (byte)(paletteBase + p);
                 }
             }
         }

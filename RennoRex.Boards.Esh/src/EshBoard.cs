@@ -196,7 +196,7 @@ public sealed class EshBoard
         var s = Options.Settings;
         // The offset is 0xE45F - 0xE000 = 0x45F. At most seven bytes are copied; a shorter array
         // writes only its length and leaves the rest of RAM as it was.
-        for (int i = 0; i < 7 && i < s.Length; i++) _ram[(EshOptions.SettingsAddress - RamStart) + i] = s[i];
+        for (int i = 0; i < EshOptions.SettingsCount && i < s.Length; i++) _ram[(EshOptions.SettingsAddress - RamStart) + i] = s[i];
     }
 
     void OnStrobe()

@@ -103,7 +103,7 @@ public sealed class EshPlayerPort
     public byte Strobe()
     {
         Strobes++;
-        if (_latch != 0xFF && !_taken)
+        if (_latch != CommandIdle && !_taken)
         {
             _taken = true;
             // With 3, the taking strobe and the next two return busy, and the fourth returns the
@@ -120,7 +120,7 @@ public sealed class EshPlayerPort
         {
             _searching = false;
             // A failed search, or one with no result, leaves 0x90 as the status.
-            _status = _player.LastResult is { Success: true } ? StatusSearched : (byte)0x90;
+            _status = _player.LastResult is { Success: true } ? StatusSearched : LaserdiscPlayer.StatusSearchFailed;
         }
 
         // This is skipped while searching. It uses >=, so a frame that is overshot still stops.
@@ -153,7 +153,7 @@ public sealed class EshPlayerPort
                 _digitBytes.Add(b);
                 // The digits build a decimal number. For example, 1, 2, 3 gives 123. The modulo
                 // keeps only the last five digits.
-                _digitValue = (_digitValue * JumpUnitFrames + c.Digit) % 100000;
+                _digitValue = (_digitValue * 10 + c.Digit) % 100000;
                 break;
             case LdpCommandKind.Enter:
                 // The collected digits reach the player only here, just ahead of the search byte.

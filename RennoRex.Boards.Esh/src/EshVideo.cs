@@ -99,7 +99,7 @@ public void RenderRgba(ReadOnlySpan<byte> vram, byte miscEven, byte miscOdd, Spa
         if (rgba.Length < width * height * 4) throw new ArgumentException("the buffer is too small for the scale", nameof(rgba));
 
         // 512 entries cover the whole PROM, so every PromAddress result is in range.
-        Span<uint> color = stackalloc uint[256 * 2];
+        Span<uint> color = stackalloc uint[EshGame.PaletteSize];
         for (int index = 0; index < color.Length; index++)
         {
             var (r, g, b, blank) = Decode(_prom[index]);
@@ -120,7 +120,7 @@ public void RenderRgba(ReadOnlySpan<byte> vram, byte miscEven, byte miscOdd, Spa
                     // Attribute bit 4 becomes bit 8 of the code, giving 512 tiles of 8 bytes. The
                     // highest index, 4095, is the last byte of a plane.
                     int tile = (vram[cell] | (attribute & 0x10) << 4) * CellSize + scan;
-                    byte p1 = _tiles[tile], p2 = _tiles[0x1000 + tile], p3 = _tiles[0x2000 + tile];
+                    byte p1 = _tiles[tile], p2 = _tiles[EshGame.PlaneSize + tile], p3 = _tiles[2 * EshGame.PlaneSize + tile];
                     for (int px = 0; px < CellSize; px++)
                     {
                         // Bit 7 is the leftmost pixel.

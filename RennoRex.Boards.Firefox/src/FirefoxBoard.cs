@@ -61,7 +61,7 @@ public sealed class FirefoxBoard
     private long _spPad;     // output samples to emit as silence before consuming the ring
     private long _spProduced;
 
-    private short[] _mixL = new short[1024];
+    private short[] _chipScratch = new short[1024];
     private short[] _mixS = new short[1024];
     private int[] _accL = new int[1024];
     private int[] _accR = new int[1024];
@@ -88,9 +88,9 @@ public sealed class FirefoxBoard
         Options = options ?? new FirefoxOptions();
         // The sizes match the windows: 0xC000 bytes cover 0x4000-0xFFFF, and 0x8000 bytes cover
         // the sound CPU's 0x8000-0xFFFF.
-        if (roms.Main.Length != 0xC000) throw new ArgumentException($"the main program ROM must be {0xC000} bytes", nameof(roms));
-        if (roms.Banks.Length != 0x2_0000) throw new ArgumentException($"the banked ROM image must be {0x2_0000} bytes", nameof(roms));
-        if (roms.Sound.Length != 0x8000) throw new ArgumentException($"the sound program ROM must be {0x8000} bytes", nameof(roms));
+        if (roms.Main.Length != FirefoxGame.MainSize) throw new ArgumentException($"the main program ROM must be {FirefoxGame.MainSize} bytes", nameof(roms));
+        if (roms.Banks.Length != FirefoxGame.BanksSize) throw new ArgumentException($"the banked ROM image must be {FirefoxGame.BanksSize} bytes", nameof(roms));
+        if (roms.Sound.Length != FirefoxGame.SoundSize) throw new ArgumentException($"the sound program ROM must be {FirefoxGame.SoundSize} bytes", nameof(roms));
 
         _banks = roms.Banks;
         _speech = speech ?? new Tms5220Speech(640_000);
@@ -371,8 +371,8 @@ public sealed class FirefoxBoard
     if (_spRate == 0) { _machine.RunUntil(ps); return; }
     while (_machine.CurrentTimePs < ps)
     {
-        // 1_000_000_000 ps is 1 ms, so each speech catch-up is only a few dozen samples.
-        _machine.RunUntil(Math.Min(ps, _machine.CurrentTimePs + 1_000_000_000));
+        // Each step is 1 ms, so each speech catch-up is only a few dozen samples.
+        _machine.RunUntil(Math.Min(ps, _machine.CurrentTimePs + MachineTime.PsPerMillisecond));
         AdvanceSpeech();
     }
     }
@@ -490,7 +490,7 @@ public sealed class FirefoxBoard
     {
         // Runs in 1 ms steps, so it can overshoot the target field by up to one step.
         long until = Field.Count + fields;
-        while (Field.Count < until) RunFor(1_000_000_000);
+        while (Field.Count < until) RunFor(MachineTime.PsPerMillisecond);
     }
 
     // ------------------------------------------------------------------ timers
@@ -576,7 +576,7 @@ public sealed class FirefoxBoard
         // Each poll while a command is pending costs the main CPU just over one scheduler quantum
         // of cycles. For example, at 1 MHz, 1e6 × 250e6 / 1e12 = 250, plus 1, gives 251 cycles.
         if (_cmdPending) { v |= 0x80; Main.StealCycles((int)(Options.MainClockHz
-            * _machine.QuantumPs / 1_000_000_000_000L) + 1); }
+            * _machine.QuantumPs / MachineTime.PsPerSecond) + 1); }
         if (_replyFull)  v |= 0x40;
         return (byte)v;
     }
@@ -739,14 +739,14 @@ public sealed class FirefoxBoard
     {
         int n = stereo.Length / 2;
         if (n == 0) return;
-        if (_mixL.Length < n)
+        if (_chipScratch.Length < n)
         {
             // The mix buffers only grow.
-            _mixL = new short[n]; _mixS = new short[n];
+            _chipScratch = new short[n]; _mixS = new short[n];
             _accL = new int[n]; _accR = new int[n];
         }
-        // _mixL is scratch reused for each chip in turn. The accumulators hold the sums.
-        var mixC = _mixL.AsSpan(0, n);
+        // _chipScratch is reused for each chip in turn. The accumulators hold the sums.
+        var mixC = _chipScratch.AsSpan(0, n);
         var sp = _mixS.AsSpan(0, n);
         var accL = _accL.AsSpan(0, n);
         var accR = _accR.AsSpan(0, n);

@@ -49,7 +49,7 @@ public sealed class InterstellarBoard
         Options = options ?? new InterstellarOptions();
         // The program fills 0x0000 up to just below work RAM, so it must be exactly RamStart
         // (0xA000) bytes, the same as InterstellarGame.ProgramSize.
-        if (roms.Program.Length != RamStart)
+        if (roms.Program.Length != InterstellarGame.ProgramSize)
         {
             throw new ArgumentException("the program ROM has the wrong size", nameof(roms));
         }

@@ -122,7 +122,7 @@ public sealed class InterstellarPlayerBus
         {
             _searching = false;
             // A search that ended without success reports 0x90 instead of StatusSearched.
-            _status = _player.LastResult is { Success: true } ? StatusSearched : (byte)0x90;
+            _status = _player.LastResult is { Success: true } ? StatusSearched : LaserdiscPlayer.StatusSearchFailed;
         }
     }
 }

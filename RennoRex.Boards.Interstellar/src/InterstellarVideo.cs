@@ -38,7 +38,7 @@ public sealed class InterstellarVideo
     {
         // Tiles are three 8 KiB bitplanes at 0, 0x2000 and 0x4000. The PROMs are three 256-byte
         // tables for red, green and blue.
-        if (tiles.Length < 24 * 1024 || proms.Length < 3 * 256)
+        if (tiles.Length < InterstellarGame.TileSize || proms.Length < InterstellarGame.PromSize)
             throw new ArgumentException("picture ROMs or colour PROMs too small");
         _tiles = tiles;
         _proms = proms;
@@ -82,7 +82,7 @@ public sealed class InterstellarVideo
         int line = (tile & 0x3FF) * CellSize + y;
         int bit = 7 - x;
         // Each bitplane supplies one bit of a pixel from 0 to 7. Pixel 0 is never drawn.
-        return (_tiles[line] >> bit & 1) | (_tiles[0x2000 + line] >> bit & 1) << 1 | (_tiles[0x4000 + line] >> bit & 1) << 2;
+        return (_tiles[line] >> bit & 1) | (_tiles[InterstellarGame.PlaneSize + line] >> bit & 1) << 1 | (_tiles[2 * InterstellarGame.PlaneSize + line] >> bit & 1) << 2;
     }
 
     private static void Put(Span<uint> pixels, int width, int scale, int x, int y, uint colour)
@@ -158,11 +158,11 @@ public sealed class InterstellarVideo
                 continue;
 
             // The vertical position is stored inverted.
-            int x0 = 224 - top & 0xFF;
+            int y0 = 224 - top & 0xFF;
             // Positions past 224 wrap upward. For example, top 240 gives 240 - 256 = -16, and Put
             // clips the rows above the picture.
-            if (x0 > 224)
-                x0 -= Width;
+            if (y0 > 224)
+                y0 -= Width;
 
             // Bits 7 and 6 flip the sprite, and the low 5 bits choose the colour set.
             bool flipY = (colour & 0x80) != 0;
@@ -172,12 +172,12 @@ public sealed class InterstellarVideo
                 for (int tileX = 0; tileX < 16; tileX++)
                 {
                     int y = flipY ? 15 - tileY : tileY;
-                    int x1 = flipX ? 15 - tileX : tileX;
+                    int sx = flipX ? 15 - tileX : tileX;
                     // A 16x16 sprite is four 8x8 tiles starting at code x 4, in the order
                     // top-left, top-right, bottom-left, bottom-right.
-                    int pixel = Pixel(4 * code + (y >> 3) * 2 + (x1 >> 3), y & 7, x1 & 7);
+                    int pixel = Pixel(4 * code + (y >> 3) * 2 + (sx >> 3), y & 7, sx & 7);
                     if (pixel != 0)
-                        Put(pixels, width, scale, x + tileX, x0 + tileY, Colour(colourSet << 3 | pixel));
+                        Put(pixels, width, scale, x + tileX, y0 + tileY, Colour(colourSet << 3 | pixel));
                 }
             }
         }

@@ -16,7 +16,7 @@ public sealed class LedDisplay
     public const byte LookBlank = 15;
 
     /// <summary>What <see cref="Look"/> returns for a digit holding the lamp value.</summary>
-    public const byte LookLamp = DigitCount;
+    public const byte LookLamp = 16;
 
     private readonly ushort _blankMask;
     private readonly int _lampValue;

@@ -83,27 +83,27 @@ public static class StepTable
             return span >= 1 && span <= maxFrame && value <= 0x7D0 && (Peek(q) & 0x80) == 0;
         }
 
-        int safe = FirstLevelAddress(game);
+        int tableStart = FirstLevelAddress(game);
         int count;
         var pointers = new List<int>();
         if (ace)
         {
             // The ace table ends at a fixed 0x21C5, giving 33 slots; slot 0 is forced to 0 and
             // level decoding starts at 1.
-            count = (0x21C5 - safe) / 2;
+            count = (0x21C5 - tableStart) / 2;
             for (int index = 0; index < count; index++)
             {
-                pointers.Add(index == 0 ? 0 : W(safe + index * 2));
+                pointers.Add(index == 0 ? 0 : W(tableStart + index * 2));
             }
         }
         else
         {
             // The table is taken to end where the first level's step list starts, so a first word
             // of 0x2140 gives 28 levels.
-            count = (W(safe) - safe) / 2;
+            count = (W(tableStart) - tableStart) / 2;
             for (int index = 0; index < count; index++)
             {
-                pointers.Add(W(safe + index * 2));
+                pointers.Add(W(tableStart + index * 2));
             }
         }
         var sorted = pointers
@@ -118,7 +118,7 @@ public static class StepTable
             int from = pointers[level];
             // A level's step pointers run up to the next higher level pointer, or to 0xA000 or
             // 0x8000 for the highest one.
-            int next = sorted.FirstOrDefault(value => value > from, ace ? 0xA000 : 0x8000);
+            int next = sorted.FirstOrDefault(value => value > from, game.RomSize);
             int pointer = from;
             int stepIndex = 0;
             while (pointer < next)
@@ -149,12 +149,12 @@ public static class StepTable
                     int tail = Peek(p + 1);
                     int sensors = (head >> 5 & 3) + 1;
                     int windows = tail & 3;
-                    int m1 = p + 2 + sensors;
-                    int extra = (head & 0x10) != 0 ? Peek(m1++) : -1;
-                    var responses = new int[windows + 1];
+                    int cursor = p + 2 + sensors;
+                    int extra = (head & 0x10) != 0 ? Peek(cursor++) : -1;
+                    var timers = new int[windows + 1];
                     for (int w = 0; w <= windows; w++)
                     {
-                        responses[w] = Peek(m1 + w);
+                        timers[w] = Peek(cursor + w);
                     }
                     var wanted = new int[windows];
                     for (int j = 0; j < windows; j++)
@@ -164,8 +164,8 @@ public static class StepTable
                         wanted[j] = Peek(p + 2 + Math.Min(sensors - 1, tail >> (2 + j * 2) & 3));
                     }
                     // Wanted sensor bytes go into WindowResponses and the timer bytes into Timers.
-                    moves.Add(new MoveEntryInfo(head & 0xF, wanted, extra, responses));
-                    p = m1 + windows + 1;
+                    moves.Add(new MoveEntryInfo(head & 0xF, wanted, extra, timers));
+                    p = cursor + windows + 1;
                 }
                 // Trailer layout from entry: Head0, Timeout, the Length word, Flags, then the
                 // Frame word.

@@ -98,7 +98,7 @@ public sealed class Mach3Board : IBus8088
         Options = options ?? new Mach3Options();
         // With exactly 0xa000 bytes the ROM ends at 0xFFFF, so every address from 0x6000 up
         // indexes it in range.
-        if (roms.Program.Length != 0xa000) throw new ArgumentException("the program ROM has the wrong size", nameof(roms));
+        if (roms.Program.Length != Mach3Game.ProgramSize) throw new ArgumentException("the program ROM has the wrong size", nameof(roms));
         _rom = roms.Program;
         Roms = roms;
         Video = new Mach3Video(roms.Background, roms.Foreground);
@@ -144,7 +144,7 @@ public sealed class Mach3Board : IBus8088
         _machine.Reset();
         // FFFF:0000 is the 8088 reset address; masked to 16 bits, the first fetch falls at 0xFFF0,
         // inside the program ROM.
-        Cpu.SetSeg(1, 0xffff); Cpu.IP = 0;
+        Cpu.SetSeg(I8088Cpu.CS, 0xffff); Cpu.IP = 0;
     }
 
     public void RunUntil(long ps) => _machine.RunUntil(ps);
@@ -239,7 +239,7 @@ public sealed class Mach3Board : IBus8088
         // Addresses fold to 16 bits, so the whole 8088 space mirrors this 64 KB map.
         int a = address & 0xffff;
         if (a < RamSize) return _ram[a];
-        if (a >= 0x6000) return _rom[a - 0x6000];
+        if (a >= Mach3Game.ProgramBase) return _rom[a - Mach3Game.ProgramBase];
         // Each test relies on the earlier ranges being ruled out, so reordering them changes the
         // map. 0x3000–0x37FF holds the 1 KB foreground twice over; tiles sit at 0x3800–0x3BFF and
         // the auxiliary layer at 0x3C00–0x3FFF.
@@ -269,7 +269,7 @@ public sealed class Mach3Board : IBus8088
         WriteTrace?.Invoke(a, value);
         if (a < RamSize) { _ram[a] = value; return; }
         // Writes to the program ROM are dropped without being counted as unmapped.
-        if (a >= 0x6000) return;
+        if (a >= Mach3Game.ProgramBase) return;
         if (a < TileAddress) { _fg[a & 0x3ff] = value; return; }
         if (a < TileAddress + 0x400) { _tiles[a - TileAddress] = value; return; }
         if (a < TileAddress + 0x800) { _aux[a - TileAddress - 0x400] = value; return; }

@@ -102,7 +102,7 @@ public sealed class Mach3PlayerPort
         var within = relative % BlockFrames;
         // The block count is the number of whole 1024-byte blocks in the target data; frames past
         // the end stay on the last block.
-        var last = _target.Length / 1024;
+        var last = _target.Length / Mach3Game.TargetBlock;
         if (block >= last) block = last - 1;
         return (block, within < BlockFrames - _options.DataGapFrames);
     }
@@ -115,10 +115,10 @@ public sealed class Mach3PlayerPort
     {
         if (_bufferMode)
         {
-            var linear = _bufferBlock * 1024 + _bufferPos;
+            var linear = _bufferBlock * Mach3Game.TargetBlock + _bufferPos;
             // The position stops at 1024, so reads past the block's end keep returning the byte at
             // block * 1024 + 1024, or 0 beyond the data.
-            if (_bufferPos < 1024) _bufferPos++;
+            if (_bufferPos < Mach3Game.TargetBlock) _bufferPos++;
             return linear < _target.Length ? _target[linear] : (byte)0;
         }
         // Frame is clamped to 79,999, so the ten-thousands digit is 0-7 and fits in bits 0-2.
@@ -195,7 +195,7 @@ public sealed class Mach3PlayerPort
                     SearchesStarted++;
                     var text = _digits.ToString("00000");
                     foreach (var c in text) _player.Command(LdpCodes.DigitBytes[c - '0']);
-                    _player.Command(0xF7);
+                    _player.Command(LdpCodes.Enter);
                 }
             }
             return;
@@ -216,7 +216,7 @@ public sealed class Mach3PlayerPort
         switch (code)
         {
             case CodePlay:
-                CommandTaken?.Invoke(code, "PLAY"); Player.Command(0xFD); break;
+                CommandTaken?.Invoke(code, "PLAY"); Player.Command(LdpCodes.Play); break;
             case CodePause: CommandTaken?.Invoke(code, "PAUSE"); Player.Pause(); break;
             case CodeStepForward: CommandTaken?.Invoke(code, "STEP"); Player.StepForward(); break;
             case CodeAudio1: CommandTaken?.Invoke(code, "AUDIO 1"); break;

@@ -51,7 +51,7 @@ public sealed class Mach3Sound : IDevice
         _machine = machine;
         _o = options ?? new Mach3SoundOptions();
         // Each program fills the 4 KiB ROM window at 0xF000-0xFFFF.
-        if (dacProgram.Length != 0x1000 || musicProgram.Length != 0x1000)
+        if (dacProgram.Length != Mach3Game.SoundSize || musicProgram.Length != Mach3Game.SoundSize)
             throw new ArgumentException("each sound program must be 4 KiB");
 
         // ---- DAC board: the sample generator ------------------------------
@@ -114,7 +114,7 @@ public sealed class Mach3Sound : IDevice
     /// <summary>Music-timer expirations.</summary>
     public long Ticks { get; private set; }
     /// <summary>The music board's control latch.</summary>
-    public byte Control_ => _ctl;
+    public byte ControlLatch => _ctl;
     /// <summary>DAC and music board RAM, and the DAC's latched sample and volume.</summary>
     public ReadOnlySpan<byte> DacRam => _dRam;
     public ReadOnlySpan<byte> MusicRam => _yRam;
@@ -309,7 +309,7 @@ public sealed class Mach3Sound : IDevice
 
         // A first-order high-pass removes the DAC's DC offset.
         var coeff = Math.Exp(-50.26548245743669 / sampleRate);
-        var spNs = 1e12 / sampleRate;
+        var psPerSample = 1e12 / sampleRate;
         var d = 0;
         var v = _dacCur;
         var ampScale = (float)_o.DacVolume;
@@ -317,20 +317,20 @@ public sealed class Mach3Sound : IDevice
         {
             // Each output sample is the time-weighted average of the DAC level over its interval,
             // so a step from 0 to 1 halfway through gives 0.5.
-            var s0 = t0 + (long)(i * spNs);
-            var mid = t0 + (long)((i + 1) * spNs);
+            var s0 = t0 + (long)(i * psPerSample);
+            var end = t0 + (long)((i + 1) * psPerSample);
             double acc = 0;
             var prev = s0;
-            for (; d < dacWrites.Length && dacWrites[d].T < mid; d++)
+            for (; d < dacWrites.Length && dacWrites[d].T < end; d++)
             {
                 var at = Math.Max(dacWrites[d].T, s0);
                 acc += v * (at - prev);
                 prev = at;
                 v = dacWrites[d].V;
             }
-            acc += v * (mid - prev);
+            acc += v * (end - prev);
             // Max(1, ...) keeps the divisor nonzero when a sample interval rounds to 0 ps.
-            var amplitude = acc / Math.Max(1, mid - s0);
+            var amplitude = acc / Math.Max(1, end - s0);
             var dc = amplitude - _dcX + coeff * _dcY;
             // Residue under 1e-12 snaps to zero, so the filter output settles to exactly 0 during
             // silence.

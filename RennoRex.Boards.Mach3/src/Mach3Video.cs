@@ -32,8 +32,7 @@ public sealed partial class Mach3Video
     {
         index &= 0x0f;
         var hi = colourRam[index * 2];
-        var lo = colourRam[index * 2 + 1] & 0x0f;
-        var r = lo;
+        var r = colourRam[index * 2 + 1] & 0x0f;
         var g = hi >> 4;
         var b = hi & 0x0f;
         // Red sits in the low byte, so on a little-endian host the pixel bytes are R, G, B, A. The
@@ -61,9 +60,9 @@ public sealed partial class Mach3Video
         // The highest bit is the leftmost pixel.
         var bit = 7 - (x & 7);
         var p0 = (_fg[addr] >> bit) & 1;
-        var p1 = (_fg[0x2000 + addr] >> bit) & 1;
-        var p2 = (_fg[0x4000 + addr] >> bit) & 1;
-        var p3 = (_fg[0x6000 + addr] >> bit) & 1;
+        var p1 = (_fg[Mach3Game.ForegroundPlane + addr] >> bit) & 1;
+        var p2 = (_fg[2 * Mach3Game.ForegroundPlane + addr] >> bit) & 1;
+        var p3 = (_fg[3 * Mach3Game.ForegroundPlane + addr] >> bit) & 1;
         return (p3 << 3) | (p2 << 2) | (p1 << 1) | p0;
     }
 
