@@ -122,6 +122,11 @@ public class FirefoxTests
         Assert.All(sound.Where((_, i) => i % 2 == 1), s => Assert.Equal(0, s));
     }
 
+    /// <summary>A board over empty ROMs, for the controls alone.</summary>
+    static FirefoxBoard BlankBoard() => FirefoxBoard.CreateSimulated(new FirefoxRoms(new byte[FirefoxGame.MainSize],
+        new byte[FirefoxGame.BanksSize], new byte[FirefoxGame.SoundSize], new byte[FirefoxGame.Gfx0Size],
+        new byte[FirefoxGame.Gfx1Size], new byte[FirefoxGame.CharSize]));
+
     /// <summary>A cabinet code of the game's actions (or the key "2" / "3", scancodes 31 / 32) reaches its panel switch: 0x4100 and 0x4101 as read.</summary>
     [Theory]
     [InlineData(4, false, 0x7F, 0x1F)]
@@ -136,8 +141,7 @@ public class FirefoxTests
     [InlineData(32, true, 0xFF, 0x1B)]
     public void ControlsPressThePanelSwitchOfTheirCode(int code, bool key, int buttons, int status)
     {
-        var board = FirefoxBoard.CreateSimulated(new FirefoxRoms(new byte[FirefoxGame.MainSize], new byte[FirefoxGame.BanksSize],
-            new byte[FirefoxGame.SoundSize], new byte[FirefoxGame.Gfx0Size], new byte[FirefoxGame.Gfx1Size], new byte[FirefoxGame.CharSize]));
+        var board = BlankBoard();
         var controls = new RennoRex.App.Rom.FirefoxControls(board);
 
         if (key) Assert.True(controls.Key(code, true));
@@ -150,8 +154,7 @@ public class FirefoxTests
     [Fact]
     public void ADirectionMovesTheStickOnItsOwnAxis()
     {
-        var board = FirefoxBoard.CreateSimulated(new FirefoxRoms(new byte[FirefoxGame.MainSize], new byte[FirefoxGame.BanksSize],
-            new byte[FirefoxGame.SoundSize], new byte[FirefoxGame.Gfx0Size], new byte[FirefoxGame.Gfx1Size], new byte[FirefoxGame.CharSize]));
+        var board = BlankBoard();
         var controls = new RennoRex.App.Rom.FirefoxControls(board);
 
         controls.Arcade(3, true);
