@@ -62,15 +62,19 @@ public sealed class RomTests : IDisposable
         Assert.All(result.GetRegion("main")[..0x1000], b => Assert.Equal(0, b));
     }
 
-    [Fact]
-    public void TheScannerCountsOnlyTheGoodFiles()
+    [Theory]
+    [InlineData("bad a.bin", RomSetStatus.Incomplete, 1)]
+    [InlineData("no b.bin", RomSetStatus.Incomplete, 1)]
+    [InlineData("no files", RomSetStatus.NotFound, 0)]
+    public void TheScannerCountsOnlyTheGoodFiles(string set, RomSetStatus status, int filesOk)
     {
-        MakeSet(n => n == "a.bin" ? RomMaker.Image(0x1000, 0x0BADC0DE, []) : null!);
+        if (set == "bad a.bin") MakeSet(n => n == "a.bin" ? RomMaker.Image(0x1000, 0x0BADC0DE, []) : null!);
+        else RomMaker.Zip(_dir, Game.Name, set == "no b.bin" ? [("a.bin", RomMaker.Image(0x1000, 0x1234ABCD, [(0, Code)]))] : [("readme.txt", [1])]);
 
         var entry = Assert.Single(RomScanner.Scan(_dir, [Game]).Entries);
 
-        Assert.Equal(RomSetStatus.Incomplete, entry.Status);
-        Assert.Equal(1, entry.FilesOk);
+        Assert.Equal(status, entry.Status);
+        Assert.Equal(filesOk, entry.FilesOk);
         Assert.Equal(2, entry.FilesTotal);
     }
 }
