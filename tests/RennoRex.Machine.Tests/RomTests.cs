@@ -64,12 +64,16 @@ public sealed class RomTests : IDisposable
 
     [Theory]
     [InlineData("bad a.bin", RomSetStatus.Incomplete, 1)]
-    [InlineData("no b.bin", RomSetStatus.Incomplete, 1)]
+    [InlineData("no a.bin", RomSetStatus.Incomplete, 1)]
     [InlineData("no files", RomSetStatus.NotFound, 0)]
     public void TheScannerCountsOnlyTheGoodFiles(string set, RomSetStatus status, int filesOk)
     {
-        if (set == "bad a.bin") MakeSet(n => n == "a.bin" ? RomMaker.Image(0x1000, 0x0BADC0DE, []) : null!);
-        else RomMaker.Zip(_dir, Game.Name, set == "no b.bin" ? [("a.bin", RomMaker.Image(0x1000, 0x1234ABCD, [(0, Code)]))] : [("readme.txt", [1])]);
+        _ = set switch
+        {
+            "bad a.bin" => MakeSet(n => n == "a.bin" ? RomMaker.Image(0x1000, 0x0BADC0DE, []) : null!),
+            "no a.bin" => RomMaker.Zip(_dir, Game.Name, [("b.bin", RomMaker.Image(0x1000, 0xCAFEBABE, []))]),
+            _ => RomMaker.Zip(_dir, Game.Name, [("readme.txt", [1])]),
+        };
 
         var entry = Assert.Single(RomScanner.Scan(_dir, [Game]).Entries);
 
